@@ -1,0 +1,19 @@
+namespace LanriVia.Common.Models
+{
+    public class GeneralImage
+    {
+        [SQLite.PrimaryKey]
+        public string Id { get { return TrialId.ToString() + "-" + AssessmentId.ToString() + "-" + ImageNumber.ToString(); } }
+        public long TrialId { get; set; }
+        public long AssessmentId { get; set; }
+        public long ImageNumber { get; set; }
+        public string ImageLocal { get; set; }
+        public string ImageLocalLow { get; set; }
+        public string ImageUpload { get; set; }
+        public string DegreesImage { get; set; }
+        public double Latitud { get; set; }
+        public double Longitude { get; set; }
+        public double? Altitude { get; set; }
+        public bool forUpload { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace LanriVia.Common.Models
+{
+    public class GeneralVideo
+    {
+        [SQLite.PrimaryKey]
+        public string Id { get { return TrialId.ToString() + "-" + AssessmentId.ToString() + "-" + VideoNumber.ToString(); } }
+        public long TrialId { get; set; }
+        public long AssessmentId { get; set; }
+        public long VideoNumber { get; set; }
+        public string ImageLocal { get; set; }
+        public string ImageLocalLow { get; set; }
+        public string ImageUpload { get; set; }
+        public bool forUpload { get; set; }
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using Rg.Plugins.Popup.Pages;
+
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace LanriVia.UIForms.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+
+    public partial class PopupEditCombination : PopupPage
+    {        
+        
+         public PopupEditCombination()
+        {
+            InitializeComponent();
+           
+        }
+
+        
+        private void Handle_TextChanged(object sender, Xamarin.Forms.TextChangedEventArgs e)
+        {
+            try
+            {
+
+                #region
+                Entry editor = (Entry)sender;
+                if (editor.Text != null)
+                {
+                    if (editor.Text.Length > 0)
+                    {
+                        if (editor.Text.Last() != '0' && editor.Text.Last() != '1' && editor.Text.Last() != '2'
+                            && editor.Text.Last() != '3' && editor.Text.Last() != '4'
+                            && editor.Text.Last() != '5' && editor.Text.Last() != '6'
+                            && editor.Text.Last() != '7' && editor.Text.Last() != '8'
+                            && editor.Text.Last() != '9' && editor.Text.Last() != '.' && editor.Text.Last() != ',')
+                        {
+                            string Text1 = editor.Text;
+                            Text1 = Text1.Remove(Text1.Length - 1); // Remove Last character
+                            editor.Text = Text1; //Set the Old value
+                        }
+                        else
+                        {
+                            // With useUserOverride set to false, the culture's default separator
+                            // is used and user customizations are ignored.
+                            string defaultDecimalSeparator = new System.Globalization.CultureInfo(
+                                       System.Globalization.CultureInfo.CurrentCulture.Name,
+                                       false).NumberFormat.NumberDecimalSeparator;
+                            string TextSplit;
+                            if (defaultDecimalSeparator == ".")
+                            {
+                                TextSplit = editor.Text.Replace(",", ".");
+                            }
+                            else
+                            {
+                                TextSplit = editor.Text.Replace(".", ",");
+                            }
+
+                            // A second separator typed at the end is dropped, e.g. "1,5." becomes
+                            // "1,5".
+                            if (TextSplit.Substring(TextSplit.Length - 1) == "." || TextSplit.Substring(TextSplit.Length - 1) == ",")
+                            {
+                                if (TextSplit.Count(f => f == ',') + TextSplit.Count(f => f == '.') > 1)
+                                {
+                                    TextSplit = TextSplit.Substring(0, TextSplit.Length - 1);
+                                }
+                            }
+
+
+                            // A separator at index 0 is not trimmed. Otherwise at most two
+                            // decimals are kept, e.g. "12.345" has index 2 and length 6, so it
+                            // becomes "12.34".
+                            int valor =  TextSplit.IndexOf(defaultDecimalSeparator);
+                            if (valor > 0 && TextSplit.Length- valor > 3)
+                            {
+                                TextSplit = TextSplit.Substring(0, valor + 3);
+
+                            }
+
+                            // The placeholder shows the crop name, and a "%" in it marks
+                            // percentage fields.
+                            if (editor.Placeholder.Contains("%"))
+                            {
+                                long Val = 0;
+                                if (TextSplit.Contains(defaultDecimalSeparator))
+                                {
+                                    // Only the integer part is parsed, so a decimal value is
+                                    // range-checked by its integer part alone.
+                                    Val = long.Parse(TextSplit.Substring(0, TextSplit.IndexOf(defaultDecimalSeparator)));
+                                }
+                                else 
+                                {
+                                    Val = long.Parse(TextSplit);
+                                }
+                                // Anything from 0 to 99.99 passes. 100 passes only without
+                                // decimals, so both "100.5" and "100.0" are rejected.
+                                if ((Val < 0 || (Val == 100 && TextSplit.Contains(defaultDecimalSeparator))) || Val > 100)
+                                {
+                                    Application.Current.MainPage.DisplayAlert("Wrong value", "You can only enter integers between 0 and 100", "Accept");
+                                    if (TextSplit.Contains(defaultDecimalSeparator))
+                                    {
+                                        editor.Text = "";
+                                    }
+                                    else
+                                    {
+                                        // Without decimals, the last typed digit is dropped, e.g.
+                                        // "150" becomes "15".
+                                        string v = Val.ToString();
+                                       editor.Text = v.ToString().Substring(0, v.Length - 1);
+                                    }
+                                    return;
+                                }
+                                
+                            }
+                            // Assigning Text raises TextChanged again, so each write is rechecked
+                            // by this handler.
+                            editor.Text = TextSplit;
+                        }
+
+                    }
+                }
+                #endregion
+            }
+            catch (Exception es)
+            {
+
+                // Errors are only logged, and the text stays as typed.
+                Console.WriteLine(es.ToString());
+                Console.Write(es.StackTrace);
+            }
+        }
+
+        private void GoBAckCommand(object sender, EventArgs e)
+        {
+
+            
+
+        }
+
+
+    }
+}

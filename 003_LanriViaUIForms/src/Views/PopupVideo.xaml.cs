@@ -1,0 +1,35 @@
+using Rg.Plugins.Popup.Extensions;
+using Rg.Plugins.Popup.Pages;
+
+namespace LanriVia.UIForms.Views
+{
+    public partial class PopupVideo : PopupPage
+    {
+        public PopupVideo()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Zamknij PopUp w chwili nacisniecia tla
+        /// </summary>
+        /// <returns>The background clicked.</returns>
+        protected override bool OnBackgroundClicked()
+        {
+            // Closes the popup here and returns false, so the library does not close it a second
+            // time.
+            Navigation.PopPopupAsync();
+            return false;
+        }
+        /// <summary>
+        /// Closes the popup when the hardware back button is pressed
+        /// </summary>
+        /// <returns></returns>
+        protected override bool OnBackButtonPressed()
+        {
+            // Not awaited, because this handler must return at once.
+            Navigation.PopPopupAsync();
+            return false;
+        }
+    }
+}

@@ -366,9 +366,7 @@ namespace LanriVia.Common.Services
                         assesmentBD.NumImages = assesment.NumImages;
                         assesmentBD.NumPlots = assesment.NumPlots;
                         assesmentBD.NumPlotsWithImages = assesment.NumPlotsWithImages;
-                        // This line copies into the source object, not the stored one, so
-                        // NumPlotsWithAssessments is never taken from the input here.
-                        assesment.NumPlotsWithAssessments = assesmentBD.NumPlotsWithAssessments;
+                        assesmentBD.NumPlotsWithAssessments = assesment.NumPlotsWithAssessments;
                         assesmentBD.PartsRated = JsonConvert.SerializeObject(assesment.PartsRated);
                         assesmentBD.SampleTypes = string.Join(",", assesment.SampleTypes);
                         assesmentBD.State = assesment.State;
@@ -413,9 +411,7 @@ namespace LanriVia.Common.Services
                     assesmentBD.NumImages = assesment.NumImages;
                     assesmentBD.NumPlots = assesment.NumPlots;
                     assesmentBD.NumPlotsWithImages = assesment.NumPlotsWithImages;
-                    // This assigns the field to itself, so the stored NumPlotsWithAssessments is
-                    // not taken from the input.
-                    assesmentBD.NumPlotsWithAssessments = assesmentBD.NumPlotsWithAssessments;
+                    assesmentBD.NumPlotsWithAssessments = assesment.NumPlotsWithAssessments;
                     assesmentBD.PartsRated = JsonConvert.SerializeObject(assesment.PartsRated);
                     assesmentBD.SampleTypes = string.Join(",", assesment.SampleTypes);
                     assesmentBD.State = assesment.State;

@@ -11,7 +11,6 @@ namespace LanriVia.Common.Services
     public partial class DataService
     {
 
-        SQLiteAsyncConnection connection;
         /// <summary>
         /// Returns the cancelled assessments of a trial, with Crops and PartsRated turned from JSON
         /// back into arrays. Returns an empty list when none match, and null when anything throws.

@@ -1,4 +1,3 @@
-using LanriVia.Common.Helpers;
 using LanriVia.Common.Models;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using LanriVia.Common.Data;
 using LanriVia.Common.Interfaces;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;

@@ -1,6 +1,7 @@
 using LanriVia.Common.Interfaces;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
+using LanriVia.UIForms.Services;
 using GalaSoft.MvvmLight.Command;
 using Newtonsoft.Json;
 using Plugin.Media.Abstractions;

@@ -1,9 +1,6 @@
-using LanriVia.Common.Helpers;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using LanriVia.UIForms.Views;
-using LanriVia.UIForms.Views.change;
-using LanriVia.UIForms.Views.Modals;
 using GalaSoft.MvvmLight.Command;
 using Rg.Plugins.Popup.Services;
 using System;

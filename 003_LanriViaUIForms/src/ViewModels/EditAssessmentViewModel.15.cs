@@ -1,5 +1,3 @@
-using LanriVia.Common.Destiny;
-using LanriVia.Common.Helpers;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using GalaSoft.MvvmLight.Command;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using LanriVia.UIForms.Views;
-using LanriVia.UIForms.Views.Popups;
 using GalaSoft.MvvmLight.Command;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;

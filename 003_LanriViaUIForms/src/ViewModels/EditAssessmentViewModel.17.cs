@@ -1,5 +1,3 @@
-using LanriVia.Common.Datas;
-using LanriVia.Common.Helpers;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using GalaSoft.MvvmLight.Command;
@@ -13,7 +11,6 @@ using LanriVia.UIForms.Views;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Net;
-using LanriVia.UIForms.Views.Popups;
 using System.IO;
 using Plugin.Media.Abstractions;
 using Plugin.Media;

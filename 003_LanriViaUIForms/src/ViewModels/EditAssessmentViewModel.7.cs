@@ -3,7 +3,6 @@ namespace LanriVia.UIForms.ViewModels
     using LanriVia.UIForms.Services;
     using LanriVia.Common.Interfaces;
     using LanriVia.Common.Models;
-    using LanriVia.Common.Resources;
     using LanriVia.Common.Services;
     using System;
     using System.ComponentModel;

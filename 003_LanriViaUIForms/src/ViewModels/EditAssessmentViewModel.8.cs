@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using Xamarin.Forms;
-using LanriVia.Common.Helpers;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;

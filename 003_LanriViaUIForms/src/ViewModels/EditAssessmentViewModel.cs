@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
-using LanriVia.UIForms.Resources;
+using LanriVia.UIForms.Services;
 using LanriVia.UIForms.Views;
 using GalaSoft.MvvmLight.Command;
 using Microsoft.AppCenter.Crashes;
@@ -22,6 +22,1388 @@ using Point = System.Drawing.Point;
 namespace LanriVia.UIForms.ViewModels
 {
     public partial class EditAssessmentViewModel: INotifyPropertyChanged {
+
+        #region Attributes
+
+        private ApiService apiService;
+        private DataService dataService;
+        private CameraService cameraService;
+        private Trial trial;
+        private List<Sample> _samples;
+        private string typeUploadIV;
+        private long idTrialIV;
+        private long idAssessmentIV;
+        private string buttonON = "#65AC1E";
+        private string buttonSel = "#65AC1E";
+        private string buttonOFF = "#6E6E6E";
+        private string _iconAddOrgPre;
+        private string _nameOrgaSel;
+        private string _typeSel;
+        private string _CalSel;
+        private string ssuSelect;
+        private string codePopup;
+        private string descriptionEvalution;
+        private string enabledBut;
+        private string enabledCalc;
+        private string enabledCrop;
+        private string enabledEvalName;
+        private string enabledInd;
+        private string enabledOrg;
+        private string enabledOrgPred;
+        private string enabledOrgType;
+        private string enabledPart;
+        private string enabledType;
+        private string enableSampleSizeUnit;
+        private string entryGSFrom;
+        private string entryGSTo;
+        private string evalName;
+        private string evNumberPopup;
+        private string iconCamara;
+        private string iconCombination;
+        private string iconUpload;
+        private string imageFullScreen;
+        private string imageUpload;
+        private string nameCalc;
+        private string nameCrop;
+        private string nameIndication;
+        private string nameOrganismo;
+        private string nameOrganismoType;
+        private string namePart;
+        private string nameType;
+        private string numImageGen;
+        private string penUpload;
+        private string plotCarrusel;
+        private string prCarrusel;
+        private string rowCarrusel;
+        private string rowSpanCarrusel;
+        private string sampleCarrusel;
+        private string sampleSizeUnit;
+        private string subTitleChangeGs;
+        private string textUpdateGeneral;
+        private string titleChangeGs;
+        private string titleSelect;
+        private string titleUpload;
+        private string treatCarrusel;
+        private string txtTitle;
+        private string valueGsFrom;
+        private string valueGsto;
+        private string valueSampleSize;
+        private string valueSubSampleSize;
+        private string variety;
+        private bool indicatorMessageEdit;
+        private bool isEnable;
+        private bool isRunning;
+        private bool isVisibleVariety;
+        private bool isWaiting;
+        private bool visibleAddOrganism;
+        private bool visibleAddValueSample;
+        private bool visibleGsAddOrganism;
+        private bool visibleOrganismType;
+        private int sizePhoto;
+        private int valueClass;
+        private Assesment assesment;
+        private List<EditCombination> dataCombination;
+        private EditAssessmentClass dateAssessment;
+        private List<string> listElements;
+        private List<CarouselData> myDataSource;
+        private int myPosition;
+
+        #endregion
+
+        #region Properties
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string CodePopup
+        {
+            get { return codePopup; }
+            set
+            {
+                if (codePopup != value)
+                {
+                    codePopup = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CodePopup)));
+                }
+            }
+        }
+
+        public string DescriptionEvalution
+        {
+            get { return descriptionEvalution; }
+            set
+            {
+                if (descriptionEvalution != value)
+                {
+                    descriptionEvalution = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DescriptionEvalution)));
+                }
+            }
+        }
+
+        public string EnabledBut
+        {
+            get { return enabledBut; }
+            set
+            {
+                if (enabledBut != value)
+                {
+                    enabledBut = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledBut)));
+                }
+            }
+        }
+
+        public string EnabledCalc
+        {
+            get { return enabledCalc; }
+            set
+            {
+                if (enabledCalc != value)
+                {
+                    enabledCalc = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledCalc)));
+                }
+            }
+        }
+
+        public string EnabledCrop
+        {
+            get { return enabledCrop; }
+            set
+            {
+                if (enabledCrop != value)
+                {
+                    enabledCrop = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledCrop)));
+                }
+            }
+        }
+
+        public string EnabledEvalName
+        {
+            get { return enabledEvalName; }
+            set
+            {
+                if (enabledEvalName != value)
+                {
+                    enabledEvalName = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledEvalName)));
+                }
+            }
+        }
+
+        public string EnabledInd
+        {
+            get { return enabledInd; }
+            set
+            {
+                if (enabledInd != value)
+                {
+                    enabledInd = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledInd)));
+                }
+            }
+        }
+
+        public string EnabledOrg
+        {
+            get { return enabledOrg; }
+            set
+            {
+                if (enabledOrg != value)
+                {
+                    enabledOrg = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledOrg)));
+                }
+            }
+        }
+
+        public string EnabledOrgPred
+        {
+            get { return enabledOrgPred; }
+            set
+            {
+                if (enabledOrgPred != value)
+                {
+                    enabledOrgPred = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledOrgPred)));
+                }
+            }
+        }
+
+        public string EnabledOrgType
+        {
+            get { return enabledOrgType; }
+            set
+            {
+                if (enabledOrgType != value)
+                {
+                    enabledOrgType = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledOrgType)));
+                }
+            }
+        }
+
+        public string EnabledPart
+        {
+            get { return enabledPart; }
+            set
+            {
+                if (enabledPart != value)
+                {
+                    enabledPart = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledPart)));
+                }
+            }
+        }
+
+        public string EnabledType
+        {
+            get { return enabledType; }
+            set
+            {
+                if (enabledType != value)
+                {
+                    enabledType = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledType)));
+                }
+            }
+        }
+
+        public string EnableSampleSizeUnit
+        {
+            get { return enableSampleSizeUnit; }
+            set
+            {
+                if (enableSampleSizeUnit != value)
+                {
+                    enableSampleSizeUnit = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnableSampleSizeUnit)));
+                }
+            }
+        }
+
+        public string EntryGSFrom
+        {
+            get { return entryGSFrom; }
+            set
+            {
+                if (entryGSFrom != value)
+                {
+                    entryGSFrom = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EntryGSFrom)));
+                }
+            }
+        }
+
+        public string EntryGSTo
+        {
+            get { return entryGSTo; }
+            set
+            {
+                if (entryGSTo != value)
+                {
+                    entryGSTo = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EntryGSTo)));
+                }
+            }
+        }
+
+        public string EvalName
+        {
+            get { return evalName; }
+            set
+            {
+                if (evalName != value)
+                {
+                    evalName = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EvalName)));
+                }
+            }
+        }
+
+        public string EvNumberPopup
+        {
+            get { return evNumberPopup; }
+            set
+            {
+                if (evNumberPopup != value)
+                {
+                    evNumberPopup = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EvNumberPopup)));
+                }
+            }
+        }
+
+        public string IconCamara
+        {
+            get { return iconCamara; }
+            set
+            {
+                if (iconCamara != value)
+                {
+                    iconCamara = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IconCamara)));
+                }
+            }
+        }
+
+        public string IconCombination
+        {
+            get { return iconCombination; }
+            set
+            {
+                if (iconCombination != value)
+                {
+                    iconCombination = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IconCombination)));
+                }
+            }
+        }
+
+        public string IconUpload
+        {
+            get { return iconUpload; }
+            set
+            {
+                if (iconUpload != value)
+                {
+                    iconUpload = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IconUpload)));
+                }
+            }
+        }
+
+        public string ImageFullScreen
+        {
+            get { return imageFullScreen; }
+            set
+            {
+                if (imageFullScreen != value)
+                {
+                    imageFullScreen = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ImageFullScreen)));
+                }
+            }
+        }
+
+        public string ImageUpload
+        {
+            get { return imageUpload; }
+            set
+            {
+                if (imageUpload != value)
+                {
+                    imageUpload = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ImageUpload)));
+                }
+            }
+        }
+
+        public string NameCalc
+        {
+            get { return nameCalc; }
+            set
+            {
+                if (nameCalc != value)
+                {
+                    nameCalc = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NameCalc)));
+                }
+            }
+        }
+
+        public string NameCrop
+        {
+            get { return nameCrop; }
+            set
+            {
+                if (nameCrop != value)
+                {
+                    nameCrop = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NameCrop)));
+                }
+            }
+        }
+
+        public string NameIndication
+        {
+            get { return nameIndication; }
+            set
+            {
+                if (nameIndication != value)
+                {
+                    nameIndication = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NameIndication)));
+                }
+            }
+        }
+
+        public string NameOrganismo
+        {
+            get { return nameOrganismo; }
+            set
+            {
+                if (nameOrganismo != value)
+                {
+                    nameOrganismo = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NameOrganismo)));
+                }
+            }
+        }
+
+        public string NameOrganismoType
+        {
+            get { return nameOrganismoType; }
+            set
+            {
+                if (nameOrganismoType != value)
+                {
+                    nameOrganismoType = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NameOrganismoType)));
+                }
+            }
+        }
+
+        public string NamePart
+        {
+            get { return namePart; }
+            set
+            {
+                if (namePart != value)
+                {
+                    namePart = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NamePart)));
+                }
+            }
+        }
+
+        public string NameType
+        {
+            get { return nameType; }
+            set
+            {
+                if (nameType != value)
+                {
+                    nameType = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NameType)));
+                }
+            }
+        }
+
+        public string NumImageGen
+        {
+            get { return numImageGen; }
+            set
+            {
+                if (numImageGen != value)
+                {
+                    numImageGen = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NumImageGen)));
+                }
+            }
+        }
+
+        public string PenUpload
+        {
+            get { return penUpload; }
+            set
+            {
+                if (penUpload != value)
+                {
+                    penUpload = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PenUpload)));
+                }
+            }
+        }
+
+        public string PlotCarrusel
+        {
+            get { return plotCarrusel; }
+            set
+            {
+                if (plotCarrusel != value)
+                {
+                    plotCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PlotCarrusel)));
+                }
+            }
+        }
+
+        public string PRCarrusel
+        {
+            get { return prCarrusel; }
+            set
+            {
+                if (prCarrusel != value)
+                {
+                    prCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PRCarrusel)));
+                }
+            }
+        }
+
+        public string RowCarrusel
+        {
+            get { return rowCarrusel; }
+            set
+            {
+                if (rowCarrusel != value)
+                {
+                    rowCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(RowCarrusel)));
+                }
+            }
+        }
+
+        public string RowSpanCarrusel
+        {
+            get { return rowSpanCarrusel; }
+            set
+            {
+                if (rowSpanCarrusel != value)
+                {
+                    rowSpanCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(RowSpanCarrusel)));
+                }
+            }
+        }
+
+        public string SampleCarrusel
+        {
+            get { return sampleCarrusel; }
+            set
+            {
+                if (sampleCarrusel != value)
+                {
+                    sampleCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SampleCarrusel)));
+                }
+            }
+        }
+
+        public string SampleSizeUnit
+        {
+            get { return sampleSizeUnit; }
+            set
+            {
+                if (sampleSizeUnit != value)
+                {
+                    sampleSizeUnit = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SampleSizeUnit)));
+                }
+            }
+        }
+
+        public string SubTitleChangeGs
+        {
+            get { return subTitleChangeGs; }
+            set
+            {
+                if (subTitleChangeGs != value)
+                {
+                    subTitleChangeGs = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SubTitleChangeGs)));
+                }
+            }
+        }
+
+        public string SuuPR
+        {
+            get { return ssuPR; }
+            set
+            {
+                if (ssuPR != value)
+                {
+                    ssuPR = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SuuPR)));
+                }
+            }
+        }
+
+        public string TextUpdateGeneral
+        {
+            get { return textUpdateGeneral; }
+            set
+            {
+                if (textUpdateGeneral != value)
+                {
+                    textUpdateGeneral = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TextUpdateGeneral)));
+                }
+            }
+        }
+
+        public string TitleChangeGs
+        {
+            get { return titleChangeGs; }
+            set
+            {
+                if (titleChangeGs != value)
+                {
+                    titleChangeGs = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TitleChangeGs)));
+                }
+            }
+        }
+
+        public string TitleSelect
+        {
+            get { return titleSelect; }
+            set
+            {
+                if (titleSelect != value)
+                {
+                    titleSelect = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TitleSelect)));
+                }
+            }
+        }
+
+        public string TitleUpload
+        {
+            get { return titleUpload; }
+            set
+            {
+                if (titleUpload != value)
+                {
+                    titleUpload = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TitleUpload)));
+                }
+            }
+        }
+
+        public string TreatCarrusel
+        {
+            get { return treatCarrusel; }
+            set
+            {
+                if (treatCarrusel != value)
+                {
+                    treatCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TreatCarrusel)));
+                }
+            }
+        }
+
+        public string TxtChangeSamGen
+        {
+            get { return _txtChangeSamGen; }
+            set
+            {
+                if (_txtChangeSamGen != value)
+                {
+                    _txtChangeSamGen = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TxtChangeSamGen)));
+                }
+            }
+        }
+
+        public string TxtTitle
+        {
+            get { return txtTitle; }
+            set
+            {
+                if (txtTitle != value)
+                {
+                    txtTitle = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TxtTitle)));
+                }
+            }
+        }
+
+        public string ValueGsFrom
+        {
+            get { return valueGsFrom; }
+            set
+            {
+                if (valueGsFrom != value)
+                {
+                    valueGsFrom = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ValueGsFrom)));
+                }
+            }
+        }
+
+        public string ValueGsto
+        {
+            get { return valueGsto; }
+            set
+            {
+                if (valueGsto != value)
+                {
+                    valueGsto = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ValueGsto)));
+                }
+            }
+        }
+
+        public string ValueSampleSize
+        {
+            get { return valueSampleSize; }
+            set
+            {
+                if (valueSampleSize != value)
+                {
+                    valueSampleSize = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ValueSampleSize)));
+                }
+            }
+        }
+
+        public string ValueSubSampleSize
+        {
+            get { return valueSubSampleSize; }
+            set
+            {
+                if (valueSubSampleSize != value)
+                {
+                    valueSubSampleSize = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ValueSubSampleSize)));
+                }
+            }
+        }
+
+        public string Variety
+        {
+            get { return variety; }
+            set
+            {
+                if (variety != value)
+                {
+                    variety = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Variety)));
+                }
+            }
+        }
+
+        public bool IndicatorMessageEdit
+        {
+            get { return indicatorMessageEdit; }
+            set
+            {
+                if (indicatorMessageEdit != value)
+                {
+                    indicatorMessageEdit = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IndicatorMessageEdit)));
+                }
+            }
+        }
+
+        public bool IsEnable
+        {
+            get { return isEnable; }
+            set
+            {
+                if (isEnable != value)
+                {
+                    isEnable = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsEnable)));
+                }
+            }
+        }
+
+        public bool IsGeneralImage
+        {
+            get { return isGeneralImage; }
+            set
+            {
+                if (isGeneralImage != value)
+                {
+                    isGeneralImage = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsGeneralImage)));
+                }
+            }
+        }
+
+        public bool IsImage
+        {
+            get { return isImage; }
+            set
+            {
+                if (isImage != value)
+                {
+                    isImage = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsImage)));
+                }
+            }
+        }
+
+        public bool IsOkEdit
+        {
+            get { return _isOkEdit; }
+            set
+            {
+                if (_isOkEdit != value)
+                {
+                    _isOkEdit = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsOkEdit)));
+                }
+            }
+        }
+
+        public bool IsRunning
+        {
+            get { return isRunning; }
+            set
+            {
+                if (isRunning != value)
+                {
+                    isRunning = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsRunning)));
+                }
+            }
+        }
+
+        public bool IsSampleImages
+        {
+            get { return isSampleImages; }
+            set
+            {
+                if (isSampleImages != value)
+                {
+                    isSampleImages = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSampleImages)));
+                }
+            }
+        }
+
+        public bool IsUpload
+        {
+            get { return isUpload; }
+            set
+            {
+                if (isUpload != value)
+                {
+                    isUpload = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUpload)));
+                }
+            }
+        }
+
+        public bool IsVisibleCarrusel
+        {
+            get { return isVisibleCarrusel; }
+            set
+            {
+                if (isVisibleCarrusel != value)
+                {
+                    isVisibleCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisibleCarrusel)));
+                }
+            }
+        }
+
+        public bool IsVisibleMenssage1
+        {
+            get { return _isVisibleMenssage1; }
+            set
+            {
+                if (_isVisibleMenssage1 != value)
+                {
+                    _isVisibleMenssage1 = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisibleMenssage1)));
+                }
+            }
+        }
+
+        public bool IsVisibleMenssage2
+        {
+            get { return _isVisibleMenssage2; }
+            set
+            {
+                if (_isVisibleMenssage2 != value)
+                {
+                    _isVisibleMenssage2 = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisibleMenssage2)));
+                }
+            }
+        }
+
+        public bool IsVisibleMenssage3
+        {
+            get { return _isVisibleMenssage3; }
+            set
+            {
+                if (_isVisibleMenssage3 != value)
+                {
+                    _isVisibleMenssage3 = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisibleMenssage3)));
+                }
+            }
+        }
+
+        public bool IsVisibleVariety
+        {
+            get { return isVisibleVariety; }
+            set
+            {
+                if (isVisibleVariety != value)
+                {
+                    isVisibleVariety = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisibleVariety)));
+                }
+            }
+        }
+
+        public bool IsWaiting
+        {
+            get { return isWaiting; }
+            set
+            {
+                if (isWaiting != value)
+                {
+                    isWaiting = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsWaiting)));
+                }
+            }
+        }
+
+        public bool IsYesEdit
+        {
+            get { return _isYesEdit; }
+            set
+            {
+                if (_isYesEdit != value)
+                {
+                    _isYesEdit = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsYesEdit)));
+                }
+            }
+        }
+
+        public bool RepeatMessage
+        {
+            get { return _repeatMessage; }
+            set
+            {
+                if (_repeatMessage != value)
+                {
+                    _repeatMessage = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(RepeatMessage)));
+                }
+            }
+        }
+
+        public bool VisibleAddOrganism
+        {
+            get { return visibleAddOrganism; }
+            set
+            {
+                if (visibleAddOrganism != value)
+                {
+                    visibleAddOrganism = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleAddOrganism)));
+                }
+            }
+        }
+
+        public bool VisibleAddValueSample
+        {
+            get { return visibleAddValueSample; }
+            set
+            {
+                if (visibleAddValueSample != value)
+                {
+                    visibleAddValueSample = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleAddValueSample)));
+                }
+            }
+        }
+
+        public bool VisibleChecImg
+        {
+            get { return _visibleChecImg; }
+            set
+            {
+                if (_visibleChecImg != value)
+                {
+                    _visibleChecImg = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleChecImg)));
+                }
+            }
+        }
+
+        public bool VisibleGsAddOrganism
+        {
+            get { return visibleGsAddOrganism; }
+            set
+            {
+                if (visibleGsAddOrganism != value)
+                {
+                    visibleGsAddOrganism = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleGsAddOrganism)));
+                }
+            }
+        }
+
+        public bool VisibleOrganismType
+        {
+            get { return visibleOrganismType; }
+            set
+            {
+                if (visibleOrganismType != value)
+                {
+                    visibleOrganismType = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleOrganismType)));
+                }
+            }
+        }
+
+        public long NumPlotCom
+        {
+            get { return numPlotCom; }
+            set
+            {
+                if (numPlotCom != value)
+                {
+                    numPlotCom = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NumPlotCom)));
+                }
+            }
+        }
+
+        public long NumSampCom
+        {
+            get { return numSampCom; }
+            set
+            {
+                if (numSampCom != value)
+                {
+                    numSampCom = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NumSampCom)));
+                }
+            }
+        }
+
+        public long TreatmentCom
+        {
+            get { return treatmentCom; }
+            set
+            {
+                if (treatmentCom != value)
+                {
+                    treatmentCom = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TreatmentCom)));
+                }
+            }
+        }
+
+        public int SizePhoto
+        {
+            get { return sizePhoto; }
+            set
+            {
+                if (sizePhoto != value)
+                {
+                    sizePhoto = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SizePhoto)));
+                }
+            }
+        }
+
+        public int ValueClass
+        {
+            get { return valueClass; }
+            set
+            {
+                if (valueClass != value)
+                {
+                    valueClass = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ValueClass)));
+                }
+            }
+        }
+
+        public Assesment Assesment
+        {
+            get { return assesment; }
+            set
+            {
+                if (assesment != value)
+                {
+                    assesment = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Assesment)));
+                }
+            }
+        }
+
+        public List<EditCombination> DataCombination
+        {
+            get { return dataCombination; }
+            set
+            {
+                if (dataCombination != value)
+                {
+                    dataCombination = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DataCombination)));
+                }
+            }
+        }
+
+        public EditAssessmentClass DateAssessment
+        {
+            get { return dateAssessment; }
+            set
+            {
+                if (dateAssessment != value)
+                {
+                    dateAssessment = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DateAssessment)));
+                }
+            }
+        }
+
+        public List<string> ListElements
+        {
+            get { return listElements; }
+            set
+            {
+                if (listElements != value)
+                {
+                    listElements = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ListElements)));
+                }
+            }
+        }
+
+        public List<CarouselData> MyDataSource
+        {
+            get { return myDataSource; }
+            set
+            {
+                if (myDataSource != value)
+                {
+                    myDataSource = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MyDataSource)));
+                }
+            }
+        }
+
+        public int MyPosition
+        {
+            get { return myPosition; }
+            set
+            {
+                bool changed = myPosition != value;
+                myPosition = value;
+                // Raised also for the same value: addDataCarosuel re-assigns the position after
+                // replacing MyDataSource so the carousel goes back to it.
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MyPosition)));
+                if (changed)
+                {
+                    // The header labels (plot, treatment, sample, SSU/PR) follow the new entry.
+                    addDataCarosuel();
+                }
+            }
+        }
+
+        public long ActualTrialId { get; set; }
+        public List<Assesment> AllListAssessment { get; set; }
+        public long IdTrial { get; set; }
+        public long IdAssessment { get; set; }
+        public long IdChangeCrop { get; set; }
+        public long IdChangeOrganims { get; set; }
+        public long IdCrop { get; set; }
+        public long IdIndication { get; set; }
+        public long IdOganismType { get; set; }
+        public long IdOrganismoCode { get; set; }
+        public long IdRatingType { get; set; }
+        public long IdEvalMethod { get; set; }
+        public long IdPartRateCodes { get; set; }
+        public long IdPhotoTypes { get; set; }
+        public OrganismTypeValue OrganismTypeValueSel { get; set; }
+
+        #endregion
+
+        #region Commands
+
+        public ICommand comUpload { get; set; }
+        public ICommand comCombination { get; set; }
+        public ICommand goCamera { get; set; }
+        public ICommand CommChangeSampleGeneral { get; set; }
+        public ICommand CommSetting { get; set; }
+        public ICommand CommSamplesDetails { get; set; }
+        public ICommand commDeleteImages { get; set; }
+        public ICommand commDeleteGenearlView { get; set; }
+        public ICommand commUpdateImages { get; set; }
+        public ICommand commUpdateGeneralViewsAssessment { get; set; }
+        public ICommand ButCancelUpload { get; set; }
+        public ICommand SelectPlotCarrusel { get; set; }
+        public ICommand SelectSampleCarrusel { get; set; }
+        public ICommand SelectPRCarrosuel { get; set; }
+
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Closes the add-organism, predefined-evaluation or growth-stage popup without saving.
+        /// </summary>
+        public async void CancelPopupAddOrganism()
+        {
+            isPopupAddOrganism = false;
+            isPopupPrefEva = false;
+            isPopupChangeGS = false;
+            if (PopupNavigation.Instance.PopupStack.Count > 0)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
+            }
+        }
+
+        /// <summary>
+        /// Stores the values on screen for the current plot and sample, as the next-plot button
+        /// does before it moves on.
+        /// </summary>
+        public async void SaveCombination()
+        {
+            try
+            {
+                if (!IsUpload)
+                {
+                    CombinationsBD combination = new CombinationsBD();
+                    combination.AssessmentId = Assesment.Id;
+                    combination.NumSample = NumSampCom;
+                    combination.NumPlot = NumPlotCom;
+                    combination.NumTreatment = TreatmentCom;
+                    combination.PlotId = await GetPlotId(numPlotCom);
+                    combination.PartRateId = partRatesId;
+                    combination.PartRated = ssuPR;
+                    combination.IsImage = IsImage;
+                    combination.IsUpload = IsUpload;
+                    combination.Combination = await GetCombinations();
+                    if (combination.Combination != "[]")
+                    {
+                        await dataService.InserOrReplaceCombination(combination);
+                        await SaveCombintationSample(combination.Combination);
+                    }
+                    else
+                    {
+                        await dataService.DeleteCombintationSampleBD(combination, Assesment.Id, numPlotCom, NumSampCom, partRatesId);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                Crashes.TrackError(ex);
+            }
+        }
+
+        /// <summary>
+        /// Closes the edit-combination popup and shows the stored values on the page.
+        /// </summary>
+        public async void GoButCancelCommand()
+        {
+            isPopupEditCombination = false;
+            if (PopupNavigation.Instance.PopupStack.Count > 0)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
+            }
+            EditAssessmentViewNew();
+            await addDataCarosuel();
+        }
+
+        /// <summary>
+        /// YES in the upload question: uploads the samples of the assessment in the popup, then
+        /// goes on with the next assessment of the chain.
+        /// </summary>
+        public async void CommandYesUploadEdit()
+        {
+            try
+            {
+                IsYesEdit = false;
+                IndicatorMessageEdit = true;
+                List<Sample> samplesAssessment = await dataService.GetSamplesBD(IdTrial, IdAssessment);
+                List<Sample> samplesUpload = samplesAssessment.FindAll(x => (x.forUpload && x.ImageLocal != "NoImages.png") || x.Combinations.Length >= 4);
+                await UploadAll(IdAssessment, samplesUpload);
+                if (PopupNavigation.Instance.PopupStack.Count > 0)
+                {
+                    isPopopUploadDelete = false;
+                    await PopupNavigation.Instance.PopAsync(true);
+                }
+                IsYesEdit = true;
+                IndicatorMessageEdit = false;
+
+                IndListAss++;
+                if (IndListAss < ListAssessment.Count())
+                {
+                    await goUploadSamplesAssessment(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].Id, ListAssessment[IndListAss].CodeTrial, ListAssessment[IndListAss].EvNumber);
+                }
+                else if (AllListAssessment != null && typeUploadIV == "ALL")
+                {
+                    NextTrialUpload();
+                }
+                else
+                {
+                    await SeeUploadMen();
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                Crashes.TrackError(ex);
+            }
+        }
+
+        /// <summary>
+        /// Moves the edit-combination popup to a part rated (SSU/PR) that still has plots without
+        /// all their samples; the part rated given is tried last.
+        /// </summary>
+        public async void ChangeSuuPrIncomp(string ssuPR)
+        {
+            try
+            {
+                List<CombinationsBD> listComb = await dataService.GetCombinationBD(Assesment.Id);
+                foreach (GropsSamplePlot grSsSp in DateAssessment.GroupsSamplesPLot.OrderBy(g => g.PartRates == ssuPR))
+                {
+                    Plot plot = FirstIncompletePlot(grSsSp, listComb);
+                    if (plot != null)
+                    {
+                        SuuPR = grSsSp.PartRates;
+                        numMaxSample = grSsSp.SamplesPlot;
+                        partRatesId = grSsSp.IdPartRated;
+                        await addDataOrganimsComb(SuuPR, false);
+                        NumPlotCom = plot.Number;
+                        plotId = plot.Id;
+                        TreatmentCom = plot.TreatNumber;
+                        NumSampCom = listComb.Where(c => c.PartRateId == partRatesId && c.NumPlot == plot.Number).Select(c => c.NumSample).DefaultIfEmpty(0).Max() + 1;
+                        await ChangePlot(numPlotCom, numSampCom);
+                        return;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                Crashes.TrackError(ex);
+            }
+        }
+
+        /// <summary>
+        /// True when every plot has values for all its samples in every part rated (SSU/PR).
+        /// </summary>
+        public async Task<bool> IsComplentsSamplesPlots()
+        {
+            if (DateAssessment == null || DateAssessment.GroupsSamplesPLot == null)
+            {
+                return false;
+            }
+            List<CombinationsBD> listComb = await dataService.GetCombinationBD(Assesment.Id);
+            return DateAssessment.GroupsSamplesPLot.All(g => FirstIncompletePlot(g, listComb) == null);
+        }
+
+        private Plot FirstIncompletePlot(GropsSamplePlot grSsSp, List<CombinationsBD> listComb)
+        {
+            return trial.Plots.OrderBy(p => p.Number).FirstOrDefault(p => listComb.Count(c => c.PartRateId == grSsSp.IdPartRated && c.NumPlot == p.Number) < grSsSp.SamplesPlot);
+        }
+
+        public async Task<bool> DeleteSampleId(string sampleId, string numSampleCar, string partRateId)
+        {
+            return await dataService.DeleteSampleId(sampleId, numSampleCar, partRateId);
+        }
+
+        #endregion
         
         public async void CommandSeeValues()
         {

@@ -6,6 +6,9 @@ namespace LanriVia.UIForms.Views
 {
     public partial class EditAssessmentPage : ContentPage
     {
+        private DatePicker startDatePicker;
+        private Editor EditorNotes;
+
         /// <summary>
         /// Builds the page in code; bindings resolve against Locator's Main, then EditAssessment.
         /// </summary>
@@ -272,7 +275,7 @@ namespace LanriVia.UIForms.Views
             {
                 HasUnevenRows = true,
                 BackgroundColor = IosGreen(),
-                ItemTemplate = new DataTemplate(LoadSamplesPlotItemTemplate)
+                ItemTemplate = InfoGTemplate
             };
             samplesPlotList.SetBinding(VisualElement.HeightRequestProperty, "HeightList");
             samplesPlotList.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "GroupsSamplesPLot");
@@ -285,8 +288,8 @@ namespace LanriVia.UIForms.Views
                 HasUnevenRows = true,
                 IsGroupingEnabled = true,
                 BackgroundColor = IosGreen(),
-                GroupHeaderTemplate = new DataTemplate(LoadAssessmentGroupHeaderTemplate),
-                ItemTemplate = new DataTemplate(LoadAssessmentItemTemplate)
+                GroupHeaderTemplate = CreateCropItemTemplate(),
+                ItemTemplate = CreateOrganismCellTemplate()
             };
             assessmentsList.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "gropsAssessments");
 
@@ -416,7 +419,7 @@ namespace LanriVia.UIForms.Views
                 AnimateTransition = false,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
-                ItemTemplate = new DataTemplate(LoadCarouselItemTemplate)
+                ItemTemplate = CreateCarouselImageTemplate()
             };
             Grid.SetColumnSpan(carousel, 4);
             Grid.SetColumn(carousel, 0);

@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 namespace LanriVia.UIForms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditAssessmentPage : ContentPage
     {
         #region Attributes

@@ -4,19 +4,8 @@ using Xamarin.Forms.Xaml;
 
 namespace LanriVia.UIForms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditAssessmentPage : ContentPage
     {
-        /// <summary>
-        /// Sets the view model directly, so the page builds its own EditAssessmentPageViewModel
-        /// instead of getting one passed in.
-        /// </summary>
-        public EditAssessmentPage()
-        {
-            InitializeComponent();
-            this.BindingContext = new EditAssessmentPageViewModel();
-        }
-
         /// <summary>
         /// Builds the row layout for one crop. Each binding path resolves against that row's item,
         /// not against the page's view model, so the item must expose the name, GsFrom, GsTo,

@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 
 namespace LanriVia.UIForms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditAssessmentPage : ContentPage
     {
         /// <summary>

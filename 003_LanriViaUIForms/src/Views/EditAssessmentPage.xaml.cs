@@ -1,4 +1,3 @@
-using LanriVia.Common.Resources;
 using LanriVia.UIForms.ViewModels;
 using Rg.Plugins.Popup.Services;
 using System;
@@ -87,7 +86,7 @@ namespace LanriVia.UIForms.Views
             return true;
 
         }
-        private void DateUnfocused(object sender, DateChangedEventArgs e)
+        private void DateUnfocused(object sender, FocusEventArgs e)
         {
             MainViewModel mainViewModel = MainViewModel.GetInstance();
             // Only the calendar date is compared, so a picker value differing from EvDate just in

@@ -6,7 +6,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Globalization;
 using System.Collections.Generic;
-using LanriVia.Common.Helpers;
 using LanriVia.Common.Services;
 using Newtonsoft.Json;
 

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace LanriVia.UIForms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TrialsPage : ContentPage
     {
         /// <summary>
@@ -17,12 +16,6 @@ namespace LanriVia.UIForms.Views
         private static readonly Color HeaderColor = Color.FromRgb(101, 172, 30);
 
         private SearchBar SearchBar;
-
-        public TrialsPage()
-        {
-            InitializeComponent();
-          
-        }
 
         /// <summary>
         /// Builds the page in code; the page binds to "Main" on the Locator resource, and every

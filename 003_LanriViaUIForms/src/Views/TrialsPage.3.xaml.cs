@@ -1,4 +1,4 @@
-using LanriVia.Common.Models.Selravan;
+using LanriVia.Common.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -58,10 +58,10 @@ namespace LanriVia.UIForms.Droid
             return true;
         }
 
-        // The device has no GPS fix.
+        // Location is switched on; the device has no GPS fix, so photos carry no coordinates.
         public bool isGpsAvailable()
         {
-            return false;
+            return true;
         }
 
         public void OpenSettings()

@@ -38,6 +38,7 @@ namespace AndroidHost
         public int Run(IDictionary<string, string> resources, TextReader commands)
         {
             looper.UnhandledException += Crash;
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => Crash((Exception)e.ExceptionObject);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Report(crashed ? null : "(app closed)");
             OnUi(() =>
             {

@@ -11,6 +11,15 @@ namespace LanriVia.UIForms.ViewModels
         private LoginViewModel login;
         private RememberViewModel remember;
         private TrialsViewModel trials;
+        private TrialAssessmentsViewModel trialAssessments;
+        private EditAssessmentViewModel editAssessment;
+        private EditAssessmentAnalysisViewModel editAssessmentAnalysis;
+        private AssessmentAnalysisViewModel assessmentAnalysis;
+        private CameraViewModel camera;
+        private SamplesDetailsViewModel samplesDetails;
+        private SeeImageViewModel seeImage;
+        private SeeVideoViewModel seeVideo;
+        private SettingAssessmentViewMode settingAssessment;
         #endregion
 
         #region Properties
@@ -58,6 +67,123 @@ namespace LanriVia.UIForms.ViewModels
                 }
             }
         }
+
+        public TrialAssessmentsViewModel TrialAssessments
+        {
+            get { return trialAssessments; }
+            set
+            {
+                if (trialAssessments != value)
+                {
+                    trialAssessments = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TrialAssessments)));
+                }
+            }
+        }
+
+        public EditAssessmentViewModel EditAssessment
+        {
+            get { return editAssessment; }
+            set
+            {
+                if (editAssessment != value)
+                {
+                    editAssessment = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EditAssessment)));
+                }
+            }
+        }
+
+        public EditAssessmentAnalysisViewModel EditAssessmentAnalysis
+        {
+            get { return editAssessmentAnalysis; }
+            set
+            {
+                if (editAssessmentAnalysis != value)
+                {
+                    editAssessmentAnalysis = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EditAssessmentAnalysis)));
+                }
+            }
+        }
+
+        public AssessmentAnalysisViewModel AssessmentAnalysis
+        {
+            get { return assessmentAnalysis; }
+            set
+            {
+                if (assessmentAnalysis != value)
+                {
+                    assessmentAnalysis = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AssessmentAnalysis)));
+                }
+            }
+        }
+
+        public CameraViewModel Camera
+        {
+            get { return camera; }
+            set
+            {
+                if (camera != value)
+                {
+                    camera = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Camera)));
+                }
+            }
+        }
+
+        public SamplesDetailsViewModel SamplesDetails
+        {
+            get { return samplesDetails; }
+            set
+            {
+                if (samplesDetails != value)
+                {
+                    samplesDetails = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SamplesDetails)));
+                }
+            }
+        }
+
+        public SeeImageViewModel SeeImage
+        {
+            get { return seeImage; }
+            set
+            {
+                if (seeImage != value)
+                {
+                    seeImage = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SeeImage)));
+                }
+            }
+        }
+
+        public SeeVideoViewModel SeeVideo
+        {
+            get { return seeVideo; }
+            set
+            {
+                if (seeVideo != value)
+                {
+                    seeVideo = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SeeVideo)));
+                }
+            }
+        }
+
+        public SettingAssessmentViewMode SettingAssessment
+        {
+            get { return settingAssessment; }
+            set
+            {
+                if (settingAssessment != value)
+                {
+                    settingAssessment = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SettingAssessment)));
+                }
+            }
+        }
         #endregion
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -68,6 +194,30 @@ namespace LanriVia.UIForms.ViewModels
             instance = this;
             this.cookies = new CookieContainer();
             this.Login = new LoginViewModel();
+        }
+        #endregion
+
+        #region Methods
+        /// <summary>
+        /// Back on the trials page: its list is read again (teams or counts may have changed).
+        /// </summary>
+        public void GoTrialViewModel()
+        {
+            if (Trials != null)
+            {
+                Trials.LoadTrials();
+            }
+        }
+
+        /// <summary>
+        /// Back on the assessments page: its list is read again (counts and icons may have changed).
+        /// </summary>
+        public void GoTrialAssessmentsViewModel()
+        {
+            if (TrialAssessments != null)
+            {
+                TrialAssessments.LoadAssessments();
+            }
         }
         #endregion
 

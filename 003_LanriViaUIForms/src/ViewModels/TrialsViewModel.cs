@@ -44,7 +44,10 @@ namespace LanriVia.UIForms.ViewModels
         #endregion
 
         #region Methods
-        private async void LoadTrials()
+        /// <summary>
+        /// Reads the trials again from the device's database.
+        /// </summary>
+        public async void LoadTrials()
         {
             try
             {

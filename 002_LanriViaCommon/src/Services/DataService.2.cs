@@ -192,9 +192,7 @@ namespace LanriVia.Common.Services
                         newTeam.Name = group.Name;
                         newTeam.IsEnable = true;
                         newTeam.UserValue = userData.Username;
-                        // The insert is not awaited, so it can still be running after this method
-                        // returns, and any exception it throws is not caught here.
-                        connection.InsertAsync(newTeam);
+                        await connection.InsertAsync(newTeam);
                     }
                 }
                 // Stored teams whose name no longer appears in the user's groups are deleted. The

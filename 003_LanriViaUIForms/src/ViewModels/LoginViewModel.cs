@@ -161,7 +161,7 @@ namespace LanriVia.UIForms.ViewModels
         }
         #endregion ConstructorL
 
-        public async void GetPredefinedEvaluations()
+        public async System.Threading.Tasks.Task GetPredefinedEvaluations()
         {
             try
             {

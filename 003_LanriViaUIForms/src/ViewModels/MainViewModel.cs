@@ -20,6 +20,7 @@ namespace LanriVia.UIForms.ViewModels
         private SeeImageViewModel seeImage;
         private SeeVideoViewModel seeVideo;
         private SettingAssessmentViewMode settingAssessment;
+        private SettingViewModel setting;
         #endregion
 
         #region Properties
@@ -181,6 +182,19 @@ namespace LanriVia.UIForms.ViewModels
                 {
                     settingAssessment = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SettingAssessment)));
+                }
+            }
+        }
+
+        public SettingViewModel Setting
+        {
+            get { return setting; }
+            set
+            {
+                if (setting != value)
+                {
+                    setting = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Setting)));
                 }
             }
         }

@@ -5,17 +5,22 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using GalaSoft.MvvmLight.Command;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using LanriVia.UIForms.Views;
 using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
+using Xamarin.Plugin.Calendar.Models;
 
 namespace LanriVia.UIForms.ViewModels
 {
     /// <summary>
-    /// The assessments of one trial, read from the local database; selecting one opens it.
+    /// The assessments of one trial, read from the local database; selecting one (in the list or by its day in
+    /// the calendar) opens it; they are refreshed from the server and copied here.
     /// </summary>
     public class TrialAssessmentsViewModel : INotifyPropertyChanged
     {
@@ -28,6 +33,15 @@ namespace LanriVia.UIForms.ViewModels
         private bool isRunning;
         private bool visibleTable;
         private bool visibleSpecificPath;
+        private bool visibleCalendar;
+        private string txtListAnalyis;
+        private DateTime? selectedDate;
+        private DateTime monthYear;
+        private EventCollection events;
+        private List<AssessmentDay> listAssDay;
+        private string entrytext;
+        private DateTime entryDate;
+        private Assesment copySource;
         #endregion
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -114,6 +128,161 @@ namespace LanriVia.UIForms.ViewModels
                 }
             }
         }
+
+        public bool VisibleCalendar
+        {
+            get { return visibleCalendar; }
+            set
+            {
+                if (visibleCalendar != value)
+                {
+                    visibleCalendar = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleCalendar)));
+                }
+            }
+        }
+
+        public string TxtListAnalyis
+        {
+            get { return txtListAnalyis; }
+            set
+            {
+                if (txtListAnalyis != value)
+                {
+                    txtListAnalyis = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TxtListAnalyis)));
+                }
+            }
+        }
+
+        public string IconRefreshAnalysis
+        {
+            get { return "ic_autorenew.png"; }
+        }
+
+        /// <summary>
+        /// The day tapped in the calendar: its only assessment opens, several are offered in PopupSelectAss.
+        /// </summary>
+        public DateTime? SelectedDate
+        {
+            get { return selectedDate; }
+            set
+            {
+                if (selectedDate != value)
+                {
+                    selectedDate = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedDate)));
+                    if (value != null)
+                    {
+                        GoSelectedDate(value.Value);
+                    }
+                }
+            }
+        }
+
+        public DateTime MonthYear
+        {
+            get { return monthYear; }
+            set
+            {
+                if (monthYear != value)
+                {
+                    monthYear = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MonthYear)));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The days of the calendar that have assessments, each with its assessments.
+        /// </summary>
+        public EventCollection Events
+        {
+            get { return events; }
+            set
+            {
+                if (events != value)
+                {
+                    events = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Events)));
+                }
+            }
+        }
+
+        public List<AssessmentDay> ListAssDay
+        {
+            get { return listAssDay; }
+            set
+            {
+                if (listAssDay != value)
+                {
+                    listAssDay = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ListAssDay)));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Eval. number of the copy (PopupCopyAssessment).
+        /// </summary>
+        public string Entrytext
+        {
+            get { return entrytext; }
+            set
+            {
+                if (entrytext != value)
+                {
+                    entrytext = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Entrytext)));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Eval. date of the copy (PopupCopyAssessment).
+        /// </summary>
+        public DateTime EntryDate
+        {
+            get { return entryDate; }
+            set
+            {
+                if (entryDate != value)
+                {
+                    entryDate = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EntryDate)));
+                }
+            }
+        }
+
+        public ICommand commRefresh
+        {
+            get { return new RelayCommand(Refresh); }
+        }
+
+        public ICommand comAssessAnalysis
+        {
+            get { return new RelayCommand(GoAssessAnalysis); }
+        }
+
+        public ICommand ButCommandSelAss
+        {
+            get { return new RelayCommand(GoSelAss); }
+        }
+
+        public ICommand ButCommandSelAssCancel
+        {
+            get { return new RelayCommand(ClosePopup); }
+        }
+
+        public ICommand ButCommand
+        {
+            get { return new RelayCommand(GoCopyAssessment); }
+        }
+
+        public ICommand ButCommandCancel
+        {
+            get { return new RelayCommand(ClosePopup); }
+        }
         #endregion
 
         #region Constructors
@@ -123,6 +292,8 @@ namespace LanriVia.UIForms.ViewModels
             this.dataService = new DataService();
             this.Trial = trial;
             this.VisibleTable = true;
+            this.TxtListAnalyis = "Assessment Analysis";
+            this.MonthYear = DateTime.Today;
             LoadAssessments();
         }
         #endregion
@@ -133,7 +304,27 @@ namespace LanriVia.UIForms.ViewModels
             try
             {
                 IsRunning = true;
-                Assesments = (await dataService.GetAssessmentsBD(Trial.Id)).OrderBy(a => a.EvDate).ThenBy(a => a.EvNumber).ToList();
+                List<Assesment> list = (await dataService.GetAssessmentsBD(Trial.Id)).OrderBy(a => a.EvDate).ThenBy(a => a.EvNumber).ToList();
+                EventCollection days = new EventCollection();
+                foreach (Assesment item in list)
+                {
+                    // Only a copy made offline, not yet on the server, can be deleted; a cancelled copy can't be copied.
+                    List<PredefinedEvaluationBD> pending = await dataService.GetPredefinedEvaluationAss(item.Id);
+                    item.ChangePEval = pending != null && pending.Count > 0;
+                    item.BoolDel = item.CopyId > 0;
+                    item.BoolCopy = item.CopyId < 1 && !item.CancelAssessment;
+                    item.ShowMessage = new RelayCommand(ShowMessagePending);
+                    item.ShowMessageCancel = new RelayCommand(ShowMessageCancelled);
+                    item.CopyAssessment = new RelayCommand(() => OpenCopyAssessment(item));
+                    item.DeleteAssessment = new RelayCommand(() => GoDeleteAssessment(item));
+                    if (!days.ContainsKey(item.EvDate.Date))
+                    {
+                        days.Add(item.EvDate.Date, new List<Assesment>());
+                    }
+                    ((List<Assesment>)days[item.EvDate.Date]).Add(item);
+                }
+                Events = days;
+                Assesments = list;
             }
             catch (Exception ex)
             {
@@ -150,6 +341,141 @@ namespace LanriVia.UIForms.ViewModels
             SelectedItemAssessment = null;
         }
 
+        private void GoAssessAnalysis()
+        {
+            VisibleTable = !VisibleTable;
+            VisibleCalendar = !VisibleTable;
+            TxtListAnalyis = VisibleTable ? "Assessment Analysis" : "List of Assessments";
+        }
+
+        private async void GoSelectedDate(DateTime date)
+        {
+            List<Assesment> ofDay = (Assesments ?? new List<Assesment>()).Where(a => a.EvDate.Date == date.Date).ToList();
+            if (ofDay.Count == 1)
+            {
+                GoEditAssessment(ofDay[0]);
+            }
+            else if (ofDay.Count > 1)
+            {
+                ListAssDay = ofDay.Select(a => new AssessmentDay { EvNumber = a.EvNumber, Assesment = a }).ToList();
+                await PopupNavigation.Instance.PushAsync(new PopupSelectAss());
+            }
+            SelectedDate = null;
+        }
+
+        private async void GoSelAss()
+        {
+            AssessmentDay chosen = ListAssDay?.FirstOrDefault(a => a.Select);
+            if (chosen == null)
+            {
+                return;
+            }
+            await PopupNavigation.Instance.PopAsync();
+            GoEditAssessment(chosen.Assesment);
+        }
+
+        private async void ClosePopup()
+        {
+            if (PopupNavigation.Instance.PopupStack.Count > 0)
+            {
+                await PopupNavigation.Instance.PopAsync();
+            }
+        }
+
+        private async void ShowMessagePending()
+        {
+            await Application.Current.MainPage.DisplayAlert("Warning", "Updating is pending in the server", "Accept");
+        }
+
+        private async void ShowMessageCancelled()
+        {
+            await Application.Current.MainPage.DisplayAlert("Cancelled assessment", "The assessment this copy was made from doesn't exist in the server, so the copy can not be uploaded", "Accept");
+        }
+
+        private async void OpenCopyAssessment(Assesment source)
+        {
+            copySource = source;
+            Entrytext = "";
+            EntryDate = DateTime.Today;
+            await PopupNavigation.Instance.PushAsync(new PopupCopyAssessment());
+        }
+
+        private async void GoCopyAssessment()
+        {
+            string evNumber = (Entrytext ?? "").Trim().ToUpper();
+            if (evNumber.Length != 3)
+            {
+                await Application.Current.MainPage.DisplayAlert("Incorrect length", "Eval. number must be 3 characters", "ACCEPT");
+                return;
+            }
+            await PopupNavigation.Instance.PopAsync();
+            await goCopyAssessment(copySource.Id, evNumber, EntryDate.Date, false);
+        }
+
+        private async void GoDeleteAssessment(Assesment assesment)
+        {
+            bool answer = await Application.Current.MainPage.DisplayAlert("Delete assessment", "Trial " + assesment.CodeTrial + " Assessment " + assesment.EvNumber + ":" + Environment.NewLine + "It hasn't been uploaded to the server. Do you want to delete it?", "Yes", "No");
+            if (answer && await dataService.DeleteAssessmentNotUpload(assesment.Id))
+            {
+                LoadAssessments();
+            }
+        }
+
+        private async void Refresh()
+        {
+            string url = Application.Current.Resources["UrlAPI"].ToString();
+            if (!await apiService.CheckConnectionAsync(url))
+            {
+                await Application.Current.MainPage.DisplayAlert("There is no Internet connection", "The assessments can not be updated from the SelraVan server", "Accept");
+                return;
+            }
+            IsRunning = true;
+            await RefreshFromServer();
+            IsRunning = false;
+        }
+
+        /// <summary>
+        /// The trial's assessments from the server into the local database. Copies made offline stay (cancelled
+        /// when the assessment they copy is no longer on the server), and so do edits not yet uploaded.
+        /// </summary>
+        private async Task RefreshFromServer()
+        {
+            List<Assesment> serverList = await GetAssessmentsServer(Trial.Id);
+            if (serverList == null)
+            {
+                return;
+            }
+            List<Assesment> local = await dataService.GetAssessmentsBD(Trial.Id);
+            foreach (Assesment assesment in serverList)
+            {
+                Assesment edited = local.Find(a => a.Id == assesment.Id && a.SaveSer);
+                if (edited != null)
+                {
+                    assesment.EvNumber = edited.EvNumber;
+                    assesment.EvDate = edited.EvDate;
+                    assesment.Comment = edited.Comment;
+                    assesment.SaveSer = true;
+                }
+            }
+            List<Assesment> copies = local.Where(a => a.CopyId > 0).ToList();
+            await WriteAssessments(serverList.Concat(copies).ToList());
+            foreach (Assesment copy in copies.Where(c => !serverList.Exists(a => a.Id == c.CopyId)))
+            {
+                await dataService.CancelAssessmentUpdate(copy.CopyId);
+            }
+            LoadAssessments();
+        }
+
+        private async Task WriteAssessments(List<Assesment> list)
+        {
+            await dataService.DeleteAssessment(Trial.Id, list);
+            await dataService.InsertAssessments(list.Where(a => !a.SaveSer).ToList());
+            foreach (Assesment assesment in list.Where(a => a.SaveSer))
+            {
+                await dataService.InsertAssessment(assesment);
+            }
+        }
+
         /// <summary>
         /// Writes the assessments in memory (with their crops) back to the local database.
         /// </summary>
@@ -159,8 +485,7 @@ namespace LanriVia.UIForms.ViewModels
             {
                 return;
             }
-            await dataService.DeleteAssessment(Trial.Id, Assesments);
-            await dataService.InsertAssessments(Assesments);
+            await WriteAssessments(Assesments);
         }
 
         /// <summary>
@@ -203,7 +528,8 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         /// <summary>
-        /// Creates on the server a copy of assessment copyId with a new eval number and date.
+        /// Creates on the server a copy of assessment copyId with a new eval number and date. Offline (not from
+        /// the upload) the copy is kept in the local database with CopyId = copyId, for the next upload.
         /// </summary>
         public async Task<bool> goCopyAssessment(long copyId, string evNumber, DateTime evDate, bool fromUpload)
         {
@@ -213,7 +539,13 @@ namespace LanriVia.UIForms.ViewModels
                 string pref = Application.Current.Resources["PrefAPI"].ToString();
                 if (!await apiService.CheckConnectionAsync(url))
                 {
-                    return false;
+                    if (fromUpload)
+                    {
+                        return false;
+                    }
+                    await dataService.InsertAssessment(LocalCopy(copyId, evNumber, evDate));
+                    LoadAssessments();
+                    return true;
                 }
                 HttpClientHandler clientHndlr = new HttpClientHandler
                 {
@@ -240,6 +572,10 @@ namespace LanriVia.UIForms.ViewModels
                         await Application.Current.MainPage.DisplayAlert("Error copy assessment " + evNumber, result?.errors ?? "Fail in the copy try again", "Accept");
                         return false;
                     }
+                    if (!fromUpload)
+                    {
+                        await RefreshFromServer();
+                    }
                     return true;
                 }
             }
@@ -249,6 +585,30 @@ namespace LanriVia.UIForms.ViewModels
                 Crashes.TrackError(ex);
                 return false;
             }
+        }
+
+        private Assesment LocalCopy(long copyId, string evNumber, DateTime evDate)
+        {
+            Assesment source = Assesments.First(a => a.Id == copyId);
+            return new Assesment
+            {
+                // A local id no server id can take; the upload gives the copy its server id.
+                Id = -DateTime.Now.Ticks,
+                EvNumber = evNumber,
+                EvDate = evDate,
+                Use = source.Use,
+                User = MainViewModel.GetInstance().Usarname,
+                State = source.State,
+                Comment = "",
+                TrialId = source.TrialId,
+                PartsRated = source.PartsRated,
+                Class = source.Class,
+                SampleTypes = source.SampleTypes,
+                Crops = source.Crops,
+                CodeTrial = source.CodeTrial,
+                NumPlots = source.NumPlots,
+                CopyId = copyId
+            };
         }
 
         private async Task<List<Assesment>> GetAssessmentsServer(long trialId)
@@ -289,5 +649,15 @@ namespace LanriVia.UIForms.ViewModels
             }
         }
         #endregion
+
+        /// <summary>
+        /// An assessment of the day tapped in the calendar, for PopupSelectAss.
+        /// </summary>
+        public class AssessmentDay
+        {
+            public bool Select { get; set; }
+            public string EvNumber { get; set; }
+            public Assesment Assesment { get; set; }
+        }
     }
 }

@@ -30,6 +30,27 @@ namespace LanriVia.UIForms.ViewModels
                 }
             }
         }
+
+        // The trial tapped in the list opens its assessments (TrialAssessmentsPage).
+        private Trial selectedItemTrial;
+        public Trial SelectedItemTrial
+        {
+            get { return selectedItemTrial; }
+            set
+            {
+                if (selectedItemTrial != value)
+                {
+                    selectedItemTrial = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedItemTrial)));
+                    if (value != null)
+                    {
+                        MainViewModel.GetInstance().TrialAssessments = new TrialAssessmentsViewModel(value);
+                        Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(new LanriVia.UIForms.Views.TrialAssessmentsPage());
+                        SelectedItemTrial = null;
+                    }
+                }
+            }
+        }
         #endregion
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -97,5 +97,96 @@ namespace LanriVia.Tests
                 Assert.Contains("item: PLOT CROP - Samples/plot: 1", screen);
             }
         }
+
+        [Fact]
+        public void RefreshStoresTheServerListKeepsLocalCopiesAndAlertsOffline()
+        {
+            var own = new TestServer();
+            using (var device = DeviceWithTrial(own))
+            {
+                using (own)
+                {
+                    Last(device.Run(OpenTrial(true, Refresh)));
+                    Assert.Equal("A01,T01", Scalar<string>(device, "select group_concat(EvNumber) from (select EvNumber from AssesmentBD where CodeTrial = 'H-26-001' and Crops like '%DKC4590%' order by EvNumber)"));
+                    // Not uploaded yet: a copy, a copy of an assessment the server no longer has, an edit of T01.
+                    AddLocalCopy(device, -5, "C03", 2001, false);
+                    AddLocalCopy(device, -6, "D04", 2999, false);
+                    Scalar<int>(device, "update AssesmentBD set EvNumber = 'T09', SaveSer = 1 where Id = 2002");
+                    var screen = Last(device.Run(OpenTrial(true, "wait Assessments (4)", "tap 1", "wait ic_cancel.png", "show")));
+                    Assert.Contains("item:  T09 |", screen);
+                    Assert.Contains("ic_warning.png", screen);
+                    Assert.Equal("A01 0 0,C03 0 0,D04 1 0,T09 0 1", Scalar<string>(device, "select group_concat(r) from (select EvNumber || ' ' || CancelAssessment || ' ' || SaveSer as r from AssesmentBD order by EvNumber)"));
+                }
+                var offline = device.Run(OpenTrial(false, "wait Assessments (4)", "tap 1", "wait There is no Internet connection"));
+                Assert.DoesNotContain("wait timed out", offline);
+            }
+        }
+
+        [Fact]
+        public void CalendarDayOpensItsAssessmentOrTheOneChosen()
+        {
+            using (var device = DeviceWithTrial(server))
+            {
+                var screen = device.Run(OpenTrial(true, Refresh.Concat(new[] { "tap 2", "wait Trial Plots layout", "date 7 2026-07-01", "wait Samples/plot", "show" }).ToArray()));
+                Assert.Contains("101-1", screen);
+                Assert.Contains("204-4", screen);
+                Assert.Contains("tap:  T01", Last(screen));
+                AddLocalCopy(device, -5, "C03", 2001, false);
+                screen = device.Run(OpenTrial(true, "wait Assessments (3)", "tap 2", "date 7 2027-01-15", "wait several assessments", "toggle 4", "tap 6", "wait Samples/plot", "show"));
+                Assert.Contains("switch: off: A01", screen);
+                Assert.Contains("tap:  C03", Last(screen));
+            }
+        }
+
+        [Fact]
+        public void CopyOnlineIsCreatedOnTheServer()
+        {
+            using (var own = new TestServer())
+            using (var device = DeviceWithTrial(own))
+            {
+                var date = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+                var screen = device.Run(OpenTrial(true, Refresh.Concat(new[] { "tap 10", "wait Create new", "type 1 B2", "tap 4", "wait Eval. number must be 3 characters", "answer ACCEPT",
+                    "type 1 b02", "date 2 " + date, "tap 4", "wait Assessments (3)", "show" }).ToArray()));
+                Assert.Contains("item:  B02 |  " + date, Last(screen));
+                // Listed as the server gives it back: a new server id, the crops of A01.
+                Assert.Equal(1, Scalar<int>(device, "select count(*) from AssesmentBD where EvNumber = 'B02' and CopyId = 0 and Id > 2007 and Crops like '%DKC4590%'"));
+            }
+        }
+
+        [Fact]
+        public void CopyOfflineIsKeptOnTheDevice()
+        {
+            var own = new TestServer();
+            using (var device = DeviceWithTrial(own))
+            {
+                using (own)
+                {
+                    Last(device.Run(OpenTrial(true, Refresh)));
+                }
+                var screen = Last(device.Run(OpenTrial(false, "wait Assessments (2)", "tap 10", "wait Create new", "type 1 c03", "tap 4", "wait Assessments (3)", "show")));
+                Assert.Contains("item:  C03 |  " + DateTime.Today.ToString("yyyy-MM-dd"), screen);
+                Assert.Contains("ic_delete_green.png", screen);
+                Assert.Equal(1, Scalar<int>(device, "select count(*) from AssesmentBD where EvNumber = 'C03' and CopyId = 2001 and Id < 0 and Crops = (select Crops from AssesmentBD where Id = 2001)"));
+            }
+        }
+
+        [Fact]
+        public void LocalCopyIsDeletedAndWarningsExplained()
+        {
+            using (var device = DeviceWithTrial(server))
+            {
+                Last(device.Run(OpenTrial(true, Refresh)));
+                AddLocalCopy(device, -5, "C03", 2001, false);
+                AddLocalCopy(device, -6, "D04", 2001, true);
+                Scalar<int>(device, "update AssesmentBD set SaveSer = 1 where Id = 2002");
+                // T01: warning; C03: delete; D04: delete and cancelled.
+                var screen = device.Run(OpenTrial(true, "wait Assessments (4)", "tap 8", "wait -- alert", "answer Accept", "tap 16", "wait -- alert", "answer Accept",
+                    "tap 13", "wait Do you want to delete it?", "answer Yes", "wait Assessments (3)", "show"));
+                Assert.Contains("Updating is pending in the server", screen);
+                Assert.Contains("-- alert: Cancelled assessment --", screen);
+                Assert.DoesNotContain("C03", Last(screen));
+                Assert.Equal(0, Scalar<int>(device, "select count(*) from AssesmentBD where Id = -5"));
+            }
+        }
     }
 }

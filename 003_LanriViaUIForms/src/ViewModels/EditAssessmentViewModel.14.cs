@@ -7,6 +7,9 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
+using System.Windows.Input;
+using Rg.Plugins.Popup.Services;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -19,6 +22,437 @@ namespace LanriVia.UIForms.ViewModels
 {
     public partial class EditAssessmentViewModel : INotifyPropertyChanged
     {
+        #region Add organism / predefined evaluation selection
+
+        private bool enabledClass;
+        private string search;
+        private string selectedItemListSelect;
+        private List<Indications> listIndicationSel;
+        private List<OrganismValue> listOrganismSel;
+        private List<OrganismTypeValue> listOrganismTypeSel;
+        private List<RatingTypeValue> listRatingTypeSel;
+        private List<EvaluationMethodTypes> listCalcSel;
+        private List<PhotoTypes> listPhotoTypesSel;
+        private List<PartRatedCodes> listPartSel;
+        private List<PredefinedEvaluations> listPredefinedSel;
+        private PredefinedEvaluations predefinedEvaluationSel;
+
+        public bool EnabledClass
+        {
+            get { return enabledClass; }
+            set
+            {
+                if (enabledClass != value)
+                {
+                    enabledClass = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(EnabledClass)));
+                }
+            }
+        }
+
+        public string Search
+        {
+            get { return search; }
+            set
+            {
+                if (search != value)
+                {
+                    search = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Search)));
+                    // An emptied search bar shows the whole list again.
+                    if (String.IsNullOrEmpty(value))
+                    {
+                        ListElements = AllListElment;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The choice made in PopupListSelect: it fills the step named by TitleSelect.
+        /// </summary>
+        public string SelectedItemListSelect
+        {
+            get { return selectedItemListSelect; }
+            set
+            {
+                if (selectedItemListSelect != value)
+                {
+                    selectedItemListSelect = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedItemListSelect)));
+                    if (value != null)
+                    {
+                        GoSelectedItemListSelect(value);
+                    }
+                }
+            }
+        }
+
+        public ICommand SearchCommand => new RelayCommand<string>(GoSearchCommand);
+        public ICommand CancelButCommand => new RelayCommand(GoCancelButCommand);
+        public ICommand NameCropCommand => new RelayCommand(GoNameCropCommand);
+        public ICommand NameVarietyCommand => new RelayCommand(GoNameVarietyCommand);
+        public ICommand NameIndicationCommand => new RelayCommand(GoNameIndicationCommand);
+        public ICommand NameIndicationPredefinedCommand => new RelayCommand(GoNameIndicationPredefinedCommand);
+        public ICommand EvalNameCommand => new RelayCommand(GoEvalNameCommand);
+        public ICommand NameOrganismCommand => new RelayCommand(GoNameOrganismCommand);
+        public ICommand NameOrganismTypeCommand => new RelayCommand(GoNameOrganismTypeCommand);
+        public ICommand NameRatingTypeCommand => new RelayCommand(GoNameRatingTypeCommand);
+        public ICommand NameCalcCommand => new RelayCommand(GoNameCalcCommand);
+        public ICommand NamePartCommand => new RelayCommand(GoNamePartCommand);
+        public ICommand UnitButCommand => new RelayCommand(GoUnitButCommand);
+        public ICommand ButtonAddEvalCommand => new RelayCommand(GoButtonAddEvalCommand);
+
+        /// <summary>
+        /// Opens PopupListSelect with these choices, as GoSampleSizeCommand does.
+        /// </summary>
+        private async Task ShowListSelect(string title, List<string> elements)
+        {
+            ListElements = elements;
+            AllListElment = ListElements;
+            TitleSelect = title;
+            await PopupNavigation.Instance.PushAsync(new PopupListSelect(), true);
+        }
+
+        private void GoSearchCommand(string text)
+        {
+            if (AllListElment == null)
+            {
+                return;
+            }
+            ListElements = AllListElment.FindAll(x => x.IndexOf(text ?? "", StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        /// <summary>
+        /// CANCEL of PopupListSelect closes only the list; CANCEL of an add popup closes it.
+        /// </summary>
+        private async void GoCancelButCommand()
+        {
+            var stack = PopupNavigation.Instance.PopupStack;
+            if (stack.Count > 0 && stack[stack.Count - 1] is PopupListSelect)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
+                return;
+            }
+            CancelPopupAddOrganism();
+        }
+
+        /// <summary>
+        /// Puts the steps from the given one on back to "Select ..." and grey (1 organism, 2 organism type,
+        /// 3 rating type, 4 calc method, 5 sample size unit, 6 part rated); ADD is grey again.
+        /// </summary>
+        private void ResetAddSteps(int from)
+        {
+            if (from <= 1)
+            {
+                NameOrganismo = "Select Organism:";
+                EnabledOrg = buttonOFF;
+                IdOrganismoCode = 0;
+            }
+            if (from <= 2)
+            {
+                NameOrganismoType = "Select Organism Type:";
+                EnabledOrgType = buttonOFF;
+                IdOganismType = 0;
+                OrganismTypeValueSel = null;
+            }
+            if (from <= 3)
+            {
+                NameType = "Select Rating Type:";
+                EnabledType = buttonOFF;
+            }
+            if (from <= 4)
+            {
+                NameCalc = "Select CALC Method:";
+                EnabledCalc = buttonOFF;
+                EnabledClass = false;
+            }
+            if (from <= 5)
+            {
+                SampleSizeUnit = "Select Sample Size Unit:";
+                EnableSampleSizeUnit = buttonOFF;
+            }
+            if (from <= 6)
+            {
+                NamePart = "Select Part Rated";
+                EnabledPart = buttonOFF;
+            }
+            EnabledBut = buttonOFF;
+        }
+
+        private async void GoNameCropCommand()
+        {
+            if (EnabledCrop == buttonOFF)
+                return;
+            await ShowListSelect("Select Crop:", Assesment.Crops.Select(c => c.CropType.Name).Distinct().ToList());
+        }
+
+        private async void GoNameVarietyCommand()
+        {
+            List<string> varieties = Assesment.Crops.Where(c => c.CropType.Name == NameCrop && !String.IsNullOrEmpty(c.Variety)).Select(c => c.Variety).ToList();
+            if (varieties.Count < 2)
+                return;
+            await ShowListSelect("Select Variety:", varieties);
+        }
+
+        private async void GoNameIndicationCommand()
+        {
+            if (EnabledInd == buttonOFF)
+                return;
+            listIndicationSel = await LoadOrganismIndicationFromAPI();
+            if (listIndicationSel == null)
+                return;
+            await ShowListSelect("Select Indication:", listIndicationSel.Select(i => i.Name).ToList());
+        }
+
+        /// <summary>
+        /// The indications of the predefined evaluations kept on the device at login (offline too).
+        /// </summary>
+        private async void GoNameIndicationPredefinedCommand()
+        {
+            if (EnabledInd == buttonOFF)
+                return;
+            await ShowListSelect("Select Indication:", new List<string> { "INSECTICIDES", "HERBICIDES", "FUNGICIDES" });
+        }
+
+        private async void GoEvalNameCommand()
+        {
+            if (EnabledEvalName == buttonOFF || listPredefinedSel == null)
+                return;
+            await ShowListSelect("Select Evaluation:", listPredefinedSel.Select(p => p.Name).ToList());
+        }
+
+        /// <summary>
+        /// Online the organisms of the indication and crop come from the server; offline (predefined
+        /// evaluations) from the lists kept at login.
+        /// </summary>
+        private async void GoNameOrganismCommand()
+        {
+            if (EnabledOrg == buttonOFF)
+                return;
+            var connection = await apiService.CheckConnectionAsync(Application.Current.Resources["UrlAPI"].ToString());
+            if (connection)
+            {
+                listOrganismSel = await LoadOrganismFromAPI();
+            }
+            else
+            {
+                string key = NameIndication == "INSECTICIDES" ? "InsecticidesOrganismCode" : NameIndication == "HERBICIDES" ? "HevicidesOrganismCode" : "FungicidesOrganismCode";
+                listOrganismSel = null;
+                if (Application.Current.Properties.ContainsKey(key))
+                {
+                    listOrganismSel = JsonConvert.DeserializeObject<OrganismResponse>(Application.Current.Properties[key].ToString())?.Organism_Codes;
+                }
+            }
+            if (listOrganismSel == null)
+                return;
+            await ShowListSelect("Select Organism:", listOrganismSel.Select(o => o.code + " - " + o.Scientific_name).ToList());
+        }
+
+        private async void GoNameOrganismTypeCommand()
+        {
+            if (EnabledOrgType == buttonOFF)
+                return;
+            listOrganismTypeSel = await LoadOrganismTypeFromAPI();
+            if (listOrganismTypeSel == null)
+                return;
+            await ShowListSelect("Select Organism Type:", listOrganismTypeSel.Select(o => o.Name).ToList());
+        }
+
+        private async void GoNameRatingTypeCommand()
+        {
+            if (EnabledType == buttonOFF)
+                return;
+            listRatingTypeSel = await LoadRatingTypesFromAPI();
+            if (listRatingTypeSel == null)
+                return;
+            await ShowListSelect("Select Rating Type:", listRatingTypeSel.Select(r => r.Code).ToList());
+        }
+
+        private async void GoNameCalcCommand()
+        {
+            if (EnabledCalc == buttonOFF)
+                return;
+            listCalcSel = await LoadCalcMethodFromAPI();
+            if (listCalcSel == null)
+                return;
+            await ShowListSelect("Select CALC Method:", listCalcSel.Select(c => c.Name).ToList());
+        }
+
+        private async void GoNamePartCommand()
+        {
+            if (EnabledPart == buttonOFF)
+                return;
+            listPartSel = await LoadPartRatesCodesFromAPI();
+            if (listPartSel == null)
+                return;
+            await ShowListSelect("Select Part Rated", listPartSel.Select(p => p.Code).ToList());
+        }
+
+        private void GoUnitButCommand()
+        {
+            if (EnabledBut == buttonOFF)
+                return;
+            AddOrganism();
+        }
+
+        private async void GoButtonAddEvalCommand()
+        {
+            if (EnabledBut == buttonOFF || predefinedEvaluationSel == null)
+                return;
+            for (int ind = 0; ind < predefinedEvaluationSel.Predefined_Combintaions.Count; ind++)
+            {
+                await AddEvalutanions(predefinedEvaluationSel, ind);
+            }
+        }
+
+        /// <summary>
+        /// Fills the step of the list just closed with the choice and opens the next step.
+        /// </summary>
+        private async void GoSelectedItemListSelect(string value)
+        {
+            try
+            {
+                int ind = AllListElment.IndexOf(value);
+                selectedItemListSelect = null;
+                if (PopupNavigation.Instance.PopupStack.Count > 0)
+                {
+                    await PopupNavigation.Instance.PopAsync(true);
+                }
+                if (ind < 0)
+                    return;
+                switch (TitleSelect)
+                {
+                    case "Select Crop:":
+                    case "Select Variety:":
+                        Crop crop = Assesment.Crops.First(c => TitleSelect == "Select Crop:" ? c.CropType.Name == value : c.CropType.Name == NameCrop && c.Variety == value);
+                        NameCrop = crop.CropType.Name;
+                        Variety = crop.Variety;
+                        IsVisibleVariety = !String.IsNullOrEmpty(crop.Variety);
+                        IdCrop = crop.Id;
+                        NameIndication = "Select Indication:";
+                        EvalName = "Select Organism Type:";
+                        EnabledEvalName = buttonOFF;
+                        VisibleAddOrganism = false;
+                        VisibleGsAddOrganism = false;
+                        VisibleOrganismType = false;
+                        predefinedEvaluationSel = null;
+                        ResetAddSteps(1);
+                        break;
+                    case "Select Indication:":
+                        NameIndication = value;
+                        ValueGsFrom = "";
+                        ValueGsto = "";
+                        ResetAddSteps(1);
+                        if (isPopupPrefEva)
+                        {
+                            IdIndication = ind + 1;
+                            string key = value == "INSECTICIDES" ? "Insecticides" : value == "HERBICIDES" ? "Hervicides" : "Fungicides";
+                            listPredefinedSel = new List<PredefinedEvaluations>();
+                            if (Application.Current.Properties.ContainsKey(key))
+                            {
+                                listPredefinedSel = JsonConvert.DeserializeObject<ResponsePredefinedEvaluations>(Application.Current.Properties[key].ToString())?.PredefinedEvaluations ?? listPredefinedSel;
+                            }
+                            predefinedEvaluationSel = null;
+                            EvalName = "Select Organism Type:";
+                            DescriptionEvalution = "";
+                            EnabledEvalName = buttonSel;
+                            VisibleAddOrganism = false;
+                            VisibleGsAddOrganism = false;
+                            VisibleOrganismType = false;
+                        }
+                        else
+                        {
+                            IdIndication = listIndicationSel[ind].Code;
+                            EnabledOrg = buttonSel;
+                            VisibleGsAddOrganism = value == "HERBICIDES";
+                            VisibleOrganismType = value == "INSECTICIDES";
+                        }
+                        break;
+                    case "Select Evaluation:":
+                        predefinedEvaluationSel = listPredefinedSel[ind];
+                        EvalName = value;
+                        DescriptionEvalution = predefinedEvaluationSel.Description;
+                        ResetAddSteps(1);
+                        // An organism is asked for only when a combination of the evaluation has none.
+                        bool needOrganism = predefinedEvaluationSel.Predefined_Combintaions.Any(c => c.Organism_type == null);
+                        VisibleAddOrganism = needOrganism;
+                        VisibleOrganismType = needOrganism && IdIndication == 1;
+                        VisibleGsAddOrganism = needOrganism && IdIndication == 2;
+                        EnabledOrg = needOrganism ? buttonSel : buttonOFF;
+                        EnabledBut = needOrganism ? buttonOFF : buttonON;
+                        break;
+                    case "Select Organism:":
+                        NameOrganismo = value;
+                        IdOrganismoCode = listOrganismSel[ind].Id;
+                        _nameOrgaSel = listOrganismSel[ind].code;
+                        ResetAddSteps(2);
+                        EnabledOrgType = VisibleOrganismType ? buttonSel : buttonOFF;
+                        if (isPopupPrefEva)
+                        {
+                            EnabledBut = buttonON;
+                        }
+                        else if (!VisibleOrganismType)
+                        {
+                            EnabledType = buttonSel;
+                        }
+                        break;
+                    case "Select Organism Type:":
+                        NameOrganismoType = value;
+                        OrganismTypeValueSel = listOrganismTypeSel[ind];
+                        IdOganismType = OrganismTypeValueSel.Id;
+                        _nameOrgaSel = OrganismTypeValueSel.Name;
+                        if (!isPopupPrefEva)
+                        {
+                            ResetAddSteps(3);
+                            EnabledType = buttonSel;
+                        }
+                        break;
+                    case "Select Rating Type:":
+                        NameType = value;
+                        IdRatingType = listRatingTypeSel[ind].Id;
+                        _typeSel = value;
+                        ResetAddSteps(4);
+                        EnabledCalc = buttonSel;
+                        break;
+                    case "Select CALC Method:":
+                        NameCalc = value;
+                        IdEvalMethod = listCalcSel[ind].Id;
+                        _CalSel = value;
+                        ResetAddSteps(5);
+                        // The classes of the organism and rating type: the first is proposed, the entry
+                        // can be changed when there are several.
+                        List<EvaluationMethodTypes> classes = await LoadClassFromAPI();
+                        if (classes != null && classes.Count > 0)
+                        {
+                            ValueClass = int.Parse(classes[0].Name);
+                            EnabledClass = classes.Count > 1;
+                        }
+                        EnableSampleSizeUnit = buttonSel;
+                        break;
+                    case "Select Sample Size Unit:":
+                        SampleSizeUnit = value;
+                        IdPhotoTypes = listPhotoTypesSel[ind].Id;
+                        ssuSelect = listPhotoTypesSel[ind].Name;
+                        ResetAddSteps(6);
+                        EnabledPart = buttonSel;
+                        break;
+                    case "Select Part Rated":
+                        NamePart = value;
+                        IdPartRateCodes = listPartSel[ind].Id;
+                        EnabledBut = buttonON;
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                Crashes.TrackError(ex);
+            }
+        }
+
+        #endregion
+
         // call api and load organism type values
 
         private async Task<List<OrganismTypeValue>> LoadOrganismTypeFromAPI()

@@ -630,6 +630,7 @@ namespace LanriVia.UIForms.ViewModels
                 return;
             }
 
+            listPhotoTypesSel = lPhotoTypes;
             foreach (PhotoTypes EvaluMeth in lPhotoTypes)
             {
                 listSampleSize.Add(EvaluMeth.Name + " - " + EvaluMeth.Description);

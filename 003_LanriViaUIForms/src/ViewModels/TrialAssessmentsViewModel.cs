@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using GalaSoft.MvvmLight.Command;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using LanriVia.UIForms.Views;
@@ -114,6 +116,8 @@ namespace LanriVia.UIForms.ViewModels
                 }
             }
         }
+
+        public ICommand commRefresh => new RelayCommand(RefreshAssessments);
         #endregion
 
         #region Constructors
@@ -141,6 +145,20 @@ namespace LanriVia.UIForms.ViewModels
                 Crashes.TrackError(ex);
             }
             IsRunning = false;
+        }
+
+        /// <summary>
+        /// Reads the trial's assessments from the server into the device's database.
+        /// </summary>
+        private async void RefreshAssessments()
+        {
+            List<Assesment> serverList = await GetAssessmentsServer(Trial.Id);
+            if (serverList != null)
+            {
+                await dataService.DeleteAssessment(Trial.Id, serverList);
+                await dataService.InsertAssessments(serverList);
+            }
+            LoadAssessments();
         }
 
         private async void GoEditAssessment(Assesment assesment)

@@ -18,12 +18,17 @@ namespace LanriVia.Tests.Support
         readonly Process process;
         readonly StringBuilder log = new StringBuilder();
 
-        public TestServer()
+        public TestServer() : this(null)
+        {
+        }
+
+        /// <param name="url">Start on this address (e.g. a stopped server's Url, the device still points at it); null: a free port.</param>
+        internal TestServer(string url)
         {
             Folder = Directory.CreateTempSubdirectory("lanrivia-server-").FullName;
             var seed = Path.Combine(Folder, "seed.json");
             File.Copy(Path.Combine(Paths.Repo, "stubs", "Server", "seed.json"), seed);
-            Url = "http://127.0.0.1:" + FreePort();
+            Url = url ?? "http://127.0.0.1:" + FreePort();
             process = Paths.StartDotnet(Paths.Built("stubs/Server", "LanriVia.Server.dll"), null, log, true,
                 "--urls", Url, "--Server:Seed=" + seed, "--Server:Uploads=" + Path.Combine(Folder, "uploads"));
             using (var client = new HttpClient())

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
+using System.Windows.Input;
+using GalaSoft.MvvmLight.Command;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using Microsoft.AppCenter.Crashes;
@@ -24,6 +27,11 @@ namespace LanriVia.UIForms.ViewModels
         private EditAssessmentClass dateAssessment;
         private DataGrop selectedData;
         private Grid plotGrid;
+        private string txtTitle;
+        private string iconSumAve;
+        private bool isWaiting;
+        private bool isVisibleDateNote;
+        private bool isSumAve;
         #endregion
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -54,6 +62,63 @@ namespace LanriVia.UIForms.ViewModels
                 }
             }
         }
+
+        public string TxtTitle
+        {
+            get { return txtTitle; }
+            set
+            {
+                if (txtTitle != value)
+                {
+                    txtTitle = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TxtTitle)));
+                }
+            }
+        }
+
+        public string IconSumAve
+        {
+            get { return iconSumAve; }
+            set
+            {
+                if (iconSumAve != value)
+                {
+                    iconSumAve = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IconSumAve)));
+                }
+            }
+        }
+
+        public bool IsWaiting
+        {
+            get { return isWaiting; }
+            set
+            {
+                if (isWaiting != value)
+                {
+                    isWaiting = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsWaiting)));
+                }
+            }
+        }
+
+        public bool IsVisibleDateNote
+        {
+            get { return isVisibleDateNote; }
+            set
+            {
+                if (isVisibleDateNote != value)
+                {
+                    isVisibleDateNote = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisibleDateNote)));
+                }
+            }
+        }
+
+        public ICommand comSumAve
+        {
+            get { return new RelayCommand(SumAverage); }
+        }
         #endregion
 
         #region Constructors
@@ -62,6 +127,9 @@ namespace LanriVia.UIForms.ViewModels
             this.dataService = new DataService();
             this.trial = trial;
             this.Assesment = assesment;
+            TxtTitle = assesment.CodeTrial + " " + assesment.EvNumber;
+            IconSumAve = "ic_sum.png";
+            IsVisibleDateNote = true;
             LoadDateAssessment();
         }
         #endregion
@@ -149,8 +217,9 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         /// <summary>
-        /// Fills the grid with a cell per plot ("plot-treatment" and the mean value of the chosen
-        /// combination in its samples).
+        /// Fills the grid with a row per plot ("plot-treatment" and the mean value of the chosen
+        /// combination in its samples), with sum/average on a sum and an average row per treatment;
+        /// each combination of the list shows the average of its plots.
         /// </summary>
         public async void GetGrid(Grid g)
         {
@@ -158,13 +227,24 @@ namespace LanriVia.UIForms.ViewModels
             {
                 plotGrid = g;
                 g.Children.Clear();
+                g.RowDefinitions.Clear();
                 if (trial == null || trial.Plots == null)
                 {
                     return;
                 }
-                List<CombinationsBD> values = selectedData == null ? new List<CombinationsBD>() : await dataService.GetValuesCombination(Assesment.Id);
+                IsWaiting = true;
+                List<CombinationsBD> values = await dataService.GetValuesCombination(Assesment.Id) ?? new List<CombinationsBD>();
+                List<Plot> plots = trial.Plots.OrderBy(p => p.Number).ToList();
+                foreach (DataGrop data in DateAssessment.gropsAssessments.SelectMany(group => group))
+                {
+                    List<decimal> means = plots.Select(p => AssessmentAnalysisViewModel.MeanValue(values, Assesment.Id, data.IdCombGr, p.Number))
+                        .Where(v => v != "").Select(v => decimal.Parse(v, CultureInfo.CurrentCulture)).ToList();
+                    data.ValueComb = means.Count == 0 ? "" : "Ave: " + means.Average().ToString("0.##", CultureInfo.CurrentCulture);
+                }
+                DateAssessment.gropsAssessments = DateAssessment.gropsAssessments.ToList();
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DateAssessment)));
                 int row = 0;
-                foreach (Plot plot in trial.Plots.OrderBy(p => p.Number))
+                foreach (Plot plot in plots)
                 {
                     string text = plot.Number + "-" + plot.TreatNumber;
                     if (selectedData != null)
@@ -174,11 +254,37 @@ namespace LanriVia.UIForms.ViewModels
                     g.Children.Add(new Label { Text = text, FontSize = 12 }, 0, row);
                     row++;
                 }
+                if (isSumAve && selectedData != null)
+                {
+                    foreach (IGrouping<long, Plot> treatment in plots.GroupBy(p => p.TreatNumber).OrderBy(t => t.Key))
+                    {
+                        List<decimal> means = treatment.Select(p => AssessmentAnalysisViewModel.MeanValue(values, Assesment.Id, selectedData.IdCombGr, p.Number))
+                            .Where(v => v != "").Select(v => decimal.Parse(v, CultureInfo.CurrentCulture)).ToList();
+                        string sum = means.Count == 0 ? "" : means.Sum().ToString("0.##", CultureInfo.CurrentCulture);
+                        string ave = means.Count == 0 ? "" : means.Average().ToString("0.##", CultureInfo.CurrentCulture);
+                        g.Children.Add(new Label { Text = "T" + treatment.Key + " Sum: " + sum, FontSize = 12, FontAttributes = FontAttributes.Bold }, 0, row++);
+                        g.Children.Add(new Label { Text = "T" + treatment.Key + " Ave: " + ave, FontSize = 12, FontAttributes = FontAttributes.Bold }, 0, row++);
+                    }
+                }
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
                 Crashes.TrackError(ex);
+            }
+            IsWaiting = false;
+        }
+
+        /// <summary>
+        /// Shows or hides the sum and average rows of each treatment under the plots.
+        /// </summary>
+        private void SumAverage()
+        {
+            isSumAve = !isSumAve;
+            IconSumAve = isSumAve ? "ic_list_alt.png" : "ic_sum.png";
+            if (plotGrid != null)
+            {
+                GetGrid(plotGrid);
             }
         }
         #endregion

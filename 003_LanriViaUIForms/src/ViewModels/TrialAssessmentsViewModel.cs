@@ -150,6 +150,93 @@ namespace LanriVia.UIForms.ViewModels
             SelectedItemAssessment = null;
         }
 
+        // --- Analysis of the days chosen in the calendar (minimal calendar glue for it: comAssessAnalysis,
+        // SelectedDate, commRefresh in calendar mode) ---
+        private bool visibleCalendar;
+        private DateTime? selectedDate;
+        private List<DateTime> daysAnalysis = new List<DateTime>();
+
+        public bool VisibleCalendar
+        {
+            get { return visibleCalendar; }
+            set
+            {
+                if (visibleCalendar != value)
+                {
+                    visibleCalendar = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleCalendar)));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TxtListAnalyis)));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IconRefreshAnalysis)));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Events)));
+                }
+            }
+        }
+
+        public string TxtListAnalyis
+        {
+            get { return VisibleCalendar ? "List of Assessments" : "Assessment Analysis"; }
+        }
+
+        public string IconRefreshAnalysis
+        {
+            get { return VisibleCalendar ? "ic_analytics.png" : "ic_autorenew.png"; }
+        }
+
+        public Xamarin.Plugin.Calendar.Models.EventCollection Events
+        {
+            get
+            {
+                Xamarin.Plugin.Calendar.Models.EventCollection events = new Xamarin.Plugin.Calendar.Models.EventCollection();
+                foreach (IGrouping<DateTime, Assesment> day in (Assesments ?? new List<Assesment>()).GroupBy(a => a.EvDate.Date))
+                {
+                    events[day.Key] = day.ToList();
+                }
+                return events;
+            }
+        }
+
+        /// <summary>
+        /// In the calendar a tap on a day chooses it for the analysis, a second tap leaves it out.
+        /// </summary>
+        public DateTime? SelectedDate
+        {
+            get { return selectedDate; }
+            set
+            {
+                selectedDate = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedDate)));
+                if (value != null && !daysAnalysis.Remove(value.Value.Date))
+                {
+                    daysAnalysis.Add(value.Value.Date);
+                }
+            }
+        }
+
+        public System.Windows.Input.ICommand comAssessAnalysis
+        {
+            get { return new GalaSoft.MvvmLight.Command.RelayCommand(() => { daysAnalysis.Clear(); VisibleCalendar = !VisibleCalendar; VisibleTable = !VisibleCalendar; }); }
+        }
+
+        public System.Windows.Input.ICommand commRefresh
+        {
+            get { return new GalaSoft.MvvmLight.Command.RelayCommand(() => { if (VisibleCalendar) { GoAssessAnalysis(); } }); }
+        }
+
+        /// <summary>
+        /// Opens the analysis of the assessments of the days chosen in the calendar.
+        /// </summary>
+        public async void GoAssessAnalysis()
+        {
+            List<Assesment> chosen = (Assesments ?? new List<Assesment>()).Where(a => daysAnalysis.Contains(a.EvDate.Date)).ToList();
+            if (chosen.Count == 0)
+            {
+                await Application.Current.MainPage.DisplayAlert("Assessment Analysis", "Choose in the calendar the days of the assessments to analyse", "Accept");
+                return;
+            }
+            MainViewModel.GetInstance().AssessmentAnalysis = new AssessmentAnalysisViewModel(Trial, false);
+            await MainViewModel.GetInstance().AssessmentAnalysis.OpenAnalysis(chosen);
+        }
+
         /// <summary>
         /// Writes the assessments in memory (with their crops) back to the local database.
         /// </summary>

@@ -30,6 +30,23 @@ namespace LanriVia.UIForms.ViewModels
                 }
             }
         }
+
+        /// <summary>
+        /// A tap on a trial opens its assessments (minimal version for the analysis path).
+        /// </summary>
+        public Trial SelectedItemTrial
+        {
+            get { return null; }
+            set
+            {
+                if (value != null)
+                {
+                    MainViewModel.GetInstance().TrialAssessments = new TrialAssessmentsViewModel(value);
+                    Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(new LanriVia.UIForms.Views.TrialAssessmentsPage());
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedItemTrial)));
+                }
+            }
+        }
         #endregion
 
         public event PropertyChangedEventHandler PropertyChanged;

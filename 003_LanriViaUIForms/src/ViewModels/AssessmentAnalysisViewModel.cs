@@ -861,22 +861,23 @@ namespace LanriVia.UIForms.ViewModels
                 {
                     rowGrid.Children.Add(new Label { Text = "T" + treatment.Key + " Sum", FontSize = 12, FontAttributes = FontAttributes.Bold }, 0, r);
                     rowGrid.Children.Add(new Label { Text = "T" + treatment.Key + " Ave", FontSize = 12, FontAttributes = FontAttributes.Bold }, 0, r + 1);
-                    for (int c = 0; c < columns.Count; c++)
+                    for (int line = 0; line < 2; line++)
                     {
-                        List<decimal> values = new List<decimal>();
-                        foreach (Plot plot in treatment)
+                        for (int c = 0; c < columns.Count; c++)
                         {
-                            if (decimal.TryParse(CellValue(columns[c], plot.Number), NumberStyles.Number, CultureInfo.CurrentCulture, out decimal v))
+                            List<decimal> values = new List<decimal>();
+                            foreach (Plot plot in treatment)
                             {
-                                values.Add(v);
+                                if (decimal.TryParse(CellValue(columns[c], plot.Number), NumberStyles.Number, CultureInfo.CurrentCulture, out decimal v))
+                                {
+                                    values.Add(v);
+                                }
                             }
+                            string text = values.Count == 0 ? "" : (line == 0 ? values.Sum() : values.Average()).ToString("0.##", CultureInfo.CurrentCulture);
+                            dataGrid.Children.Add(new Label { Text = text, FontSize = 12, FontAttributes = FontAttributes.Bold, WidthRequest = 120 }, c, r);
                         }
-                        string sum = values.Count == 0 ? "" : values.Sum().ToString("0.##", CultureInfo.CurrentCulture);
-                        string ave = values.Count == 0 ? "" : values.Average().ToString("0.##", CultureInfo.CurrentCulture);
-                        dataGrid.Children.Add(new Label { Text = sum, FontSize = 12, FontAttributes = FontAttributes.Bold, WidthRequest = 120 }, c, r);
-                        dataGrid.Children.Add(new Label { Text = ave, FontSize = 12, FontAttributes = FontAttributes.Bold, WidthRequest = 120 }, c, r + 1);
+                        r++;
                     }
-                    r += 2;
                 }
             }
         }

@@ -1229,6 +1229,7 @@ namespace LanriVia.UIForms.ViewModels
         public ICommand commUpdateImages { get; set; }
         public ICommand commUpdateGeneralViewsAssessment { get; set; }
         public ICommand ButCancelUpload { get; set; }
+        public ICommand ButCommandYesUploadEdit { get { return new Command(CommandYesUploadEdit); } }
         public ICommand SelectPlotCarrusel { get; set; }
         public ICommand SelectSampleCarrusel { get; set; }
         public ICommand SelectPRCarrosuel { get; set; }

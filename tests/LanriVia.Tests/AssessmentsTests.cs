@@ -123,18 +123,20 @@ namespace LanriVia.Tests
         }
 
         [Fact]
-        public void CalendarDayOpensItsAssessmentOrTheOneChosen()
+        public void CalendarDaysChooseTheAssessmentsToAnalyse()
         {
             using (var device = DeviceWithTrial(server))
             {
-                var screen = device.Run(OpenTrial(true, Refresh.Concat(new[] { "tap 2", "wait Trial Plots layout", "date 7 2026-07-01", "wait Samples/plot", "show" }).ToArray()));
+                var screen = device.Run(OpenTrial(true, Refresh.Concat(new[] { "tap 2", "wait Trial Plots layout", "tap 1", "wait Choose in the calendar", "answer Accept",
+                    "date 7 2026-07-01", "tap 1", "wait Assessment Analysis:", "show" }).ToArray()));
                 Assert.Contains("101-1", screen);
                 Assert.Contains("204-4", screen);
-                Assert.Contains("tap:  T01", Last(screen));
+                Assert.Contains("tap: T01 DKC4590/AMARE/CONTRO", Last(screen));
                 AddLocalCopy(device, -5, "C03", 2001, false);
-                screen = device.Run(OpenTrial(true, "wait Assessments (3)", "tap 2", "date 7 2027-01-15", "wait several assessments", "toggle 4", "tap 6", "wait Samples/plot", "show"));
+                screen = device.Run(OpenTrial(true, "wait Assessments (3)", "tap 2", "date 7 2027-01-15", "wait several assessments", "toggle 4", "tap 6", "tap 1", "wait Assessment Analysis:", "show"));
                 Assert.Contains("switch: off: A01", screen);
-                Assert.Contains("tap:  C03", Last(screen));
+                Assert.Contains("tap: C03 DKC4590", Last(screen));
+                Assert.DoesNotContain("tap: A01", Last(screen));
             }
         }
 

@@ -36,6 +36,7 @@ namespace LanriVia.UIForms.ViewModels
         private bool visibleCalendar;
         private string txtListAnalyis;
         private DateTime? selectedDate;
+        private List<Assesment> chosenAnalysis = new List<Assesment>();
         private DateTime monthYear;
         private EventCollection events;
         private List<AssessmentDay> listAssDay;
@@ -138,6 +139,7 @@ namespace LanriVia.UIForms.ViewModels
                 {
                     visibleCalendar = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VisibleCalendar)));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IconRefreshAnalysis)));
                 }
             }
         }
@@ -157,11 +159,12 @@ namespace LanriVia.UIForms.ViewModels
 
         public string IconRefreshAnalysis
         {
-            get { return "ic_autorenew.png"; }
+            get { return VisibleCalendar ? "ic_analytics.png" : "ic_autorenew.png"; }
         }
 
         /// <summary>
-        /// The day tapped in the calendar: its only assessment opens, several are offered in PopupSelectAss.
+        /// The day tapped in the calendar chooses its only assessment for the analysis (a second tap leaves it out);
+        /// several are offered in PopupSelectAss.
         /// </summary>
         public DateTime? SelectedDate
         {
@@ -256,7 +259,7 @@ namespace LanriVia.UIForms.ViewModels
 
         public ICommand commRefresh
         {
-            get { return new RelayCommand(Refresh); }
+            get { return new RelayCommand(() => { if (VisibleCalendar) { GoAnalysisChosen(); } else { Refresh(); } }); }
         }
 
         public ICommand comAssessAnalysis
@@ -343,6 +346,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private void GoAssessAnalysis()
         {
+            chosenAnalysis.Clear();
             VisibleTable = !VisibleTable;
             VisibleCalendar = !VisibleTable;
             TxtListAnalyis = VisibleTable ? "Assessment Analysis" : "List of Assessments";
@@ -353,11 +357,14 @@ namespace LanriVia.UIForms.ViewModels
             List<Assesment> ofDay = (Assesments ?? new List<Assesment>()).Where(a => a.EvDate.Date == date.Date).ToList();
             if (ofDay.Count == 1)
             {
-                GoEditAssessment(ofDay[0]);
+                if (chosenAnalysis.RemoveAll(a => a.Id == ofDay[0].Id) == 0)
+                {
+                    chosenAnalysis.Add(ofDay[0]);
+                }
             }
             else if (ofDay.Count > 1)
             {
-                ListAssDay = ofDay.Select(a => new AssessmentDay { EvNumber = a.EvNumber, Assesment = a }).ToList();
+                ListAssDay = ofDay.Select(a => new AssessmentDay { EvNumber = a.EvNumber, Assesment = a, Select = chosenAnalysis.Any(c => c.Id == a.Id) }).ToList();
                 await PopupNavigation.Instance.PushAsync(new PopupSelectAss());
             }
             SelectedDate = null;
@@ -365,13 +372,29 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void GoSelAss()
         {
-            AssessmentDay chosen = ListAssDay?.FirstOrDefault(a => a.Select);
-            if (chosen == null)
+            foreach (AssessmentDay day in ListAssDay)
             {
-                return;
+                chosenAnalysis.RemoveAll(a => a.Id == day.Assesment.Id);
+                if (day.Select)
+                {
+                    chosenAnalysis.Add(day.Assesment);
+                }
             }
             await PopupNavigation.Instance.PopAsync();
-            GoEditAssessment(chosen.Assesment);
+        }
+
+        /// <summary>
+        /// Opens the analysis of the assessments chosen in the calendar.
+        /// </summary>
+        public async void GoAnalysisChosen()
+        {
+            if (chosenAnalysis.Count == 0)
+            {
+                await Application.Current.MainPage.DisplayAlert("Assessment Analysis", "Choose in the calendar the days of the assessments to analyse", "Accept");
+                return;
+            }
+            MainViewModel.GetInstance().AssessmentAnalysis = new AssessmentAnalysisViewModel(Trial, false);
+            await MainViewModel.GetInstance().AssessmentAnalysis.OpenAnalysis(chosenAnalysis.OrderBy(a => a.EvDate).ToList());
         }
 
         private async void ClosePopup()

@@ -43,6 +43,7 @@ namespace AndroidHost
             OnUi(() =>
             {
                 SubscribeDialogs();
+                Plugin.Media.CrossMedia.Current = new VideoCamera();
                 activity = (Activity)Activator.CreateInstance(FindLauncher());
                 screen.Context = activity;
                 activity.PerformCreate(new Bundle());
@@ -349,6 +350,23 @@ namespace AndroidHost
             }
             choose(button);
             return true;
+        }
+    }
+
+    // The phone's camera app as the media plugin reaches it: a recording is a small placeholder file (an MP4 header
+    // with no frames) in the app's Movies/<Directory> folder.
+    class VideoCamera : Plugin.Media.Abstractions.IMedia
+    {
+        static readonly byte[] EmptyMp4 = { 0, 0, 0, 0x18, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'i', (byte)'s', (byte)'o', (byte)'m', 0, 0, 2, 0, (byte)'i', (byte)'s', (byte)'o', (byte)'m', (byte)'m', (byte)'p', (byte)'4', (byte)'1' };
+
+        public System.Threading.Tasks.Task<Plugin.Media.Abstractions.MediaFile> TakeVideoAsync(Plugin.Media.Abstractions.StoreVideoOptions options)
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Movies", options?.Directory ?? "");
+            Directory.CreateDirectory(folder);
+            var name = Path.GetFileNameWithoutExtension(options?.Name ?? "video") + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".mp4";
+            var path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, EmptyMp4);
+            return System.Threading.Tasks.Task.FromResult(new Plugin.Media.Abstractions.MediaFile(path));
         }
     }
 }

@@ -264,12 +264,31 @@ namespace AndroidHost
                     AddText("video: " + media.Source);
                     return;
                 case View view when Registrar.Registered.GetHandlerTypeForObject(view) != null:
-                    AddText(Renderer(view).ToString());
+                    var renderer = Renderer(view);
+                    AddText(renderer.ToString());
+                    DrawNative(renderer.View);
                     return;
             }
             foreach (var child in ((IElementController)element).LogicalChildren.ToList())
             {
                 Walk(child);
+            }
+        }
+
+        // The buttons of a renderer's native view, e.g. a camera's shutter.
+        void DrawNative(global::Android.Views.View native)
+        {
+            switch (native)
+            {
+                case global::Android.Widget.Button button:
+                    Add("button: " + button.Text, new Item { Tap = () => Use(true, () => button.PerformClick()) });
+                    break;
+                case global::Android.Views.ViewGroup group:
+                    for (var i = 0; i < group.ChildCount; i++)
+                    {
+                        DrawNative(group.GetChildAt(i));
+                    }
+                    break;
             }
         }
 

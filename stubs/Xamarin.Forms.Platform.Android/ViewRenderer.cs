@@ -1,6 +1,6 @@
 // Stand-in for Xamarin.Forms.Platform.Android: the base of custom renderers ([assembly: ExportRenderer]).
 // The device creates a view's renderer when the view is first shown and hands it the view (SetElement);
-// the line it prints for the view is the renderer's ToString().
+// the line it prints for the view is the renderer's ToString(), followed by the buttons of its native view.
 using System;
 using System.ComponentModel;
 using Android.Content;
@@ -10,6 +10,8 @@ namespace Xamarin.Forms.Platform.Android
     public interface IVisualElementRenderer
     {
         VisualElement Element { get; }
+
+        global::Android.Views.View View { get; }
 
         void SetElement(VisualElement element);
     }
@@ -41,6 +43,8 @@ namespace Xamarin.Forms.Platform.Android
         public TNativeView Control { get; private set; }
 
         VisualElement IVisualElementRenderer.Element => Element;
+
+        public global::Android.Views.View View => Control as global::Android.Views.View;
 
         public void SetElement(VisualElement element)
         {

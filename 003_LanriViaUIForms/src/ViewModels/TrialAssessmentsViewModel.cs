@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using GalaSoft.MvvmLight.Command;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using LanriVia.UIForms.Views;
@@ -148,6 +150,23 @@ namespace LanriVia.UIForms.ViewModels
             MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel(assesment, Trial);
             await Application.Current.MainPage.Navigation.PushAsync(new EditAssessmentPage());
             SelectedItemAssessment = null;
+        }
+
+        public ICommand commRefresh => new RelayCommand(GoRefresh);
+
+        /// <summary>
+        /// Reads the trial's assessments from the server into the device's database, then the list again.
+        /// </summary>
+        private async void GoRefresh()
+        {
+            List<Assesment> serverList = await GetAssessmentsServer(Trial.Id);
+            if (serverList == null)
+            {
+                return;
+            }
+            await dataService.DeleteAssessment(Trial.Id, serverList);
+            await dataService.InsertAssessments(serverList);
+            LoadAssessments();
         }
 
         /// <summary>

@@ -89,7 +89,7 @@ namespace LanriVia.UIForms.Droid
             try
             {
                 CameraViewModel cameraViewModel = MainViewModel.GetInstance().Camera;
-                string combinations = "";
+                string combinations = "[]";
                 string mode = CameraViewModel.VisualAssessmentCamera;
                 if (CameraPreview._isSampleImages && mode == "Before")
                 {
@@ -130,7 +130,7 @@ namespace LanriVia.UIForms.Droid
                 sample.ImageLocalLow = imageLocalLow;
                 if (mode == "After")
                 {
-                    sample.Combinations = await cameraViewModel.AskValues(partRated.Name, plot.Number, numSample, plot.TreatNumber, CameraPreview._DataCombination) ?? "";
+                    sample.Combinations = await cameraViewModel.AskValues(partRated.Name, plot.Number, numSample, plot.TreatNumber, CameraPreview._DataCombination) ?? "[]";
                 }
                 await dataService.InserOrReplaceSample(sample);
                 if (sample.Combinations.Length > 2)

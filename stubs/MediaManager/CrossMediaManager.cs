@@ -1,5 +1,5 @@
 // Stand-in for Plugin.MediaManager: the player behind the video views. The text device plays nothing,
-// so there is never anything to stop.
+// so playing, pausing and stopping have nothing to do.
 using System.Threading.Tasks;
 
 namespace MediaManager
@@ -7,6 +7,10 @@ namespace MediaManager
     public interface IMediaManager
     {
         Task Stop();
+
+        Task Play();
+
+        Task Pause();
     }
 
     public static class CrossMediaManager
@@ -16,6 +20,10 @@ namespace MediaManager
         class MediaManagerImplementation : IMediaManager
         {
             public Task Stop() => Task.CompletedTask;
+
+            public Task Play() => Task.CompletedTask;
+
+            public Task Pause() => Task.CompletedTask;
         }
     }
 }

@@ -162,6 +162,13 @@ namespace LanriVia.UIForms.ViewModels
             NumPlotCam = numPlot;
             NumPlotSam = numSample;
             NumTreatment = numTreatment;
+            EditAssessmentViewModel editAssessment = MainViewModel.GetInstance().EditAssessment;
+            if ((combinations == null || !combinations.Any(c => c.Name == pr)) && editAssessment != null)
+            {
+                // The page's value list belongs to another part rated: the one of this sample is built.
+                await editAssessment.addDataOrganimsComb(pr);
+                combinations = editAssessment.DataCombination;
+            }
             DataCombination = (combinations ?? new List<EditCombination>()).Select(c => new EditCombination
             {
                 Id = c.Id, Crop = c.Crop, Variety = c.Variety, Name = c.Name, Organism = c.Organism, RatingType = c.RatingType, Class = c.Class,

@@ -64,7 +64,7 @@ namespace LanriVia.UIForms.ViewModels
                         // Sorting by plot, then part rated, then sample keeps the carousel in plot
                         // order. Placeholders carry int.MaxValue as PartRatedId, so within a plot
                         // they sort after every real part rated. The same ordered list is stored
-                        // in _samples, so MyPosition means the same entry in both.
+                        // in _samples; the header below is set again from the carousel entry shown.
                         samples = samples
                                 .OrderBy(p => (p.PlotNumber, p.PartRatedId, p.SampleNumber))
                                 .ToList();
@@ -271,6 +271,18 @@ namespace LanriVia.UIForms.ViewModels
                         MyDataSource = carusel
                                .OrderBy(x => x.NumPlotCar).ThenBy(y => y.NumSampleCar )
                                .ToList();
+
+                        // The carousel leaves out placeholders and adds value-only samples, so its
+                        // positions differ from the sample list's: the header follows the entry shown.
+                        if (MyPosition < MyDataSource.Count)
+                        {
+                            CarouselData shown = MyDataSource[MyPosition];
+                            PlotCarrusel = shown.NumPlotCar.ToString();
+                            SampleCarrusel = shown.TextSample;
+                            TreatCarrusel = shown.TextTreat;
+                            PRCarrusel = shown.TextPR;
+                            ImageUpload = shown.ImageUpload;
+                        }
 
                         if (MyDataSource != null)
                         {

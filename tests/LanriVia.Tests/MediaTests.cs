@@ -68,13 +68,13 @@ namespace LanriVia.Tests
             {
                 var screen = Run(device, "tap 3", "wait PopupWatchVideo", "toggle 1", "tap 2", "wait howtov2.mp4", "tap 1",
                     "wait camera: Plot 101 | Sample 1 | SSU/PR: LEAF LEAF", "tap 1", "wait Sample 2", "tap 1", "wait camera: Plot 102 | Sample 1",
-                    "back", "wait item 2/2");
+                    "back", "wait item 2/2", "tap 27", "wait [23] tap: Sample: 2", "tap 24", "wait ic_fullscreen_exit.png");
                 var photos = Rows<Sample>(device).Where(s => s.SampleNumber != 99999).OrderBy(s => s.SampleNumber).ToList();
                 Assert.Equal(new long[] { 1, 2 }, photos.Select(s => s.SampleNumber));
                 Assert.All(photos, s => Assert.True(s.PlotNumber == 101 && s.TreatNumber == 1 && s.PartRated == "LEAF LEAF" && s.forUpload));
                 Assert.All(photos, s => Assert.True(File.Exists(s.ImageLocal) && new FileInfo(s.ImageLocalLow).Length < new FileInfo(s.ImageLocal).Length));
-                Assert.Contains("Plot: 101\nTreat.: 1\n[23] tap: Sample: 1\nSSU/PR: LEAF LEAF", Last(screen));
-                Assert.Contains("image: " + photos[1].ImageLocalLow, Last(screen));
+                Assert.Contains("Plot: 101\nTreat.: 1\n[23] tap: Sample: 1\nSSU/PR: LEAF LEAF", screen);
+                Assert.Contains("[27] item 2/2 (shown)\n  [28] tap: image: " + photos[1].ImageLocalLow, Last(screen));
             }
         }
 

@@ -799,6 +799,8 @@ namespace LanriVia.UIForms.ViewModels
             }
         }
 
+        public ICommand ChangeSizeCarCommand => new RelayCommand(GoChangeSizeCar);
+
         /// <summary>
         /// Toggles the carousel between full screen and normal size. The current icon file name is
         /// used as the state. Full screen spans both rows from row 0 at size 750, and normal size

@@ -104,7 +104,7 @@ namespace LanriVia.UIForms.Droid
                 Xamarin.Essentials.Location location = await Geolocation.GetLastKnownLocationAsync();
                 if (!CameraPreview._isSampleImages)
                 {
-                    await SaveGeneralImage(data, folder, location);
+                    await SaveGeneralImage(data, folder, location, cameraViewModel.DegreesImage);
                     return;
                 }
                 string name = "IMG_" + CameraPreview._trial.Id + "_" + CameraPreview._assessment.Id + "_" + plot.Number + "_" + numSample + "_" + partRated.Id;
@@ -121,6 +121,7 @@ namespace LanriVia.UIForms.Droid
                     Combinations = combinations,
                     ImageUpload = "",
                     forUpload = true,
+                    DegreesImage = cameraViewModel.DegreesImage,
                     Latitud = location?.Latitude ?? 0,
                     Longitude = location?.Longitude ?? 0,
                     Altitude = location?.Altitude
@@ -155,7 +156,7 @@ namespace LanriVia.UIForms.Droid
             }
         }
 
-        private async System.Threading.Tasks.Task SaveGeneralImage(byte[] data, string folder, Xamarin.Essentials.Location location)
+        private async System.Threading.Tasks.Task SaveGeneralImage(byte[] data, string folder, Xamarin.Essentials.Location location, string degreesImage)
         {
             List<GeneralImage> generalImages = await dataService.GetGeneralImageBD(CameraPreview._trial.Id, CameraPreview._assessment.Id);
             long number = 1;
@@ -173,6 +174,7 @@ namespace LanriVia.UIForms.Droid
                 ImageLocalLow = imageLocalLow,
                 ImageUpload = "",
                 forUpload = true,
+                DegreesImage = degreesImage,
                 Latitud = location?.Latitude ?? 0,
                 Longitude = location?.Longitude ?? 0,
                 Altitude = location?.Altitude

@@ -31,6 +31,8 @@ namespace LanriVia.UIForms.ViewModels
         private long numTreatment;
         private List<EditCombination> dataCombination;
         private TaskCompletionSource<string> valuesEntered;
+        private double degrees;
+        private System.DateTime lastReading;
         #endregion
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -101,6 +103,14 @@ namespace LanriVia.UIForms.ViewModels
             }
         }
 
+        /// <summary>
+        /// How far the phone has turned since the camera opened, as stored with each picture ("12º").
+        /// </summary>
+        public string DegreesImage
+        {
+            get { return System.Math.Round(degrees).ToString() + "º"; }
+        }
+
         public ICommand ButCommand => new RelayCommand(() => CloseValues(true));
         public ICommand ButCommandCancel => new RelayCommand(() => CloseValues(false));
         public ICommand ButCommandCloseVideo => new RelayCommand(CloseVideo);
@@ -115,6 +125,11 @@ namespace LanriVia.UIForms.ViewModels
         public CameraViewModel(Assesment assesment, List<Sample> samples, Trial trial, List<string> listNumPlots, int numPlot, string pr, bool isSampleImages)
         {
             this.AssessmentCam = assesment;
+            Gyroscope.ReadingChanged += OnGyroscopeReading;
+            if (!Gyroscope.IsMonitoring)
+            {
+                Gyroscope.Start(SensorSpeed.UI);
+            }
             GoCamera(assesment, samples, trial, listNumPlots, numPlot, pr, isSampleImages);
         }
         #endregion
@@ -207,11 +222,23 @@ namespace LanriVia.UIForms.ViewModels
             return "[" + string.Join(",", values) + "]";
         }
 
+        // The turn around the axis through the screen, from its angular velocity (rad/s) between readings.
+        private void OnGyroscopeReading(object sender, GyroscopeChangedEventArgs e)
+        {
+            System.DateTime now = System.DateTime.UtcNow;
+            if (lastReading != default(System.DateTime))
+            {
+                degrees += e.Reading.AngularVelocity.Z * (now - lastReading).TotalSeconds * 180 / System.Math.PI;
+            }
+            lastReading = now;
+        }
+
         /// <summary>
         /// Stops the gyroscope that gives the rotation of the pictures.
         /// </summary>
         public void ToggleGyroscopeOFF()
         {
+            Gyroscope.ReadingChanged -= OnGyroscopeReading;
             if (Gyroscope.IsMonitoring)
             {
                 Gyroscope.Stop();

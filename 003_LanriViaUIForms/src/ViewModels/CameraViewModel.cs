@@ -189,20 +189,27 @@ namespace LanriVia.UIForms.ViewModels
                 Id = c.Id, Crop = c.Crop, Variety = c.Variety, Name = c.Name, Organism = c.Organism, RatingType = c.RatingType, Class = c.Class,
                 Meethod = c.Meethod, Rated = c.Rated, PhotoType = c.PhotoType, Size = c.Size, PrevValue = c.PrevValue, IsEnab = true, Use = c.Use, Entrytext = ""
             }).ToList();
-            valuesEntered = new TaskCompletionSource<string>();
+            valuesEntered = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             isPopupCombination = true;
-            await PopupNavigation.Instance.PushAsync(new PopupCombinationPage());
+            PopupCombinationPage popup = new PopupCombinationPage();
+            // Closed by the back key, the popup counts as cancelled.
+            popup.Disappearing += (sender, e) => CloseValues(false);
+            await PopupNavigation.Instance.PushAsync(popup);
             return await valuesEntered.Task;
         }
 
         private async void CloseValues(bool accept)
         {
+            if (!isPopupCombination)
+            {
+                return;
+            }
             isPopupCombination = false;
+            valuesEntered.TrySetResult(accept ? GetCombinations() : null);
             if (PopupNavigation.Instance.PopupStack.Count > 0)
             {
                 await PopupNavigation.Instance.PopAsync();
             }
-            valuesEntered?.TrySetResult(accept ? GetCombinations() : null);
         }
 
         /// <summary>

@@ -58,8 +58,12 @@ namespace LanriVia.UIForms.Droid
             if (CameraPreview._isSampleImages)
             {
                 SelectPartRated();
-                plot = PlotOf(CameraPreview._numPlot != 0 ? CameraPreview._numPlot : long.Parse(CameraPreview._listNumPlots.First()));
-                NextSample();
+                // With no part rated to rate there is nothing to photograph (shown as plots completed).
+                if (partRated != null && CameraPreview._listNumPlots.Count > 0)
+                {
+                    plot = PlotOf(CameraPreview._numPlot != 0 ? CameraPreview._numPlot : long.Parse(CameraPreview._listNumPlots.First()));
+                    NextSample();
+                }
             }
         }
 

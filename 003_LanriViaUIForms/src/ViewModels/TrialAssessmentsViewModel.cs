@@ -143,6 +143,23 @@ namespace LanriVia.UIForms.ViewModels
             IsRunning = false;
         }
 
+        public System.Windows.Input.ICommand commRefresh => new GalaSoft.MvvmLight.Command.RelayCommand(Refresh);
+
+        /// <summary>
+        /// Reads the trial's assessments from the server into the local database, then the list again.
+        /// </summary>
+        private async void Refresh()
+        {
+            List<Assesment> serverList = await GetAssessmentsServer(Trial.Id);
+            if (serverList == null)
+            {
+                return;
+            }
+            await dataService.DeleteAssessment(Trial.Id, serverList);
+            await dataService.InsertAssessments(serverList);
+            LoadAssessments();
+        }
+
         private async void GoEditAssessment(Assesment assesment)
         {
             MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel(assesment, Trial);

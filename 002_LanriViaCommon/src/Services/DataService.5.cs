@@ -105,9 +105,7 @@ namespace LanriVia.Common.Services
 
             try
             {
-                // The date is written as 12-hour text with AM/PM, using the current culture. Text
-                // comparisons or sorting on EvDate will not follow time order across noon.
-                await (connection.QueryAsync<AssesmentBD>("update [AssesmentBD] set EvNumber = ?, EvDate = ?, Comment = ?, SaveSer = "+ saveSer+" where Id==" + id, ev_number, ev_date.ToString("yyyy-MM-dd hh:mm:ss tt"), comment));
+                await (connection.QueryAsync<AssesmentBD>("update [AssesmentBD] set EvNumber = ?, EvDate = ?, Comment = ?, SaveSer = "+ saveSer+" where Id==" + id, ev_number, ev_date, comment));
             }
             catch (Exception ex)
             {

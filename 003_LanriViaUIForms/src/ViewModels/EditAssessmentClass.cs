@@ -30,6 +30,21 @@ namespace LanriVia.UIForms.ViewModels
 
         public List<GropsSamplePlot> GroupsSamplesPLot { get; set; }
 
+        /// <summary>
+        /// A tapped samples-per-plot row: the assessment page asks for its new number of samples per plot.
+        /// </summary>
+        public GropsSamplePlot SelectedItemSamplePlot
+        {
+            get { return null; }
+            set
+            {
+                if (value != null)
+                {
+                    MainViewModel.GetInstance().EditAssessment?.goSamplePlot(value);
+                }
+            }
+        }
+
         public int HeightList { get; set; }
 
         public List<GropsAssessment> gropsAssessments { get; set; }

@@ -300,9 +300,11 @@ namespace LanriVia.UIForms.ViewModels
                     string currentUser = Xamarin.Forms.Application.Current.Properties["LastUserName"].ToString();
                     bool eDate = Assesment.User == currentUser;
                     string evNum = Assesment.EvNumber;
+                    bool allSent = true;
                     foreach (PartRatePen partRate in prPen)
                     {
                         bool correct = await goSavePartRate(Assesment.Id, partRate.IdPartRated, partRate.Resul);
+                        allSent = allSent && correct;
                         if (correct)
                         {
                             addDataOrganims(false, eDate, evNum, partRate.IdPartRated, partRate.Resul, false);
@@ -324,6 +326,10 @@ namespace LanriVia.UIForms.ViewModels
                                 }
                             }
                         }
+                    }
+                    if (allSent && prPen.Count > 0)
+                    {
+                        await dataService.DeletePartRatesPen(idAss);
                     }
                 }
             }

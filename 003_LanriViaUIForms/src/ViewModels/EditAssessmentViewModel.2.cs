@@ -824,6 +824,8 @@ namespace LanriVia.UIForms.ViewModels
             addDataCarosuel();
         }
 
+        public ICommand SelectChangePlot => new RelayCommand(GoChangePlot);
+
         /// <summary>
         /// Lets the user jump straight to any plot. The current plot is saved first, in the same
         /// way as for next and previous.

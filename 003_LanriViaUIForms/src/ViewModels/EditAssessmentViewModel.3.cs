@@ -20,6 +20,26 @@ namespace LanriVia.UIForms.ViewModels
     public partial class EditAssessmentViewModel : INotifyPropertyChanged
     {
         #region Commands
+        private bool isMove;
+
+        /// <summary>
+        /// The cut icon: the plot on screen can still be moved (not uploaded, assessment not past).
+        /// </summary>
+        public bool IsMove
+        {
+            get { return isMove; }
+            set
+            {
+                if (isMove != value)
+                {
+                    isMove = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsMove)));
+                }
+            }
+        }
+
+        public ICommand SelectMovePlot => new RelayCommand(GoMovePlot);
+
         /// <summary>
         /// Copies the current plot's stored combinations and photos onto another plot the user
         /// picks. When the source plot has no photos to copy, the target plot's existing photos are
@@ -553,6 +573,7 @@ namespace LanriVia.UIForms.ViewModels
                     DataCombination = newEditComb.OrderBy(c => c.Id).ToList();
 
                 }
+                IsMove = !IsUpload && Assesment.EvDate.Date >= DateTime.Now.Date;
 
             }
             catch (Exception ex) { Console.WriteLine(ex.ToString()); Console.Write(ex.StackTrace);  Crashes.TrackError(ex); }

@@ -1255,7 +1255,7 @@ namespace LanriVia.UIForms.ViewModels
         /// Stores the values on screen for the current plot and sample, as the next-plot button
         /// does before it moves on.
         /// </summary>
-        public async void SaveCombination()
+        public async Task SaveCombination()
         {
             try
             {
@@ -1338,6 +1338,36 @@ namespace LanriVia.UIForms.ViewModels
                 {
                     await SeeUploadMen();
                 }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                Crashes.TrackError(ex);
+            }
+        }
+
+        public ICommand ChangeSuuPr => new RelayCommand(GoChangeSuuPr);
+
+        /// <summary>
+        /// The pencil of the edit-combination popup: saves the values on screen and shows the same
+        /// plot and first sample in another part rated (SSU/PR) chosen from the list.
+        /// </summary>
+        public async void GoChangeSuuPr()
+        {
+            try
+            {
+                string action = await Application.Current.MainPage.DisplayActionSheet("Select SSU/PR:", "Cancel", "", DateAssessment.GroupsSamplesPLot.Select(g => g.PartRates).ToArray());
+                GropsSamplePlot grSsSp = DateAssessment.GroupsSamplesPLot.Find(g => g.PartRates == action);
+                if (grSsSp == null || grSsSp.PartRates == SuuPR)
+                {
+                    return;
+                }
+                await SaveCombination();
+                SuuPR = grSsSp.PartRates;
+                numMaxSample = grSsSp.SamplesPlot;
+                partRatesId = grSsSp.IdPartRated;
+                await addDataOrganimsComb(SuuPR, false);
+                await ChangePlot(NumPlotCom, 1);
             }
             catch (Exception ex)
             {
@@ -2013,6 +2043,8 @@ namespace LanriVia.UIForms.ViewModels
             }
 
         }
+        public ICommand ButCommandNextSample => new RelayCommand(CommandNextSample);
+
         /// <summary>
         /// ChangeCombination works as a reentrancy guard, so a double tap does not advance the
         /// sample twice. It is cleared on both the success path and the exception path.
@@ -2190,7 +2222,7 @@ namespace LanriVia.UIForms.ViewModels
         }
         public async void CommandExitEditComb()
         {
-            SaveCombination();
+            await SaveCombination();
             GoButCancelCommand();
         }
         public ICommand comMenu => new RelayCommand(MenuSecundary);

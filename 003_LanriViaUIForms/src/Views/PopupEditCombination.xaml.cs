@@ -133,6 +133,16 @@ namespace LanriVia.UIForms.Views
             }
         }
 
+        /// <summary>
+        /// The hardware back button reaches the top popup first: it leaves the editor as its exit button does,
+        /// keeping the values on screen.
+        /// </summary>
+        protected override bool OnBackButtonPressed()
+        {
+            ViewModels.MainViewModel.GetInstance().EditAssessment?.CommandExitEditComb();
+            return true;
+        }
+
         private void GoBAckCommand(object sender, EventArgs e)
         {
 

@@ -1945,6 +1945,10 @@ namespace LanriVia.UIForms.ViewModels
 
         }
         
+        public ICommand ButCommandCancelGs => new RelayCommand(CommandCancelGs);
+
+        public ICommand ButCommandChangeGS => new RelayCommand(CommandChangeGS);
+
         public async void CommandCancelGs()
         {
             isPopupChangeGS = false;

@@ -1435,6 +1435,31 @@ namespace LanriVia.UIForms.ViewModels
 
         #endregion
         
+        public ICommand ButCommandYesUploadEdit => new RelayCommand(CommandYesUploadEdit);
+
+        public ICommand ButCommandNoUploadEditCompRep => new RelayCommand(CommandNoUploadEditCompRep);
+
+        public ICommand ButCommandSeeValues => new RelayCommand(CommandSeeValues);
+
+        public ICommand ButCommandOkDialog => new RelayCommand(CommandOkDialog);
+
+        /// <summary>
+        /// OK of the information shown when leaving the assessment: closes it and goes back to the
+        /// trial's assessments.
+        /// </summary>
+        public async void CommandOkDialog()
+        {
+            if (PopupNavigation.Instance.PopupStack.Count() > 0)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
+            }
+            IsOkEdit = false;
+            IsYesEdit = true;
+            isPopupInfo = false;
+            await Application.Current.MainPage.Navigation.PopAsync(false);
+            MainViewModel.GetInstance().GoTrialAssessmentsViewModel();
+        }
+
         public async void CommandSeeValues()
         {
             if (PopupNavigation.Instance.PopupStack.Count() > 0)

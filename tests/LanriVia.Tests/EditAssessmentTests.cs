@@ -218,9 +218,11 @@ namespace LanriVia.Tests
                 using (var db = Database(device))
                 {
                     db.Insert(new Sample { TrialId = 1001, AssessmentId = 2001, PlotId = 10011, PlotNumber = 101, SampleNumber = 1, TreatNumber = 1, PartRated = "PLOT CROP",
-                        PartRatedId = 801, ImageLocal = image, ImageLocalLow = image, ImageUpload = "", Combinations = "[]", forUpload = true });
+                        PartRatedId = 801, ImageLocal = image, ImageLocalLow = image, ImageUpload = "", Combinations = "[{\"id\":5001, \"value\":12}]", forUpload = true });
                 }
-                Run(device, Reopen(false, "tap 2", "wait Next Sample", "answer Accept", "tap 3", "answer 204 (Treat. number: 4)", "wait Plot: 204"));
+                // The organism rows show the values of the sample in the carousel (the photo of plot 101).
+                var screen = Run(device, Reopen(false, "show", "tap 2", "wait Next Sample", "answer Accept", "tap 3", "answer 204 (Treat. number: 4)", "wait Plot: 204"));
+                Assert.Contains("GS: 12 / 16:  12", screen.Substring(screen.IndexOf("> show")));
                 var moved = Values(device).Single();
                 Assert.Equal((204L, 10018L, 4L), (moved.NumPlot, moved.PlotId, moved.NumTreatment));
                 using (var db = Database(device))

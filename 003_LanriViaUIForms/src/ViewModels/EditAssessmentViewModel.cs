@@ -1229,7 +1229,6 @@ namespace LanriVia.UIForms.ViewModels
         public ICommand commUpdateImages { get; set; }
         public ICommand commUpdateGeneralViewsAssessment { get; set; }
         public ICommand ButCancelUpload { get; set; }
-        public ICommand ButCommandYesUploadEdit { get { return new Command(CommandYesUploadEdit); } }
         public ICommand SelectPlotCarrusel { get; set; }
         public ICommand SelectSampleCarrusel { get; set; }
         public ICommand SelectPRCarrosuel { get; set; }
@@ -1256,7 +1255,7 @@ namespace LanriVia.UIForms.ViewModels
         /// Stores the values on screen for the current plot and sample, as the next-plot button
         /// does before it moves on.
         /// </summary>
-        public async void SaveCombination()
+        public async Task SaveCombination()
         {
             try
             {
@@ -1347,6 +1346,36 @@ namespace LanriVia.UIForms.ViewModels
             }
         }
 
+        public ICommand ChangeSuuPr => new RelayCommand(GoChangeSuuPr);
+
+        /// <summary>
+        /// The pencil of the edit-combination popup: saves the values on screen and shows the same
+        /// plot and first sample in another part rated (SSU/PR) chosen from the list.
+        /// </summary>
+        public async void GoChangeSuuPr()
+        {
+            try
+            {
+                string action = await Application.Current.MainPage.DisplayActionSheet("Select SSU/PR:", "Cancel", "", DateAssessment.GroupsSamplesPLot.Select(g => g.PartRates).ToArray());
+                GropsSamplePlot grSsSp = DateAssessment.GroupsSamplesPLot.Find(g => g.PartRates == action);
+                if (grSsSp == null || grSsSp.PartRates == SuuPR)
+                {
+                    return;
+                }
+                await SaveCombination();
+                SuuPR = grSsSp.PartRates;
+                numMaxSample = grSsSp.SamplesPlot;
+                partRatesId = grSsSp.IdPartRated;
+                await addDataOrganimsComb(SuuPR, false);
+                await ChangePlot(NumPlotCom, 1);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.ToString());
+                Crashes.TrackError(ex);
+            }
+        }
+
         /// <summary>
         /// Moves the edit-combination popup to a part rated (SSU/PR) that still has plots without
         /// all their samples; the part rated given is tried last.
@@ -1406,6 +1435,31 @@ namespace LanriVia.UIForms.ViewModels
 
         #endregion
         
+        public ICommand ButCommandYesUploadEdit => new RelayCommand(CommandYesUploadEdit);
+
+        public ICommand ButCommandNoUploadEditCompRep => new RelayCommand(CommandNoUploadEditCompRep);
+
+        public ICommand ButCommandSeeValues => new RelayCommand(CommandSeeValues);
+
+        public ICommand ButCommandOkDialog => new RelayCommand(CommandOkDialog);
+
+        /// <summary>
+        /// OK of the information shown when leaving the assessment: closes it and goes back to the
+        /// trial's assessments.
+        /// </summary>
+        public async void CommandOkDialog()
+        {
+            if (PopupNavigation.Instance.PopupStack.Count() > 0)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
+            }
+            IsOkEdit = false;
+            IsYesEdit = true;
+            isPopupInfo = false;
+            await Application.Current.MainPage.Navigation.PopAsync(false);
+            MainViewModel.GetInstance().GoTrialAssessmentsViewModel();
+        }
+
         public async void CommandSeeValues()
         {
             if (PopupNavigation.Instance.PopupStack.Count() > 0)
@@ -1916,6 +1970,10 @@ namespace LanriVia.UIForms.ViewModels
 
         }
         
+        public ICommand ButCommandCancelGs => new RelayCommand(CommandCancelGs);
+
+        public ICommand ButCommandChangeGS => new RelayCommand(CommandChangeGS);
+
         public async void CommandCancelGs()
         {
             isPopupChangeGS = false;
@@ -2014,6 +2072,8 @@ namespace LanriVia.UIForms.ViewModels
             }
 
         }
+        public ICommand ButCommandNextSample => new RelayCommand(CommandNextSample);
+
         /// <summary>
         /// ChangeCombination works as a reentrancy guard, so a double tap does not advance the
         /// sample twice. It is cleared on both the success path and the exception path.
@@ -2191,7 +2251,7 @@ namespace LanriVia.UIForms.ViewModels
         }
         public async void CommandExitEditComb()
         {
-            SaveCombination();
+            await SaveCombination();
             GoButCancelCommand();
         }
         public ICommand comMenu => new RelayCommand(MenuSecundary);

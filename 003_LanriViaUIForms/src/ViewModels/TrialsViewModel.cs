@@ -575,6 +575,38 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         /// <summary>
+        /// Sends the growth-stage changes queued offline; false after a 302 (session expired).
+        /// </summary>
+        private async Task<bool> SendGSChanges(HttpClient client, string urlPref)
+        {
+            foreach (GSChangesBD gs in await dataService.GetAllGSChange() ?? new List<GSChangesBD>())
+            {
+                using (var formData = new MultipartFormDataContent())
+                {
+                    bool isCrop = gs.Type == "Crop";
+                    formData.Add(new StringContent((isCrop ? gs.CropId : gs.OrganismId).ToString()), isCrop ? "crop" : "organism");
+                    formData.Add(new StringContent(gs.Gs_from), "gs_from");
+                    formData.Add(new StringContent(gs.Gs_to), "gs_to");
+                    HttpResponseMessage response = await client.PostAsync(urlPref + (isCrop ? "/edit/crop_gs/" : "/edit/organism_gs/"), formData);
+                    if (response.StatusCode == HttpStatusCode.Found)
+                    {
+                        await ClosePopupAsync();
+                        await Application.Current.MainPage.DisplayAlert("Session has expired", "You need to login again", "Accept");
+                        Application.Current.MainPage = new NavigationPage(new LoginPage());
+                        return false;
+                    }
+                    Response result = JsonConvert.DeserializeObject<Response>(await response.Content.ReadAsStringAsync());
+                    if (result != null && result.success)
+                    {
+                        await dataService.DeleteGSChange(gs.AssessmentId, gs.CropId, gs.OrganismId);
+                        await dataService.UpadateSaveSerAssessment(gs.AssessmentId, false);
+                    }
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// The user's trials and teams from the server into the database, then the list again.
         /// </summary>
         private async void Refresh()
@@ -590,6 +622,10 @@ namespace LanriVia.UIForms.ViewModels
                 this.IsRefreshing = true;
                 using (HttpClient client = NewClient())
                 {
+                    if (!await SendGSChanges(client, url + pref))
+                    {
+                        return;
+                    }
                     TrialResponse myTrials = await GetFromServer<TrialResponse>(client, url + pref + "/info/trials/");
                     if (myTrials == null)
                     {

@@ -29,7 +29,7 @@ namespace Xamarin.Essentials
 
         public static IEnumerable<ConnectionProfile> ConnectionProfiles => profiles;
 
-        // Only tests call this, to put the device on another network.
+        // Only tests call this (in-process, or through the device option --network), to put the device on another network.
         public static void SetNetwork(NetworkAccess access, params ConnectionProfile[] connectionProfiles)
         {
             NetworkAccess = access;

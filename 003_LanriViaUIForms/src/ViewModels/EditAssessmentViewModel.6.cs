@@ -259,6 +259,17 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         /// <summary>
+        /// The view model the trial-wide and all-trials upload chains run in (TrialsPage, TrialAssessmentsPage
+        /// menus): no assessment is open, the chains read each assessment from the local database.
+        /// </summary>
+        public EditAssessmentViewModel()
+        {
+            this.apiService = new ApiService();
+            this.dataService = new DataService();
+            ButCancelUpload = new Command(goCancelUpload);
+        }
+
+        /// <summary>
         /// Starts a chained sample upload. The typeUpload, idTrial and idAssessment arguments are
         /// stored in the *IV fields, so later steps can continue with the same scope after the
         /// first assessment finishes.
@@ -753,6 +764,41 @@ namespace LanriVia.UIForms.ViewModels
                 System.Console.Write(ex.StackTrace);
                 Crashes.TrackError(ex);
 
+            }
+        }
+
+        public System.Windows.Input.ICommand ButCommandYesUpload => new Command(CommandYesUpload);
+
+        /// <summary>
+        /// YES in PopupUploadMessage (goUpload with uncompleted samples): uploads what there is, with the progress
+        /// in the same popup, then closes it.
+        /// </summary>
+        public async void CommandYesUpload()
+        {
+            IsYesEdit = false;
+            await UploadAll();
+            if (PopupNavigation.Instance.PopupStack.Count > 0)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
+            }
+            IsYesEdit = true;
+        }
+
+        public System.Windows.Input.ICommand ButCommandYesUploadEditAssessment => new Command(CommandYesUploadEditAssessment);
+
+        public System.Windows.Input.ICommand ButCommandNoUploadEditAssessment => new Command(CommandNoUpload);
+
+        /// <summary>
+        /// YES in PopupUploadMessageGeneralAssesment: uploads the general photos and videos of this assessment.
+        /// </summary>
+        public async void CommandYesUploadEditAssessment()
+        {
+            IndicatorMessageEdit = true;
+            await UploadGeneralImage();
+            IndicatorMessageEdit = false;
+            if (PopupNavigation.Instance.PopupStack.Count > 0)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
             }
         }
 

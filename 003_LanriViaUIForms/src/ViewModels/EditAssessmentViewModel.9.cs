@@ -105,6 +105,11 @@ namespace LanriVia.UIForms.ViewModels
                         {
                             if (!assessPC.CancelAssessment)
                             {
+                                if (mv.TrialAssessments == null)
+                                {
+                                    mv.TrialAssessments = new TrialAssessmentsViewModel(trial);
+                                }
+
                                 //GET NEW EvNumber
                                 Assesment newAssessPC = await mv.TrialAssessments.ExitEvalNumber(assessPC);
                                 if (newAssessPC != null)
@@ -113,11 +118,6 @@ namespace LanriVia.UIForms.ViewModels
                                     // ExitEvalNumber before copying, so the copy and the later
                                     // GetAssessNew lookup both use the same evaluation number.
                                     assessPC.EvNumber = newAssessPC.EvNumber;
-
-                                    if (mv.TrialAssessments == null)
-                                    {
-                                        mv.TrialAssessments = new TrialAssessmentsViewModel(trial);
-                                    }
 
                                     //COPY ASSESSMENT INTO SERVER
                                     var isOk = await mv.TrialAssessments.goCopyAssessment(assessPC.CopyId, assessPC.EvNumber, assessPC.EvDate, true);

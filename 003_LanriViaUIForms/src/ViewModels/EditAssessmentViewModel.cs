@@ -1304,6 +1304,8 @@ namespace LanriVia.UIForms.ViewModels
             await addDataCarosuel();
         }
 
+        public ICommand ButCommandYesUploadEdit => new RelayCommand(CommandYesUploadEdit);
+
         /// <summary>
         /// YES in the upload question: uploads the samples of the assessment in the popup, then
         /// goes on with the next assessment of the chain.
@@ -1404,6 +1406,26 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         #endregion
+
+        public ICommand ButCommandSeeValues => new RelayCommand(CommandSeeValues);
+
+        public ICommand ButCommandOkDialog => new RelayCommand(CommandOkDialog);
+
+        /// <summary>
+        /// OK in the information popup shown on leaving the page: closes it and leaves the page.
+        /// </summary>
+        public async void CommandOkDialog()
+        {
+            if (PopupNavigation.Instance.PopupStack.Count() > 0)
+            {
+                await PopupNavigation.Instance.PopAsync(true);
+            }
+            IsOkEdit = false;
+            IsYesEdit = true;
+            isPopupInfo = false;
+            await Application.Current.MainPage.Navigation.PopAsync(false);
+            MainViewModel.GetInstance().GoTrialAssessmentsViewModel();
+        }
         
         public async void CommandSeeValues()
         {
@@ -1417,6 +1439,8 @@ namespace LanriVia.UIForms.ViewModels
 
             goSamplesDetails();
         }
+        public ICommand ButCommandNoUploadEditCompRep => new RelayCommand(CommandNoUploadEditCompRep);
+
         /// <summary>
         /// When RepeatMessage is set, this only closes the popup and leaves the assessment index
         /// where it is. Otherwise it advances to the next assessment through CommandNoUploadEdit.
@@ -1438,7 +1462,7 @@ namespace LanriVia.UIForms.ViewModels
             CommandNoUploadEdit();
         }
         /// <summary>
-        /// Declining one assessment's upload moves IndListAss forward. Past the end of
+        /// Declining one assessment's upload moves on to the next assessment of the list. Past the end of
         /// ListAssessment, the sample phase finishes and the code either jumps to the next trial in
         /// "ALL" mode or shows the summary.
         /// </summary>
@@ -1459,11 +1483,8 @@ namespace LanriVia.UIForms.ViewModels
             IndListAss = IndListAss + 1;
             if (ListAssessment != null && ListAssessment.Count > IndListAss)
             {
-                if(AllListAssessment!= null && typeUploadIV == "ALL")
-                {                   
-                    NextTrialUpload();
-                }
                 IndicatorMessageEdit = false;
+                await goUploadSamplesAssessment(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].Id, ListAssessment[IndListAss].CodeTrial, ListAssessment[IndListAss].EvNumber);
                 return;
             }
             else
@@ -1501,6 +1522,22 @@ namespace LanriVia.UIForms.ViewModels
                 }
             }
         }
+        public ICommand ButCommandYesUploadGeneralEdit => new RelayCommand(CommandYesUploadGeneralEdit);
+
+        /// <summary>
+        /// YES in PopupUploadMessageGeneral: uploads the general views of the assessment the chain stands on,
+        /// then goes on as NO does.
+        /// </summary>
+        public async void CommandYesUploadGeneralEdit()
+        {
+            IndicatorMessageEdit = true;
+            await UploadGeneralImage(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].Id, CodePopup);
+            CommandNoUploadEditGeneral();
+        }
+
+        // NO in PopupUploadMessageGeneral, the popup of the general-views chain.
+        public ICommand ButCommandNoUploadEdit => new RelayCommand(CommandNoUploadEditGeneral);
+
         /// <summary>
         /// This is the general-views counterpart of CommandNoUploadEdit. IndicatorMessageEdit is
         /// cleared first, so the indicator is also reset on the early return when no popup is open.
@@ -1521,6 +1558,16 @@ namespace LanriVia.UIForms.ViewModels
             IndListAss = IndListAss + 1;
             if (ListAssessment != null && ListAssessment.Count > IndListAss)
             {
+                // The next assessment of the list with general views is asked next, then the next trial.
+                while (ListAssessment.Count > IndListAss)
+                {
+                    if (await ExitImgVidGeneral(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].Id))
+                    {
+                        await goUploadImaVidGenAssessment(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].CodeTrial, ListAssessment[IndListAss].EvNumber);
+                        return;
+                    }
+                    IndListAss = IndListAss + 1;
+                }
                 if (AllListAssessment != null && typeUploadIV == "ALL")
                 {
                     NextTrialUploadGeneralViews();                    
@@ -1794,6 +1841,8 @@ namespace LanriVia.UIForms.ViewModels
 
         }
         
+
+        public ICommand ButCommandNoUpload => new RelayCommand(CommandNoUpload);
 
         public async void CommandNoUpload()
         {

@@ -163,6 +163,51 @@ namespace LanriVia.UIForms.ViewModels
             await dataService.InsertAssessments(Assesments);
         }
 
+        // The menu: upload or delete what is pending in the trial's assessments.
+        public System.Windows.Input.ICommand commUpdateImages => new GalaSoft.MvvmLight.Command.RelayCommand(UpdateImages);
+
+        public System.Windows.Input.ICommand commUpdateGeneralViewsAssessment => new GalaSoft.MvvmLight.Command.RelayCommand(UpdateGeneralViews);
+
+        public System.Windows.Input.ICommand commDeleteImages => new GalaSoft.MvvmLight.Command.RelayCommand(DeleteImages);
+
+        public System.Windows.Input.ICommand commDeleteGenearlView => new GalaSoft.MvvmLight.Command.RelayCommand(DeleteGeneralViews);
+
+        private async void UpdateImages()
+        {
+            MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel();
+            await MainViewModel.GetInstance().EditAssessment.UploadAllSamples("TRIAL", Trial.Id, 0, Assesments);
+        }
+
+        private async void UpdateGeneralViews()
+        {
+            MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel();
+            await MainViewModel.GetInstance().EditAssessment.UploadAllGeneralViews("TRIAL", Trial.Id, 0, Assesments);
+        }
+
+        private async void DeleteImages()
+        {
+            string message = "Are you sure you want to delete all Samples not uploaded of this Trial? (already uploaded samples will be kept)";
+            string result = await dataService.DeleteImagesTrial(Trial.Id, message, true);
+            // One confirmation: once the photos are deleted, the values without photo go unasked.
+            bool ask = result != "Delete";
+            foreach (Assesment assesment in Assesments)
+            {
+                if (result == "NoDelete" || result == "Cancel")
+                {
+                    break;
+                }
+                result = await dataService.DeleteCombinationsNoImageTrial(assesment.Id, message, ask);
+                ask = ask && result != "Delete";
+            }
+            LoadAssessments();
+        }
+
+        private async void DeleteGeneralViews()
+        {
+            await dataService.DeleteImagesVideosGenTrial(Trial.Id, "Are you sure you want to delete all General Images and Videos not uploaded of this Trial?", true);
+            LoadAssessments();
+        }
+
         /// <summary>
         /// Checks the eval number of an assessment copied offline against the server; when it is
         /// taken the user gives another one. Null when the user cancels or the server can't be read.

@@ -351,6 +351,26 @@ namespace LanriVia.UIForms.ViewModels
             get { return new RelayCommand(DownloadBD); }
         }
 
+        public ICommand commUpload
+        {
+            get { return new RelayCommand(UploadAll); }
+        }
+
+        public ICommand commUploadGeneralViews
+        {
+            get { return new RelayCommand(UploadAllGeneralViews); }
+        }
+
+        public ICommand commDelete
+        {
+            get { return new RelayCommand(DeleteAllSamples); }
+        }
+
+        public ICommand commDeleteGenearlView
+        {
+            get { return new RelayCommand(DeleteAllGeneralViews); }
+        }
+
         public ICommand commVersion
         {
             get { return new RelayCommand(Version); }
@@ -675,6 +695,64 @@ namespace LanriVia.UIForms.ViewModels
             {
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(ex);
                 await ClosePopupAsync();
+            }
+        }
+
+        /// <summary>
+        /// Uploads the pending samples of every trial, assessment after assessment, in the upload view model
+        /// that the upload popups show.
+        /// </summary>
+        private async void UploadAll()
+        {
+            MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel();
+            await MainViewModel.GetInstance().EditAssessment.UploadAllSamples("ALL", 0, 0, null, allTrials);
+        }
+
+        private async void UploadAllGeneralViews()
+        {
+            MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel();
+            await MainViewModel.GetInstance().EditAssessment.UploadAllGeneralViews("ALL", 0, 0);
+        }
+
+        /// <summary>
+        /// Deletes the photos and values not uploaded of every trial, after one confirmation.
+        /// </summary>
+        private async void DeleteAllSamples()
+        {
+            string message = "Are you sure you want to delete all Samples not uploaded of all Trials? (already uploaded samples will be kept)";
+            bool ask = true;
+            foreach (Trial trial in allTrials)
+            {
+                string result = await dataService.DeleteImagesTrial(trial.Id, message, ask);
+                if (result == "NoDelete")
+                {
+                    return;
+                }
+                ask = ask && result != "Delete";
+                foreach (Assesment assesment in await dataService.GetAssessmentsBD(trial.Id))
+                {
+                    result = await dataService.DeleteCombinationsNoImageTrial(assesment.Id, message, ask);
+                    if (result == "Cancel")
+                    {
+                        return;
+                    }
+                    ask = ask && result != "Delete";
+                }
+            }
+        }
+
+        private async void DeleteAllGeneralViews()
+        {
+            string message = "Are you sure you want to delete all General Images and Videos not uploaded of all Trials?";
+            bool ask = true;
+            foreach (Trial trial in allTrials)
+            {
+                string result = await dataService.DeleteImagesVideosGenTrial(trial.Id, message, ask);
+                if (result == "NoDelete")
+                {
+                    return;
+                }
+                ask = ask && result != "Delete";
             }
         }
 

@@ -132,12 +132,19 @@ namespace LanriVia.UIForms.ViewModels
                                         // If the local id change fails, the whole upload stops,
                                         // because the samples would still reference the old id.
                                         if (!isOk1) return;
+                                        var samplesCopy = await this.dataService.GetSamplesBD(assessPC.TrialId, assessNew.Id);
                                         for (int i = 0; i < _samples.Count; i++)
                                         {
                                             if (_samples[i].AssessmentId == assessPC.Id)
                                             {
                                                 _samples[i].AssessmentId = assessNew.Id;
+                                                // Their values now name the combinations of the new assessment.
+                                                _samples[i].Combinations = samplesCopy.Find(s => s.PlotNumber == _samples[i].PlotNumber && s.SampleNumber == _samples[i].SampleNumber && s.PartRatedId == _samples[i].PartRatedId)?.Combinations ?? _samples[i].Combinations;
                                             }
+                                        }
+                                        if (Assesment.Id == assessPC.Id)
+                                        {
+                                            Assesment.Id = assessNew.Id;
                                         }
                                     }
                                 }

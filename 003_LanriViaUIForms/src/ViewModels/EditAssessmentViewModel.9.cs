@@ -138,12 +138,19 @@ namespace LanriVia.UIForms.ViewModels
                                         // The in-memory sample list is remapped the same way,
                                         // because the photo loop below reads AssessmentId from
                                         // these objects and not from the database.
+                                        List<Sample> samplesCopy = await dataService.GetSamplesBD(assessPC.TrialId, assessNew.Id);
                                         for (int i = 0; i < listSamples.Count; i++)
                                         {
                                             if (listSamples[i].AssessmentId == assessPC.Id)
                                             {
                                                 listSamples[i].AssessmentId = assessNew.Id;
+                                                // Their values now name the combinations of the new assessment.
+                                                listSamples[i].Combinations = samplesCopy.Find(s => s.PlotNumber == listSamples[i].PlotNumber && s.SampleNumber == listSamples[i].SampleNumber && s.PartRatedId == listSamples[i].PartRatedId)?.Combinations ?? listSamples[i].Combinations;
                                             }
+                                        }
+                                        if (idAssessment == assessPC.Id)
+                                        {
+                                            idAssessment = assessNew.Id;
                                         }
                                         #endregion
                                     }

@@ -129,6 +129,11 @@ namespace LanriVia.Tests
             Assert.Equal(0, Pending(device, 2001));
             // Delete after upload: on unless the setting says otherwise.
             Assert.False(System.IO.File.Exists(photo));
+
+            // Leaving with plots still to do: the popup informs, OK leaves.
+            screen = device.Run(A01("back", "wait button: OK", "tap 1", "wait item:  T01"));
+            NoTimeout(screen);
+            Assert.Contains("There are uncompleted Samples:", screen);
         }
 
         [Fact]

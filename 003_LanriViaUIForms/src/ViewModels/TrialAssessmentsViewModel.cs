@@ -186,20 +186,32 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void DeleteImages()
         {
-            string message = "Are you sure you want to delete all Samples not uploaded of this Trial? (already uploaded samples will be kept)";
-            string result = await dataService.DeleteImagesTrial(Trial.Id, message, true);
-            // One confirmation: once the photos are deleted, the values without photo go unasked.
-            bool ask = result != "Delete";
-            foreach (Assesment assesment in Assesments)
+            await DeletePendingSamples(dataService, Trial.Id, Assesments, "Are you sure you want to delete all Samples not uploaded of this Trial? (already uploaded samples will be kept)", true);
+            LoadAssessments();
+        }
+
+        /// <summary>
+        /// Deletes the photos not uploaded of a trial, then its assessments' values without photo not uploaded, asking
+        /// once (when ask). Null when the user says no, else whether to ask for the next trial.
+        /// </summary>
+        public static async Task<bool?> DeletePendingSamples(DataService dataService, long trialId, List<Assesment> assesments, string message, bool ask)
+        {
+            string result = await dataService.DeleteImagesTrial(trialId, message, ask);
+            if (result == "NoDelete")
             {
-                if (result == "NoDelete" || result == "Cancel")
-                {
-                    break;
-                }
+                return null;
+            }
+            ask = ask && result != "Delete";
+            foreach (Assesment assesment in assesments)
+            {
                 result = await dataService.DeleteCombinationsNoImageTrial(assesment.Id, message, ask);
+                if (result == "Cancel")
+                {
+                    return null;
+                }
                 ask = ask && result != "Delete";
             }
-            LoadAssessments();
+            return ask;
         }
 
         private async void DeleteGeneralViews()

@@ -720,23 +720,13 @@ namespace LanriVia.UIForms.ViewModels
         private async void DeleteAllSamples()
         {
             string message = "Are you sure you want to delete all Samples not uploaded of all Trials? (already uploaded samples will be kept)";
-            bool ask = true;
+            bool? ask = true;
             foreach (Trial trial in allTrials)
             {
-                string result = await dataService.DeleteImagesTrial(trial.Id, message, ask);
-                if (result == "NoDelete")
+                ask = await TrialAssessmentsViewModel.DeletePendingSamples(dataService, trial.Id, await dataService.GetAssessmentsBD(trial.Id), message, ask.Value);
+                if (ask == null)
                 {
                     return;
-                }
-                ask = ask && result != "Delete";
-                foreach (Assesment assesment in await dataService.GetAssessmentsBD(trial.Id))
-                {
-                    result = await dataService.DeleteCombinationsNoImageTrial(assesment.Id, message, ask);
-                    if (result == "Cancel")
-                    {
-                        return;
-                    }
-                    ask = ask && result != "Delete";
                 }
             }
         }

@@ -178,24 +178,26 @@ namespace LanriVia.Tests
             using var server = new TestServer();
             using var device = Ready(server);
             Photo(device, 1001, 2001, 1, 801);
+            GeneralViews(device, 1001, 2001);
             Photo(device, 1002, 2003, 1, 802, "[{\"id\":5005,\"value\":2}]");
 
-            // "Apply selected option (YES/NO) to all Assessments": the second trial's assessment is not asked; when the
-            // chain is over, nothing is left.
-            NoTimeout(device.Run(Login("tap 6", "wait popup PopupUploadMessageEdit", "toggle 3", "tap 1", "wait item: F-25-003",
+            // "Apply selected option (YES/NO) to all Assessments": after H-26-001 (its samples, then its general views),
+            // I-26-002's samples go without a question; when the run is over, nothing is left.
+            NoTimeout(device.Run(Login("tap 6", "wait popup PopupUploadMessageEdit", "toggle 3", "tap 1",
+                "wait popup PopupUploadMessageGeneral", "tap 1", "wait has been uploaded", "answer ACCEPT", "wait item: F-25-003",
                 "tap 6", "wait There are no Samples to upload")));
-            Assert.Equal("1/1/1/0/0", Server(server, 1001, "A01"));
+            Assert.Equal("1/1/1/1/1", Server(server, 1001, "A01"));
             Assert.Equal("1/1/1/0/0", Server(server, 1002, "A01"));
 
-            GeneralViews(device, 1001, 2001);
+            GeneralViews(device, 1001, 2002);
             GeneralViews(device, 1002, 2003);
             var screen = device.Run(Login("tap 7", "wait popup PopupUploadMessageGeneral", "tap 1", "wait has been uploaded", "answer ACCEPT",
                 "wait popup PopupUploadMessageGeneral", "tap 1", "wait has been uploaded", "answer ACCEPT"));
             NoTimeout(screen);
             Assert.Contains("PopupUploadMessageGeneral over TrialsPage: SelraVan Field Trials (6) ==\nI-26-002", screen);
-            Assert.Equal("1/1/1/1/1", Server(server, 1001, "A01"));
+            Assert.Equal("0/0/0/1/1", Server(server, 1001, "T01"));
             Assert.Equal("1/1/1/1/1", Server(server, 1002, "A01"));
-            Assert.Equal(0, Pending(device, 2001) + Pending(device, 2003));
+            Assert.Equal(0, Pending(device, 2001) + Pending(device, 2002) + Pending(device, 2003));
         }
 
         [Fact]

@@ -277,6 +277,7 @@ namespace LanriVia.UIForms.ViewModels
         public async Task UploadAllSamples(string typeUpload, long idTrial, long idAssessment, List<Assesment> listAss = null, List<Trial> listTrials = null)
         {
             RepeatMessage = false;
+            isGeneralViewsUpload = false;
 
             typeUploadIV = typeUpload;
             idTrialIV = idTrial;
@@ -339,6 +340,10 @@ namespace LanriVia.UIForms.ViewModels
             }
         }
 
+        // Which run the general-views popup belongs to: UploadAllGeneralViews, or the general-views pass of
+        // UploadAllSamples (which goes on with the next trial's samples).
+        private bool isGeneralViewsUpload;
+
         /// <summary>
         /// Same flow as UploadAllSamples, but for general images and videos. For "ALL" it does not
         /// filter by listTrials.
@@ -346,6 +351,7 @@ namespace LanriVia.UIForms.ViewModels
         public async Task UploadAllGeneralViews(string typeUpload, long idTrial, long idAssessment, List<Assesment> listAss = null)
         {
             RepeatMessage = false;
+            isGeneralViewsUpload = true;
             typeUploadIV = typeUpload;
             idTrialIV = idTrial;
             idAssessmentIV = idAssessment;

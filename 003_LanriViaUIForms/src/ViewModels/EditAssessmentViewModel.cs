@@ -1660,6 +1660,12 @@ namespace LanriVia.UIForms.ViewModels
         /// </summary>
         private async void NextTrialUploadGeneralViews()
         {
+            // In a samples run, a trial's general views are followed by the next trial's samples.
+            if (!isGeneralViewsUpload)
+            {
+                NextTrialUpload();
+                return;
+            }
             var ind = 0;
             foreach (var ass in AllListAssessment)
             {

@@ -143,7 +143,7 @@ namespace LanriVia.Tests
             using var device = Ready(server);
             GeneralViews(device, 1001, 2001);
 
-            var screen = device.Run(A01("tap 4", "wait General Views", "tap 1", "wait Upload All General Views", "tap 1",
+            var screen = device.Run(A01("tap 4", "wait General Image:", "tap 1", "wait popup PopupUploadMessageGeneralAssesment", "tap 1",
                 "wait The photos/videos has been uploaded", "answer ACCEPT"));
             NoTimeout(screen);
             Assert.Equal("0/0/0/1/1", Server(server, 1001, "A01"));
@@ -267,7 +267,7 @@ namespace LanriVia.Tests
 
             // One assessment (A01), one trial (H-26-001, so T01), all trials (I-26-002).
             NoTimeout(device.Run(A01("tap 9", "wait delete all Sample images in this Assessment", "answer Yes",
-                "wait delete all Sample evaluations", "answer Yes", "tap 10", "wait Delete All General Views", "answer Yes")));
+                "wait delete all Sample evaluations", "answer Yes", "tap 10", "wait General Images and Videos in this Assessment", "answer Yes")));
             Assert.Equal(0, Pending(device, 2001));
             NoTimeout(device.Run(Trial("tap 5", "wait of this Trial", "answer Yes", "tap 6", "wait of this Trial", "answer Yes")));
             Assert.Equal(0, Pending(device, 2002));

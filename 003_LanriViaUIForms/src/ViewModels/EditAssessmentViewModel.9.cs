@@ -105,6 +105,11 @@ namespace LanriVia.UIForms.ViewModels
                         {
                             if (!assessPC.CancelAssessment)
                             {
+                                if (mv.TrialAssessments == null)
+                                {
+                                    mv.TrialAssessments = new TrialAssessmentsViewModel(trial);
+                                }
+
                                 //GET NEW EvNumber
                                 Assesment newAssessPC = await mv.TrialAssessments.ExitEvalNumber(assessPC);
                                 if (newAssessPC != null)
@@ -113,11 +118,6 @@ namespace LanriVia.UIForms.ViewModels
                                     // ExitEvalNumber before copying, so the copy and the later
                                     // GetAssessNew lookup both use the same evaluation number.
                                     assessPC.EvNumber = newAssessPC.EvNumber;
-
-                                    if (mv.TrialAssessments == null)
-                                    {
-                                        mv.TrialAssessments = new TrialAssessmentsViewModel(trial);
-                                    }
 
                                     //COPY ASSESSMENT INTO SERVER
                                     var isOk = await mv.TrialAssessments.goCopyAssessment(assessPC.CopyId, assessPC.EvNumber, assessPC.EvDate, true);
@@ -138,12 +138,19 @@ namespace LanriVia.UIForms.ViewModels
                                         // The in-memory sample list is remapped the same way,
                                         // because the photo loop below reads AssessmentId from
                                         // these objects and not from the database.
+                                        List<Sample> samplesCopy = await dataService.GetSamplesBD(assessPC.TrialId, assessNew.Id);
                                         for (int i = 0; i < listSamples.Count; i++)
                                         {
                                             if (listSamples[i].AssessmentId == assessPC.Id)
                                             {
                                                 listSamples[i].AssessmentId = assessNew.Id;
+                                                // Their values now name the combinations of the new assessment.
+                                                listSamples[i].Combinations = samplesCopy.Find(s => s.PlotNumber == listSamples[i].PlotNumber && s.SampleNumber == listSamples[i].SampleNumber && s.PartRatedId == listSamples[i].PartRatedId)?.Combinations ?? listSamples[i].Combinations;
                                             }
+                                        }
+                                        if (idAssessment == assessPC.Id)
+                                        {
+                                            idAssessment = assessNew.Id;
                                         }
                                         #endregion
                                     }

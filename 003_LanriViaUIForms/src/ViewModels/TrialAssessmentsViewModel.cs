@@ -511,6 +511,63 @@ namespace LanriVia.UIForms.ViewModels
             await WriteAssessments(Assesments);
         }
 
+        // The menu: upload or delete what is pending in the trial's assessments.
+        public System.Windows.Input.ICommand commUpdateImages => new GalaSoft.MvvmLight.Command.RelayCommand(UpdateImages);
+
+        public System.Windows.Input.ICommand commUpdateGeneralViewsAssessment => new GalaSoft.MvvmLight.Command.RelayCommand(UpdateGeneralViews);
+
+        public System.Windows.Input.ICommand commDeleteImages => new GalaSoft.MvvmLight.Command.RelayCommand(DeleteImages);
+
+        public System.Windows.Input.ICommand commDeleteGenearlView => new GalaSoft.MvvmLight.Command.RelayCommand(DeleteGeneralViews);
+
+        private async void UpdateImages()
+        {
+            MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel();
+            await MainViewModel.GetInstance().EditAssessment.UploadAllSamples("TRIAL", Trial.Id, 0, Assesments);
+        }
+
+        private async void UpdateGeneralViews()
+        {
+            MainViewModel.GetInstance().EditAssessment = new EditAssessmentViewModel();
+            await MainViewModel.GetInstance().EditAssessment.UploadAllGeneralViews("TRIAL", Trial.Id, 0, Assesments);
+        }
+
+        private async void DeleteImages()
+        {
+            await DeletePendingSamples(dataService, Trial.Id, Assesments, "Are you sure you want to delete all Samples not uploaded of this Trial? (already uploaded samples will be kept)", true);
+            LoadAssessments();
+        }
+
+        /// <summary>
+        /// Deletes the photos not uploaded of a trial, then its assessments' values without photo not uploaded, asking
+        /// once (when ask). Null when the user says no, else whether to ask for the next trial.
+        /// </summary>
+        public static async Task<bool?> DeletePendingSamples(DataService dataService, long trialId, List<Assesment> assesments, string message, bool ask)
+        {
+            string result = await dataService.DeleteImagesTrial(trialId, message, ask);
+            if (result == "NoDelete")
+            {
+                return null;
+            }
+            ask = ask && result != "Delete";
+            foreach (Assesment assesment in assesments)
+            {
+                result = await dataService.DeleteCombinationsNoImageTrial(assesment.Id, message, ask);
+                if (result == "Cancel")
+                {
+                    return null;
+                }
+                ask = ask && result != "Delete";
+            }
+            return ask;
+        }
+
+        private async void DeleteGeneralViews()
+        {
+            await dataService.DeleteImagesVideosGenTrial(Trial.Id, "Are you sure you want to delete all General Images and Videos not uploaded of this Trial?", true);
+            LoadAssessments();
+        }
+
         /// <summary>
         /// Checks the eval number of an assessment copied offline against the server; when it is
         /// taken the user gives another one. Null when the user cancels or the server can't be read.

@@ -26,7 +26,7 @@ namespace LanriVia.Tests
 
         static string[] Trial(params string[] more) => Login(new[] { "tap 27", "wait Assessments (" }.Concat(more).ToArray());
 
-        static string[] A01(params string[] more) => Trial(new[] { "tap 8", "wait tool: Samples details" }.Concat(more).ToArray());
+        static string[] A01(params string[] more) => Trial(new[] { "tap 9", "wait tool: Samples details" }.Concat(more).ToArray());
 
         static void NoTimeout(string output) => Assert.DoesNotContain("wait timed out", output);
 
@@ -216,7 +216,7 @@ namespace LanriVia.Tests
             }
             Photo(device, 1001, 999001, 3, 801, "[{\"id\":5001,\"value\":1}]");
 
-            var screen = device.Run(Trial("wait A02", "tap 9", "wait tool: Samples details", "tap 1", "wait Do you want to continue?",
+            var screen = device.Run(Trial("wait A02", "tap 11", "wait tool: Samples details", "tap 1", "wait Do you want to continue?",
                 "tap 1", "wait Upload ok", "answer ACCEPT"));
             NoTimeout(screen);
             Assert.Equal("1/1/1/0/0", Server(server, 1001, "A02"));
@@ -238,7 +238,7 @@ namespace LanriVia.Tests
 
             // The setting is on unless switched off (no stored WifiConnection = Wi-Fi only).
             var screen = device.Run(Trial("tap 3", "wait Do you want to continue?", "tap 1", "wait Upload only with wifi", "answer Accept",
-                "tap 8", "wait tool: Samples details"));
+                "tap 9", "wait tool: Samples details"));
             NoTimeout(screen);
             Assert.Contains("You have configured the upload only with wifi connection", screen);
             Assert.Contains("tool: ic_upload_off.png", screen);

@@ -1442,30 +1442,6 @@ namespace LanriVia.UIForms.ViewModels
         public ICommand ButCommandOkDialog => new RelayCommand(CommandOkDialog);
 
         /// <summary>
-        /// OK in the information popup shown on leaving the page: closes it and leaves the page.
-        /// </summary>
-        public async void CommandOkDialog()
-        {
-            if (PopupNavigation.Instance.PopupStack.Count() > 0)
-            {
-                await PopupNavigation.Instance.PopAsync(true);
-            }
-            IsOkEdit = false;
-            IsYesEdit = true;
-            isPopupInfo = false;
-            await Application.Current.MainPage.Navigation.PopAsync(false);
-            MainViewModel.GetInstance().GoTrialAssessmentsViewModel();
-        }
-        
-        public ICommand ButCommandYesUploadEdit => new RelayCommand(CommandYesUploadEdit);
-
-        public ICommand ButCommandNoUploadEditCompRep => new RelayCommand(CommandNoUploadEditCompRep);
-
-        public ICommand ButCommandSeeValues => new RelayCommand(CommandSeeValues);
-
-        public ICommand ButCommandOkDialog => new RelayCommand(CommandOkDialog);
-
-        /// <summary>
         /// OK of the information shown when leaving the assessment: closes it and goes back to the
         /// trial's assessments.
         /// </summary>

@@ -7,8 +7,6 @@ namespace LanriVia.UIForms.ViewModels
     /// </summary>
     public class SeeImageViewModel : INotifyPropertyChanged
     {
-        private bool forUpload;
-
         public event PropertyChangedEventHandler PropertyChanged;
 
         public string ImageSource { get; private set; }
@@ -18,7 +16,6 @@ namespace LanriVia.UIForms.ViewModels
         public SeeImageViewModel(string imageSor, bool forUpload, string degreesImage)
         {
             this.ImageSource = imageSor;
-            this.forUpload = forUpload;
             double.TryParse(degreesImage, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double degrees);
             this.Rotation = degrees;
         }

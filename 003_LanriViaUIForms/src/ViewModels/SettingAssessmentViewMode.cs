@@ -147,7 +147,7 @@ namespace LanriVia.UIForms.ViewModels
         #endregion
 
         #region Methods
-        private static string Read(string key, string missing)
+        internal static string Read(string key, string missing)
         {
             var properties = Application.Current.Properties;
             return (properties.ContainsKey(key) ? properties[key].ToString() : missing).ToUpper();

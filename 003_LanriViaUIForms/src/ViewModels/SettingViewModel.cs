@@ -133,25 +133,16 @@ namespace LanriVia.UIForms.ViewModels
         {
             this.dataService = new DataService();
             // A key not yet saved reads as its readers take it: upload only with Wi-Fi, delete after upload.
-            this.isWifiConnection = ReadSetting("WifiConnection");
+            this.isWifiConnection = SettingAssessmentViewMode.Read("WifiConnection", "True") == "TRUE";
             this.isAllEnabled = !this.isWifiConnection;
-            this.IsCheckedDelete = ReadSetting("CheckedDelete");
-            this.IsCheckedSound = ReadSetting("CheckedSound");
+            this.IsCheckedDelete = SettingAssessmentViewMode.Read("CheckedDelete", "True") == "TRUE";
+            this.IsCheckedSound = SettingAssessmentViewMode.Read("CheckedSound", "True") == "TRUE";
             this.UserName = MainViewModel.GetInstance().Usarname;
             LoadTeams();
         }
         #endregion
 
         #region Methods
-        private bool ReadSetting(string key)
-        {
-            if (Application.Current.Properties.ContainsKey(key))
-            {
-                return Application.Current.Properties[key].ToString().ToUpper() == "TRUE";
-            }
-            return true;
-        }
-
         private async void LoadTeams()
         {
             try

@@ -1167,6 +1167,19 @@ namespace LanriVia.UIForms.ViewModels
             }
         }
 
+        public string ColorCarrusel
+        {
+            get { return _colorCarrusel; }
+            set
+            {
+                if (_colorCarrusel != value)
+                {
+                    _colorCarrusel = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ColorCarrusel)));
+                }
+            }
+        }
+
         public List<CarouselData> MyDataSource
         {
             get { return myDataSource; }

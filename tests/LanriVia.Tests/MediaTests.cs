@@ -81,9 +81,10 @@ namespace LanriVia.Tests
         [Fact]
         public void ValuesTypedInTheCameraPopupAreStoredWithThePhoto()
         {
-            using (var device = Device(server.Url, "VisualAssessmentCamera", "After"))
+            using (var device = new TestDevice(server.Url))
             {
-                Run(device, "tap 3", "wait SHUTTER", "tap 1", "wait PopupCombinationPage", "type 1 7", "type 2 3,5", "tap 4", "wait Sample 2");
+                // Settings page: values after taking the picture, no tutorial.
+                Run(device, "tap 6", "wait SettingAssessmentView", "toggle 4", "toggle 10", "tap 12", "wait ic_camera.png", "tap 3", "wait SHUTTER", "tap 1", "wait PopupCombinationPage", "type 1 7", "type 2 3,5", "tap 4", "wait Sample 2");
                 var photo = Rows<Sample>(device).Single(s => s.SampleNumber == 1);
                 Assert.Equal("[{\"id\":5005, \"value\":7},{\"id\":5006, \"value\":3.5}]", photo.Combinations);
                 var values = Rows<CombinationsBD>(device).Single();

@@ -12,8 +12,8 @@ namespace LanriVia.Tests
 {
     /// <summary>
     /// Uploads and deletes of pending samples and general views: one assessment (EditAssessmentPage), one trial
-    /// (TrialAssessmentsPage menu), all trials (TrialsPage menu). Until the camera is in, the pending photos, videos and
-    /// values are put into the device's database and folder as the camera and value entry store them.
+    /// (TrialAssessmentsPage menu), all trials (TrialsPage menu). The first two make their pending photos, videos and values
+    /// with the camera and value entry; the others put them into the device's database and folder as those store them.
     /// Trial H-26-001 (1001) is item 27 on the trials screen; on its page T01 (2002) is item 7, A01 (2001) item 8.
     /// Trial I-26-002 (1002) has A01 (2003). Combinations: 5001, 5002 (2001, part rated 801), 5005 (2003, 802).
     /// </summary>
@@ -116,9 +116,16 @@ namespace LanriVia.Tests
         {
             using var server = new TestServer();
             using var device = Ready(server);
-            NoTimeout(device.Run(A01("tap 1", "wait There are no Samples to upload")));
-            var photo = Photo(device, 1001, 2001, 1, 801, "[{\"id\":5001,\"value\":3}]");
-            Values(device, 1001, 2001, 2, 801, "[{\"id\":5002,\"value\":40}]", false);
+            // Settings: values after the picture, no tutorial; a photo of plot 101 with its value, a value for plot 102.
+            NoTimeout(device.Run(A01("tap 1", "wait There are no Samples to upload", "answer Accept", "tap 6", "toggle 4", "toggle 10", "tap 12",
+                "tap 3", "wait SHUTTER", "tap 1", "wait PopupCombinationPage", "type 1 3", "tap 5", "wait Plot 102", "back",
+                "tap 2", "answer Accept", "tap 9", "wait Plot: 102", "type 4 40", "tap 9", "wait Plot: 103", "back", "wait Plot: 101")));
+            string photo;
+            using (var db = Db(device))
+            {
+                photo = db.ExecuteScalar<string>("select ImageLocal from Sample where AssessmentId = 2001 and forUpload = 1 and ImageLocal != 'NoImages.png'");
+            }
+            Assert.True(System.IO.File.Exists(photo));
 
             // Plots without samples are left: the app asks first.
             var screen = device.Run(A01("tap 1", "wait Do you want to continue?", "tap 1", "wait Upload ok", "answer ACCEPT"));
@@ -141,9 +148,10 @@ namespace LanriVia.Tests
         {
             using var server = new TestServer();
             using var device = Ready(server);
-            GeneralViews(device, 1001, 2001);
 
-            var screen = device.Run(A01("tap 4", "wait General Image:", "tap 1", "wait popup PopupUploadMessageGeneralAssesment", "tap 1",
+            // No tutorial (settings); a general photo and a general video, then the upload.
+            var screen = device.Run(A01("tap 6", "toggle 10", "tap 12", "tap 4", "wait General Views", "tap 3", "wait camera: general view", "tap 1",
+                "back", "wait General Image: 1", "tap 2", "wait item 2/2", "tap 1", "wait popup PopupUploadMessageGeneralAssesment", "tap 1",
                 "wait The photos/videos has been uploaded", "answer ACCEPT"));
             NoTimeout(screen);
             Assert.Equal("0/0/0/1/1", Server(server, 1001, "A01"));

@@ -1,6 +1,4 @@
-using LanriVia.Common.Models;
 using LanriVia.Tests.Support;
-using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
@@ -21,12 +19,12 @@ namespace LanriVia.Tests
             this.server = server;
         }
 
-        // Log in (online, or offline after the server stopped) and open trial H-26-001.
+        // Log in (online, or offline after the server stopped) and open trial H-26-001 (item 27).
         private static string[] OpenTrial(bool online, params string[] then)
         {
             var login = new[] { "type 1 alice", "type 2 alice-pass", "tap 4" };
             var offline = online ? new string[0] : new[] { "wait offline mode", "answer Accept" };
-            return login.Concat(offline).Concat(new[] { "wait Field Trials (1)", "tap 24", "wait == TrialAssessmentsPage" }).Concat(then).ToArray();
+            return login.Concat(offline).Concat(new[] { "wait Field Trials (6)", "tap 27", "wait == TrialAssessmentsPage" }).Concat(then).ToArray();
         }
 
         private static readonly string[] Refresh = { "tap 1", "wait Assessments (2)" };
@@ -36,23 +34,11 @@ namespace LanriVia.Tests
             return Path.Combine(device.Home, "Documents", "SELRAVAN_alice.db3");
         }
 
-        // The trials screen's refresh stores the user's teams and trials; here trial 1001 is stored as the server has it.
+        // The trials screen's refresh ([1]) stores the user's teams and trials from the server.
         private static TestDevice DeviceWithTrial(TestServer server)
         {
             var device = new TestDevice(server.Url);
-            var plots = JObject.Parse(File.ReadAllText(Path.Combine(server.Folder, "seed.json")))["trials"].First(t => (long)t["id"] == 1001)["plots"];
-            Directory.CreateDirectory(Path.Combine(device.Home, "Documents"));
-            using (var db = new SQLite.SQLiteConnection(Database(device)))
-            {
-                db.CreateTable<Teams>();
-                db.CreateTable<TrialBD>();
-                db.Insert(new Teams { IdPrimay = "aliceTeam North", Id = 1, UserValue = "alice", Name = "Team North", IsEnable = true });
-                db.Insert(new TrialBD
-                {
-                    Id = 1001, Code = "H-26-001", Title = "Weed control in maize", Year = 2026, Owner_group_id = 1, Use = "MIXED", Crops = "MAIZE",
-                    Organisms = "AMARE", StringCrops = "MAIZE", StringOrganisms = "AMARE", NumPlots = 8, Plots = plots.ToString(), Organism_codes = "[]"
-                });
-            }
+            Assert.DoesNotContain("wait timed out", device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1", "wait Field Trials (6)"));
             return device;
         }
 

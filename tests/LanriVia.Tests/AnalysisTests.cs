@@ -49,34 +49,20 @@ namespace LanriVia.Tests
         private static long PartRated(JObject assessment) => (long)assessment["crops"][0]["organisms"][0]["combinations"][0]["part_rated"]["id"];
 
         /// <summary>
-        /// Logs alice in and stores trial 1001 with its assessments and, for the first combination of each, a
-        /// value per plot (A01: 1 to 8 for plots 101-104 and 201-204, T01: ten times that), uploaded unless pending.
+        /// Logs alice in, stores her trials (trials screen's refresh) and trial 1001's assessments (its page's refresh) and,
+        /// for the first combination of each, a value per plot (A01: 1 to 8 for plots 101-104 and 201-204, T01: ten times
+        /// that), uploaded unless pending.
         /// </summary>
         private TestDevice Seeded(bool pending = false)
         {
             var device = new TestDevice(server.Url);
-            Assert.DoesNotContain("wait timed out", device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials"));
+            Assert.DoesNotContain("wait timed out", device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1",
+                "wait Field Trials (6)", "tap 27", "wait Assessments (", "tap 1", "wait Assessments (3)"));
             using (var db = new SQLite.SQLiteConnection(Database(device)))
             {
-                db.CreateTable<Teams>();
-                db.CreateTable<TrialBD>();
-                db.CreateTable<AssesmentBD>();
                 db.CreateTable<CombinationsBD>();
-                db.InsertOrReplace(new Teams { IdPrimay = "aliceTeam North", Id = 1, UserValue = "alice", Name = "Team North", IsEnable = true });
-                db.Insert(new TrialBD
-                {
-                    Id = 1001, Code = (string)trial["code"], Title = (string)trial["title"], Year = 2026, Use = "MIXED", Owner_group_id = 1,
-                    Crops = "MAIZE", Organisms = "AMARE", StringCrops = "MAIZE", StringOrganisms = "AMARE", NumPlots = 8,
-                    Latest_assessment_date = new DateTime(2027, 1, 15), Plots = trial["plots"].ToString(), Organism_codes = "[]"
-                });
                 foreach (JObject a in assessments)
                 {
-                    db.Insert(new AssesmentBD
-                    {
-                        Id = (long)a["id"], EvNumber = (string)a["ev_number"], EvDate = DateTime.Parse((string)a["ev_date"]), Use = (string)a["use"],
-                        User = "alice", State = "OPEN", Comment = "", TrialId = 1001, PartsRated = a["parts_rated"].ToString(), SampleTypes = "PLOT CROP",
-                        Crops = a["crops"].ToString(), CodeTrial = "H-26-001", NumPlots = 8
-                    });
                     var factor = (string)a["ev_number"] == "A01" ? 1 : 10;
                     foreach (JObject plot in trial["plots"])
                     {
@@ -96,7 +82,7 @@ namespace LanriVia.Tests
         // Log in, open the trial, switch to the calendar, choose the days of T01, A01 and A02 and open the analysis.
         private static readonly string[] OpenAnalysis =
         {
-            "type 1 alice", "type 2 alice-pass", "tap 4", "wait H-26-001", "tap 24", "wait Assessments (3)", "tap 2", "wait calendar", "date 7 2026-07-01", "date 7 2027-01-15", "date 7 2027-01-16", "tap 1"
+            "type 1 alice", "type 2 alice-pass", "tap 4", "wait H-26-001", "tap 27", "wait Assessments (3)", "tap 2", "wait calendar", "date 7 2026-07-01", "date 7 2027-01-15", "date 7 2027-01-16", "tap 1"
         };
 
         private static int Number(string screen, string text)

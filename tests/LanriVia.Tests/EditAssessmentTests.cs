@@ -207,6 +207,22 @@ namespace LanriVia.Tests
         }
 
         [Fact]
+        public void PreviousValuesStayOnAPlotWithValues()
+        {
+            using (var server = new TestServer())
+            using (var device = new TestDevice(server.Url))
+            {
+                // A01's plot 101 values, then its copy B05 (later date) shows them as previous values, also for the
+                // crop row without growth stages (NNNNN), once plot 101 of B05 has values of its own.
+                Run(device, Open("tap 2", "wait Next Sample", "answer Accept", "type 4 12", "type 5 30", "type 6 5", "tap 9", "wait Plot: 102"));
+                var screen = Run(device, Login.Concat(new[] { "wait H-26-001", "tap 27", "wait A01", "tap 10", "wait Create new", "type 1 B05", "date 2 2027-02-01",
+                    "tap 4", "wait B05", "tap 11", "wait Samples", "tap 6", "wait ACCEPT", "toggle 11", "tap 12", "wait Samples", "tap 2", "wait Next Sample",
+                    "answer Accept", "type 4 40", "tap 9", "wait Plot: 102", "tap 7", "wait Plot: 101", "show" }).ToArray());
+                Assert.Contains("PHYGEN/VISUAL/1/CROP |  5 |", screen.Substring(screen.LastIndexOf("> show")));
+            }
+        }
+
+        [Fact]
         public void MovedPlotValuesAndPhotosBelongToTheTarget()
         {
             using (var server = new TestServer())

@@ -372,8 +372,7 @@ namespace LanriVia.UIForms.ViewModels
                                                     // organism, rating type, method, part rated code,
                                                     // photo type and name. In this pass a range that
                                                     // builds to just "-", meaning both ends are empty,
-                                                    // is accepted for any size. The pass further down
-                                                    // has no such allowance.
+                                                    // is accepted for any size.
                                                     if (!exit && (dataN.Size.Trim() == (organism.GsFrom + "-" + organism.GsTo).Trim() || (organism.GsFrom + "-" + organism.GsTo).Trim() == "-") &&
                                                         (dataN.Organism == organism.OrganismType.Name && dataN.RatingType == comb.RatingType.Code
                                                         && dataN.Meethod == comb.EvalMethodType.Name && dataN.Rated == comb.PartRated.PartRatedCode.Code && dataN.PhotoType == comb.PartRated.PhotoType.Code) && dataN.Name == comb.PartRated.Name)
@@ -470,9 +469,9 @@ namespace LanriVia.UIForms.ViewModels
                                                 {
                                                     if (comb.Id == cobmVal.Id)
                                                     {
-                                                        // In this pass the size must match the range
-                                                        // exactly, with no empty-range allowance.
-                                                        if (!exit  && dataN.Size.Trim() == (organism.GsFrom + "-" + organism.GsTo).Trim()
+                                                        // As in the pass above, an empty range ("-") is
+                                                        // accepted for any size.
+                                                        if (!exit  && (dataN.Size.Trim() == (organism.GsFrom + "-" + organism.GsTo).Trim() || (organism.GsFrom + "-" + organism.GsTo).Trim() == "-")
                                                             && (dataN.Organism == organism.OrganismType.Name && dataN.RatingType == comb.RatingType.Code
                                                             && dataN.Meethod == comb.EvalMethodType.Name && dataN.Rated == comb.PartRated.PartRatedCode.Code && dataN.PhotoType == comb.PartRated.PhotoType.Code) && dataN.Name == comb.PartRated.Name)
                                                         {

@@ -15,7 +15,7 @@ namespace LanriVia.Tests
     public class AddOrganismTests
     {
         // From the start: log in, refresh the trials, open H-26-001, refresh its assessments, open A01.
-        static readonly string[] OpenA01 = { "type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1", "wait H-26-001",
+        static readonly string[] OpenA01 = { "type 1 alice", "type 2 alice-pass", "tap 4", "wait H-26-001",
             "tap 27", "wait Assessments", "tap 1", "wait A01", "tap 9", "wait MAIZE" };
 
         // "+" of the MAIZE group, "Add a specific Organism", HERBICIDES, AMARE.

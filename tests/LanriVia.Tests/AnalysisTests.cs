@@ -56,8 +56,7 @@ namespace LanriVia.Tests
         private TestDevice Seeded(bool pending = false)
         {
             var device = new TestDevice(server.Url);
-            Assert.DoesNotContain("wait timed out", device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1",
-                "wait Field Trials (6)", "tap 27", "wait Assessments (", "tap 1", "wait Assessments (3)"));
+            Assert.DoesNotContain("wait timed out", device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials (6)", "tap 27", "wait Assessments (", "tap 1", "wait Assessments (3)"));
             using (var db = new SQLite.SQLiteConnection(Database(device)))
             {
                 db.CreateTable<CombinationsBD>();

@@ -38,7 +38,7 @@ namespace LanriVia.Tests
         private static TestDevice DeviceWithTrial(TestServer server)
         {
             var device = new TestDevice(server.Url);
-            Assert.DoesNotContain("wait timed out", device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1", "wait Field Trials (6)"));
+            Assert.DoesNotContain("wait timed out", device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials (6)"));
             return device;
         }
 

@@ -24,7 +24,7 @@ namespace LanriVia.Tests
         // Online: refresh the trials and the assessments on the way in.
         private static string[] Open(params string[] then)
         {
-            return Login.Concat(new[] { "tap 1", "wait H-26-001", "tap 27", "wait Assessments (", "tap 1", "wait A01", "tap 9", "wait Samples" }).Concat(then).ToArray();
+            return Login.Concat(new[] { "wait H-26-001", "tap 27", "wait Assessments (", "tap 1", "wait A01", "tap 9", "wait Samples" }).Concat(then).ToArray();
         }
 
         // From the device's database only (offline, or online without refreshing the assessments).
@@ -271,7 +271,7 @@ namespace LanriVia.Tests
 
                 // The next refresh online sends the queued change.
                 Move(offline, device);
-                Run(device, Login.Concat(new[] { "tap 1", "wait H-26-001" }).ToArray());
+                Run(device, Login.Concat(new[] { "wait H-26-001" }).ToArray());
                 Assert.Equal("13", (string)Assessment(server)["crops"][0]["organisms"][0]["gs_from"]);
                 using (var db = Database(device))
                 {

@@ -1,6 +1,4 @@
-using LanriVia.Common.Models;
 using LanriVia.Tests.Support;
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -52,7 +50,7 @@ namespace LanriVia.Tests
         {
             using (var device = new TestDevice(server.Url))
             {
-                var screen = device.Run(Login("alice", "alice-pass", "wait SelraVan Field Trials (0)", "show"));
+                var screen = device.Run(Login("alice", "alice-pass", "wait SelraVan Field Trials (6)", "show"));
                 Assert.DoesNotContain("wait timed out", screen);
                 var properties = Properties(device);
                 Assert.Equal("alice", properties["LastUserName"]);
@@ -106,29 +104,17 @@ namespace LanriVia.Tests
             {
                 using (own)
                 {
-                    Assert.DoesNotContain("wait timed out", device.Run(Login("alice", "alice-pass", "wait Field Trials")));
+                    Assert.DoesNotContain("wait timed out", device.Run(Login("alice", "alice-pass", "wait Field Trials (6)")));
                 }
-                // The trials stored on the device: one of an enabled team of alice, one of a team she turned off.
+                // The trials stored on the device; alice turned her Team South off.
                 using (var db = new SQLite.SQLiteConnection(Database(device, "alice")))
                 {
-                    db.CreateTable<Teams>();
-                    db.CreateTable<TrialBD>();
-                    db.Insert(new Teams { IdPrimay = "alice1", Id = 1, UserValue = "alice", Name = "Team North", IsEnable = true });
-                    db.Insert(new Teams { IdPrimay = "alice2", Id = 2, UserValue = "alice", Name = "Team South", IsEnable = false });
-                    foreach (var trial in new[] { new { Id = 1001L, Code = "H-26-001", Group = 1L }, new { Id = 1003L, Code = "F-25-003", Group = 2L } })
-                    {
-                        db.Insert(new TrialBD
-                        {
-                            Id = trial.Id, Code = trial.Code, Title = "Trial " + trial.Code, Owner_group_id = trial.Group, Use = "MIXED",
-                            Crops = "MAIZE", Organisms = "AMARE", StringCrops = "MAIZE", StringOrganisms = "AMARE", NumPlots = 8,
-                            Latest_assessment_date = new DateTime(2027, 1, 15), Plots = "[]", Organism_codes = "[]"
-                        });
-                    }
+                    db.Execute("UPDATE Teams SET IsEnable = 0 WHERE Name = ?", "Team South");
                 }
 
-                var screen = device.Run(Login("alice", "alice-pass", "wait There is no Internet connection", "answer Accept", "wait SelraVan Field Trials (1)", "show"));
+                var screen = device.Run(Login("alice", "alice-pass", "wait There is no Internet connection", "answer Accept", "wait SelraVan Field Trials (3)", "show"));
                 Assert.DoesNotContain("wait timed out", screen);
-                Assert.Contains("== TrialsPage: SelraVan Field Trials (1) ==", screen);
+                Assert.Contains("== TrialsPage: SelraVan Field Trials (3) ==", screen);
                 Assert.Contains("H-26-001", screen);
                 Assert.DoesNotContain("F-25-003", screen);
 
@@ -143,12 +129,12 @@ namespace LanriVia.Tests
         {
             using (var device = new TestDevice(server.Url))
             {
-                device.Run(Login("alice", "alice-pass", "wait Field Trials"));
+                device.Run(Login("alice", "alice-pass", "wait Field Trials (6)"));
                 var screen = device.Run(Login("bob", "bob-pass", "wait New username detected", "answer Cancel", "show"));
                 Assert.Contains("buttons: alice | None, I am a new user | Cancel", screen);
                 Assert.DoesNotContain("Field Trials", screen);
 
-                screen = device.Run(Login("bob", "bob-pass", "wait New username detected", "answer alice", "wait Are you sure?", "answer Yes", "wait Field Trials"));
+                screen = device.Run(Login("bob", "bob-pass", "wait New username detected", "answer alice", "wait Are you sure?", "answer Yes", "wait Field Trials (3)"));
                 Assert.DoesNotContain("wait timed out", screen);
                 Assert.False(File.Exists(Database(device, "alice")));
                 Assert.True(File.Exists(Database(device, "bob")));

@@ -17,7 +17,7 @@ namespace LanriVia.Tests
     {
         static readonly string[] OpenAssessment =
         {
-            "type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1", "wait SelraVan Field Trials (6)",
+            "type 1 alice", "type 2 alice-pass", "tap 4", "wait SelraVan Field Trials (6)",
             "tap 25", "wait Assessments", "tap 1", "wait A01", "tap 7", "wait ic_camera.png"
         };
         readonly TestServer server;

@@ -15,7 +15,7 @@ namespace LanriVia.Tests
     public class TrialsTests : IClassFixture<TestServer>
     {
         static readonly string[] Login = { "type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials" };
-        static readonly string[] Refreshed = Login.Concat(new[] { "tap 1", "wait SelraVan Field Trials (6)" }).ToArray();
+        static readonly string[] Refreshed = Login.Concat(new[] { "wait SelraVan Field Trials (6)" }).ToArray();
         readonly TestServer server;
 
         public TrialsTests(TestServer server)
@@ -31,10 +31,10 @@ namespace LanriVia.Tests
         static void NoTimeout(string output) => Assert.DoesNotContain("wait timed out", output);
 
         [Fact]
-        public void RefreshFillsTheListFromTheServer()
+        public void FirstOpenAfterLoginLoadsTheTrialsFromTheServer()
         {
             using var device = new TestDevice(server.Url);
-            var screen = device.Run(With(Login, "wait SelraVan Field Trials (0)", "tap 1", "wait SelraVan Field Trials (6)"));
+            var screen = device.Run(Refreshed);
             NoTimeout(screen);
             foreach (var code in new[] { "H-26-001", "I-26-002", "F-25-003", "D-27-004", "S-26-006", "V-27-007" })
             {
@@ -85,8 +85,8 @@ namespace LanriVia.Tests
         {
             // Always (2) on, which turns WIFI only (1) off; Delete automatically (3) and Shutter sound (4) off.
             using var device = new TestDevice(server.Url);
-            NoTimeout(device.Run(With(Login, "tap 3", "wait Shutter sound", "toggle 2", "toggle 3", "toggle 4", "tap 5", "wait Field Trials")));
-            var screen = device.Run(With(Login, "tap 3", "wait Shutter sound"));
+            NoTimeout(device.Run(With(Refreshed, "tap 3", "wait Shutter sound", "toggle 2", "toggle 3", "toggle 4", "tap 5", "wait Field Trials")));
+            var screen = device.Run(With(Refreshed, "tap 3", "wait Shutter sound"));
             NoTimeout(screen);
             Assert.Contains("[1] switch: off\nAlways\n[2] switch: on", Last(screen));
             Assert.Contains("[3] switch: off", Last(screen));
@@ -121,7 +121,7 @@ namespace LanriVia.Tests
             File.WriteAllText(storePath, store);
             Assert.DoesNotContain("FungicidesOrganismCode", store);
 
-            NoTimeout(device.Run(With(Login, "tap 4", "wait == TrialsPage")));
+            NoTimeout(device.Run(With(Refreshed, "tap 4", "wait == TrialsPage")));
             Assert.Contains("<Key>FungicidesOrganismCode</Key>", File.ReadAllText(storePath));
         }
 
@@ -147,7 +147,7 @@ namespace LanriVia.Tests
         public void VersionIsShown()
         {
             using var device = new TestDevice(server.Url);
-            var screen = device.Run(With(Login, "tap 10", "wait -- alert: Version --"));
+            var screen = device.Run(With(Refreshed, "tap 10", "wait -- alert: Version --"));
             NoTimeout(screen);
             Assert.Contains("SelraVan Field 1.0 (1)", Last(screen));
         }
@@ -156,7 +156,7 @@ namespace LanriVia.Tests
         public void LogoutReturnsToANewLoginPage()
         {
             using var device = new TestDevice(server.Url);
-            var screen = device.Run(With(Login, "tap 11", "wait Do you want to log out", "answer Yes", "wait Sign In", "back"));
+            var screen = device.Run(With(Refreshed, "tap 11", "wait Do you want to log out", "answer Yes", "wait Sign In", "back"));
             NoTimeout(screen);
             var last = Last(screen);
             Assert.Contains("[1] entry \"Username\": \n", last);

@@ -34,7 +34,7 @@ namespace LanriVia.Tests
         static TestDevice Ready(TestServer server, params string[] options)
         {
             var device = new TestDevice(server.Url, options);
-            NoTimeout(device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1", "wait Field Trials (6)",
+            NoTimeout(device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials (6)",
                 "tap 5", "wait are stored", "answer Accept"));
             return device;
         }

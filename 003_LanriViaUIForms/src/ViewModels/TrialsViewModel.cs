@@ -396,10 +396,25 @@ namespace LanriVia.UIForms.ViewModels
             this.IsTraining = this.IsAssessment = this.IsMixed = true;
             this.VisibleD = this.VisibleF = this.VisibleH = this.VisibleI = this.VisibleP = this.VisibleS = this.VisibleV = true;
             LoadTrials();
+            LoadAfterLogin();
         }
         #endregion
 
         #region Methods
+        /// <summary>
+        /// Opened after a login (Connection "new") with the server answering: the trials from the server, as the
+        /// refresh icon loads them, once a login.
+        /// </summary>
+        private async void LoadAfterLogin()
+        {
+            if (Application.Current.Properties.TryGetValue("Connection", out object connection) && (connection as string) == "new"
+                && await apiService.CheckConnectionAsync(Application.Current.Resources["UrlAPI"].ToString()))
+            {
+                Application.Current.Properties["Connection"] = "loaded";
+                Refresh();
+            }
+        }
+
         /// <summary>
         /// Reads the trials of the user's enabled teams from the database and shows them through the filters.
         /// </summary>

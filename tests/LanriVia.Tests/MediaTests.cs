@@ -98,13 +98,14 @@ namespace LanriVia.Tests
             using (var device = Device(server.Url))
             {
                 var screen = Run(device, "tap 4", "wait General Views", "tap 3", "wait camera: general view", "tap 1", "back", "wait General Image: 1",
-                    "tap 2", "wait item 2/2", "tap 24", "wait SeeImageView", "back", "wait General Image: 1", "tap 26", "wait SeeVideoView",
-                    "tap 2", "answer Yes", "wait item 1/1");
-                var image = Rows<GeneralImage>(device).Single();
+                    "tap 2", "wait item 2/2", "tap 3", "wait camera: general view", "tap 1", "back", "wait item 3/3",
+                    "tap 24", "wait SeeImageView", "back", "wait General Image: 1", "tap 27", "wait General Video: 1", "tap 28", "wait SeeVideoView",
+                    "tap 2", "answer Yes", "wait item 2/2");
+                var image = Rows<GeneralImage>(device).First();
                 Assert.True(image.ImageNumber == 1 && image.forUpload && File.Exists(image.ImageLocal) && File.Exists(image.ImageLocalLow));
                 Assert.Contains("== SeeImageView: SelraVan Field Image ==\nimage: " + image.ImageLocalLow, screen);
                 var movies = Path.Combine(device.Home, "Documents", "Movies");
-                Assert.Contains("tap: image: " + Path.Combine(movies, "AF_V_1002_2003_1.jpg"), screen);
+                Assert.Contains("[27] item 3/3 (shown)\n  [28] tap: image: " + Path.Combine(movies, "AF_V_1002_2003_1.jpg"), screen);
                 Assert.Contains("[2] button: ic_delete_green.png\nvideo: " + Path.Combine(movies, "AF_V_1002_2003_1.mp4"), screen);
                 Assert.Contains("-- alert: Delete Video --", screen);
                 Assert.Empty(Rows<GeneralVideo>(device));

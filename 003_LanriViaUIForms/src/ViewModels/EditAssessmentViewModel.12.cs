@@ -348,8 +348,8 @@ namespace LanriVia.UIForms.ViewModels
                                     }
                                     carouselData.index = 0;
                                     // General images and videos have no plot, so all of them share
-                                    // plot 0 and the sort below orders them by their own image or
-                                    // video number.
+                                    // plot 0 and the sort below keeps them as added: images, then
+                                    // videos, the order the header reads MyPosition in.
                                     carouselData.NumPlotCar = 0;
                                     carouselData.NumSampleCar = gImage.ImageNumber;
                                     carouselData.TextSample = "";
@@ -445,7 +445,7 @@ namespace LanriVia.UIForms.ViewModels
 
 
                         MyDataSource = carusel
-                               .OrderBy(x => x.NumPlotCar).ThenBy(y => y.NumSampleCar)
+                               .OrderBy(x => x.NumPlotCar)
                                .ToList();
                     }
 

@@ -119,8 +119,9 @@ namespace LanriVia.Tests
         {
             using (var device = Device(server.Url))
             {
-                var screen = Run(device, "tap 2", "wait PopupEditCombination", "type 4 4", "tap 8", "wait Plot: 102", "back", "wait NoImages.png",
-                    "tap 26", "answer Yes", "show");
+                // Values for samples 1 and 2; deleting sample 2 leaves sample 1 in the carousel (item 1/1), then it goes too.
+                var screen = Run(device, "tap 2", "wait PopupEditCombination", "type 4 4", "tap 7", "wait Sample: 2", "type 4 5", "tap 8", "wait Plot: 102",
+                    "back", "wait item 2/2", "tap 28", "answer Yes", "wait item 1/1", "tap 26", "answer Yes", "show");
                 Assert.Contains("-- alert: Delete Sample --", screen);
                 Assert.Empty(Rows<CombinationsBD>(device));
                 Assert.DoesNotContain("NoImages.png", Last(screen));

@@ -225,7 +225,7 @@ namespace LanriVia.UIForms.ViewModels
                                                     // That keeps the same meaning as sample entries,
                                                     // where the upload icon shows when forUpload is
                                                     // false.
-                                                    CarouselData carouselData1 = new CarouselData(!vComb.IsUpload, samp.Id, vComb.NumSample.ToString(), vComb.PartRateId.ToString());
+                                                    CarouselData carouselData1 = new CarouselData(!vComb.IsUpload, samp.TrialId + "-" + samp.AssessmentId + "-" + vComb.NumPlot + "-" + vComb.NumSample + "-" + vComb.PartRateId, vComb.NumSample.ToString(), vComb.PartRateId.ToString());
                                                     carouselData1.ImageSor = "NoImages.png";
                                                     carouselData1.ImageCarr = "NoImages.png";
                                                     if (Device.RuntimePlatform == "iOS")
@@ -348,8 +348,8 @@ namespace LanriVia.UIForms.ViewModels
                                     }
                                     carouselData.index = 0;
                                     // General images and videos have no plot, so all of them share
-                                    // plot 0 and the sort below orders them by their own image or
-                                    // video number.
+                                    // plot 0 and the sort below keeps them as added: images, then
+                                    // videos, the order the header reads MyPosition in.
                                     carouselData.NumPlotCar = 0;
                                     carouselData.NumSampleCar = gImage.ImageNumber;
                                     carouselData.TextSample = "";
@@ -445,7 +445,7 @@ namespace LanriVia.UIForms.ViewModels
 
 
                         MyDataSource = carusel
-                               .OrderBy(x => x.NumPlotCar).ThenBy(y => y.NumSampleCar)
+                               .OrderBy(x => x.NumPlotCar)
                                .ToList();
                     }
 

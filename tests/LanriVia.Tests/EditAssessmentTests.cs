@@ -147,8 +147,9 @@ namespace LanriVia.Tests
                     "tap 14", "answer 4", "wait Samples/plot: 4"));
                 Assert.All(Assessment(server)["crops"][0]["organisms"][0]["combinations"], c => Assert.Equal(4, (int)c["subsamples_number"]));
 
+                // The count changed online is also stored: reopened from the database it shows 4.
                 Move(device, offline);
-                Run(offline, Reopen(true, "tap 14", "answer 6", "wait There is no Internet connection", "answer Accept", "wait Samples/plot: 6"));
+                Run(offline, Reopen(true, "wait Samples/plot: 4", "tap 14", "answer 6", "wait There is no Internet connection", "answer Accept", "wait Samples/plot: 6"));
                 using (var db = Database(offline))
                 {
                     Assert.Contains("\"Resul\":6", db.Find<AssesmentBD>(2001L).PartRatesPen);

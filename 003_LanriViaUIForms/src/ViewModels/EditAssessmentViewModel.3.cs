@@ -778,6 +778,12 @@ namespace LanriVia.UIForms.ViewModels
                                             }
                                         }
                                     }
+                                    // Online, the assessments are also stored, as the growth-stage
+                                    // change does, so reopening the assessment keeps the new count.
+                                    if (connection)
+                                    {
+                                        MainViewModel.GetInstance().TrialAssessments.SaveAssessmentsToDB();
+                                    }
 
                                 }
                             }

@@ -156,8 +156,9 @@ namespace LanriVia.Tests
                 }
                 Assert.Equal(4, (int)Assessment(server)["crops"][0]["organisms"][0]["combinations"][0]["subsamples_number"]);
 
+                // A refresh of the assessments keeps the pending count, and opening sends it.
                 Move(offline, device);
-                Run(device, Reopen(false, "wait Samples/plot: 6", "back", "wait Samples details"));
+                Run(device, Open("wait Samples/plot: 6", "back", "wait Samples details"));
                 Assert.Equal(6, (int)Assessment(server)["crops"][0]["organisms"][0]["combinations"][0]["subsamples_number"]);
                 using (var db = Database(device))
                 {

@@ -419,6 +419,7 @@ namespace LanriVia.Common.Services
                     assesmentBD.CopyId = assesment.CopyId;
                     assesmentBD.CancelAssessment = assesment.CancelAssessment;
                     assesmentBD.SaveSer = assesment.SaveSer;
+                    assesmentBD.PartRatesPen = assesment.PartRatesPen == null ? null : JsonConvert.SerializeObject(assesment.PartRatesPen);
 
                     // A null assessment is ignored. Insert errors, such as a duplicate key, are
                     // only logged.

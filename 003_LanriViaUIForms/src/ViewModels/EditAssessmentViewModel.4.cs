@@ -330,6 +330,7 @@ namespace LanriVia.UIForms.ViewModels
                     if (allSent && prPen.Count > 0)
                     {
                         await dataService.DeletePartRatesPen(idAss);
+                        Assesment.PartRatesPen = null;
                     }
                 }
             }

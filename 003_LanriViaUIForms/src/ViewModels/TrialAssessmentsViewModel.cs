@@ -477,6 +477,7 @@ namespace LanriVia.UIForms.ViewModels
                     assesment.EvNumber = edited.EvNumber;
                     assesment.EvDate = edited.EvDate;
                     assesment.Comment = edited.Comment;
+                    assesment.PartRatesPen = edited.PartRatesPen;
                     assesment.SaveSer = true;
                 }
             }

@@ -239,7 +239,9 @@ namespace LanriVia.Tests
                         PartRatedId = 801, ImageLocal = image, ImageLocalLow = image, ImageUpload = "", Combinations = "[{\"id\":5001, \"value\":12}]", forUpload = true });
                 }
                 // The organism rows show the values of the sample in the carousel (the photo of plot 101).
-                var screen = Run(device, Reopen(false, "show", "tap 2", "wait Next Sample", "answer Accept", "tap 3", "answer 204 (Treat. number: 4)", "wait Plot: 204"));
+                // Cancel on the plot list shows the current plot's values again.
+                var screen = Run(device, Reopen(false, "show", "tap 2", "wait Next Sample", "answer Accept", "tap 3", "wait Select Plot where", "answer Cancel",
+                    "wait CONTRO/VISUAL/1/CROP\": 12", "tap 3", "answer 204 (Treat. number: 4)", "wait Plot: 204"));
                 Assert.Contains("GS: 12 / 16:  12", screen.Substring(screen.IndexOf("> show")));
                 var moved = Values(device).Single();
                 Assert.Equal((204L, 10018L, 4L), (moved.NumPlot, moved.PlotId, moved.NumTreatment));

@@ -114,8 +114,10 @@ namespace LanriVia.UIForms.ViewModels
                 string action = await Application.Current.MainPage.DisplayActionSheet("Select Plot where to paste current Plot data&image:", "Cancel", "", nPlots.ToArray());
                 
                 // DisplayActionSheet returns the cancel text, or null when the sheet is dismissed,
-                // so both mean that nothing should happen.
+                // so both mean that nothing is moved: the current plot's values, cleared by the
+                // save above, are shown again.
                 if (action == null || action == "Cancel") {
+                   await ChangePlot(NumPlotCom, NumSampCom);
                    return;
                 }
                 var pTo = action.LastIndexOf("(");
@@ -141,13 +143,14 @@ namespace LanriVia.UIForms.ViewModels
                         }
                     }
                     // The overwrite warning is shown only when the target already has combination
-                    // text, a real photo path, or stored values. Answering No stops the method
-                    // before anything is changed.
+                    // text, a real photo path, or stored values. Answering No shows the current
+                    // plot's values again and stops the method before anything is moved.
                     if (sampleN.Combinations.Count() > 3 || (sampleN.ImageLocal != null && sampleN.ImageLocal != "NoImages.png" && sampleN.ImageLocal != "") || existCombination)
                     {
                         bool actionValue = await Application.Current.MainPage.DisplayAlert("", "Selected Plot has already images or evaluations that will be lost.\nDo you want to continue?", "Yes", "No");
                         if (!actionValue)
                         {
+                            await ChangePlot(NumPlotCom, NumSampCom);
                             return;
                         }
                     }

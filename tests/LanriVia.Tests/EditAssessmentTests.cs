@@ -265,7 +265,8 @@ namespace LanriVia.Tests
                 Assert.Equal(("15", "18"), ((string)crop["gs_from"], (string)crop["gs_to"]));
 
                 Move(device, offline);
-                Run(offline, Reopen(true, "tap 19", "type 1 13", "tap 4", "wait There is no Internet connection", "answer Accept", "wait GS: 13"));
+                Run(offline, Reopen(true, "tap 19", "type 1 13", "tap 4", "wait There is no Internet connection", "answer Accept", "wait GS: 13",
+                    "tap 11", "answer OF1", "wait There is no Internet connection", "answer Accept", "wait OF1"));
                 using (var db = Database(offline))
                 {
                     var queued = db.Table<GSChangesBD>().Single();
@@ -280,6 +281,9 @@ namespace LanriVia.Tests
                 using (var db = Database(device))
                 {
                     Assert.Empty(db.Table<GSChangesBD>().ToList());
+                    // The eval number changed offline is still pending.
+                    var row = db.Find<AssesmentBD>(2001L);
+                    Assert.Equal(("OF1", true), (row.EvNumber, row.SaveSer));
                 }
             }
         }

@@ -595,7 +595,8 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         /// <summary>
-        /// Sends the growth-stage changes queued offline; false after a 302 (session expired).
+        /// Sends the growth-stage changes queued offline; false after a 302 (session expired). The assessment stays
+        /// marked pending (SaveSer): an offline edit of its eval number, date or comment may still wait for the upload.
         /// </summary>
         private async Task<bool> SendGSChanges(HttpClient client, string urlPref)
         {
@@ -619,7 +620,6 @@ namespace LanriVia.UIForms.ViewModels
                     if (result != null && result.success)
                     {
                         await dataService.DeleteGSChange(gs.AssessmentId, gs.CropId, gs.OrganismId);
-                        await dataService.UpadateSaveSerAssessment(gs.AssessmentId, false);
                     }
                 }
             }

@@ -147,16 +147,18 @@ namespace LanriVia.Tests
                     "tap 14", "answer 4", "wait Samples/plot: 4"));
                 Assert.All(Assessment(server)["crops"][0]["organisms"][0]["combinations"], c => Assert.Equal(4, (int)c["subsamples_number"]));
 
+                // The count changed online is also stored: reopened from the database it shows 4.
                 Move(device, offline);
-                Run(offline, Reopen(true, "tap 14", "answer 6", "wait There is no Internet connection", "answer Accept", "wait Samples/plot: 6"));
+                Run(offline, Reopen(true, "wait Samples/plot: 4", "tap 14", "answer 6", "wait There is no Internet connection", "answer Accept", "wait Samples/plot: 6"));
                 using (var db = Database(offline))
                 {
                     Assert.Contains("\"Resul\":6", db.Find<AssesmentBD>(2001L).PartRatesPen);
                 }
                 Assert.Equal(4, (int)Assessment(server)["crops"][0]["organisms"][0]["combinations"][0]["subsamples_number"]);
 
+                // A refresh of the assessments keeps the pending count, and opening sends it.
                 Move(offline, device);
-                Run(device, Reopen(false, "wait Samples/plot: 6", "back", "wait Samples details"));
+                Run(device, Open("wait Samples/plot: 6", "back", "wait Samples details"));
                 Assert.Equal(6, (int)Assessment(server)["crops"][0]["organisms"][0]["combinations"][0]["subsamples_number"]);
                 using (var db = Database(device))
                 {
@@ -237,7 +239,9 @@ namespace LanriVia.Tests
                         PartRatedId = 801, ImageLocal = image, ImageLocalLow = image, ImageUpload = "", Combinations = "[{\"id\":5001, \"value\":12}]", forUpload = true });
                 }
                 // The organism rows show the values of the sample in the carousel (the photo of plot 101).
-                var screen = Run(device, Reopen(false, "show", "tap 2", "wait Next Sample", "answer Accept", "tap 3", "answer 204 (Treat. number: 4)", "wait Plot: 204"));
+                // Cancel on the plot list shows the current plot's values again.
+                var screen = Run(device, Reopen(false, "show", "tap 2", "wait Next Sample", "answer Accept", "tap 3", "wait Select Plot where", "answer Cancel",
+                    "wait CONTRO/VISUAL/1/CROP\": 12", "tap 3", "answer 204 (Treat. number: 4)", "wait Plot: 204"));
                 Assert.Contains("GS: 12 / 16:  12", screen.Substring(screen.IndexOf("> show")));
                 var moved = Values(device).Single();
                 Assert.Equal((204L, 10018L, 4L), (moved.NumPlot, moved.PlotId, moved.NumTreatment));
@@ -261,7 +265,8 @@ namespace LanriVia.Tests
                 Assert.Equal(("15", "18"), ((string)crop["gs_from"], (string)crop["gs_to"]));
 
                 Move(device, offline);
-                Run(offline, Reopen(true, "tap 19", "type 1 13", "tap 4", "wait There is no Internet connection", "answer Accept", "wait GS: 13"));
+                Run(offline, Reopen(true, "tap 19", "type 1 13", "tap 4", "wait There is no Internet connection", "answer Accept", "wait GS: 13",
+                    "tap 11", "answer OF1", "wait There is no Internet connection", "answer Accept", "wait OF1"));
                 using (var db = Database(offline))
                 {
                     var queued = db.Table<GSChangesBD>().Single();
@@ -276,6 +281,9 @@ namespace LanriVia.Tests
                 using (var db = Database(device))
                 {
                     Assert.Empty(db.Table<GSChangesBD>().ToList());
+                    // The eval number changed offline is still pending.
+                    var row = db.Find<AssesmentBD>(2001L);
+                    Assert.Equal(("OF1", true), (row.EvNumber, row.SaveSer));
                 }
             }
         }

@@ -40,6 +40,8 @@ namespace LanriVia.UIForms.ViewModels
         private bool isChangeValues;
         private Dictionary<long, Combination> combinations = new Dictionary<long, Combination>();
         private Grid popupGrid;
+        private List<DataCombiAnalysis> chosenBefore = new List<DataCombiAnalysis>();
+        private (bool, bool) orderBefore;
         private bool visibleTable;
         private bool visibleCalendar;
         private bool isRunning;
@@ -641,10 +643,12 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         /// <summary>
-        /// One row per combination in the popup; a tap selects it for the table or leaves it out.
+        /// One row per combination in the popup; a tap selects it for the table or leaves it out
+        /// (CANCEL puts back the choice the popup opened with).
         /// </summary>
         public void GetGridPopup(Grid assessCombiGrid)
         {
+            chosenBefore = assessCombiGrid == popupGrid ? chosenBefore : listCombinations.Where(c => c.ColorFondSel == colorSel).ToList();
             popupGrid = assessCombiGrid;
             assessCombiGrid.Children.Clear();
             assessCombiGrid.RowDefinitions.Clear();
@@ -673,6 +677,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void OrderAssComb()
         {
+            orderBefore = (IsOrderPlot, IsOrderAssess);
             await PopupNavigation.Instance.PushAsync(new PopupOrderCombinations(), true);
         }
 
@@ -691,6 +696,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void CancelOrder()
         {
+            (IsOrderPlot, IsOrderAssess) = orderBefore;
             await ClosePopup();
         }
 
@@ -714,6 +720,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void CancelCombinations()
         {
+            listCombinations.ForEach(c => c.ColorFondSel = chosenBefore.Contains(c) ? colorSel : colorNoSel);
             await ClosePopup();
         }
 
@@ -731,6 +738,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void OrderList()
         {
+            orderBefore = (IsOrderPlot, IsOrderAssess);
             await PopupNavigation.Instance.PushAsync(new PopupOrderPlotTream(), true);
         }
 

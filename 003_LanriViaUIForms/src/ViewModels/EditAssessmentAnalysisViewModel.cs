@@ -196,6 +196,8 @@ namespace LanriVia.UIForms.ViewModels
                 assess.gropsAssessments.Add(group);
             }
             assess.HeightList = 25 * assess.GroupsSamplesPLot.Count;
+            // The comment icon shows or hides the comment; the page reads it anew when DateAssessment is handed over again.
+            assess.NotesCommand = new Command(() => { assess.VisibleNotas = !assess.VisibleNotas; DateAssessment = null; DateAssessment = assess; });
             DateAssessment = assess;
         }
 

@@ -31,14 +31,15 @@ namespace LanriVia.UIForms.ViewModels
         public List<GropsSamplePlot> GroupsSamplesPLot { get; set; }
 
         /// <summary>
-        /// A tapped samples-per-plot row: the assessment page asks for its new number of samples per plot.
+        /// A tapped samples-per-plot row: the assessment page asks for its new number of samples per plot
+        /// (a row of another page, e.g. the read-only analysis detail, changes nothing).
         /// </summary>
         public GropsSamplePlot SelectedItemSamplePlot
         {
             get { return null; }
             set
             {
-                if (value != null)
+                if (value != null && MainViewModel.GetInstance().EditAssessment?.DateAssessment == this)
                 {
                     MainViewModel.GetInstance().EditAssessment?.goSamplePlot(value);
                 }

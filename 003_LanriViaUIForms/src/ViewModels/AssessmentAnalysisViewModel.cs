@@ -480,13 +480,15 @@ namespace LanriVia.UIForms.ViewModels
 
         #region Constructors
         /// <summary>
-        /// fromUpload is true when the analysis follows an upload run.
+        /// fromUpload is true when the analysis follows an upload run; it keeps the assessments
+        /// chosen for the analysis that started the upload.
         /// </summary>
         public AssessmentAnalysisViewModel(Trial trial, bool fromUpload)
         {
             this.dataService = new DataService();
             this.Trial = trial;
             this.fromUpload = fromUpload;
+            IdsAssessments = fromUpload ? MainViewModel.GetInstance().AssessmentAnalysis?.IdsAssessments : null;
             IconEditVal = "ic_fullscreen.png";
             TextPST = "P-T";
             IconSumAve = "ic_sum.png";

@@ -111,7 +111,9 @@ namespace LanriVia.Tests
         {
             using (var device = Seeded())
             {
-                var screen = Last(Run(device, "show"));
+                // A01 COVER tapped and treatment order switched on, each then CANCELled: a refresh shows the same table.
+                var screen = Last(Run(device, "tap 4", "wait Assessment Analysis:", "tap 4", "tap 9", "wait P-T", "tap 3", "wait Sort the list by:", "toggle 2", "tap 3",
+                    "wait P-T", "tap 3", "wait Sort the list by:", "tap 4", "wait P-T", "show"));
                 Assert.Contains(Lines("[5] tap: T01 DKC4590/AMARE/CONTRO/IMAGE/PLOT/CROP", "[6] tap: A01 DKC4590/AMARE/CONTRO/VISUAL/PLOT/CROP",
                     "101-1", "102-2", "103-3", "104-4", "201-1", "202-2", "203-3", "204-4", 10, 1, 20, 2, 30, 3, 40, 4, 50, 5, 60, 6, 70, 7, 80, 8), screen);
                 Assert.DoesNotContain("COVER", screen);
@@ -179,14 +181,19 @@ namespace LanriVia.Tests
         {
             using (var device = Seeded(pending: true))
             {
-                var screen = device.Run(OpenAnalysis.Concat(new[] { "wait Do you want to continue?", "show", "tap 1",
-                    "wait Apply selected option", "toggle 3", "tap 1", "wait Assessment Analysis:", "show" }).ToArray());
+                // T01 and A01 chosen (not A02); after the upload T01's detail: its samples/plot row, then its comment.
+                var screen = device.Run(OpenAnalysis.Where(step => step != "date 7 2027-01-16").Concat(new[] { "wait Do you want to continue?", "show", "tap 1",
+                    "wait Apply selected option", "toggle 3", "tap 1", "wait Assessment Analysis:", "show",
+                    "tap 2", "tap 7", "wait P-T", "tap 5", "wait Samples/plot: 3", "tap 3", "tap 2", "wait First training run" }).ToArray());
                 Assert.DoesNotContain("wait timed out", screen);
                 Assert.Contains("== popup PopupUploadMessageAnalysisView over TrialAssessmentsPage", screen);
-                Assert.Contains("== popup PopupAssCombination over TrialAssessmentsPage", Last(screen));
+                var after = Last(screen);
+                Assert.Contains("== popup PopupAssCombination over TrialAssessmentsPage", after);
+                Assert.DoesNotContain("A02 DKC4590", after);
+                Assert.DoesNotContain("-- prompt", after);
                 using (var db = new SQLite.SQLiteConnection(Database(device)))
                 {
-                    Assert.All(db.Table<CombinationsBD>().ToList(), c => Assert.True(c.IsUpload));
+                    Assert.All(db.Table<CombinationsBD>().ToList().Where(c => c.AssessmentId != (long)Assessment("A02")["id"]), c => Assert.True(c.IsUpload));
                 }
                 var handler = new HttpClientHandler { CookieContainer = new CookieContainer() };
                 using (var client = new HttpClient(handler))

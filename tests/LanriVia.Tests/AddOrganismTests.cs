@@ -18,14 +18,17 @@ namespace LanriVia.Tests
         static readonly string[] OpenA01 = { "type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 1", "wait H-26-001",
             "tap 27", "wait Assessments", "tap 1", "wait A01", "tap 9", "wait MAIZE" };
 
+        // The "+" of the MAIZE group once the group header is complete.
+        const string AddShown = "wait [17] tap: image: ic_add_circle_outline";
+
         // "+" of the MAIZE group, "Add a specific Organism", HERBICIDES, AMARE.
-        static readonly string[] SpecificAmare = { "tap 17", "answer Add a specific Organism", "wait Add a specific", "tap 3", "wait HERBICIDES", "tap 3",
+        static readonly string[] SpecificAmare = { AddShown, "tap 17", "answer Add a specific Organism", "wait Add a specific", "tap 3", "wait HERBICIDES", "tap 3",
             "wait Gs from", "tap 4", "wait AMARE", "tap 2", "wait Amaranthus" };
 
         // "+", "Add a predefined Evaluation", HERBICIDES, then the evaluation of the given list row (shown with its description).
         static string[] Predefined(string row, string description)
         {
-            return new[] { "tap 17", "answer Add a predefined Evaluation", "wait Add a predefined", "tap 3", "wait HERBICIDES", "tap 3",
+            return new[] { AddShown, "tap 17", "answer Add a predefined Evaluation", "wait Add a predefined", "tap 3", "wait HERBICIDES", "tap 3",
                 "wait HERBICIDES", "tap 4", "wait Weed", "tap " + row, "wait " + description };
         }
 
@@ -103,7 +106,7 @@ namespace LanriVia.Tests
                 {
                     // Opening A01 online sends the pending rows ("+" and its check of the connection give it the time).
                     screen = device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 27", "wait Assessments", "tap 9", "wait MAIZE",
-                        "tap 17", "wait Select option", "answer Cancel");
+                        AddShown, "tap 17", "wait Select option", "answer Cancel");
                     Assert.DoesNotContain("wait timed out", screen);
                     Assert.Contains("AMARE /CONTRO/VISUAL", ServerCombinations(server.Url));
                     Assert.Equal(0, PendingRows(db));

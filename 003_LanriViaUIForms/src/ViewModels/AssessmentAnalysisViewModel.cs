@@ -40,6 +40,8 @@ namespace LanriVia.UIForms.ViewModels
         private bool isChangeValues;
         private Dictionary<long, Combination> combinations = new Dictionary<long, Combination>();
         private Grid popupGrid;
+        private List<DataCombiAnalysis> chosenBefore = new List<DataCombiAnalysis>();
+        private (bool, bool) orderBefore;
         private bool visibleTable;
         private bool visibleCalendar;
         private bool isRunning;
@@ -478,13 +480,15 @@ namespace LanriVia.UIForms.ViewModels
 
         #region Constructors
         /// <summary>
-        /// fromUpload is true when the analysis follows an upload run.
+        /// fromUpload is true when the analysis follows an upload run; it keeps the assessments
+        /// chosen for the analysis that started the upload.
         /// </summary>
         public AssessmentAnalysisViewModel(Trial trial, bool fromUpload)
         {
             this.dataService = new DataService();
             this.Trial = trial;
             this.fromUpload = fromUpload;
+            IdsAssessments = fromUpload ? MainViewModel.GetInstance().AssessmentAnalysis?.IdsAssessments : null;
             IconEditVal = "ic_fullscreen.png";
             TextPST = "P-T";
             IconSumAve = "ic_sum.png";
@@ -641,10 +645,12 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         /// <summary>
-        /// One row per combination in the popup; a tap selects it for the table or leaves it out.
+        /// One row per combination in the popup; a tap selects it for the table or leaves it out
+        /// (CANCEL puts back the choice the popup opened with).
         /// </summary>
         public void GetGridPopup(Grid assessCombiGrid)
         {
+            chosenBefore = assessCombiGrid == popupGrid ? chosenBefore : listCombinations.Where(c => c.ColorFondSel == colorSel).ToList();
             popupGrid = assessCombiGrid;
             assessCombiGrid.Children.Clear();
             assessCombiGrid.RowDefinitions.Clear();
@@ -673,6 +679,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void OrderAssComb()
         {
+            orderBefore = (IsOrderPlot, IsOrderAssess);
             await PopupNavigation.Instance.PushAsync(new PopupOrderCombinations(), true);
         }
 
@@ -691,6 +698,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void CancelOrder()
         {
+            (IsOrderPlot, IsOrderAssess) = orderBefore;
             await ClosePopup();
         }
 
@@ -714,6 +722,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void CancelCombinations()
         {
+            listCombinations.ForEach(c => c.ColorFondSel = chosenBefore.Contains(c) ? colorSel : colorNoSel);
             await ClosePopup();
         }
 
@@ -731,6 +740,7 @@ namespace LanriVia.UIForms.ViewModels
 
         private async void OrderList()
         {
+            orderBefore = (IsOrderPlot, IsOrderAssess);
             await PopupNavigation.Instance.PushAsync(new PopupOrderPlotTream(), true);
         }
 

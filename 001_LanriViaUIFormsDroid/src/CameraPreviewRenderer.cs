@@ -137,14 +137,18 @@ namespace LanriVia.UIForms.Droid
                 {
                     sample.Combinations = await cameraViewModel.AskValues(partRated.Name, plot.Number, numSample, plot.TreatNumber, CameraPreview._DataCombination) ?? "[]";
                 }
+                // Values typed for this plot and sample and not sent yet go with the photo when the popup gave none.
+                CombinationsBD typed = (await dataService.GetCombinationBD(sample.AssessmentId)).Find(c => c.PartRateId == partRated.Id && c.NumPlot == plot.Number && c.NumSample == numSample && !c.IsUpload);
+                sample.Combinations = sample.Combinations.Length > 2 || typed == null ? sample.Combinations : typed.Combination;
                 await dataService.InserOrReplaceSample(sample);
                 if (sample.Combinations.Length > 2)
                 {
-                    await dataService.InserOrReplaceCombinationWithSample(new CombinationsBD
+                    // An existing row of typed values becomes the image's too (IsImage), so UploadAll sends its values with the photo only.
+                    await dataService.InserOrReplaceCombination(new CombinationsBD
                     {
                         AssessmentId = sample.AssessmentId, PartRateId = partRated.Id, PartRated = partRated.Name, PlotId = plot.Id, NumPlot = plot.Number,
                         NumSample = numSample, NumTreatment = plot.TreatNumber, Combination = sample.Combinations, IsImage = true, IsUpload = false
-                    }, sample.AssessmentId, plot.Number, numSample, partRated.Id);
+                    });
                 }
                 CameraPreview._samples.Add(sample);
                 NextSample();

@@ -116,10 +116,12 @@ namespace LanriVia.Tests
         {
             using var server = new TestServer();
             using var device = Ready(server);
-            // Settings: values after the picture, no tutorial; a photo of plot 101 with its value, a value for plot 102.
+            // Settings: values after the picture, no tutorial; values typed for plots 101 and 102, then a photo of plot 101 with
+            // a value (plot 101's values go with the photo, not on their own).
             NoTimeout(device.Run(A01("tap 1", "wait There are no Samples to upload", "answer Accept", "tap 6", "toggle 4", "toggle 10", "tap 12",
-                "tap 3", "wait SHUTTER", "tap 1", "wait PopupCombinationPage", "type 1 3", "tap 5", "wait Plot 102", "back",
-                "tap 2", "answer Accept", "tap 9", "wait Plot: 102", "type 4 40", "tap 9", "wait Plot: 103", "back", "wait Plot: 101")));
+                "wait ic_camera.png", "tap 2", "answer Accept", "type 4 7", "tap 9", "wait Plot: 102", "type 4 40", "tap 9", "wait Plot: 103", "back",
+                "wait ic_camera.png", "tap 3", "wait SHUTTER", "tap 1", "wait PopupCombinationPage", "type 1 3", "tap 5", "wait Plot 102", "back",
+                "wait Plot: 101")));
             string photo;
             using (var db = Db(device))
             {
@@ -134,6 +136,11 @@ namespace LanriVia.Tests
             Assert.Contains("image: ic_upload_Car.png", screen.Substring(screen.LastIndexOf("== EditAssessmentPage")));
             Assert.Equal("1/1/2/0/0", Server(server, 1001, "A01"));
             Assert.Equal(0, Pending(device, 2001));
+            // The photo's row is not taken by a value-only placeholder of its plot.
+            using (var db = Db(device))
+            {
+                Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from Sample where ImageLocal = ?", photo));
+            }
             // Delete after upload: on unless the setting says otherwise.
             Assert.False(System.IO.File.Exists(photo));
 

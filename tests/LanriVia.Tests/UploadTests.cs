@@ -194,10 +194,11 @@ namespace LanriVia.Tests
             using var device = Ready(server);
             Photo(device, 1001, 2001, 1, 801);
             GeneralViews(device, 1001, 2001);
+            Photo(device, 1001, 2002, 1, 801);
             Photo(device, 1002, 2003, 1, 802, "[{\"id\":5005,\"value\":2}]");
 
-            // "Apply selected option (YES/NO) to all Assessments": after H-26-001 (its samples, then its general views),
-            // I-26-002's samples go without a question; when the run is over, nothing is left.
+            // "Apply selected option (YES/NO) to all Assessments": after H-26-001 (the samples of A01 and T01, then its general
+            // views), I-26-002's samples go without a question; when the run is over, nothing is left.
             NoTimeout(device.Run(Login("tap 6", "wait popup PopupUploadMessageEdit", "toggle 3", "tap 1",
                 "wait popup PopupUploadMessageGeneral", "tap 1", "wait has been uploaded", "answer ACCEPT", "wait item: F-25-003",
                 "tap 6", "wait There are no Samples to upload")));
@@ -210,7 +211,7 @@ namespace LanriVia.Tests
                 "wait popup PopupUploadMessageGeneral", "tap 1", "wait has been uploaded", "answer ACCEPT"));
             NoTimeout(screen);
             Assert.Contains("PopupUploadMessageGeneral over TrialsPage: SelraVan Field Trials (6) ==\nI-26-002", screen);
-            Assert.Equal("0/0/0/1/1", Server(server, 1001, "T01"));
+            Assert.Equal("1/1/1/1/1", Server(server, 1001, "T01"));
             Assert.Equal("1/1/1/1/1", Server(server, 1002, "A01"));
             Assert.Equal(0, Pending(device, 2001) + Pending(device, 2002) + Pending(device, 2003));
         }

@@ -1347,7 +1347,8 @@ namespace LanriVia.UIForms.ViewModels
                 }
                 else if (AllListAssessment != null && typeUploadIV == "ALL")
                 {
-                    NextTrialUpload();
+                    // The trial's general views next, as after an assessment without pending samples; then the next trial.
+                    await goUploadGeneralViewsAssessment(IdTrial, IdAssessment, CodePopup, EvNumberPopup);
                 }
                 else
                 {
@@ -1507,8 +1508,8 @@ namespace LanriVia.UIForms.ViewModels
         }
         /// <summary>
         /// Declining one assessment's upload moves on to the next assessment of the list. Past the end of
-        /// ListAssessment, the sample phase finishes and the code either jumps to the next trial in
-        /// "ALL" mode or shows the summary.
+        /// ListAssessment, the sample phase finishes and the code either goes on to the trial's general
+        /// views (then the next trial) in "ALL" mode or shows the summary.
         /// </summary>
         public async void CommandNoUploadEdit()
         {
@@ -1541,7 +1542,7 @@ namespace LanriVia.UIForms.ViewModels
                     IndListAss = 0;
                     if (AllListAssessment != null && typeUploadIV == "ALL")
                     {
-                        NextTrialUpload();
+                        await goUploadGeneralViewsAssessment(IdTrial, IdAssessment, CodePopup, EvNumberPopup);
                         return;
                     }
                     await SeeUploadMen();
@@ -1707,6 +1708,8 @@ namespace LanriVia.UIForms.ViewModels
             // In a samples run, a trial's general views are followed by the next trial's samples.
             if (!isGeneralViewsUpload)
             {
+                // Off again after goUploadGeneralViewsAssessment: the next trial's questions show no progress.
+                IndicatorMessageEdit = false;
                 NextTrialUpload();
                 return;
             }

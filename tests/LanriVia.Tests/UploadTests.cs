@@ -116,10 +116,12 @@ namespace LanriVia.Tests
         {
             using var server = new TestServer();
             using var device = Ready(server);
-            // Settings: values after the picture, no tutorial; a photo of plot 101 with its value, a value for plot 102.
+            // Settings: values after the picture, no tutorial; values typed for plots 101 and 102, then a photo of plot 101 with
+            // a value (plot 101's values go with the photo, not on their own).
             NoTimeout(device.Run(A01("tap 1", "wait There are no Samples to upload", "answer Accept", "tap 6", "toggle 4", "toggle 10", "tap 12",
-                "tap 3", "wait SHUTTER", "tap 1", "wait PopupCombinationPage", "type 1 3", "tap 5", "wait Plot 102", "back",
-                "tap 2", "answer Accept", "tap 9", "wait Plot: 102", "type 4 40", "tap 9", "wait Plot: 103", "back", "wait Plot: 101")));
+                "wait ic_camera.png", "tap 2", "answer Accept", "type 4 7", "tap 9", "wait Plot: 102", "type 4 40", "tap 9", "wait Plot: 103", "back",
+                "wait ic_camera.png", "tap 3", "wait SHUTTER", "tap 1", "wait PopupCombinationPage", "type 1 3", "tap 5", "wait Plot 102", "back",
+                "wait Plot: 101")));
             string photo;
             using (var db = Db(device))
             {
@@ -134,6 +136,11 @@ namespace LanriVia.Tests
             Assert.Contains("image: ic_upload_Car.png", screen.Substring(screen.LastIndexOf("== EditAssessmentPage")));
             Assert.Equal("1/1/2/0/0", Server(server, 1001, "A01"));
             Assert.Equal(0, Pending(device, 2001));
+            // The photo's row is not taken by a value-only placeholder of its plot.
+            using (var db = Db(device))
+            {
+                Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from Sample where ImageLocal = ?", photo));
+            }
             // Delete after upload: on unless the setting says otherwise.
             Assert.False(System.IO.File.Exists(photo));
 
@@ -187,10 +194,11 @@ namespace LanriVia.Tests
             using var device = Ready(server);
             Photo(device, 1001, 2001, 1, 801);
             GeneralViews(device, 1001, 2001);
+            Photo(device, 1001, 2002, 1, 801);
             Photo(device, 1002, 2003, 1, 802, "[{\"id\":5005,\"value\":2}]");
 
-            // "Apply selected option (YES/NO) to all Assessments": after H-26-001 (its samples, then its general views),
-            // I-26-002's samples go without a question; when the run is over, nothing is left.
+            // "Apply selected option (YES/NO) to all Assessments": after H-26-001 (the samples of A01 and T01, then its general
+            // views), I-26-002's samples go without a question; when the run is over, nothing is left.
             NoTimeout(device.Run(Login("tap 6", "wait popup PopupUploadMessageEdit", "toggle 3", "tap 1",
                 "wait popup PopupUploadMessageGeneral", "tap 1", "wait has been uploaded", "answer ACCEPT", "wait item: F-25-003",
                 "tap 6", "wait There are no Samples to upload")));
@@ -203,7 +211,7 @@ namespace LanriVia.Tests
                 "wait popup PopupUploadMessageGeneral", "tap 1", "wait has been uploaded", "answer ACCEPT"));
             NoTimeout(screen);
             Assert.Contains("PopupUploadMessageGeneral over TrialsPage: SelraVan Field Trials (6) ==\nI-26-002", screen);
-            Assert.Equal("0/0/0/1/1", Server(server, 1001, "T01"));
+            Assert.Equal("1/1/1/1/1", Server(server, 1001, "T01"));
             Assert.Equal("1/1/1/1/1", Server(server, 1002, "A01"));
             Assert.Equal(0, Pending(device, 2001) + Pending(device, 2002) + Pending(device, 2003));
         }

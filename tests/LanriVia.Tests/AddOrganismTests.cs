@@ -105,7 +105,7 @@ namespace LanriVia.Tests
                 using (var server = new TestServer(first.Url))
                 {
                     // Opening A01 online sends the pending rows ("+" and its check of the connection give it the time).
-                    screen = device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait Field Trials", "tap 27", "wait Assessments", "tap 9", "wait MAIZE",
+                    screen = device.Run("type 1 alice", "type 2 alice-pass", "tap 4", "wait == TrialsPage: SelraVan Field Trials (6)", "tap 27", "wait Assessments", "tap 9", "wait MAIZE",
                         AddShown, "tap 17", "wait Select option", "answer Cancel");
                     Assert.DoesNotContain("wait timed out", screen);
                     Assert.Contains("AMARE /CONTRO/VISUAL", ServerCombinations(server.Url));

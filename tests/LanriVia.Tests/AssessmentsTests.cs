@@ -24,7 +24,7 @@ namespace LanriVia.Tests
         {
             var login = new[] { "type 1 alice", "type 2 alice-pass", "tap 4" };
             var offline = online ? new string[0] : new[] { "wait offline mode", "answer Accept" };
-            return login.Concat(offline).Concat(new[] { "wait Field Trials (6)", "tap 27", "wait == TrialAssessmentsPage" }).Concat(then).ToArray();
+            return login.Concat(offline).Concat(new[] { "wait == TrialsPage: SelraVan Field Trials (6)", "tap 27", "wait == TrialAssessmentsPage" }).Concat(then).ToArray();
         }
 
         private static readonly string[] Refresh = { "tap 1", "wait Assessments (2)" };

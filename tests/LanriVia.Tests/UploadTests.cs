@@ -22,7 +22,7 @@ namespace LanriVia.Tests
         static readonly byte[] Jpeg = { 0xFF, 0xD8, 0xFF, 0xD9 };
 
         static string[] Login(params string[] more) =>
-            new[] { "type 1 alice", "type 2 alice-pass", "tap 4", "wait SelraVan Field Trials (6)" }.Concat(more).ToArray();
+            new[] { "type 1 alice", "type 2 alice-pass", "tap 4", "wait == TrialsPage: SelraVan Field Trials (6)" }.Concat(more).ToArray();
 
         static string[] Trial(params string[] more) => Login(new[] { "tap 27", "wait Assessments (" }.Concat(more).ToArray());
 

@@ -162,7 +162,10 @@ namespace LanriVia.Tests
                 Assert.Equal(6, (int)Assessment(server)["crops"][0]["organisms"][0]["combinations"][0]["subsamples_number"]);
                 using (var db = Database(device))
                 {
-                    Assert.Equal("", db.Find<AssesmentBD>(2001L).PartRatesPen);
+                    // Sent, the pending count is gone and the stored assessment has the new one.
+                    var row = db.Find<AssesmentBD>(2001L);
+                    Assert.True(string.IsNullOrEmpty(row.PartRatesPen));
+                    Assert.Contains("\"subsamples_number\":6", row.Crops);
                 }
             }
         }

@@ -331,6 +331,7 @@ namespace LanriVia.UIForms.ViewModels
                     {
                         await dataService.DeletePartRatesPen(idAss);
                         Assesment.PartRatesPen = null;
+                        MainViewModel.GetInstance().TrialAssessments.SaveAssessmentsToDB();
                     }
                 }
             }

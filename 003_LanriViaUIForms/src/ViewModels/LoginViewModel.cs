@@ -468,6 +468,7 @@ namespace LanriVia.UIForms.ViewModels
                             MainViewModel mainViewModel = MainViewModel.GetInstance();
 
                             mainViewModel.Usarname = UserName;
+                            Application.Current.Properties["UserName"] = UserName;
                             mainViewModel.Trials = new TrialsViewModel();
 
                             await Application.Current.MainPage.DisplayAlert("There is no Internet connection", "The App can not connect with the SelraVan server, it will work in offline mode", "Accept");

@@ -225,7 +225,7 @@ namespace LanriVia.UIForms.ViewModels
                                                     // That keeps the same meaning as sample entries,
                                                     // where the upload icon shows when forUpload is
                                                     // false.
-                                                    CarouselData carouselData1 = new CarouselData(!vComb.IsUpload, samp.TrialId + "-" + samp.AssessmentId + "-" + vComb.NumPlot + "-" + vComb.NumSample + "-" + vComb.PartRateId, vComb.NumSample.ToString(), vComb.PartRateId.ToString());
+                                                    CarouselData carouselData1 = new CarouselData(!vComb.IsUpload, new Sample { TrialId = samp.TrialId, AssessmentId = samp.AssessmentId, PlotNumber = vComb.NumPlot, SampleNumber = vComb.NumSample, PartRatedId = (int)vComb.PartRateId }.Id, vComb.NumSample.ToString(), vComb.PartRateId.ToString());
                                                     carouselData1.ImageSor = "NoImages.png";
                                                     carouselData1.ImageCarr = "NoImages.png";
                                                     if (Device.RuntimePlatform == "iOS")

@@ -54,7 +54,7 @@ namespace LanriVia.Tests
                 Assert.DoesNotContain("wait timed out", screen);
                 var properties = Properties(device);
                 Assert.Equal("alice", properties["LastUserName"]);
-                Assert.Equal("alice-pass", properties["LastPassword"]);
+                Assert.DoesNotContain("alice-pass", properties.Values);
                 foreach (var key in Catalogues)
                 {
                     Assert.True(properties.ContainsKey(key), key + " missing");

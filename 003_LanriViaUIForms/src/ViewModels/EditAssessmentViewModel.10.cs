@@ -61,7 +61,7 @@ namespace LanriVia.UIForms.ViewModels
                     string url = Application.Current.Resources["UrlAPI"].ToString();
                     string pref = Application.Current.Resources["PrefAPI"].ToString();
                     var userN = Application.Current.Properties["LastUserName"].ToString();
-                    var passW = Application.Current.Properties["LastPassword"].ToString();
+                    var passW = await SecureStorage.GetAsync("LastPassword");
 
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(url, pref, "/auth/login/", userN, passW);
                     Uri uri = new Uri(url + pref + "/auth/login/");

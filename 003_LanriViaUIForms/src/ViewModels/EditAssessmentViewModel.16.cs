@@ -39,12 +39,12 @@ namespace LanriVia.UIForms.ViewModels
                     var formData2 = new MultipartFormDataContent();
                     // With no cookies held, the last saved user name and password are used to log
                     // in again before posting. This step runs unattended during an offline upload,
-                    // so it assumes both values were saved in the application properties at an
-                    // earlier login.
+                    // so it assumes both values were saved (the name in the application properties,
+                    // the password in the secure storage) at an earlier login.
                     if (MainViewModel.GetInstance().cookies == null || MainViewModel.GetInstance().cookies.Count < 1)
                     {
                         var userN = Application.Current.Properties["LastUserName"].ToString();
-                        var passW = Application.Current.Properties["LastPassword"].ToString();
+                        var passW = await SecureStorage.GetAsync("LastPassword");
                         await MainViewModel.GetInstance().Login.GetCookiesAsync(url, pref, "/auth/login/",
                             userN, passW);
                         var uri = new Uri(url+pref+ "/auth/login/");

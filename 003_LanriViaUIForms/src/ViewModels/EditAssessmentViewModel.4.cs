@@ -355,7 +355,7 @@ namespace LanriVia.UIForms.ViewModels
                     string url9 = Application.Current.Resources["UrlAPI"].ToString();
                     string pref9 = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    string passW = Application.Current.Properties["LastPassword"].ToString();
+                    string passW = await SecureStorage.GetAsync("LastPassword");
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(url9, pref9, "/auth/login/", userN, passW);
                 }
 
@@ -414,7 +414,7 @@ namespace LanriVia.UIForms.ViewModels
         public async Task<bool> GetToken()
         {
             string userN = Xamarin.Forms.Application.Current.Properties["LastUserName"].ToString();
-            string passW = Xamarin.Forms.Application.Current.Properties["LastPassword"].ToString();
+            string passW = await SecureStorage.GetAsync("LastPassword");
 
 
             string urlC = Application.Current.Resources["UrlAPI"].ToString();
@@ -435,11 +435,11 @@ namespace LanriVia.UIForms.ViewModels
             mainViewModel.Token = token;
             mainViewModel.Usarname = Xamarin.Forms.Application.Current.Properties["LastUserName"].ToString();
             Xamarin.Forms.Application.Current.Properties["UserName"] = userN;
-            Xamarin.Forms.Application.Current.Properties["Password"] = passW;
+            await SecureStorage.SetAsync("Password", passW);
 
             //save user and pass in preferencese
             Xamarin.Forms.Application.Current.Properties["LastUserName"] = userN; //Última sesión
-            Xamarin.Forms.Application.Current.Properties["LastPassword"] = passW; //Última sesión
+            await SecureStorage.SetAsync("LastPassword", passW); //Última sesión
             await Application.Current.SavePropertiesAsync();
 
             return true;

@@ -232,12 +232,12 @@ namespace LanriVia.UIForms.ViewModels
                 {
                     string urlCapa = Application.Current.Resources["UrlAPI"].ToString();
                     // Only runs when no session cookies are held; it logs in again with the stored
-                    // user name and password so the POST below carries a session. Properties
-                    // "LastUserName" and "LastPassword" must exist or ToString throws and the
-                    // catch path keeps the change local.
+                    // user name and password so the POST below carries a session. Property
+                    // "LastUserName" and the stored "LastPassword" must exist or the login throws and
+                    // the catch path keeps the change local.
                     string PrefijoCapa = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    string passW = Application.Current.Properties["LastPassword"].ToString();
+                    string passW = await Xamarin.Essentials.SecureStorage.GetAsync("LastPassword");
 
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(urlCapa, PrefijoCapa, "/auth/login/", userN, passW);
 
@@ -379,7 +379,7 @@ namespace LanriVia.UIForms.ViewModels
                     string urlCapa = Application.Current.Resources["UrlAPI"].ToString();
                     string PrefijoCapa = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    string passW = Application.Current.Properties["LastPassword"].ToString();
+                    string passW = await Xamarin.Essentials.SecureStorage.GetAsync("LastPassword");
 
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(urlCapa, PrefijoCapa, "/auth/login/", userN, passW);
 
@@ -537,7 +537,7 @@ namespace LanriVia.UIForms.ViewModels
                     string urlCapa = Application.Current.Resources["UrlAPI"].ToString();
                     string PrefijoCapa = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    string passW = Application.Current.Properties["LastPassword"].ToString();
+                    string passW = await Xamarin.Essentials.SecureStorage.GetAsync("LastPassword");
 
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(urlCapa, PrefijoCapa, "/auth/login/", userN, passW);
 
@@ -662,7 +662,7 @@ namespace LanriVia.UIForms.ViewModels
                     string url4 = Application.Current.Resources["UrlAPI"].ToString();
                     string pref4 = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    string passW = Application.Current.Properties["LastPassword"].ToString();
+                    string passW = await Xamarin.Essentials.SecureStorage.GetAsync("LastPassword");
 
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(url4, pref4, "/auth/login/", userN, passW);
 

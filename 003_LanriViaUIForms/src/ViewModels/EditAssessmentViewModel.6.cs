@@ -83,7 +83,7 @@ namespace LanriVia.UIForms.ViewModels
                         var urlc = Application.Current.Resources["UrlAPI"].ToString();
                         var prefc = Application.Current.Resources["PrefAPI"].ToString();
                         var userN = Application.Current.Properties["LastUserName"].ToString();
-                        var passW = Application.Current.Properties["LastPassword"].ToString();
+                        var passW = await SecureStorage.GetAsync("LastPassword");
                         await MainViewModel.GetInstance().Login.GetCookiesAsync(urlc, prefc, "/auth/login/", userN, passW);
 
                         Uri uri = new Uri(urlc + prefc + "/auth/login/");

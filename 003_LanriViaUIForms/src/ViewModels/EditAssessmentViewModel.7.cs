@@ -84,7 +84,7 @@ namespace LanriVia.UIForms.ViewModels
                             var url = Application.Current.Resources["UrlAPI"].ToString();
                             var pref = Application.Current.Resources["PrefAPI"].ToString();
                             var userN = Application.Current.Properties["LastUserName"].ToString();
-                            var passW = Application.Current.Properties["LastPassword"].ToString();
+                            var passW = await Xamarin.Essentials.SecureStorage.GetAsync("LastPassword");
                             var loginAux = await mainViewModel.Login.GetCookiesAsync(url, pref, "/auth/login/", userN, passW);
                             var uri = new Uri(url + pref + "/auth/login/");
                             var responseCookies = MainViewModel.GetInstance().cookies.GetCookies(uri).Cast<Cookie>();
@@ -97,7 +97,7 @@ namespace LanriVia.UIForms.ViewModels
                         var url = Application.Current.Resources["UrlAPI"].ToString();
                         var pref = Application.Current.Resources["PrefAPI"].ToString();
                         var userN = Application.Current.Properties["LastUserName"].ToString();
-                        var passW = Application.Current.Properties["LastPassword"].ToString();
+                        var passW = await Xamarin.Essentials.SecureStorage.GetAsync("LastPassword");
                         var loginAux = await MainViewModel.GetInstance().Login.GetCookiesAsync(url, pref, "/auth/login/", userN, passW);
                         var uri = new Uri(url + pref + "/auth/login/");
                         var responseCookies = MainViewModel.GetInstance().cookies.GetCookies(uri).Cast<Cookie>();

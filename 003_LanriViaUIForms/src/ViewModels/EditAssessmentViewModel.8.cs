@@ -99,7 +99,7 @@ namespace LanriVia.UIForms.ViewModels
                     var url = Application.Current.Resources["UrlAPI"].ToString();
                     var pref = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    string passW = Application.Current.Properties["LastPassword"].ToString();
+                    string passW = await SecureStorage.GetAsync("LastPassword");
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(url, pref, "/auth/login/", userN, passW);
                     var uri = new System.Uri(url + pref + "/auth/login/");
                     IEnumerable<System.Net.Cookie> responseCookies = MainViewModel.GetInstance().cookies.GetCookies(uri).Cast<Cookie>();

@@ -87,7 +87,7 @@ namespace LanriVia.UIForms.ViewModels
                     string url = Application.Current.Resources["UrlAPI"].ToString();
                     string pref = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    string passW = Application.Current.Properties["LastPassword"].ToString();
+                    string passW = await SecureStorage.GetAsync("LastPassword");
                     await MainViewModel.GetInstance().Login.GetCookiesAsync(url, pref, "/auth/login/", userN, passW);
                     var uri = new Uri(url + pref + "/auth/login/");
                     var responseCookies = MainViewModel.GetInstance().cookies.GetCookies(uri).Cast<Cookie>();

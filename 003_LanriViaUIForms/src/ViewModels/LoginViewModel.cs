@@ -121,6 +121,15 @@ namespace LanriVia.UIForms.ViewModels
             {
                 this.apiService = new ApiService();
                 this.isEnabled = true;
+                // Passwords that the property store still holds in plain text move to the secure storage.
+                foreach (var key in new[] { "Password", "LastPassword" })
+                {
+                    if (Application.Current.Properties.ContainsKey(key))
+                    {
+                        SecureStorage.SetAsync(key, Application.Current.Properties[key].ToString()).Wait();
+                        Application.Current.Properties.Remove(key);
+                    }
+                }
                 //Check remmember
                 if (Application.Current.Properties.ContainsKey("Remmember"))
                 {
@@ -139,13 +148,13 @@ namespace LanriVia.UIForms.ViewModels
                         this.UserName = Application.Current.Properties["UserName"].ToString();
 
                     //Check password
-                    if (Application.Current.Properties.ContainsKey("Password"))
-                        this.Password = Application.Current.Properties["Password"].ToString();
+                    if (SecureStorage.GetAsync("Password").Result is string stored)
+                        this.Password = stored;
                 }
                 else
                 {
                     Application.Current.Properties["UserName"] = "";
-                    Application.Current.Properties["Password"] = "";
+                    SecureStorage.Remove("Password");
                     this.UserName = "";
                     this.Password = "";
                     Application.Current.SavePropertiesAsync();
@@ -455,8 +464,7 @@ namespace LanriVia.UIForms.ViewModels
                     string LastPassword = "";
                     if (Application.Current.Properties.ContainsKey("LastUserName"))
                         LasUserName = Application.Current.Properties["LastUserName"].ToString();
-                    if (Application.Current.Properties.ContainsKey("LastPassword"))
-                        LastPassword = Application.Current.Properties["LastPassword"].ToString();
+                    LastPassword = await SecureStorage.GetAsync("LastPassword") ?? "";
 
                     this.IsEnabled = true;
                     this.IsRunning = false;
@@ -505,9 +513,9 @@ namespace LanriVia.UIForms.ViewModels
                     mainViewModel.Token = token;
                     mainViewModel.Usarname = UserName;
                     Application.Current.Properties["UserName"] = UserName;
-                    Application.Current.Properties["Password"] = Password;
+                    await SecureStorage.SetAsync("Password", Password);
                     Application.Current.Properties["LastUserName"] = UserName;
-                    Application.Current.Properties["LastPassword"] = Password;
+                    await SecureStorage.SetAsync("LastPassword", Password);
 
                     await Application.Current.SavePropertiesAsync();
 

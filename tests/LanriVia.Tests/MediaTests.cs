@@ -66,7 +66,8 @@ namespace LanriVia.Tests
         {
             using (var device = Device(server.Url, "PicuturesTutorial", "True"))
             {
-                var screen = Run(device, "tap 3", "wait PopupWatchVideo", "toggle 1", "tap 2", "wait howtov2.mp4", "tap 1",
+                // The tutorial video is closed with the back key; the camera's next back leaves the camera.
+                var screen = Run(device, "tap 3", "wait PopupWatchVideo", "toggle 1", "tap 2", "wait howtov2.mp4", "back",
                     "wait camera: Plot 101 | Sample 1 | SSU/PR: LEAF LEAF", "tap 1", "wait Sample 2", "tap 1", "wait camera: Plot 102 | Sample 1",
                     "back", "wait item 2/2", "tap 27", "wait [23] tap: Sample: 2", "tap 24", "wait ic_fullscreen_exit.png");
                 var photos = Rows<Sample>(device).Where(s => s.SampleNumber != 99999).OrderBy(s => s.SampleNumber).ToList();

@@ -18,6 +18,7 @@ namespace LanriVia.UIForms.Views
         {
             // Closes the popup here and returns false, so the library does not close it a second
             // time.
+            ViewModels.MainViewModel.GetInstance().Camera.isPopupVideo = false;
             Navigation.PopPopupAsync();
             return false;
         }
@@ -27,9 +28,12 @@ namespace LanriVia.UIForms.Views
         /// <returns></returns>
         protected override bool OnBackButtonPressed()
         {
-            // Not awaited, because this handler must return at once.
+            // The video is closed as its close icon does, so the camera page's next back leaves it.
+            ViewModels.MainViewModel.GetInstance().Camera.isPopupVideo = false;
+            // Not awaited, because this handler must return at once. Returns true (handled), so the
+            // library does not remove the popup a second time.
             Navigation.PopPopupAsync();
-            return false;
+            return true;
         }
     }
 }

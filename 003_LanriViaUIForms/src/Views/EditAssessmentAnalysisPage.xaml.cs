@@ -57,18 +57,18 @@ namespace LanriVia.UIForms.Views
                                         "D0CECE","F8CBAD","F2F2F2","FFE699","FFBC8F8F",
                                         "D0CECE","F8CBAD","F2F2F2","FFE699","FFBC8F8F",
                                         "FFDAA520","FFF0FFF0","FFF5F5F5","D0CECE","F8CBAD",
-                                        "F2F2F2","FFE699","FFFD700","FF20B2AA","FF80000","FFF0FF0",
+                                        "F2F2F2","FFE699","FFFFD700","FF20B2AA","FF800000","FFF0FFF0",
                                         "FF40E0D0","FF5F5FDC","FFFFFFF0","FFDAA520","FFF0FFF0",
-                                        "FFF5F5F5","D0CECE","F8CBAD","F2F2F2","FFE699","FFFD700",
-                                        "FF20B2AA","FF80000","FFF0FF0","FF40E0D0","FF5F5FDC",
+                                        "FFF5F5F5","D0CECE","F8CBAD","F2F2F2","FFE699","FFFFD700",
+                                        "FF20B2AA","FF800000","FFF0FFF0","FF40E0D0","FF5F5FDC",
                                         "FFFFFFF0","FFDAA520","FFF0FFF0","FFF5F5F5","D0CECE",
-                                        "F8CBAD","F2F2F2","FFE699","FFFD700","FF20B2AA","FF80000",
-                                        "FFF0FF0","FF40E0D0","FF5F5FDC","FFFFFFF0","FFDAA520",
+                                        "F8CBAD","F2F2F2","FFE699","FFFFD700","FF20B2AA","FF800000",
+                                        "FFF0FFF0","FF40E0D0","FF5F5FDC","FFFFFFF0","FFDAA520",
                                         "FFF0FFF0","FFF5F5F5","D0CECE","F8CBAD","F2F2F2","FFE699",
-                                        "FFFD700","FF20B2AA","FF80000","FFF0FF0","FF40E0D0","FF5F5FDC",
+                                        "FFFFD700","FF20B2AA","FF800000","FFF0FFF0","FF40E0D0","FF5F5FDC",
                                         "FFFFFFF0","FFDAA520","FFF0FFF0","FFF5F5F5",
-                                        "D0CECE","F8CBAD","F2F2F2","FFE699","FFFD700","FF20B2AA","FF80000",
-                                        "FFF0FF0","FF40E0D0","FF5F5FDC","FFFFFFF0","FFDAA520","FFF0FFF0","FFF5F5F5"
+                                        "D0CECE","F8CBAD","F2F2F2","FFE699","FFFFD700","FF20B2AA","FF800000",
+                                        "FFF0FFF0","FF40E0D0","FF5F5FDC","FFFFFFF0","FFDAA520","FFF0FFF0","FFF5F5F5"
                 };
 
                 long numPlot = 0;
@@ -174,6 +174,8 @@ namespace LanriVia.UIForms.Views
                     };
                     this.plotTrainGrid.Children.Add(lblName, 0, rowT);
                     rowT++;
+                    // Each group shows all the plots again, from the first.
+                    cont = 0;
                     for (int rowIndex = 0; rowIndex < numPlot; rowIndex++)
                     {
                         for (int columnIndex = 0; columnIndex < numTream; columnIndex++)
@@ -212,8 +214,8 @@ namespace LanriVia.UIForms.Views
                             };
 
                             this.plotTrainGrid.Children.Add(lbl, columnIndex, rowT);
-                            rowT++;
                         }
+                        rowT++;
                     }
                 }
             }

@@ -21,12 +21,14 @@ namespace LanriVia.UIForms.Views
                 // The fixed 35-unit row height bounds the 40-wide add icon and the 30-wide warning
                 // icon to that height.
                 grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(35) });
-                // Star widths split the row in a 5:4:3:1 ratio: of 13 parts on a 390-wide grid,
-                // the name gets 150, Gs from 120, Gs to 90, and the icon column 30.
+                // Star widths split what the add icon's column (its 40) leaves in a 5:4:3:1 ratio:
+                // of 13 parts on a 430-wide grid, the name gets 150, Gs from 120, Gs to 90, and the
+                // warning icon column 30.
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5, GridUnitType.Star) });
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4, GridUnitType.Star) });
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
                 grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
                 var nameLabel = new Label
                 {

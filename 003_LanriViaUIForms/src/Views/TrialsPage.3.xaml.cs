@@ -85,7 +85,7 @@ namespace LanriVia.UIForms.Views {
                 TextColor = Color.White
             };
             Grid.SetRow(chatLabel, 2);
-            Grid.SetColumn(chatLabel, 3);
+            Grid.SetColumn(chatLabel, 2);
             // There is no format string, so the bound value appears as its plain text form. For a
             // bool, that is True or False.
             chatLabel.SetBinding(Label.TextProperty, new Binding("UseChat"));

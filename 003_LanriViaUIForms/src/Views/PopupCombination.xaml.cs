@@ -64,9 +64,9 @@ namespace LanriVia.UIForms.Views
                             }
                         }
                         // Keeps at most two decimals: for "3,456" the offset is 1 and the length
-                        // 5, so it becomes "3,45". A leading separator (offset 0) is not trimmed.
+                        // 5, so it becomes "3,45"; a leading separator too, ",456" becomes ",45".
                         int offset = result.IndexOf(seperator);
-                        if (offset > 0 && (result.Length - offset) > 3)
+                        if (offset >= 0 && (result.Length - offset) > 3)
                         {
                             result = result.Substring(0, (offset + 3));
                         }
@@ -78,7 +78,8 @@ namespace LanriVia.UIForms.Views
                             long res = 0;
                             if (result.Contains(seperator))
                             {
-                                res = long.Parse(result.Substring(0, result.IndexOf(seperator)));
+                                // An empty integer part (",5") counts as 0.
+                                res = long.Parse("0" + result.Substring(0, result.IndexOf(seperator)));
                             }
                             else
                             {
@@ -113,8 +114,7 @@ namespace LanriVia.UIForms.Views
             }
             catch (Exception ex)
             {
-                // If parsing fails, for example when the text starts with a separator, the text
-                // stays as typed.
+                // If parsing fails, the text stays as typed.
                 System.Console.WriteLine(ex.ToString());
                 System.Console.Write(ex.StackTrace);
             }

@@ -70,11 +70,10 @@ namespace LanriVia.UIForms.Views
                             }
 
 
-                            // A separator at index 0 is not trimmed. Otherwise at most two
-                            // decimals are kept, e.g. "12.345" has index 2 and length 6, so it
-                            // becomes "12.34".
+                            // At most two decimals are kept, e.g. "12.345" has index 2 and
+                            // length 6, so it becomes "12.34", and ".345" becomes ".34".
                             int valor =  TextSplit.IndexOf(defaultDecimalSeparator);
-                            if (valor > 0 && TextSplit.Length- valor > 3)
+                            if (valor >= 0 && TextSplit.Length- valor > 3)
                             {
                                 TextSplit = TextSplit.Substring(0, valor + 3);
 
@@ -88,8 +87,9 @@ namespace LanriVia.UIForms.Views
                                 if (TextSplit.Contains(defaultDecimalSeparator))
                                 {
                                     // Only the integer part is parsed, so a decimal value is
-                                    // range-checked by its integer part alone.
-                                    Val = long.Parse(TextSplit.Substring(0, TextSplit.IndexOf(defaultDecimalSeparator)));
+                                    // range-checked by its integer part alone; an empty one
+                                    // (".5") counts as 0.
+                                    Val = long.Parse("0" + TextSplit.Substring(0, TextSplit.IndexOf(defaultDecimalSeparator)));
                                 }
                                 else 
                                 {

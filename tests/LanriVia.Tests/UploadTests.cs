@@ -151,6 +151,24 @@ namespace LanriVia.Tests
         }
 
         [Fact]
+        public void OneAssessmentsUploadStoppedOnARefusedPhotoIsNotReportedAsDone()
+        {
+            using var server = new TestServer();
+            using var device = Ready(server);
+            Photo(device, 1001, 2001, 1, 801);
+            // Plot 102's value names a combination of I-26-002's assessment: the server refuses its photo.
+            Photo(device, 1001, 2001, 2, 801, "[{\"id\":5005,\"value\":2}]");
+
+            // NO to the rest after the refusal: the upload ends there, with no "Upload ok"; then the page can be left.
+            var screen = device.Run(A01("tap 1", "wait Do you want to continue?", "tap 1", "wait rest of images", "answer No",
+                "back", "wait popup PopupUploadMessageEdit"));
+            NoTimeout(screen);
+            Assert.DoesNotContain("Upload ok", screen);
+            Assert.Equal("1/1/1/0/0", Server(server, 1001, "A01"));
+            Assert.Equal(2, Pending(device, 2001));
+        }
+
+        [Fact]
         public void OneAssessmentsGeneralViewsAreUploaded()
         {
             using var server = new TestServer();

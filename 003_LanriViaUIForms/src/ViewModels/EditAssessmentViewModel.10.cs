@@ -225,6 +225,8 @@ namespace LanriVia.UIForms.ViewModels
                                 {
                                     IsRunning = false;
                                     IsEnable = false;
+                                    // The videos are not sent either.
+                                    boolCancelUpload = true;
                                     break;
                                 }
                             }

@@ -122,7 +122,7 @@ namespace LanriVia.UIForms.ViewModels
 
                     // With no result, or a "Wrong parameters" message, the assessment is looked up
                     // on the server; if it is gone, the user is told and the assessment is removed
-                    // from the local store.
+                    // from the local store. Either way the evaluation was not added.
                     if (response.Result == null || (response.Message != null && response.Message.Contains("Wrong parameters")))
                     {
                         var exitAss = await GetAssessment(evaluation.TrailId, evaluation.AssessmentId);
@@ -132,12 +132,13 @@ namespace LanriVia.UIForms.ViewModels
                                         + ":"+Environment.NewLine+"This Assessment can not be updated because it doesn't exist in the server."+Environment.NewLine+"It will be removed from the app!", "Accept");
                             var delAssBool = await dataService.DeleteAssessmentNotUpload(evaluation.AssessmentId);
                         }
+                        return false;
                     }
 
                     var result = (ResponseAddCombination)response.Result;
                     if (!result.success)
                     {
-                        var exitAss = await GetAssessment(Assesment.TrialId, Assesment.Id);
+                        var exitAss = await GetAssessment(evaluation.TrailId, evaluation.AssessmentId);
                         if (exitAss == null)
                         {
                             await Application.Current.MainPage.DisplayAlert("Assessment doesn't exist in the server database", "Please, check if this Assessment doesn't exist in the server database", "Accept");
@@ -286,11 +287,12 @@ namespace LanriVia.UIForms.ViewModels
                     newComb.PartRated.PhotoType.Id = predIns.PhotoTypeId;
                     newComb.PartRated.PhotoType.Code = predIns.PhotoType;
                     var exitPr = false;
-                    // Existing parts rated are compared by Name against the photo type code, and
-                    // an entry built from the evaluation is appended when none matches.
+                    // Existing parts rated are compared by Name against the evaluation's part
+                    // rated name, and an entry built from the evaluation is appended when none
+                    // matches.
                     foreach (var pr in Assesment.PartsRated)
                     {
-                        if(pr.Name == predIns.PhotoType)
+                        if(pr.Name == predIns.Name)
                         {
                             exitPr = true;
                         }
@@ -663,10 +665,13 @@ namespace LanriVia.UIForms.ViewModels
                     if (ass.Id == idAssessment)
                     {
                         // Besides returning the matching assessment, this also overwrites the
-                        // crops and parts rated of the assessment being edited, so every caller of
-                        // GetAssessment refreshes the local state as a side effect.
-                        Assesment.Crops = ass.Crops;
-                        Assesment.PartsRated = ass.PartsRated;
+                        // crops and parts rated of the assessment being edited when that is the one
+                        // asked for, so such a caller refreshes the local state as a side effect.
+                        if (ass.Id == Assesment.Id)
+                        {
+                            Assesment.Crops = ass.Crops;
+                            Assesment.PartsRated = ass.PartsRated;
+                        }
                         return ass;
                     }
                 }

@@ -154,12 +154,12 @@ namespace LanriVia.UIForms.ViewModels
                 };
 
                 var list = JsonConvert.DeserializeObject<TrialAssesment>(result, settings);
-                // The response is built locally with IsSuccess set to true, so the error branch
-                // below never runs; a failed request or bad JSON surfaces as an exception or null
-                // data instead.
+                // The response is built locally: an error status, or a body without the list of
+                // assessments, takes the error branch below; a body that is not JSON at all still
+                // surfaces as an exception.
                 var response = new Response
                 {
-                    IsSuccess = true,
+                    IsSuccess = responseGet.IsSuccessStatusCode && list?.Trial_assessments != null,
                     Result = list
                 };
 

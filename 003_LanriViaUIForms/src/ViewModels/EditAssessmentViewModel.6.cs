@@ -145,6 +145,8 @@ namespace LanriVia.UIForms.ViewModels
                                 await Application.Current.MainPage.DisplayAlert("Session has expired", "You need to login again", "Accept");
 
                                 Application.Current.MainPage = new NavigationPage(new LoginPage());
+                                IsRunning = false;
+                                IsEnable = false;
                                 return;
                             }
 
@@ -179,6 +181,8 @@ namespace LanriVia.UIForms.ViewModels
 
                                         MainViewModel mainViewModel = MainViewModel.GetInstance();
                                         mainViewModel.GoTrialAssessmentsViewModel();
+                                        IsRunning = false;
+                                        IsEnable = false;
                                         return;
                                     }
                                 }

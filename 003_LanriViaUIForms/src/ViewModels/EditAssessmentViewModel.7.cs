@@ -131,7 +131,12 @@ namespace LanriVia.UIForms.ViewModels
                                         var isOk1 = await this.dataService.SaveAssessChangeIdSample(assessPC.Id, assessNew.Id, assessPC, assessNew);
                                         // If the local id change fails, the whole upload stops,
                                         // because the samples would still reference the old id.
-                                        if (!isOk1) return;
+                                        if (!isOk1)
+                                        {
+                                            IsEnable = false;
+                                            IsRunning = false;
+                                            return;
+                                        }
                                         var samplesCopy = await this.dataService.GetSamplesBD(assessPC.TrialId, assessNew.Id);
                                         for (int i = 0; i < _samples.Count; i++)
                                         {
@@ -167,6 +172,8 @@ namespace LanriVia.UIForms.ViewModels
                                 if (!resulSaveUp)
                                 {
                                     await Application.Current.MainPage.DisplayAlert("Error saving changes", "Changes have not been saved in the SelraVan server", "Accept");
+                                    IsEnable = false;
+                                    IsRunning = false;
                                     return;
                                 }
                             }
@@ -196,6 +203,8 @@ namespace LanriVia.UIForms.ViewModels
                                     {
                                         await Application.Current.MainPage.DisplayAlert("Error saving changes", "Changes have not been saved in the SelraVan server", "Accept");
                                         error = true;
+                                        IsEnable = false;
+                                        IsRunning = false;
                                         return;
                                     }
                                     comb.IsUpload = true;
@@ -382,6 +391,8 @@ namespace LanriVia.UIForms.ViewModels
                                 {
                                     await Application.Current.MainPage.DisplayAlert("Session has expired", "You need to login again", "Accept");
                                     Application.Current.MainPage = new NavigationPage(new Views.LoginPage());
+                                    IsEnable = false;
+                                    IsRunning = false;
                                     return;
                                 }
                                 try
@@ -400,6 +411,7 @@ namespace LanriVia.UIForms.ViewModels
                                             {
                                                 await Application.Current.MainPage.DisplayAlert("Assessment doesn't exist in the server database", "Please, check if this Assessment doesn't exist in the server database", "Accept");
                                                 IsEnable = false;
+                                                IsRunning = false;
                                                 return;
                                             }
                                         }
@@ -415,13 +427,14 @@ namespace LanriVia.UIForms.ViewModels
                                             }
                                         }
                                         // Answering Yes goes on to the next image. Answering No
-                                        // stops the loop, and this image stays pending.
+                                        // ends the upload here, with no second analysis and no
+                                        // success message, and this image stays pending.
                                         var action = await Application.Current.MainPage.DisplayAlert("Upload error: there is a problem with the image", "Do you want to try with the rest of images?", "Yes", "No");
                                         if (action)
                                         { continue; }
                                         IsRunning = false;
                                         IsEnable = false;
-                                        break;
+                                        return;
                                     }
                                 }
                                 catch (Exception ex)
@@ -430,7 +443,7 @@ namespace LanriVia.UIForms.ViewModels
                                     // If reading or parsing the response fails, the error is
                                     // logged and the user chooses whether to go on. Answering No
                                     // runs the analysis for what has been uploaded so far and then
-                                    // stops.
+                                    // ends the upload, with no success message.
                                     var action = await Application.Current.MainPage.DisplayAlert("Upload Error: there is a problem to upload a Sample", ex.Message + "Do you want to jump to the next Sample?", "Yes", "No");
                                     if (action)
                                     { continue; }
@@ -444,7 +457,7 @@ namespace LanriVia.UIForms.ViewModels
                                     }
                                     IsRunning = false;
                                     IsEnable = false;
-                                    break;
+                                    return;
                                 }
                                 
                                 System.Diagnostics.Debug.WriteLine("Ok send: image" + sample.Id);
@@ -493,7 +506,7 @@ namespace LanriVia.UIForms.ViewModels
                     IsRunning = false;
                     IsEnable = false;
                     // The final analysis call and the success message come only when at least one
-                    // image went up in this run.
+                    // image went up in this run and the user did not stop it on an error.
                     if (_samples != null && _samples.Count() > 0)
                     {
                         if (bUpload)

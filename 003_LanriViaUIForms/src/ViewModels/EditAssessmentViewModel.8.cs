@@ -257,6 +257,8 @@ namespace LanriVia.UIForms.ViewModels
                                 {
                                     await Application.Current.MainPage.DisplayAlert("Session has expired", "You need to login again", "Accept");
                                     Application.Current.MainPage = new NavigationPage(new LoginPage());
+                                    IsEnable = false;
+                                    IsRunning = false;
                                     return;
                                 }
                                 var resultJSON = await response.Content.ReadAsStringAsync();
@@ -274,8 +276,9 @@ namespace LanriVia.UIForms.ViewModels
                                     {
                                         IsRunning = false;
                                         IsEnable = false;
-                                        // The break leaves only the image loop. The video loop
-                                        // still runs afterwards.
+                                        // The break leaves the image loop, and the cancel flag
+                                        // makes the video loop skip every video as well.
+                                        boolCancelUpload = true;
                                         break;
                                     }
                                 }
@@ -340,6 +343,8 @@ namespace LanriVia.UIForms.ViewModels
                                 {
                                     await Application.Current.MainPage.DisplayAlert("Session has expired", "You need to login again", "Accept");
                                     Application.Current.MainPage = new NavigationPage(new LoginPage());
+                                    IsEnable = false;
+                                    IsRunning = false;
                                     return;
                                 }
                                 var resultJSON = await response.Content.ReadAsStringAsync();

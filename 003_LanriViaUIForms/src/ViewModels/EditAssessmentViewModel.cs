@@ -1851,7 +1851,7 @@ namespace LanriVia.UIForms.ViewModels
                         if (await ExitImgVidGeneral(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].Id))
                         {
                             await goUploadImaVidGenAssessment(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].CodeTrial, ListAssessment[IndListAss].EvNumber);
-                            break;
+                            return;
                         }
                         IndListAss = IndListAss + 1;
                     }
@@ -1875,7 +1875,7 @@ namespace LanriVia.UIForms.ViewModels
                         if (await ExitImgVidGeneral(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].Id))
                         {
                             await goUploadImaVidGenAssessment(ListAssessment[IndListAss].TrialId, ListAssessment[IndListAss].CodeTrial, ListAssessment[IndListAss].EvNumber);
-                            break;
+                            return;
                         }
                         IndListAss = IndListAss + 1;
                     }

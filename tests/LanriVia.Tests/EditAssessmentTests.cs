@@ -1,5 +1,6 @@
 using LanriVia.Common.Models;
 using LanriVia.Tests.Support;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -235,11 +236,15 @@ namespace LanriVia.Tests
             {
                 Run(device, Open("tap 2", "wait Next Sample", "answer Accept", "type 4 12", "back", "wait Samples"));
                 var image = Path.Combine(device.Home, "photo.jpg");
+                var other = Path.Combine(device.Home, "other.jpg");
                 File.WriteAllBytes(image, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
+                File.WriteAllBytes(other, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
                 using (var db = Database(device))
                 {
                     db.Insert(new Sample { TrialId = 1001, AssessmentId = 2001, PlotId = 10011, PlotNumber = 101, SampleNumber = 1, TreatNumber = 1, PartRated = "PLOT CROP",
                         PartRatedId = 801, ImageLocal = image, ImageLocalLow = image, ImageUpload = "", Combinations = "[{\"id\":5001, \"value\":12}]", forUpload = true });
+                    db.Insert(new Sample { TrialId = 1001, AssessmentId = 2001, PlotId = 10013, PlotNumber = 103, SampleNumber = 1, TreatNumber = 3, PartRated = "PLOT CROP",
+                        PartRatedId = 801, ImageLocal = other, ImageLocalLow = other, ImageUpload = "", Combinations = "[]", forUpload = true });
                 }
                 // The organism rows show the values of the sample in the carousel (the photo of plot 101).
                 // Cancel on the plot list shows the current plot's values again.
@@ -252,6 +257,15 @@ namespace LanriVia.Tests
                 {
                     var photo = db.Table<Sample>().Where(s => s.ImageLocal == image).Single();
                     Assert.Equal((204L, 10018L), (photo.PlotNumber, photo.PlotId));
+                }
+
+                // Values without a photo moved onto plot 103 delete its photo, and only that: the plots keep their placeholders.
+                Run(device, Reopen(false, "tap 2", "wait Next Sample", "answer Accept", "tap 2", "answer 102 (Treat. number: 2)", "wait Plot: 102", "type 4 7",
+                    "tap 3", "wait Select Plot where", "answer 103 (Treat. number: 3)", "wait Do you want to continue", "answer Yes", "wait Plot: 103"));
+                using (var db = Database(device))
+                {
+                    Assert.Empty(db.Table<Sample>().Where(s => s.ImageLocal == other).ToList());
+                    Assert.Equal(8, db.Table<Sample>().Count(s => s.SampleNumber == 99999));
                 }
             }
         }
@@ -296,6 +310,7 @@ namespace LanriVia.Tests
         {
             using (var server = new TestServer())
             using (var device = new TestDevice(server.Url))
+            using (var offline = new TestDevice(Offline))
             {
                 // Serpentine across blocks, notifications off; then 103 -> Next Plot goes to 203 (plot order would give 104),
                 // and leaving shows no information.
@@ -305,6 +320,16 @@ namespace LanriVia.Tests
                 var properties = Properties(device);
                 Assert.Equal(("Serpentine_Across", "False", "True"), (properties["OrderPlots"], properties["NotificationsAssessment"], properties["ControlSubsamples"]));
                 Assert.DoesNotContain("There are uncompleted Samples", screen);
+
+                // A grid cell without a plot (203 left out of the stored trial) is skipped, both ways.
+                Move(device, offline);
+                using (var db = Database(offline))
+                {
+                    var trial = db.Find<TrialBD>(1001L);
+                    db.Execute("update TrialBD set Plots = ? where Id = 1001", JsonConvert.SerializeObject(JsonConvert.DeserializeObject<List<Plot>>(trial.Plots).Where(p => p.Number != 203)));
+                }
+                Run(offline, Reopen(true, "tap 2", "wait Next Sample", "answer Accept", "tap 2", "answer 103 (Treat. number: 3)", "wait Plot: 103",
+                    "tap 9", "wait Plot: 204", "tap 7", "wait Plot: 103"));
             }
         }
 

@@ -127,5 +127,21 @@ namespace LanriVia.Tests
                 Assert.DoesNotContain("NoImages.png", Last(screen));
             }
         }
+
+        [Fact]
+        public void HeaderFollowsAValueOnlySamplePastThePlotsPlaceholders()
+        {
+            using (var device = Device(server.Url))
+            {
+                // Values for nine samples, two a plot: the carousel has more entries than the eight plots' placeholders.
+                var values = new List<string> { "tap 2", "wait PopupEditCombination" };
+                foreach (var plot in new[] { "102", "103", "104", "201" })
+                {
+                    values.AddRange(new[] { "type 4 4", "tap 7", "wait Sample: 2", "type 4 5", "tap 8", "wait Plot: " + plot });
+                }
+                var screen = Run(device, values.Concat(new[] { "type 4 6", "tap 7", "wait Sample: 2", "back", "wait item 9/9", "tap 41", "wait item 9/9 (shown)", "show" }).ToArray());
+                Assert.Contains("[22] tap: Plot: 201\nTreat.: 1\n[23] tap: Sample: 1", Last(screen));
+            }
+        }
     }
 }

@@ -72,10 +72,11 @@ namespace LanriVia.UIForms.ViewModels
 
                         _samples = samples;
 
-                        if (samples != null)
+                        // MyPosition indexes the carousel, which can hold more entries than the
+                        // sample list (value-only samples): past samples.Count the header is left
+                        // to the carousel entry shown, below.
+                        if (samples != null && MyPosition < samples.Count)
                         {
-                            // MyPosition indexes the sorted sample list, so it must be below
-                            // samples.Count here.
                             PlotCarrusel = samples[MyPosition].PlotNumber.ToString();
                             // Both the placeholder marker 99999 and 0 are treated as "no sample
                             // number" and shown blank.
@@ -101,7 +102,7 @@ namespace LanriVia.UIForms.ViewModels
                                 ImageUpload = "";
                             }
                         }
-                        else
+                        else if (samples == null)
                         {
                             PlotCarrusel = "__";
                             SampleCarrusel = "__";

@@ -250,14 +250,10 @@ namespace LanriVia.UIForms.ViewModels
             }
 
 
-            //Como no se encontro el plot siguiente al actual, vamos al primero de la lista
+            // A cell with no plot is skipped: the walk goes on from it to the next cell.
             if (!exitPlot)
             {
-                NumPlotCom = plotsList[0].Number;
-                plotId = plotsList[0].Id;
-
-                NumSampCom = 1;
-                NumSampCom = 1;
+                await OrderSerpentineAcross();
             }
         }
 
@@ -329,14 +325,10 @@ namespace LanriVia.UIForms.ViewModels
             }
 
 
-            //Como no se encontro el plot siguiente al actual, vamos al primero de la lista
+            // A cell with no plot is skipped: the walk goes on from it to the next cell.
             if (!exitPlot)
             {
-                NumPlotCom = plotsList[0].Number;
-                plotId = plotsList[0].Id;
-
-                NumSampCom = 1;
-                NumSampCom = 1;
+                await OrderSerpentineReplicates();
             }
         }
 
@@ -388,14 +380,10 @@ namespace LanriVia.UIForms.ViewModels
             }
 
 
-            //Como no se encontro el plot siguiente al actual, vamos al primero de la lista
+            // A cell with no plot is skipped: the walk goes on from it to the next cell.
             if (!exitPlot)
             {
-                NumPlotCom = plotsList[0].Number;
-                plotId = plotsList[0].Id;
-
-                NumSampCom = 1;
-                NumSampCom = 1;
+                await OrderReplicates();
             }
         }
 
@@ -519,14 +507,10 @@ namespace LanriVia.UIForms.ViewModels
             }
 
 
-            //Como no se encontro el plot buscado, vamos al primero de la lista
+            // A cell with no plot is skipped: the walk goes on from it to the next cell.
             if (!exitPlot)
             {
-                NumPlotCom = plotsList[0].Number;
-                plotId = plotsList[0].Id;
-
-                NumSampCom = 1;
-                NumSampCom = 1;
+                await OrderSerpentineAcrossPrev();
             }
         }
 
@@ -596,14 +580,10 @@ namespace LanriVia.UIForms.ViewModels
             }
 
 
-            //Como no se encontro el plot buscado, vamos al primero de la lista
+            // A cell with no plot is skipped: the walk goes on from it to the next cell.
             if (!exitPlot)
             {
-                NumPlotCom = plotsList[0].Number;
-                plotId = plotsList[0].Id;
-
-                NumSampCom = 1;
-                NumSampCom = 1;
+                await OrderSerpentineReplicatesPrev();
             }
         }
 
@@ -650,14 +630,10 @@ namespace LanriVia.UIForms.ViewModels
             }
 
 
-            //Como no se encontro el plot buscado, vamos al primero de la lista
+            // A cell with no plot is skipped: the walk goes on from it to the next cell.
             if (!exitPlot)
             {
-                NumPlotCom = plotsList[0].Number;
-                plotId = plotsList[0].Id;
-
-                NumSampCom = 1;
-                NumSampCom = 1;
+                await OrderReplicatesPrev();
             }
         }
 

@@ -229,9 +229,9 @@ namespace LanriVia.UIForms.ViewModels
                     // ratings.
                     if (samplesToCopy == null || samplesToCopy.Count() < 1)
                     {
-                        // The placeholder test here looks at sampleN, the target sample, and not
-                        // at each sampDel, so the whole filter depends on that one sample.
-                        List<Sample> samplesDel = _samples.FindAll(y => y.PlotNumber == long.Parse(numPSt) && y.forUpload && sampleN.ImageLocal != "NoImages.png");
+                        // Each sample is tested for the placeholder image: placeholders stay, as
+                        // deleting by their shared "NoImages.png" would remove every placeholder.
+                        List<Sample> samplesDel = _samples.FindAll(y => y.PlotNumber == long.Parse(numPSt) && y.forUpload && y.ImageLocal != "NoImages.png");
                         foreach (Sample sampDel in samplesDel)
                         {
                             dataService.DeleteImageSample(sampDel.ImageLocal, false);

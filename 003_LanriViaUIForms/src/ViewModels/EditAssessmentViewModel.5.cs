@@ -48,7 +48,7 @@ namespace LanriVia.UIForms.ViewModels
                 }
 
 
-                string action = await Application.Current.MainPage.DisplayActionSheet("Select Plot number:", "Cancel", "", nPlots.ToArray());
+                string action = await Application.Current.MainPage.DisplayActionSheet("Select Plot number:", "Cancel", null, nPlots.ToArray());
 
                 // DisplayActionSheet returns null when the sheet is dismissed without a choice, so
                 // both null and "Cancel" leave the position as is.
@@ -111,11 +111,10 @@ namespace LanriVia.UIForms.ViewModels
 
                 if (nSamples.Count > 0)
                 {
-                    var action = await Application.Current.MainPage.DisplayActionSheet("Select Sample number:", "Cancel", "", nSamples.ToArray());
+                    var action = await Application.Current.MainPage.DisplayActionSheet("Select Sample number:", "Cancel", null, nSamples.ToArray());
 
-                    // A dismissed sheet gives null, which is not "Cancel", so the loop finds no
-                    // match and sets the position past the end.
-                    if (action != "Cancel")
+                    // A dismissed sheet gives null, which leaves the position as is, as "Cancel" does.
+                    if (action != null && action != "Cancel")
                     {
                         int ind = 0;
 
@@ -169,18 +168,18 @@ namespace LanriVia.UIForms.ViewModels
 
                 if (listPR.Count > 0)
                 {
-                    var action = await Application.Current.MainPage.DisplayActionSheet("Select Sample number:", "Cancel", "", listPR.ToArray());
+                    var action = await Application.Current.MainPage.DisplayActionSheet("Select Sample number:", "Cancel", null, listPR.ToArray());
 
-                    if (action != "Cancel")
+                    // A dismissed sheet gives null, which leaves the position as is, as "Cancel" does.
+                    if (action != null && action != "Cancel")
                     {
                         int ind = 0;
 
-                        // The index counts entries of _samples, not of MyDataSource, so it only
-                        // points at the right carousel item when both lists hold the same items in
-                        // the same order.
-                        foreach (Sample sam in _samples)
+                        // The index counts the carousel's entries, as MyPosition does: _samples
+                        // also holds placeholders and is ordered by part rated.
+                        foreach (CarouselData dataCar in this.MyDataSource)
                         {
-                            if (sam.PlotNumber.ToString() == PlotCarrusel && sam.PartRated == action)
+                            if (dataCar.NumPlotCar.ToString() == PlotCarrusel && dataCar.TextPR == action)
                             { break; }
                             ind = ind + 1;
                         }

@@ -496,9 +496,8 @@ namespace LanriVia.UIForms.ViewModels
                         }
                     }
                 }
-                // This flags pending combination uploads on the first group. It throws if no group
-                // exists, and the catch then swallows the error.
-                if(PendingUpladComb)
+                // This flags pending combination uploads on the first group, when there is one.
+                if(PendingUpladComb && assess.gropsAssessments.Count > 0)
                 {
                     assess.gropsAssessments[0].ChangeComb = true;
                 }
@@ -780,7 +779,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = resultGet,
                         Result = list
                     };
                     if (!response.IsSuccess)
@@ -871,7 +871,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = resultGet,
                         Result = list
                     };
                     if (!response.IsSuccess)

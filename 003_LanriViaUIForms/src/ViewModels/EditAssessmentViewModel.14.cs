@@ -506,7 +506,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = resultGet,
                         Result = list
                     };
 
@@ -575,7 +576,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = resultGet,
                         Result = list
                     };
 
@@ -646,7 +648,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = resultGet,
                         Result = list
                     };
 
@@ -717,7 +720,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = resultGet,
                         Result = list
                     };
 
@@ -788,7 +792,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = result,
                         Result = list
                     };
 
@@ -856,7 +861,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     var response = new Response
                     {
-                        IsSuccess = true,
+                        IsSuccess = responseGet.IsSuccessStatusCode,
+                        Message = resultGet,
                         Result = list
                     };
 

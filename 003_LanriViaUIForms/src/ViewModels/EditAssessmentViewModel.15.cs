@@ -383,11 +383,10 @@ namespace LanriVia.UIForms.ViewModels
                 else
                 {
                     PredefinedEvaluationBD newPredefinedEval = new PredefinedEvaluationBD();
-                    // The id is built from day, hour, minute, second and tenths of a second, so it
-                    // always has nine digits and stays below int.MaxValue. For example, the 14th
-                    // at 09:05:07.3 gives "140905073", which becomes 140905073. Two combinations
-                    // stored within the same tenth of a second get the same id.
-                    newPredefinedEval.Id = int.Parse(DateTime.Now.ToString("ddHHmmssf"));
+                    // The id is built from year, month, day, hour, minute, second and tenths of a
+                    // second. For example, 2026-02-14 at 09:05:07.3 gives 2602140905073. Two
+                    // combinations stored within the same tenth of a second get the same id.
+                    newPredefinedEval.Id = long.Parse(DateTime.Now.ToString("yyMMddHHmmssf"));
                     newPredefinedEval.AssessmentId = Assesment.Id;
                     newPredefinedEval.TrailId = trial.Id;
                     newPredefinedEval.CropId = IdCrop;
@@ -435,11 +434,9 @@ namespace LanriVia.UIForms.ViewModels
                         // application properties.
                         if (!connection)//SIN CONEXIÓN
                         {
-                            // Only the presence of the insecticides key is checked, but the
-                            // herbicides or fungicides key is read depending on the indication. A
-                            // missing key there throws, and the exception is handled by the catch
-                            // below.
-                            if (Application.Current.Properties.ContainsKey("InsecticidesOrganismCode"))
+                            // The key checked is the one read below for the indication (the
+                            // insecticides one for any other indication, which matches nothing).
+                            if (Application.Current.Properties.ContainsKey(NameIndication == "HERBICIDES" ? "HevicidesOrganismCode" : NameIndication == "FUNGICIDES" ? "FungicidesOrganismCode" : "InsecticidesOrganismCode"))
                             {
                                 var lOrganism = new List<OrganismValue>();
 

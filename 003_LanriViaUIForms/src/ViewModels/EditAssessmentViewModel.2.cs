@@ -826,7 +826,7 @@ namespace LanriVia.UIForms.ViewModels
                     nPlots.Add(plot.Number.ToString() + " (Treat. number: "+ plot.TreatNumber.ToString() +")");
                 }
 
-                string action = await Application.Current.MainPage.DisplayActionSheet("Select Plot number:", "Cancel", "", nPlots.ToArray());
+                string action = await Application.Current.MainPage.DisplayActionSheet("Select Plot number:", "Cancel", null, nPlots.ToArray());
 
                 
 

@@ -111,7 +111,7 @@ namespace LanriVia.UIForms.ViewModels
                     }
                 }
 
-                string action = await Application.Current.MainPage.DisplayActionSheet("Select Plot where to paste current Plot data&image:", "Cancel", "", nPlots.ToArray());
+                string action = await Application.Current.MainPage.DisplayActionSheet("Select Plot where to paste current Plot data&image:", "Cancel", null, nPlots.ToArray());
                 
                 // DisplayActionSheet returns the cancel text, or null when the sheet is dismissed,
                 // so both mean that nothing is moved: the current plot's values, cleared by the
@@ -691,14 +691,14 @@ namespace LanriVia.UIForms.ViewModels
                     if (eNumber)
                     {
                         long oldPartRate = samplePlot.SamplesPlot;
-                        // Input is limited to 3 digits with a numeric keyboard. int.Parse can
-                        // still throw on text such as "-", and the catch handles that too.
+                        // Input is limited to 3 digits with a numeric keyboard. Text that is not a
+                        // number, such as "-" or nothing, gets the wrong-value alert.
                         string result = await Application.Current.MainPage.DisplayPromptAsync("Samples/plot", "What's the number samples/plot?", "ACCEPT", "CANCEL", samplePlot.SamplesPlot.ToString(), 3, Keyboard.Numeric, samplePlot.SamplesPlot.ToString());
          
 
                         if (result != null)
                         {
-                            if (int.Parse(result) >= 1 && int.Parse(result) <= 250)
+                            if (int.TryParse(result, out int valueSamples) && valueSamples >= 1 && valueSamples <= 250)
                             { 
                                 // An unchanged value causes no save and no reload.
                                 if (oldPartRate != int.Parse(result))
@@ -764,10 +764,12 @@ namespace LanriVia.UIForms.ViewModels
                                             }
 
                                             addDataOrganims(false, eDate, evNum, 0, 0, false);
+                                            // The server did not take the count: the assessment keeps the old one.
+                                            return;
                                         }
                                     }
-                                    // The in-memory assessment is updated in both the online and
-                                    // offline cases, so later screens see the new sample count.
+                                    // The in-memory assessment is updated offline and once the server
+                                    // took the count, so later screens see the new sample count.
                                     foreach (Crop crop in Assesment.Crops)
                                     {
                                         foreach (Organism organism in crop.Organisms)

@@ -106,8 +106,9 @@ namespace LanriVia.UIForms.ViewModels
                 this.dataService = new DataService();
                 this.Assesment = assesment;
                 this.trial = trial;
-                maxBlock = trial.Plots.Max(x => x.Block);
-                maxColumnNumber = trial.Plots.Max(x => x.ColumnNumber);
+                // A trial with no plots has no grid (0), as Max of an empty list throws.
+                maxBlock = trial.Plots.Max(x => (long?)x.Block) ?? 0;
+                maxColumnNumber = trial.Plots.Max(x => (long?)x.ColumnNumber) ?? 0;
                 ValueSampleSize = "";
                 ValueSubSampleSize = "";
                 ValueGsFrom = "";
@@ -313,15 +314,19 @@ namespace LanriVia.UIForms.ViewModels
                         {
                             addDataOrganims(false, eDate, evNum, 0, 0, false);
                         }
-                        foreach (Crop crop in Assesment.Crops)
+                        // Only a count the server took is kept in the assessment's combinations.
+                        if (correct)
                         {
-                            foreach (Organism org in crop.Organisms)
+                            foreach (Crop crop in Assesment.Crops)
                             {
-                                foreach (Combination comb in org.Combinations)
+                                foreach (Organism org in crop.Organisms)
                                 {
-                                    if (comb.PartRated.Id == partRate.IdPartRated)
+                                    foreach (Combination comb in org.Combinations)
                                     {
-                                        comb.Subsamples_number = partRate.Resul;
+                                        if (comb.PartRated.Id == partRate.IdPartRated)
+                                        {
+                                            comb.Subsamples_number = partRate.Resul;
+                                        }
                                     }
                                 }
                             }

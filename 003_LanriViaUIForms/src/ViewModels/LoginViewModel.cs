@@ -494,6 +494,12 @@ namespace LanriVia.UIForms.ViewModels
                     this.IsRunning = false;
                     this.IsEnabled = true;
 
+                    // A redirect gives no response: its alert and a new login page are already shown.
+                    if (response == null)
+                    {
+                        return;
+                    }
+
                     if (!response.IsSuccess)
                     {
                         await Application.Current.MainPage.DisplayAlert("Error", "Email or password incorrect", "Accept");

@@ -1,4 +1,3 @@
-using LanriVia.Common.Interfaces;
 using LanriVia.Common.Models;
 using LanriVia.Common.Services;
 using System;
@@ -22,7 +21,7 @@ namespace LanriVia.Tests
         private readonly string home = Environment.GetEnvironmentVariable("HOME");
         private DataService data;
 
-        public async Task InitializeAsync()
+        public Task InitializeAsync()
         {
             // The device keeps the app's files in its personal folder, under HOME.
             Directory.CreateDirectory(folder);
@@ -30,14 +29,7 @@ namespace LanriVia.Tests
             Forms.Init(new LanriVia.UIForms.Droid.MainActivity(), null);
             Application.Current = new Application();
             data = new DataService();
-            // The constructor starts creating the tables without waiting for them.
-            using (var check = new SQLite.SQLiteConnection(DependencyService.Get<IApiService>().GetDatabasePath()))
-            {
-                for (int i = 0; i < 500 && check.ExecuteScalar<int>("select count(*) from sqlite_master where type='table'") < 9; i++)
-                {
-                    await Task.Delay(10);
-                }
-            }
+            return Task.CompletedTask;
         }
 
         public Task DisposeAsync()
@@ -97,12 +89,58 @@ namespace LanriVia.Tests
             first.DegreesImage = "90º";
             first.PlotId = 701;
             await data.InserOrReplaceSample(first);
+            var otherPart = Samp(5, 1, "other.jpg", true, "v8");
+            otherPart.PartRatedId = 8;
+            await data.InserOrReplaceSample(otherPart);
 
             await data.InserOrReplaceSample(Samp(5, 1, "b.jpg", false, "v2"));
 
-            var row = Assert.Single(await Samples());
+            var row = Assert.Single(await Samples(), s => s.PartRatedId == 7);
             Assert.Equal(("b.jpg", "v2", false), (row.ImageLocal, row.Combinations, row.forUpload));
             Assert.Equal(("90º", 701L), (row.DegreesImage, row.PlotId));
+            row = Assert.Single(await Samples(), s => s.PartRatedId == 8);
+            Assert.Equal(("other.jpg", "v8", true), (row.ImageLocal, row.Combinations, row.forUpload));
+        }
+
+        [Fact]
+        public async Task ReplaceSample_MovesThePhotoAndDeletesOnlyTheFileOfTheRowItReplaces()
+        {
+            string moved = Path.Combine(folder, "moved.jpg"), replaced = Path.Combine(folder, "replaced.jpg");
+            File.WriteAllText(moved, "");
+            File.WriteAllText(replaced, "");
+            await data.InserOrReplaceSample(Samp(5, 1, moved, true));
+            await data.InserOrReplaceSample(Samp(6, 1, replaced, true));
+
+            await data.ReplaceSample(Samp(6, 1, moved, true), Samp(5, 1, moved, true));
+
+            var row = Assert.Single(await Samples());
+            Assert.Equal((6L, moved), (row.PlotNumber, row.ImageLocal));
+            Assert.True(File.Exists(moved));
+            Assert.False(File.Exists(replaced));
+        }
+
+        [Fact]
+        public async Task InsUpdateert_UpdatesEachModelOfTheListByItsKey()
+        {
+            await data.InsertOrReplace(new PredefinedEvaluationBD { Id = 1, AssessmentId = Ass });
+            await data.InsertOrReplace(new PredefinedEvaluationBD { Id = 2, AssessmentId = Ass });
+
+            await data.InsUpdateert(new List<PredefinedEvaluationBD> { new PredefinedEvaluationBD { Id = 1, AssessmentId = Ass, Name = "A" }, new PredefinedEvaluationBD { Id = 2, AssessmentId = Ass, Name = "B" } });
+
+            Assert.Equal(new[] { "A", "B" }, (await data.GetPredefinedEvaluationAss(Ass)).OrderBy(p => p.Id).Select(p => p.Name));
+        }
+
+        [Fact]
+        public async Task GeneralImageAndVideo_StoredAgainUnderTheirNumber_ReplaceTheirRow()
+        {
+            foreach (var name in new[] { "first", "second" })
+            {
+                await data.InsertOrReplace(new GeneralImage { TrialId = TrialId, AssessmentId = Ass, ImageNumber = 1, ImageLocal = name + ".jpg" });
+                await data.InsertOrReplace(new GeneralVideo { TrialId = TrialId, AssessmentId = Ass, VideoNumber = 1, ImageLocal = name + ".mp4" });
+            }
+
+            Assert.Equal("second.jpg", Assert.Single(await data.GetGeneralImageBD(TrialId, Ass)).ImageLocal);
+            Assert.Equal("second.mp4", Assert.Single(await data.GetGeneralVideoBD(TrialId, Ass)).ImageLocal);
         }
 
         [Theory]
@@ -134,21 +172,24 @@ namespace LanriVia.Tests
             await data.updateImageSample("p2.jpg");
 
             Assert.Equal(new[] { ("p1.jpg", 1L), ("p3.jpg", 2L) }, (await Samples()).Select(s => (s.ImageLocal, s.SampleNumber)));
-            Assert.Equal(2, (await Combs()).Single(c => c.Combination == "v3").NumSample);
+            Assert.Equal(new[] { ("v1", 1L), ("v3", 2L) }, (await Combs()).OrderBy(c => c.NumSample).Select(c => (c.Combination, c.NumSample)));
         }
 
         [Fact]
         public async Task DeleteImagesTrial_DeletesOnlyPendingPhotosAndTakesTheImageOffTheirValues()
         {
             await data.InserOrReplaceSample(Samp(5, 1, "pending.jpg", pending: true));
-            await data.InserOrReplaceSample(Samp(5, 2, "uploaded.jpg"));
+            await data.InserOrReplaceSample(Samp(5, 2, "pending2.jpg", pending: true));
+            await data.InserOrReplaceSample(Samp(5, 3, "uploaded.jpg"));
             await data.InserOrReplaceCombination(Comb(5, 1, "v1", image: true));
+            await data.InserOrReplaceCombination(Comb(5, 3, "v3", image: true));
 
             Assert.Equal("Delete", await data.DeleteImagesTrial(TrialId, "", false));
 
             var left = Assert.Single(await Samples());
             Assert.Equal(("uploaded.jpg", 1L), (left.ImageLocal, left.SampleNumber));
-            Assert.False(Assert.Single(await Combs()).IsImage);
+            Assert.Equal(("v3", 1L), (await Combs()).Where(c => c.IsImage).Select(c => (c.Combination, c.NumSample)).Single());
+            Assert.False((await Combs()).Single(c => c.Combination == "v1").IsImage);
             Assert.Equal("NoImage", await data.DeleteImagesTrial(TrialId, "", false));
         }
 
@@ -169,13 +210,22 @@ namespace LanriVia.Tests
         public async Task InserOrReplaceOnlyCombination_WithoutConflict_StoresTheServerValueAndAnEmptySample()
         {
             await data.InserOrReplaceCombination(Comb(5, 1, "local", upload: true));
+            foreach (var plot in new long[] { 5, 7 })
+            {
+                await data.InserOrReplaceSample(Samp(plot, 1));
+                var otherPart = Samp(plot, 1, "other.jpg", value: "v8");
+                otherPart.PartRatedId = 8;
+                await data.InserOrReplaceSample(otherPart);
+            }
 
             var answer = await data.InserOrReplaceOnlyCombination(Comb(5, 1, "server", upload: true), "", TrialId);
             await data.InserOrReplaceOnlyCombination(Comb(6, 1, "new", upload: true), answer, TrialId);
+            await data.InserOrReplaceOnlyCombination(Comb(7, 1, "seven", upload: true), answer, TrialId);
 
-            Assert.Equal(new[] { "new", "server" }, (await Combs()).Select(c => c.Combination).OrderBy(v => v));
-            var samples = await Samples();
-            Assert.Equal(new[] { 5L, 6L }, samples.Select(s => s.PlotNumber));
+            Assert.Equal(new[] { "new", "server", "seven" }, (await Combs()).Select(c => c.Combination).OrderBy(v => v));
+            Assert.Equal(new[] { "v8", "v8" }, (await Samples()).Where(s => s.PartRatedId == 8).Select(s => s.Combinations));
+            var samples = (await Samples()).Where(s => s.PartRatedId == 7).ToList();
+            Assert.Equal(new[] { 5L, 6L, 7L }, samples.Select(s => s.PlotNumber));
             Assert.All(samples, s => Assert.Equal(("NoImages.png", false), (s.ImageLocalLow, s.forUpload)));
         }
 
@@ -198,7 +248,7 @@ namespace LanriVia.Tests
         public async Task StoredTrialAndAssessment_ReadBackAsTheServerSentThem()
         {
             await data.InsertTrial(new List<Trial> { new Trial { Id = TrialId, Code = "T-12", Crops = new[] { "WHEAT", "CORN" }, Organisms = new[] { "AMARE" }, Plots = new[] { new Plot { Id = 701, Number = 101, TreatNumber = 1 } } } });
-            await data.InsertAssessments(new List<Assesment> { new Assesment { Id = Ass, TrialId = TrialId, EvNumber = "A01", NumPlotsWithAssessments = 3, SaveSer = true, SampleTypes = new[] { "PLOT" },
+            await data.InsertAssessments(new List<Assesment> { new Assesment { Id = Ass, TrialId = TrialId, EvNumber = "A01", NumPlotsWithAssessments = 3, SaveSer = true, SampleTypes = new[] { "PLOT", "PLANT" },
                 Crops = new[] { new Crop { Id = 55, CropType = new CropType { Name = "WHEAT" } } }, PartsRated = new[] { new PartRated { Id = 7, Name = "PLOT" } } } });
 
             var trial = await data.GetTrailId(TrialId);
@@ -208,19 +258,23 @@ namespace LanriVia.Tests
             Assert.Equal(("A01", 3L, false), (ass.EvNumber, ass.NumPlotsWithAssessments, ass.SaveSer));
             Assert.Equal("WHEAT", Assert.Single(ass.Crops).CropType.Name);
             Assert.Equal(7, Assert.Single(ass.PartsRated).Id);
+            Assert.Equal(new[] { "PLOT", "PLANT" }, ass.SampleTypes);
+            Assert.Equal(new[] { "PLOT", "PLANT" }, Assert.Single(await data.GetAllAssessments()).SampleTypes);
         }
 
         [Fact]
         public async Task SavePartRatePen_KeepsOneResultPerPartRatedAndMarksTheAssessmentForUpload()
         {
-            await data.InsertAssessments(new List<Assesment> { new Assesment { Id = Ass, TrialId = TrialId, SampleTypes = new string[0] } });
+            await data.InsertAssessments(new List<Assesment> { new Assesment { Id = Ass, TrialId = TrialId, SampleTypes = new string[0] }, new Assesment { Id = 341, TrialId = TrialId, SampleTypes = new string[0] } });
 
             await data.SavePartRatePen(Ass, 7, 1);
             await data.SavePartRatePen(Ass, 8, 1);
             await data.SavePartRatePen(Ass, 7, 5);
+            await data.SavePartRatePen(341, 7, 2);
 
             Assert.Equal(new[] { (7L, 5), (8L, 1) }, (await data.GetPartRatePen(Ass)).Select(p => (p.IdPartRated, p.Resul)));
-            Assert.True(Assert.Single(await data.GetAssessmentsBD(TrialId)).SaveSer);
+            Assert.Equal(new[] { (340L, 7L), (340L, 8L), (341L, 7L) }, (await data.GetAllPartRatePen()).Select(p => (p.IdAssessment, p.IdPartRated)).OrderBy(p => p));
+            Assert.All(await data.GetAssessmentsBD(TrialId), a => Assert.True(a.SaveSer));
         }
 
         [Fact]
@@ -245,15 +299,15 @@ namespace LanriVia.Tests
         public async Task ChangeCombinationsId_ReplacesTheOfflineEvaluationIdByTheServerCombinationId()
         {
             var pred = new PredefinedEvaluationBD { Id = 9, AssessmentId = Ass, Meethod = "VISUAL", Name = "PLOT", RatingType = "CONTRO" };
-            await data.InserOrReplaceSample(Samp(5, 1, value: "9,"));
-            await data.InserOrReplaceCombination(Comb(5, 1, "9,"));
+            await data.InserOrReplaceSample(Samp(5, 1, value: "19,9,"));
+            await data.InserOrReplaceCombination(Comb(5, 1, "19,9,"));
             var combination = new Combination { Id = 501, EvalMethodType = new EvalMethodType { Name = "VISUAL" }, PartRated = new PartRated { Name = "PLOT" }, RatingType = new RatingType { Code = "CONTRO" } };
             var assessment = new Assesment { Id = Ass, Crops = new[] { new Crop { Organisms = new[] { new Organism { Combinations = new[] { combination } } } } } };
 
             await data.ChangeCombinationsId(assessment, pred);
 
-            Assert.Equal("501,", Assert.Single(await Combs()).Combination);
-            Assert.Equal("501,", Assert.Single(await Samples()).Combinations);
+            Assert.Equal("19,501,", Assert.Single(await Combs()).Combination);
+            Assert.Equal("19,501,", Assert.Single(await Samples()).Combinations);
         }
 
         [Fact]
@@ -262,15 +316,18 @@ namespace LanriVia.Tests
             Assesment Copy(long id, long crop, long comb) => new Assesment { Id = id, Crops = new[] { new Crop { Id = crop, Organisms = new[] { new Organism { Combinations = new[] {
                 new Combination { Id = comb, PartRated = new PartRated { Id = 7 }, EvalMethodType = new EvalMethodType { Id = 8 } } } } } } } };
             await data.InsertAssessments(new List<Assesment> { new Assesment { Id = Ass, TrialId = TrialId, SampleTypes = new string[0] } });
-            await data.InserOrReplaceSample(Samp(5, 1, value: "5,"));
-            await data.InserOrReplaceCombination(Comb(5, 1, "5,"));
+            await data.InserOrReplaceSample(Samp(5, 1, value: "15,5,"));
+            await data.InserOrReplaceCombination(Comb(5, 1, "15,5,"));
             await data.InsertOrReplace(new PredefinedEvaluationBD { Id = 1, AssessmentId = Ass, CropId = 55 });
+            await data.SavePartRatePen(Ass, 1340, 1);
 
             Assert.True(await data.SaveAssessChangeIdSample(Ass, 900, Copy(Ass, 55, 5), Copy(900, 66, 50)));
 
             Assert.Equal(900, Assert.Single(await data.GetAssessmentsBD(TrialId)).Id);
-            Assert.Equal("50,", Assert.Single(await data.GetCombinationBD(900)).Combination);
-            Assert.Equal("50,", Assert.Single(await data.GetSamplesBD(TrialId, 900)).Combinations);
+            Assert.Equal("15,50,", Assert.Single(await data.GetCombinationBD(900)).Combination);
+            Assert.Equal("15,50,", Assert.Single(await data.GetSamplesBD(TrialId, 900)).Combinations);
+            var pending = Assert.Single(await data.GetPartRatePen(900));
+            Assert.Equal((900L, 1340L), (pending.IdAssessment, pending.IdPartRated));
             Assert.Equal(66, Assert.Single(await data.GetPredefinedEvaluationAss(900)).CropId);
         }
     }

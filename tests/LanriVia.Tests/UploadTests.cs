@@ -50,14 +50,14 @@ namespace LanriVia.Tests
             return path;
         }
 
-        // A photo of plot 10n (id trial*10+n), sample 1, as the camera stores it; its values as value entry stores them.
-        static string Photo(TestDevice device, long trial, long assessment, int n, int partRated, string values = "[]", bool pending = true)
+        // A photo of plot 10n (id trial*10+n), sample 1 unless given, as the camera stores it; its values as value entry stores them.
+        static string Photo(TestDevice device, long trial, long assessment, int n, int partRated, string values = "[]", bool pending = true, int sample = 1)
         {
-            var path = File(device, "IMG_" + assessment + "_" + n + ".jpg");
+            var path = File(device, "IMG_" + assessment + "_" + n + "_" + sample + ".jpg");
             using var db = Db(device);
             db.Insert(new Sample
             {
-                TrialId = trial, AssessmentId = assessment, PlotId = trial * 10 + n, PlotNumber = 100 + n, SampleNumber = 1, TreatNumber = n,
+                TrialId = trial, AssessmentId = assessment, PlotId = trial * 10 + n, PlotNumber = 100 + n, SampleNumber = sample, TreatNumber = n,
                 Block = 1, ColumnNumber = n, PartRatedId = partRated, PartRated = "PLOT CROP", NumSamplePr = 1, Combinations = values,
                 ImageLocal = path, ImageLocalLow = path, ImageUpload = "", DegreesImage = "90º", forUpload = pending
             });
@@ -272,8 +272,10 @@ namespace LanriVia.Tests
                 Photo(device, 1001, 2001, 1, 801, "[{\"id\":5001,\"value\":3}]"),
                 Photo(device, 1001, 2002, 1, 801),
                 Photo(device, 1002, 2003, 1, 802),
+                Photo(device, 1001, 2001, 2, 801),
             };
-            var uploaded = Photo(device, 1001, 2001, 2, 801, pending: false);
+            // Plot 102 of A01: the pending photo is sample 1, the uploaded one sample 2 (sample 1 once the other is deleted).
+            var uploaded = Photo(device, 1001, 2001, 2, 801, pending: false, sample: 2);
             Values(device, 1001, 2001, 3, 801, "[{\"id\":5001,\"value\":1}]", false);
             Values(device, 1001, 2001, 4, 801, "[{\"id\":5001,\"value\":2}]", false, uploaded: true);
             GeneralViews(device, 1001, 2001);
@@ -294,6 +296,7 @@ namespace LanriVia.Tests
             Assert.True(System.IO.File.Exists(uploaded));
             using var db = Db(device);
             Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from Sample where ImageLocal = ?", uploaded));
+            Assert.Equal(1, db.ExecuteScalar<int>("select SampleNumber from Sample where ImageLocal = ?", uploaded));
             Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from CombinationsBD where IsUpload = 1"));
             Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from GeneralImage"));
         }

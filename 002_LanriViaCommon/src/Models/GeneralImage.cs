@@ -2,8 +2,11 @@ namespace LanriVia.Common.Models
 {
     public class GeneralImage
     {
+        /// <summary>
+        /// The empty setter lets the table map Id as its key column; the value is always computed.
+        /// </summary>
         [SQLite.PrimaryKey]
-        public string Id { get { return TrialId.ToString() + "-" + AssessmentId.ToString() + "-" + ImageNumber.ToString(); } }
+        public string Id { get { return TrialId.ToString() + "-" + AssessmentId.ToString() + "-" + ImageNumber.ToString(); } set { } }
         public long TrialId { get; set; }
         public long AssessmentId { get; set; }
         public long ImageNumber { get; set; }

@@ -446,7 +446,7 @@ namespace LanriVia.Common.Services
         public async Task InsUpdateert<T>(List<T> models)
         {
 
-            await connection.UpdateAsync(models);
+            await connection.UpdateAllAsync(models);
         }
 
         //Delete records
@@ -594,9 +594,9 @@ namespace LanriVia.Common.Services
                     {
                         if (assesmentBD.PartRatesPen != null && assesmentBD.PartRatesPen != "")
                         {
-                            // Each matching row overwrites the list, so only the PartRatesPen of
-                            // the last row read is returned, not a union of all rows.
-                            partRatesPens = JsonConvert.DeserializeObject<PartRatePen[]>(assesmentBD.PartRatesPen).ToList();
+                            // Each matching row adds its entries, so the result holds the
+                            // PartRatesPen of all rows.
+                            partRatesPens.AddRange(JsonConvert.DeserializeObject<PartRatePen[]>(assesmentBD.PartRatesPen));
 
                         }
                     }

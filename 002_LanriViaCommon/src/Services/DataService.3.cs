@@ -132,7 +132,7 @@ namespace LanriVia.Common.Services
                     CopyId = t.CopyId,
                     CancelAssessment = t.CancelAssessment,
                     PartsRated = t.PartsRated,
-                    SampleTypes = JsonConvert.SerializeObject(t.SampleTypes),
+                    SampleTypes = t.SampleTypes,
                     PartRatesPen = JsonConvert.SerializeObject(t.PartRatesPen),
                     State = t.State,
                     TrialId = t.TrialId,
@@ -180,9 +180,8 @@ namespace LanriVia.Common.Services
                                 newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(convert2);
                             }
 
-                            // SampleTypes was also serialized in the projection, so a stored value
-                            // a,b becomes "\"a,b\"" and the split yields items that still carry
-                            // the surrounding quote characters.
+                            // SampleTypes is stored as the items joined with ',', so the split
+                            // gives them back: a stored a,b yields a and b.
                             newAssessment.SampleTypes = item.SampleTypes.Split(',');
                             newAssessment.State = item.State;
                             newAssessment.TrialId = item.TrialId;
@@ -229,7 +228,7 @@ namespace LanriVia.Common.Services
                 CopyId = t.CopyId,
                 CancelAssessment = t.CancelAssessment,
                 PartsRated = t.PartsRated,
-                SampleTypes = JsonConvert.SerializeObject(t.SampleTypes),
+                SampleTypes = t.SampleTypes,
                 PartRatesPen = JsonConvert.SerializeObject(t.PartRatesPen),
                 State = t.State,
                 TrialId = t.TrialId,
@@ -306,7 +305,7 @@ namespace LanriVia.Common.Services
                 CopyId = t.CopyId,
                 CancelAssessment = t.CancelAssessment,
                 PartsRated = t.PartsRated,
-                SampleTypes = JsonConvert.SerializeObject(t.SampleTypes),
+                SampleTypes = t.SampleTypes,
                 PartRatesPen = JsonConvert.SerializeObject(t.PartRatesPen),
                 State = t.State,
                 TrialId = t.TrialId,
@@ -382,7 +381,7 @@ namespace LanriVia.Common.Services
                 CopyId = t.CopyId,
                 CancelAssessment = t.CancelAssessment,
                 PartsRated = t.PartsRated,
-                SampleTypes = JsonConvert.SerializeObject(t.SampleTypes),
+                SampleTypes = t.SampleTypes,
                 PartRatesPen = JsonConvert.SerializeObject(t.PartRatesPen),
                 State = t.State,
                 TrialId = t.TrialId,
@@ -464,7 +463,7 @@ namespace LanriVia.Common.Services
                 CopyId = t.CopyId,
                 CancelAssessment = t.CancelAssessment,
                 PartsRated = t.PartsRated,
-                SampleTypes = JsonConvert.SerializeObject(t.SampleTypes),
+                SampleTypes = t.SampleTypes,
                 PartRatesPen = JsonConvert.SerializeObject(t.PartRatesPen),
                 State = t.State,
                 TrialId = t.TrialId,

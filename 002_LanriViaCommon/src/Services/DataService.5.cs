@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using LanriVia.Common.Models;
 using Newtonsoft;
 using Newtonsoft.Json;
@@ -21,9 +22,8 @@ namespace LanriVia.Common.Services
 
             try
             {
-                // The projection replaces SampleTypes with its JSON serialization. A stored string
-                // therefore comes back wrapped in quotes, and a null comes back as the text null.
-                // Line 66 then splits that text.
+                // The projection copies the stored SampleTypes text, the items joined with ',',
+                // and the loop below splits it back into the items.
                 var assessments= (await connection.QueryAsync<AssesmentBD>("Select * from [AssesmentBD] where ((TrialId = " + trialId + ") AND (CancelAssessment = true))")).ToArray().Select(
                     t => new AssesmentBD()
                     {
@@ -40,7 +40,7 @@ namespace LanriVia.Common.Services
                         CopyId = t.CopyId,
                         CancelAssessment = t.CancelAssessment,
                         PartsRated = t.PartsRated,
-                        SampleTypes = Newtonsoft.Json.JsonConvert.SerializeObject(t.SampleTypes),
+                        SampleTypes = t.SampleTypes,
                         State = t.State,
                         TrialId = t.TrialId,
                         Use = t.Use,
@@ -66,8 +66,8 @@ namespace LanriVia.Common.Services
                         new_ass.CopyId = ass.CopyId;
                         new_ass.CancelAssessment = ass.CancelAssessment;
                         new_ass.PartsRated = JsonConvert.DeserializeObject<PartRated[]>(ass.PartsRated);
-                        // This throws when SampleTypes is null. Line 24 always produces a non-null
-                        // string, so it does not fail here.
+                        // This throws when SampleTypes is null. The inserts always store the
+                        // joined text, never null, so it does not fail here.
                         new_ass.SampleTypes = ass.SampleTypes.Split(',');
                         new_ass.State = ass.State;
                         new_ass.TrialId = ass.TrialId;
@@ -169,10 +169,12 @@ namespace LanriVia.Common.Services
                                                                 && assessment.Crops[i].Organisms[h].Combinations[j].RatingType.Code == predEval.RatingType)
                                                             {
                                                                 // The trailing comma is part of the token, so only
-                                                                // entries that end with a comma are replaced.
+                                                                // entries that end with a comma are replaced, and a
+                                                                // digit before it means the tail of a longer id,
+                                                                // which is left alone.
                                                                 string i_str = predEval.Id.ToString() + ",";
                                                                 string j_str = assessment.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
-                                                                combi2 = combi2.Replace(i_str, j_str);
+                                                                combi2 = Regex.Replace(combi2, "(?<![0-9])" + i_str, j_str);
                                                             }
 
                                                         }
@@ -253,10 +255,11 @@ namespace LanriVia.Common.Services
                         // combination and predefined-evaluation rows have already moved.
                         if(assessmentsPart[0].PartRatesPen != null)
                         {
-                            // This is a plain substring replace, so every occurrence of the digits
-                            // of idOld changes. For example, with idOld 12 and idNew 40, "112"
-                            // becomes "140".
-                            partRatesPen = assessmentsPart[0].PartRatesPen.Replace(idOld.ToString(), idNew.ToString());
+                            // Only the IdAssessment values equal to idOld change, so other ids
+                            // holding the same digits keep them. For example, with idOld 12 and
+                            // idNew 40, "IdAssessment":12, becomes "IdAssessment":40, and an
+                            // IdPartRated of 112 stays.
+                            partRatesPen = assessmentsPart[0].PartRatesPen.Replace("\"IdAssessment\":" + idOld + ",", "\"IdAssessment\":" + idNew + ",");
                         }
                     }
                 }
@@ -315,15 +318,14 @@ namespace LanriVia.Common.Services
                                                                             assessmentOld.Crops[i].Organisms[h].Combinations[j].EvalMethodType.Id == assessmentNew.Crops[i].Organisms[h2].Combinations[j2].EvalMethodType.Id)
                                                                         {
 
-                                                                            // The trailing comma stops one id from matching the
-                                                                            // end of a longer one. For example, "5," does not
-                                                                            // match inside "15," at a boundary. It can still
-                                                                            // match the tail of "15,", turning "15," into "1"
-                                                                            // followed by the new id. The last entry in the list
-                                                                            // is changed only if it also ends with a comma.
+                                                                            // The trailing comma and the digit test before the
+                                                                            // id stop one id from matching the end of a longer
+                                                                            // one. For example, "5," is not matched in "15,".
+                                                                            // The last entry in the list is changed only if it
+                                                                            // also ends with a comma.
                                                                             string j_str = assessmentOld.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
                                                                             string j2_str = assessmentNew.Crops[i].Organisms[h2].Combinations[j2].Id.ToString() + ",";
-                                                                            combi = combi.Replace(j_str, j2_str);
+                                                                            combi = Regex.Replace(combi, "(?<![0-9])" + j_str, j2_str);
                                                                         }
 
                                                                     }
@@ -389,7 +391,7 @@ namespace LanriVia.Common.Services
 
                                                                             string j_str = assessmentOld.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
                                                                             string j2_str = assessmentNew.Crops[i].Organisms[h2].Combinations[j2].Id.ToString() + ",";
-                                                                            combi2 = combi2.Replace(j_str, j2_str);
+                                                                            combi2 = Regex.Replace(combi2, "(?<![0-9])" + j_str, j2_str);
                                                                         }
 
                                                                     }

@@ -37,7 +37,7 @@ namespace LanriVia.Common.Services
                     CopyId = t.CopyId,
                     CancelAssessment = t.CancelAssessment,
                     PartsRated = t.PartsRated,
-                    SampleTypes=JsonConvert.SerializeObject (t.SampleTypes),
+                    SampleTypes=t.SampleTypes,
                     State = t.State,
                     TrialId = t.TrialId,
                     Use = t.Use,
@@ -113,7 +113,7 @@ namespace LanriVia.Common.Services
                     CopyId = t.CopyId,
                     CancelAssessment=t.CancelAssessment,
                     PartsRated =t.PartsRated,
-                    SampleTypes = JsonConvert.SerializeObject(t.SampleTypes),
+                    SampleTypes = t.SampleTypes,
                     State = t.State,
                     TrialId = t.TrialId,
                     Use = t.Use,
@@ -332,6 +332,9 @@ namespace LanriVia.Common.Services
                         Longitude = t.Longitude,
                         Latitud=t.Latitud
                     }).ToList();
+                    // The deleted sample's evaluation goes with it, so the next sample's
+                    // combinations do not land on a number that still holds it.
+                    await connection.QueryAsync<CombinationsBD>("delete from [CombinationsBD] where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", listSamp[0].AssessmentId, listSamp[0].PartRatedId, listSamp[0].PlotNumber, listSamp[0].SampleNumber);
                     // Renumbering closes the gap left by the deleted sample. For example, if a
                     // plot and part have samples 1, 2, 3 and 4, deleting 2 turns 3 into 2 and 4
                     // into 3. Each update matches on the number read into boPartea before the loop
@@ -432,8 +435,14 @@ namespace LanriVia.Common.Services
                     }
                     if (result == true)
                     {
-                        foreach (Sample sampl in queryString)
+                        // Highest sample numbers first: renumbering only moves samples above the
+                        // deleted one, so the numbers read for the samples still to delete stay
+                        // right.
+                        foreach (Sample sampl in queryString.OrderByDescending(s => s.SampleNumber))
                         {
+                            // The image is taken off this sample's values before the later samples
+                            // move onto its number.
+                            await CombinationNoImage(sampl.AssessmentId, sampl.PartRatedId, sampl.PlotNumber, sampl.SampleNumber);
                             // Deletes every sample row that shares this path, then renumbers the
                             // later samples of the same plot and part as updateImageSample does.
                             await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", sampl.ImageLocal);
@@ -473,7 +482,6 @@ namespace LanriVia.Common.Services
                                     File.Delete(sampl.ImageLocal);
                                 }
                             }
-                            await CombinationNoImage(sampl.AssessmentId, sampl.PartRatedId, sampl.PlotNumber, sampl.SampleNumber);
                         }
                         // The return values here are "Delete", "NoDelete", "NoImage" and "Error".
                         // DeleteCombinationsNoImageTrial uses "No_Delete" for its negative case,

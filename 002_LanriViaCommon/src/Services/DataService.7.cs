@@ -32,7 +32,10 @@ namespace LanriVia.Common.Services
                     var answer = await Application.Current.MainPage.DisplayAlert("Delete all Samples", "Are you sure you want to delete all Sample images in this Assessment (already uploaded images will still be shown in the carrussel)", "Yes", "No");
                     if (answer)
                     {
-                        foreach (var sample in sampleList)
+                        // Highest sample numbers first: renumbering only moves samples above the
+                        // deleted one, so the numbers read for the samples still to delete stay
+                        // right.
+                        foreach (var sample in sampleList.OrderByDescending(s => s.SampleNumber))
                         {
                             // Rows are matched by file path, not by id, so every row sharing this
                             // ImageLocal is removed together.
@@ -60,9 +63,8 @@ namespace LanriVia.Common.Services
                                 Latitud = t.Latitud
                             }).ToList();
                             // Looks up the later samples in the same assessment, plot and rated
-                            // part, using the values of the first entry in list1. These rows are
-                            // then shifted down by one.
-                            var samplesAfterDelete = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", list1[0].AssessmentId, list1[0].PlotNumber, list1[0].SampleNumber, list1[0].PartRatedId);
+                            // part as the deleted sample. These rows are then shifted down by one.
+                            var samplesAfterDelete = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", sample.AssessmentId, sample.PlotNumber, sample.SampleNumber, sample.PartRatedId);
                             var list2 = samplesAfterDelete.Select(t => new Sample
                             {
                                 TrialId = t.TrialId,
@@ -159,7 +161,7 @@ namespace LanriVia.Common.Services
                         // Asked once, before the loop. The answer applies to every photo deleted
                         // in this call.
                         var answer2 = await Application.Current.MainPage.DisplayAlert("Delete combinations", "Do you want to delete also the evaluations associated with the image?", "Yes", "No");
-                        foreach (var sample in sampleList)
+                        foreach (var sample in sampleList.OrderByDescending(s => s.SampleNumber))
                         {
                             await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", sample.ImageLocal);
                             var list1 = sampleList.Select(t => new Sample
@@ -184,9 +186,9 @@ namespace LanriVia.Common.Services
                                 Longitude = t.Longitude,
                                 Latitud = t.Latitud
                             }).ToList();
-                            // Same renumbering lookup as in DeleteAllSamplesAssessment, keyed on
-                            // the first entry of list1.
-                            var samplesAfterDelete = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", list1[0].AssessmentId, list1[0].PlotNumber, list1[0].SampleNumber, list1[0].PartRatedId);
+                            // Same renumbering lookup as in DeleteAllSamplesAssessment, in the
+                            // same order, keyed on the deleted sample.
+                            var samplesAfterDelete = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", sample.AssessmentId, sample.PlotNumber, sample.SampleNumber, sample.PartRatedId);
                             var list2 = samplesAfterDelete.Select(t => new Sample
                             {
                                 TrialId = t.TrialId,

@@ -19,7 +19,9 @@ namespace LanriVia.Common.Services
         #region Contructors
         public DataService()
         {
-            this.OpenOrCreateDB();
+            // The tables are made before the constructor returns, so a first query finds them. The
+            // work runs on the thread pool, so waiting here on the UI thread cannot deadlock.
+            Task.Run(() => this.OpenOrCreateDB()).Wait();
         }
         #endregion
 
@@ -238,8 +240,8 @@ namespace LanriVia.Common.Services
                    "PlotNumber==" + sampl.PlotNumber.ToString() +
                    ")" +
                    " AND (" +
-                   "SampleNumber==" + sampl.SampleNumber.ToString() + "))",
-                   sampl.Combinations ?? "", sampl.ImageUpload ?? "", sampl.ImageLocal ?? "", sampl.ImageLocalLow ?? "");
+                   "SampleNumber==" + sampl.SampleNumber.ToString() + ") AND (PartRatedId==?))",
+                   sampl.Combinations ?? "", sampl.ImageUpload ?? "", sampl.ImageLocal ?? "", sampl.ImageLocalLow ?? "", sampl.PartRatedId);
                     // This returns early so the row is not replaced by the full object below.
                     return;
 
@@ -287,11 +289,11 @@ namespace LanriVia.Common.Services
                    ")" +
                    " AND (" +
                    "SampleNumber==" + sampl.SampleNumber.ToString() + "))");
-                    // The local image file is removed only on Android. On other platforms the file
-                    // stays on disk after its row is deleted.
+                    // The deleted row's image file is removed only on Android. On other platforms the
+                    // file stays on disk after its row is deleted.
                     if (Device.RuntimePlatform == "Android")
-                        if (System.IO.File.Exists(sampl.ImageLocal))
-                            System.IO.File.Delete(sampl.ImageLocal);
+                        if (System.IO.File.Exists(sampleOld[0].ImageLocal))
+                            System.IO.File.Delete(sampleOld[0].ImageLocal);
                 }
                 await this.InsertOrReplace(sampl);
                 await this.connection.QueryAsync<Sample>("Delete from [Sample] where ((" +
@@ -516,7 +518,7 @@ namespace LanriVia.Common.Services
                 "PlotNumber==" + comb.NumPlot.ToString() +
                 ")" +
                 " AND (" +
-                "SampleNumber==" + comb.NumSample.ToString() + "))", comb.Combination ?? "");
+                "SampleNumber==" + comb.NumSample.ToString() + ") AND (PartRatedId==?))", comb.Combination ?? "", comb.PartRateId);
                     }
                     else
                         await this.InsertOrReplace(newSample);
@@ -581,7 +583,7 @@ namespace LanriVia.Common.Services
                 "PlotNumber==" + comb.NumPlot.ToString() +
                 ")" +
                 " AND (" +
-                "SampleNumber==" + comb.NumSample.ToString() + "))", comb.Combination ?? "");
+                "SampleNumber==" + comb.NumSample.ToString() + ") AND (PartRatedId==?))", comb.Combination ?? "", comb.PartRateId);
                     }
                     else
                         await this.InsertOrReplace(newSample);
@@ -627,7 +629,7 @@ namespace LanriVia.Common.Services
                 "PlotNumber==" + comb.NumPlot.ToString() +
                 ")" +
                 " AND (" +
-                "SampleNumber==" + comb.NumSample.ToString() + "))", comb.Combination ?? "");
+                "SampleNumber==" + comb.NumSample.ToString() + ") AND (PartRatedId==?))", comb.Combination ?? "", comb.PartRateId);
                     }
                     else
                         await this.InsertOrReplace(newSample);

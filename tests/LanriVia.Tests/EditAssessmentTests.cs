@@ -191,12 +191,12 @@ namespace LanriVia.Tests
                 // Entries 4..7 (the "%" row last); buttons 8 Prev. Plot, 9 Next Sample, 10 Next Plot. One sample per plot:
                 // the next sample (automatic control) is the next plot's first.
                 var screen = Run(device, Open("tap 2", "wait Next Sample", "answer Accept", "type 4 12", "type 5 30", "tap 9",
-                    "wait All samples of the plot: 101 are completed", "answer OK", "wait Plot: 102", "type 4 7", "tap 10", "wait Plot: 103", "type 5 9",
+                    "wait All samples of the plot: 101 are completed", "answer OK", "wait Plot: 102", "type 4 .7", "tap 10", "wait Plot: 103", "type 5 9",
                     "tap 8", "wait Plot: 102", "tap 2", "answer 203 (Treat. number: 3)", "wait Plot: 203",
                     "type 7 150", "wait Wrong value", "answer Accept", "back", "wait Samples"));
                 var values = Values(device).ToDictionary(c => (c.NumPlot, c.NumSample), c => c.Combination.Replace(" ", ""));
                 Assert.Equal("[{\"id\":5001,\"value\":12},{\"id\":5002,\"value\":30}]", values[(101, 1)]);
-                Assert.Equal("[{\"id\":5001,\"value\":7}]", values[(102, 1)]);
+                Assert.Equal("[{\"id\":5001,\"value\":0.7}]", values[(102, 1)]);
                 Assert.Equal("[{\"id\":5002,\"value\":9}]", values[(103, 1)]);
                 Assert.EndsWith("\"value\":15}]", values[(203, 1)]);
 

@@ -63,10 +63,16 @@ namespace LanriVia.UIForms.Views
                                 result = result.Substring(0, result.Length - 1);
                             }
                         }
+                        // An empty integer part is written as 0, so ",5" becomes "0,5": the value
+                        // is stored as a JSON number, which cannot start with the separator.
+                        if (result.StartsWith(seperator))
+                        {
+                            result = "0" + result;
+                        }
                         // Keeps at most two decimals: for "3,456" the offset is 1 and the length
-                        // 5, so it becomes "3,45"; a leading separator too, ",456" becomes ",45".
+                        // 5, so it becomes "3,45".
                         int offset = result.IndexOf(seperator);
-                        if (offset >= 0 && (result.Length - offset) > 3)
+                        if (offset > 0 && (result.Length - offset) > 3)
                         {
                             result = result.Substring(0, (offset + 3));
                         }
@@ -78,8 +84,7 @@ namespace LanriVia.UIForms.Views
                             long res = 0;
                             if (result.Contains(seperator))
                             {
-                                // An empty integer part (",5") counts as 0.
-                                res = long.Parse("0" + result.Substring(0, result.IndexOf(seperator)));
+                                res = long.Parse(result.Substring(0, result.IndexOf(seperator)));
                             }
                             else
                             {

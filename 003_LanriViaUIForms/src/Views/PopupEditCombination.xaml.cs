@@ -70,10 +70,17 @@ namespace LanriVia.UIForms.Views
                             }
 
 
+                            // An empty integer part is written as 0, so ".5" becomes "0.5": the
+                            // value is stored as a JSON number, which cannot start with the separator.
+                            if (TextSplit.StartsWith(defaultDecimalSeparator))
+                            {
+                                TextSplit = "0" + TextSplit;
+                            }
+
                             // At most two decimals are kept, e.g. "12.345" has index 2 and
-                            // length 6, so it becomes "12.34", and ".345" becomes ".34".
+                            // length 6, so it becomes "12.34".
                             int valor =  TextSplit.IndexOf(defaultDecimalSeparator);
-                            if (valor >= 0 && TextSplit.Length- valor > 3)
+                            if (valor > 0 && TextSplit.Length- valor > 3)
                             {
                                 TextSplit = TextSplit.Substring(0, valor + 3);
 
@@ -87,9 +94,8 @@ namespace LanriVia.UIForms.Views
                                 if (TextSplit.Contains(defaultDecimalSeparator))
                                 {
                                     // Only the integer part is parsed, so a decimal value is
-                                    // range-checked by its integer part alone; an empty one
-                                    // (".5") counts as 0.
-                                    Val = long.Parse("0" + TextSplit.Substring(0, TextSplit.IndexOf(defaultDecimalSeparator)));
+                                    // range-checked by its integer part alone.
+                                    Val = long.Parse(TextSplit.Substring(0, TextSplit.IndexOf(defaultDecimalSeparator)));
                                 }
                                 else 
                                 {

@@ -125,7 +125,7 @@ namespace LanriVia.Tests
             await data.InsertOrReplace(new PredefinedEvaluationBD { Id = 1, AssessmentId = Ass });
             await data.InsertOrReplace(new PredefinedEvaluationBD { Id = 2, AssessmentId = Ass });
 
-            await data.InsUpdateert(new List<PredefinedEvaluationBD> { new PredefinedEvaluationBD { Id = 1, AssessmentId = Ass, Name = "A" }, new PredefinedEvaluationBD { Id = 2, AssessmentId = Ass, Name = "B" } });
+            await data.UpdateAll(new List<PredefinedEvaluationBD> { new PredefinedEvaluationBD { Id = 1, AssessmentId = Ass, Name = "A" }, new PredefinedEvaluationBD { Id = 2, AssessmentId = Ass, Name = "B" } });
 
             Assert.Equal(new[] { "A", "B" }, (await data.GetPredefinedEvaluationAss(Ass)).OrderBy(p => p.Id).Select(p => p.Name));
         }

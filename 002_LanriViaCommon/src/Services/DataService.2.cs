@@ -28,7 +28,6 @@ namespace LanriVia.Common.Services
                     "(PartRateId==" + comb.PartRateId + ") AND " +
                     "(NumPlot==" + comb.NumPlot + ") AND " +
                     "(NumSample==" + comb.NumSample + "))");
-                return;
 
             }
             catch (Exception ex)
@@ -50,7 +49,6 @@ namespace LanriVia.Common.Services
                     "(PartRateId==" + PartRateId + ") AND " +
                     "(NumPlot==" + NumPlot + ") AND " +
                     "(NumSample==" + NumSample + "))");
-                return;
 
             }
             catch (Exception ex)
@@ -78,7 +76,7 @@ namespace LanriVia.Common.Services
                 {
                     if ((Xamarin.Forms.Application.Current.Properties["CheckedDelete"]).ToString().ToUpper() == "TRUE")
                     {
-                        if (Xamarin.Forms.Device.RuntimePlatform == "Android")
+                        if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
                         {
                             // File.Exists returns false for a null or missing path, so a sample
                             // with no local image is skipped without error.
@@ -91,7 +89,7 @@ namespace LanriVia.Common.Services
                 }
                 else
                 {
-                    if (Xamarin.Forms.Device.RuntimePlatform == "Android")
+                    if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
                     {
                         if (File.Exists(sample.ImageLocal))
                         {
@@ -123,7 +121,7 @@ namespace LanriVia.Common.Services
                 {
                     if ((Xamarin.Forms.Application.Current.Properties["CheckedDelete"]).ToString().ToUpper() == "TRUE")
                     {
-                        if (Xamarin.Forms.Device.RuntimePlatform == "Android")
+                        if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
                         {
                             if (File.Exists(generalImage.ImageLocal))
                             {
@@ -134,7 +132,7 @@ namespace LanriVia.Common.Services
                 }
                 else
                 {
-                    if (Xamarin.Forms.Device.RuntimePlatform == "Android")
+                    if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
                     {
                         if (File.Exists(generalImage.ImageLocal))
                         {
@@ -243,7 +241,7 @@ namespace LanriVia.Common.Services
                 {
                     if ((Xamarin.Forms.Application.Current.Properties["CheckedDelete"]).ToString().ToUpper() == "TRUE")
                     {
-                        if (Xamarin.Forms.Device.RuntimePlatform == "Android")
+                        if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
                         {
                             if (File.Exists(generaVideo.ImageLocal))
                             {
@@ -254,7 +252,7 @@ namespace LanriVia.Common.Services
                 }
                 else
                 {
-                    if (Xamarin.Forms.Device.RuntimePlatform == "Android")
+                    if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.Android)
                     {
                         if (File.Exists(generaVideo.ImageLocal))
                         {
@@ -443,7 +441,7 @@ namespace LanriVia.Common.Services
         /// <summary>
         /// Updates every model in the list by its primary key.
         /// </summary>
-        public async Task InsUpdateert<T>(List<T> models)
+        public async Task UpdateAll<T>(List<T> models)
         {
 
             await connection.UpdateAllAsync(models);
@@ -589,7 +587,6 @@ namespace LanriVia.Common.Services
 
                 if (assesmentBDList != null && assesmentBDList.Count > 0)
                 {
-                    Assesment assesment = new Assesment();
                     foreach (AssesmentBD assesmentBD in assesmentBDList)
                     {
                         if (assesmentBD.PartRatesPen != null && assesmentBD.PartRatesPen != "")
@@ -624,7 +621,6 @@ namespace LanriVia.Common.Services
 
             if (assesmentBDList != null && assesmentBDList.Count > 0)
             {
-                Assesment assesment = new Assesment();
                 foreach (AssesmentBD assesmentBD in assesmentBDList)
                 {
                     if (assesmentBD.PartRatesPen != null && assesmentBD.PartRatesPen != "")

@@ -29,7 +29,7 @@ namespace LanriVia.Common.Services
                     PartRatesPen = t.PartRatesPen,
                 }).ToList();
 
-                List<PartRatePen> _listPartRatedSamples = new List<PartRatePen>();
+                List<PartRatePen> partRatesPen = new List<PartRatePen>();
 
                 // When no row has this Id nothing is written, yet the method still returns true.
                 if (assessment != null && assessment.Count > 0)
@@ -62,7 +62,7 @@ namespace LanriVia.Common.Services
                             }
                         }
 
-                        _listPartRatedSamples = newAssessment.PartRatesPen.ToList();
+                        partRatesPen = newAssessment.PartRatesPen.ToList();
                     }
                     
 
@@ -70,23 +70,23 @@ namespace LanriVia.Common.Services
                     // updates existing entries or adds exactly one.
                     if (!found)
                     {
-                        PartRatePen _newPartRate = new PartRatePen();
-                        _newPartRate.IdAssessment = IdAssessment;
-                        _newPartRate.IdPartRated = IdPartRated;
-                        _newPartRate.Resul = result;
+                        PartRatePen newPartRatePen = new PartRatePen();
+                        newPartRatePen.IdAssessment = IdAssessment;
+                        newPartRatePen.IdPartRated = IdPartRated;
+                        newPartRatePen.Resul = result;
 
-                        _listPartRatedSamples.Add(_newPartRate);
+                        partRatesPen.Add(newPartRatePen);
                     }
 
-                    newAssessment.PartRatesPen = _listPartRatedSamples.ToArray();
+                    newAssessment.PartRatesPen = partRatesPen.ToArray();
 
-                    var objPartRate = JsonConvert.SerializeObject(newAssessment.PartRatesPen);
+                    var partRatesPenJson = JsonConvert.SerializeObject(newAssessment.PartRatesPen);
 
                     // SaveSer is set to true together with the new JSON so the row is marked as
                     // holding data still to be sent. The write replaces the whole array, so the
                     // read, merge and write must not overlap with another call for the same
                     // assessment, or one change is lost.
-                    await connection.QueryAsync<AssesmentBD>("update [AssesmentBD] set PartRatesPen = ?, SaveSer = true where Id==?", objPartRate, IdAssessment);
+                    await connection.QueryAsync<AssesmentBD>("update [AssesmentBD] set PartRatesPen = ?, SaveSer = true where Id==?", partRatesPenJson, IdAssessment);
                     
                 }
 
@@ -107,11 +107,11 @@ namespace LanriVia.Common.Services
 
         #region "get values background"
         /// <summary>
-        /// Returns the latest assessment of the trial whose EvDate is strictly before dateAssetAct;
+        /// Returns the latest assessment of the trial whose EvDate is strictly before currentEvDate;
         /// an assessment on the same instant is not counted as previous. Returns null when there is
         /// none or when reading or parsing fails, so callers cannot tell the two apart.
         /// </summary>
-        public async Task<Assesment> GetPreviusAssessmentsBD(long trialId, DateTime dateAssetAct)
+        public async Task<Assesment> GetPreviusAssessmentsBD(long trialId, DateTime currentEvDate)
         {
             try
             {
@@ -149,7 +149,7 @@ namespace LanriVia.Common.Services
                     {
                         // The rows are sorted newest first, so the first row that passes this test
                         // is the closest earlier assessment and the loop returns on it.
-                        if(item.EvDate < dateAssetAct)
+                        if(item.EvDate < currentEvDate)
                         {
                             newAssessment.CodeTrial = item.CodeTrial;
                             newAssessment.Comment = item.Comment;
@@ -175,9 +175,9 @@ namespace LanriVia.Common.Services
                                 // string, so it is unwrapped to the original text first and then
                                 // parsed as the array. Removing either step gives a parse error or
                                 // a plain string.
-                                var convert2 = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
+                                var partRatesPenJson = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
 
-                                newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(convert2);
+                                newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(partRatesPenJson);
                             }
 
                             // SampleTypes is stored as the items joined with ',', so the split
@@ -237,7 +237,7 @@ namespace LanriVia.Common.Services
                 SaveSer = t.SaveSer
             }).ToList();
 
-            List<Assesment> _listAssessnet = new List<Assesment>();
+            List<Assesment> assessmentList = new List<Assesment>();
 
             if (assessments != null && assessments.Count > 0)
             {
@@ -264,9 +264,9 @@ namespace LanriVia.Common.Services
 
                     if (item.PartRatesPen != "null")
                     {
-                        var convert2 = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
+                        var partRatesPenJson = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
 
-                        newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(convert2);
+                        newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(partRatesPenJson);
                     }
 
                     newAssessment.SampleTypes = item.SampleTypes.Split(',');
@@ -276,12 +276,12 @@ namespace LanriVia.Common.Services
                     newAssessment.User = item.User;
                     newAssessment.SaveSer = item.SaveSer;
 
-                    _listAssessnet.Add(newAssessment);
+                    assessmentList.Add(newAssessment);
                 }
 
             }
 
-            return _listAssessnet;
+            return assessmentList;
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace LanriVia.Common.Services
                 SaveSer = t.SaveSer
             }).ToList();
 
-            List<Assesment> _listAssessnet = new List<Assesment>();
+            List<Assesment> assessmentList = new List<Assesment>();
 
             if (assessments != null && assessments.Count > 0)
             {
@@ -339,9 +339,9 @@ namespace LanriVia.Common.Services
 
                     if (item.PartRatesPen != "null")
                     {
-                        var convert2 = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
+                        var partRatesPenJson = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
 
-                        newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(convert2);
+                        newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(partRatesPenJson);
                     }
 
                     newAssessment.SampleTypes = item.SampleTypes.Split(',');
@@ -351,12 +351,12 @@ namespace LanriVia.Common.Services
                     newAssessment.User = item.User;
                     newAssessment.SaveSer = item.SaveSer;
 
-                    _listAssessnet.Add(newAssessment);
+                    assessmentList.Add(newAssessment);
                 }
 
             }
 
-            return _listAssessnet;
+            return assessmentList;
         }
 
         /// <summary>
@@ -390,7 +390,7 @@ namespace LanriVia.Common.Services
                 SaveSer = t.SaveSer
             }).ToList();
 
-            List<Assesment> _listAssessnet = new List<Assesment>();
+            List<Assesment> assessmentList = new List<Assesment>();
 
             if (assessments != null && assessments.Count > 0)
             {
@@ -420,9 +420,9 @@ namespace LanriVia.Common.Services
 
                         if (item.PartRatesPen != "null")
                         {
-                            var convert2 = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
+                            var partRatesPenJson = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
 
-                            newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(convert2);
+                            newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(partRatesPenJson);
                         }
 
                         newAssessment.SampleTypes = item.SampleTypes.Split(',');
@@ -432,14 +432,14 @@ namespace LanriVia.Common.Services
                         newAssessment.User = item.User;
                         newAssessment.SaveSer = item.SaveSer;
 
-                        _listAssessnet.Add(newAssessment);
+                        assessmentList.Add(newAssessment);
                     }
                     
                 }
 
             }
 
-            return _listAssessnet;
+            return assessmentList;
         }
 
         /// <summary>
@@ -472,7 +472,7 @@ namespace LanriVia.Common.Services
                 SaveSer = t.SaveSer
             }).ToList();
 
-            List<Assesment> _listAssessnet = new List<Assesment>();
+            List<Assesment> assessmentList = new List<Assesment>();
 
             if (assessmentsBYId != null && assessmentsBYId.Count > 0)
             {
@@ -497,9 +497,9 @@ namespace LanriVia.Common.Services
 
                     if (item.PartRatesPen != "null")
                     {
-                        var convert2 = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
+                        var partRatesPenJson = JsonConvert.DeserializeObject<string>(item.PartRatesPen);
                         
-                        newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(convert2);
+                        newAssessment.PartRatesPen = JsonConvert.DeserializeObject<PartRatePen[]>(partRatesPenJson);
                     }
 
                     newAssessment.SampleTypes = item.SampleTypes.Split(',');
@@ -509,12 +509,12 @@ namespace LanriVia.Common.Services
                     newAssessment.User = item.User;
                     newAssessment.SaveSer = item.SaveSer;
 
-                    _listAssessnet.Add(newAssessment);
+                    assessmentList.Add(newAssessment);
                 }
 
             }
 
-            return _listAssessnet;
+            return assessmentList;
         }
 
 

@@ -21,8 +21,8 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?))", _assessId);
-                return dict.ToArray().Select(t => new CombinationsBD
+                var rows = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?))", _assessId);
+                return rows.ToArray().Select(t => new CombinationsBD
                 {
                     Id = t.Id,
                     AssessmentId = t.AssessmentId,
@@ -52,9 +52,9 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<PredefinedEvaluationBD>("Select * from [PredefinedEvaluationBD] where ((AssessmentId = ?) AND (CropId = ?))", _assessId, _cropId);
+                var rows = await connection.QueryAsync<PredefinedEvaluationBD>("Select * from [PredefinedEvaluationBD] where ((AssessmentId = ?) AND (CropId = ?))", _assessId, _cropId);
 
-                return dict.ToArray().Select(t => new PredefinedEvaluationBD
+                return rows.ToArray().Select(t => new PredefinedEvaluationBD
                 {
                     Id = t.Id,
                     AssessmentId = t.AssessmentId,
@@ -95,9 +95,9 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<PredefinedEvaluationBD>("Select * from [PredefinedEvaluationBD] where (AssessmentId = ?)", _assessId);
+                var rows = await connection.QueryAsync<PredefinedEvaluationBD>("Select * from [PredefinedEvaluationBD] where (AssessmentId = ?)", _assessId);
 
-                return dict.ToArray().Select(t => new PredefinedEvaluationBD
+                return rows.ToArray().Select(t => new PredefinedEvaluationBD
                 {
                     Id = t.Id,
                     AssessmentId = t.AssessmentId,
@@ -142,9 +142,9 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<PredefinedEvaluationBD>("Select * from [PredefinedEvaluationBD]");
+                var rows = await connection.QueryAsync<PredefinedEvaluationBD>("Select * from [PredefinedEvaluationBD]");
 
-                return dict.ToArray().Select(t => new PredefinedEvaluationBD
+                return rows.ToArray().Select(t => new PredefinedEvaluationBD
                 {
                     Id = t.Id,
                     AssessmentId = t.AssessmentId,
@@ -188,9 +188,9 @@ namespace LanriVia.Common.Services
         /// </summary>
         public async System.Threading.Tasks.Task<List<Sample>> GetSamplesBD(long trialId, long assessmentId)
         {
-            var dict = await connection.QueryAsync<Common.Models.Sample>("Select * from [Sample] where ((Sample.TrialId=?) AND (Sample.AssessmentId=?))", trialId, assessmentId);
+            var rows = await connection.QueryAsync<Common.Models.Sample>("Select * from [Sample] where ((Sample.TrialId=?) AND (Sample.AssessmentId=?))", trialId, assessmentId);
 
-            return dict.ToArray().Select(t => new Common.Models.Sample
+            return rows.ToArray().Select(t => new Common.Models.Sample
             {
                 TrialId = t.TrialId,
                 AssessmentId = t.AssessmentId,
@@ -222,8 +222,8 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<GeneralImage>("Select * from [GeneralImage] where ((GeneralImage.TrialId=?) AND (GeneralImage.AssessmentId=?))", trialId, assessmentId);
-                return dict.ToArray().Select(t => new GeneralImage
+                var rows = await connection.QueryAsync<GeneralImage>("Select * from [GeneralImage] where ((GeneralImage.TrialId=?) AND (GeneralImage.AssessmentId=?))", trialId, assessmentId);
+                return rows.ToArray().Select(t => new GeneralImage
                 {
                     TrialId = t.TrialId,
                     AssessmentId = t.AssessmentId,
@@ -254,8 +254,8 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<GeneralVideo>("Select * from [GeneralVideo] where ((GeneralVideo.TrialId=?) AND (GeneralVideo.AssessmentId=?))", trialId, assessmentId);
-                return dict.ToArray().Select(t => new GeneralVideo
+                var rows = await connection.QueryAsync<GeneralVideo>("Select * from [GeneralVideo] where ((GeneralVideo.TrialId=?) AND (GeneralVideo.AssessmentId=?))", trialId, assessmentId);
+                return rows.ToArray().Select(t => new GeneralVideo
                 {
                     TrialId = t.TrialId,
                     AssessmentId = t.AssessmentId,
@@ -277,8 +277,8 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where (CombinationsBD.AssessmentId=?)", assessmentId);
-                return dict.ToArray().Select(t => new CombinationsBD
+                var rows = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where (CombinationsBD.AssessmentId=?)", assessmentId);
+                return rows.ToArray().Select(t => new CombinationsBD
                 {
                     Id = t.Id,
                     Combination = t.Combination,
@@ -347,36 +347,36 @@ namespace LanriVia.Common.Services
             {
                 // No value is checked to be numeric. Each part is passed to SQLite as a string and
                 // compared against the stored column.
-                string[] sIds = sampleID.Split('-');
+                string[] keyParts = sampleID.Split('-');
 
-                _ = await connection.QueryAsync<Sample>("Select * from [Sample] where ((TrialId=?) AND (AssessmentId = ?)  AND (PlotNumber=?) AND(SampleNumber = ?)  AND (PartRatedId=?))", sIds[0], sIds[1], sIds[2], sIds[3], sIds[4]);
-                _ = await connection.QueryAsync<Sample>("Select * from [Sample] where ((TrialId=?) AND (AssessmentId = ?))", sIds[0], sIds[1]);
+                _ = await connection.QueryAsync<Sample>("Select * from [Sample] where ((TrialId=?) AND (AssessmentId = ?)  AND (PlotNumber=?) AND(SampleNumber = ?)  AND (PartRatedId=?))", keyParts[0], keyParts[1], keyParts[2], keyParts[3], keyParts[4]);
+                _ = await connection.QueryAsync<Sample>("Select * from [Sample] where ((TrialId=?) AND (AssessmentId = ?))", keyParts[0], keyParts[1]);
 
-                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND (PartRateId=?))", sIds[1], sIds[2], PartRateId);
-                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND(NumSample = ?))", sIds[1], sIds[2], NumSampleCar);
-                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?))", sIds[1], sIds[2]);
-                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND (NumSample = ?)  AND (PartRateId=?))", sIds[1], sIds[2], NumSampleCar, PartRateId);
+                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND (PartRateId=?))", keyParts[1], keyParts[2], PartRateId);
+                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND(NumSample = ?))", keyParts[1], keyParts[2], NumSampleCar);
+                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?))", keyParts[1], keyParts[2]);
+                _ = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND (NumSample = ?)  AND (PartRateId=?))", keyParts[1], keyParts[2], NumSampleCar, PartRateId);
 
                 // Sample number "1" is never deleted. Its row is kept and only its Combinations
                 // are cleared, so the plot still has a sample row afterwards. Any other sample
                 // number removes the whole Sample row. The test is an exact string comparison, so
                 // "01" takes the delete path.
                 if (NumSampleCar == "1") {
-                    _ = await connection.QueryAsync<Sample>("update [Sample] set  Combinations = '' where ((TrialId=?) AND (AssessmentId = ?)  AND (PlotNumber=?) AND(SampleNumber = ?)  AND (PartRatedId=?))", sIds[0], sIds[1], sIds[2], sIds[3], sIds[4]);
+                    _ = await connection.QueryAsync<Sample>("update [Sample] set  Combinations = '' where ((TrialId=?) AND (AssessmentId = ?)  AND (PlotNumber=?) AND(SampleNumber = ?)  AND (PartRatedId=?))", keyParts[0], keyParts[1], keyParts[2], keyParts[3], keyParts[4]);
                 } else {
-                    _ = await connection.QueryAsync<Sample>("Delete from [Sample] where ((TrialId=?) AND (AssessmentId = ?)  AND (PlotNumber=?) AND(SampleNumber = ?)  AND (PartRatedId=?))", sIds[0], sIds[1], sIds[2], sIds[3], sIds[4]);
+                    _ = await connection.QueryAsync<Sample>("Delete from [Sample] where ((TrialId=?) AND (AssessmentId = ?)  AND (PlotNumber=?) AND(SampleNumber = ?)  AND (PartRatedId=?))", keyParts[0], keyParts[1], keyParts[2], keyParts[3], keyParts[4]);
                 }
                
                 // The combination row is removed in both branches. It is matched on assessment,
                 // plot, the NumSampleCar argument and the PartRateId argument. These come from the
-                // separate parameters rather than from sIds[3] and sIds[4], so both pairs must
+                // separate parameters rather than from keyParts[3] and keyParts[4], so both pairs must
                 // describe the same sample for the Sample and CombinationsBD changes to line up.
-                _ = await connection.QueryAsync<CombinationsBD>("delete from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND (NumSample = ?)  AND (PartRateId=?))", sIds[1], sIds[2], NumSampleCar, PartRateId);
+                _ = await connection.QueryAsync<CombinationsBD>("delete from [CombinationsBD] where ((AssessmentId = ?)  AND (NumPlot=?) AND (NumSample = ?)  AND (PartRateId=?))", keyParts[1], keyParts[2], NumSampleCar, PartRateId);
 
                 // The method returns true only when every statement above ran without throwing. If
                 // an exception is thrown partway through, earlier updates or deletes stay applied
                 // and the method returns false.
-                return await System.Threading.Tasks.Task.FromResult(true);
+                return true;
             }
             catch (Exception ex)
             {
@@ -404,7 +404,7 @@ namespace LanriVia.Common.Services
                 // touched.
                 if (samplesList.Count > 0)
                 {
-                    var samplesFilters = samplesList.ToArray().Select(t => new Sample
+                    var sampleCopies = samplesList.ToArray().Select(t => new Sample
                     {
                         TrialId = t.TrialId,
                         AssessmentId = t.AssessmentId,
@@ -427,9 +427,9 @@ namespace LanriVia.Common.Services
                         Latitud = t.Latitud,
                     }).ToList();
 
-                    if (samplesFilters != null)
+                    if (sampleCopies != null)
                     {
-                        foreach (var sampl in samplesFilters)
+                        foreach (var sample in sampleCopies)
                         {
                             // Files are removed only on Android and only for ImageLocal;
                             // ImageLocalLow paths are left as they are. File.Exists returns false
@@ -437,9 +437,9 @@ namespace LanriVia.Common.Services
                             // If File.Delete throws, the remaining files in the loop are not
                             // removed, even though all the rows are already gone.
                             if (Device.RuntimePlatform == Device.Android
-                                && File.Exists(sampl.ImageLocal))
+                                && File.Exists(sample.ImageLocal))
                             {
-                                File.Delete(sampl.ImageLocal);
+                                File.Delete(sample.ImageLocal);
                             }
                         }
                     }
@@ -505,20 +505,20 @@ namespace LanriVia.Common.Services
                     SaveSer = t.SaveSer
                 }).ToList();
 
-                foreach (AssesmentBD ass in assessDB)
+                foreach (AssesmentBD storedAssessment in assessDB)
                 {
-                    bool exist = assesments.Exists(x => x.Id == ass.Id);
+                    bool exist = assesments.Exists(x => x.Id == storedAssessment.Id);
 
                     // Assessments with CopyId of 1 or more are dropped without a warning. Only
                     // those with CopyId of 0 or below, and no matching server Id, produce an
                     // alert.
-                    if (!exist && ass.CopyId < 1)
+                    if (!exist && storedAssessment.CopyId < 1)
                     {
                         // Each alert is awaited before the next is shown, so the user dismisses
                         // them one at a time. This requires Application.Current.MainPage to be
                         // set; if it is not, the resulting exception is caught and the delete
                         // below does not run.
-                        await Application.Current.MainPage.DisplayAlert("Assessment doesn't exist in the server databases", "Trial " + ass.CodeTrial + " Assessment " + ass.EvNumber + ":" + Environment.NewLine + "This Assessment can not be updated because it doesn't exist in the server." + Environment.NewLine + "It will be removed from the app!", "Accept");
+                        await Application.Current.MainPage.DisplayAlert("Assessment doesn't exist in the server databases", "Trial " + storedAssessment.CodeTrial + " Assessment " + storedAssessment.EvNumber + ":" + Environment.NewLine + "This Assessment can not be updated because it doesn't exist in the server." + Environment.NewLine + "It will be removed from the app!", "Accept");
                     }
                 }
 
@@ -539,8 +539,8 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var dict = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where AssessmentId = ?", assessmentID);
-                return dict.ToArray().Select(t => new CombinationsBD
+                var rows = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where AssessmentId = ?", assessmentID);
+                return rows.ToArray().Select(t => new CombinationsBD
                 {
                     Id = t.Id,
                     AssessmentId = t.AssessmentId,

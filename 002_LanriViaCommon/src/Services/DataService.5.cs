@@ -50,32 +50,32 @@ namespace LanriVia.Common.Services
                 List<Assesment> assessmentsReturn = new List<Assesment>();
                 if (assessments != null && assessments.Count > 0)
                 {
-                    foreach (var ass in assessments)
+                    foreach (var assessmentBD in assessments)
                     {
-                        Assesment new_ass = new Assesment();
-                        new_ass.CodeTrial = ass.CodeTrial;
-                        new_ass.Comment = ass.Comment;
-                        new_ass.Crops = JsonConvert.DeserializeObject<Crop[]>(ass.Crops);
-                        new_ass.EvDate = ass.EvDate;
-                        new_ass.EvNumber = ass.EvNumber;
-                        new_ass.Id = ass.Id;
-                        new_ass.NumImages=ass.NumImages;
-                        new_ass.NumPlots = ass.NumPlots;
-                        new_ass.NumPlotsWithImages = ass.NumPlotsWithImages;
-                        new_ass.NumPlotsWithAssessments = ass.NumPlotsWithAssessments;
-                        new_ass.CopyId = ass.CopyId;
-                        new_ass.CancelAssessment = ass.CancelAssessment;
-                        new_ass.PartsRated = JsonConvert.DeserializeObject<PartRated[]>(ass.PartsRated);
+                        Assesment newAssessment = new Assesment();
+                        newAssessment.CodeTrial = assessmentBD.CodeTrial;
+                        newAssessment.Comment = assessmentBD.Comment;
+                        newAssessment.Crops = JsonConvert.DeserializeObject<Crop[]>(assessmentBD.Crops);
+                        newAssessment.EvDate = assessmentBD.EvDate;
+                        newAssessment.EvNumber = assessmentBD.EvNumber;
+                        newAssessment.Id = assessmentBD.Id;
+                        newAssessment.NumImages=assessmentBD.NumImages;
+                        newAssessment.NumPlots = assessmentBD.NumPlots;
+                        newAssessment.NumPlotsWithImages = assessmentBD.NumPlotsWithImages;
+                        newAssessment.NumPlotsWithAssessments = assessmentBD.NumPlotsWithAssessments;
+                        newAssessment.CopyId = assessmentBD.CopyId;
+                        newAssessment.CancelAssessment = assessmentBD.CancelAssessment;
+                        newAssessment.PartsRated = JsonConvert.DeserializeObject<PartRated[]>(assessmentBD.PartsRated);
                         // This throws when SampleTypes is null. The inserts always store the
                         // joined text, never null, so it does not fail here.
-                        new_ass.SampleTypes = ass.SampleTypes.Split(',');
-                        new_ass.State = ass.State;
-                        new_ass.TrialId = ass.TrialId;
-                        new_ass.Use = ass.Use;
-                        new_ass.User = ass.User;
-                        new_ass.SaveSer = ass.SaveSer;
+                        newAssessment.SampleTypes = assessmentBD.SampleTypes.Split(',');
+                        newAssessment.State = assessmentBD.State;
+                        newAssessment.TrialId = assessmentBD.TrialId;
+                        newAssessment.Use = assessmentBD.Use;
+                        newAssessment.User = assessmentBD.User;
+                        newAssessment.SaveSer = assessmentBD.SaveSer;
 
-                        assessmentsReturn.Add(new_ass);
+                        assessmentsReturn.Add(newAssessment);
                     }
                 }
                 return assessmentsReturn;
@@ -134,18 +134,18 @@ namespace LanriVia.Common.Services
         /// </summary>
         public async System.Threading.Tasks.Task ChangeCombinationsId(Assesment assessment, PredefinedEvaluationBD predEval)
         {
-            var combis = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD]  where AssessmentId == " + assessment.Id);
-            string combi2 = "";
-            if (combis != null)
+            var combinationRows = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD]  where AssessmentId == " + assessment.Id);
+            string combinationText = "";
+            if (combinationRows != null)
             {
-                var combinations = combis.ToArray();
+                var combinations = combinationRows.ToArray();
                 if (combinations != null)
                 {
                     for (int p = 0; p < combinations.Length; p++) 
                     {
                         if (combinations[p].Combination != null && combinations[p].Combination != "")
                         {
-                            combi2 = combinations[p].Combination;
+                            combinationText = combinations[p].Combination;
                             if (assessment.Crops != null)
                             {
                                 for (int i = 0; i < assessment.Crops.Length; i++)
@@ -172,9 +172,9 @@ namespace LanriVia.Common.Services
                                                                 // entries that end with a comma are replaced, and a
                                                                 // digit before it means the tail of a longer id,
                                                                 // which is left alone.
-                                                                string i_str = predEval.Id.ToString() + ",";
-                                                                string j_str = assessment.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
-                                                                combi2 = Regex.Replace(combi2, "(?<![0-9])" + i_str, j_str);
+                                                                string oldIdToken = predEval.Id.ToString() + ",";
+                                                                string newIdToken = assessment.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
+                                                                combinationText = Regex.Replace(combinationText, "(?<![0-9])" + oldIdToken, newIdToken);
                                                             }
 
                                                         }
@@ -186,8 +186,8 @@ namespace LanriVia.Common.Services
                                         // The update and the sample save run once for each crop
                                         // that has organisms, not once per row. If no crop has
                                         // organisms, the rewritten value is never stored.
-                                        await (connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set Combination=? where ((AssessmentId ==" + assessment.Id + ") AND (PartRateId==" + combinations[p].PartRateId + ") AND (NumPlot==" + combinations[p].NumPlot + ") AND (NumSample==" + combinations[p].NumSample + "))", combi2));
-                                        await SaveCombintationSampleBD(assessment.Id, combinations[p].NumPlot, combinations[p].NumSample, combinations[p].PartRateId, combi2);
+                                        await (connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set Combination=? where ((AssessmentId ==" + assessment.Id + ") AND (PartRateId==" + combinations[p].PartRateId + ") AND (NumPlot==" + combinations[p].NumPlot + ") AND (NumSample==" + combinations[p].NumSample + "))", combinationText));
+                                        await SaveCombintationSampleBD(assessment.Id, combinations[p].NumPlot, combinations[p].NumSample, combinations[p].PartRateId, combinationText);
                                     }
 
                                 }
@@ -247,19 +247,19 @@ namespace LanriVia.Common.Services
                 string partRatesPen = "";
                 if(assessments!=null)
                 {
-                    var assessmentsPart = assessments.ToArray();
-                    if(assessmentsPart!=null)
+                    var assessmentRows = assessments.ToArray();
+                    if(assessmentRows!=null)
                     {
                         // Only element 0 is read. If no row has idOld, the array is empty, this
                         // line throws, and the method returns false after the sample, image,
                         // combination and predefined-evaluation rows have already moved.
-                        if(assessmentsPart[0].PartRatesPen != null)
+                        if(assessmentRows[0].PartRatesPen != null)
                         {
                             // Only the IdAssessment values equal to idOld change, so other ids
                             // holding the same digits keep them. For example, with idOld 12 and
                             // idNew 40, "IdAssessment":12, becomes "IdAssessment":40, and an
                             // IdPartRated of 112 stays.
-                            partRatesPen = assessmentsPart[0].PartRatesPen.Replace("\"IdAssessment\":" + idOld + ",", "\"IdAssessment\":" + idNew + ",");
+                            partRatesPen = assessmentRows[0].PartRatesPen.Replace("\"IdAssessment\":" + idOld + ",", "\"IdAssessment\":" + idNew + ",");
                         }
                     }
                 }
@@ -267,13 +267,13 @@ namespace LanriVia.Common.Services
                 // rows by CopyId, so this row is no longer matched there by its old copy id.
                 await (connection.QueryAsync<AssesmentBD>("update [AssesmentBD] set CopyId = 0, Id=" + idNew + ", PartRatesPen = ? where Id ==" + idOld + "", partRatesPen));
 
-                // This repeats the move at line 204. By this point no PredefinedEvaluationBD row
+                // This repeats the move above. By this point no PredefinedEvaluationBD row
                 // still has idOld unless one was added in between.
                 await (connection.QueryAsync<PredefinedEvaluationBD>("update [PredefinedEvaluationBD] set AssessmentId = " + idNew + " where AssessmentId==" + idOld + ""));
 
-                // This query uses idNew because the samples were moved at line 201.
+                // This query uses idNew because the samples were moved above.
                 var samples = await connection.QueryAsync<Sample>("Select * from [Sample]  where AssessmentId == " + idNew + "");
-                string combi;
+                string sampleCombinations;
                 if (samples != null)
                 {
                     var sampleList = samples.ToArray();
@@ -285,7 +285,7 @@ namespace LanriVia.Common.Services
                             // value.
                             if (sampleList[p].Combinations != null&&sampleList[p].Combinations!="")
                             {
-                                combi = sampleList[p].Combinations;
+                                sampleCombinations = sampleList[p].Combinations;
                                 if (assessmentOld.Crops != null && assessmentNew.Crops != null)
                                 {
                                     for (int i = 0; i < assessmentOld.Crops.Length; i++)
@@ -323,9 +323,9 @@ namespace LanriVia.Common.Services
                                                                             // one. For example, "5," is not matched in "15,".
                                                                             // The last entry in the list is changed only if it
                                                                             // also ends with a comma.
-                                                                            string j_str = assessmentOld.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
-                                                                            string j2_str = assessmentNew.Crops[i].Organisms[h2].Combinations[j2].Id.ToString() + ",";
-                                                                            combi = Regex.Replace(combi, "(?<![0-9])" + j_str, j2_str);
+                                                                            string oldIdToken = assessmentOld.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
+                                                                            string newIdToken = assessmentNew.Crops[i].Organisms[h2].Combinations[j2].Id.ToString() + ",";
+                                                                            sampleCombinations = Regex.Replace(sampleCombinations, "(?<![0-9])" + oldIdToken, newIdToken);
                                                                         }
 
                                                                     }
@@ -337,11 +337,11 @@ namespace LanriVia.Common.Services
                                                 }
                                             }
                                             // This runs once per crop, after that crop's organisms
-                                            // are processed. The crops build on the same combi
+                                            // are processed. The crops build on the same sampleCombinations
                                             // value, so each write stores everything replaced up
                                             // to that crop. The row is found by plot, sample and
                                             // part rated, not by a row id.
-                                            await (connection.QueryAsync<Sample>("update [Sample] set Combinations=? where ((AssessmentId ==" + idNew + ") AND (PartRatedId==" + sampleList[p].PartRatedId + ") AND (PlotNumber==" + sampleList[p].PlotNumber + ") AND (SampleNumber==" + sampleList[p].SampleNumber + "))", combi));
+                                            await (connection.QueryAsync<Sample>("update [Sample] set Combinations=? where ((AssessmentId ==" + idNew + ") AND (PartRatedId==" + sampleList[p].PartRatedId + ") AND (PlotNumber==" + sampleList[p].PlotNumber + ") AND (SampleNumber==" + sampleList[p].SampleNumber + "))", sampleCombinations));
                                         }
 
                                     }
@@ -351,20 +351,20 @@ namespace LanriVia.Common.Services
                         }
                     }
                 }
-                // This repeats the sample pass for the CombinationsBD rows that were moved at line
-                // 203, using the same matching rules.
-                var combis = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD]  where AssessmentId == " + idNew + "");
-                string combi2 = "";
-                if (combis != null)
+                // This repeats the sample pass for the CombinationsBD rows that were moved
+                // above, using the same matching rules.
+                var combinationRows = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD]  where AssessmentId == " + idNew + "");
+                string combinationText = "";
+                if (combinationRows != null)
                 {
-                    var combinations = combis.ToArray();
+                    var combinations = combinationRows.ToArray();
                     if (combinations != null)
                     {
                         for (int p = 0; p < combinations.Length; p++)
                         {
                             if (combinations[p].Combination != null && combinations[p].Combination != "")
                             {
-                                combi2 = combinations[p].Combination;
+                                combinationText = combinations[p].Combination;
                                 if (assessmentOld.Crops != null && assessmentNew.Crops != null)
                                 {
                                     for (int i = 0; i < assessmentOld.Crops.Length; i++)
@@ -389,9 +389,9 @@ namespace LanriVia.Common.Services
                                                                             assessmentOld.Crops[i].Organisms[h].Combinations[j].EvalMethodType.Id == assessmentNew.Crops[i].Organisms[h2].Combinations[j2].EvalMethodType.Id)
                                                                         {
 
-                                                                            string j_str = assessmentOld.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
-                                                                            string j2_str = assessmentNew.Crops[i].Organisms[h2].Combinations[j2].Id.ToString() + ",";
-                                                                            combi2 = Regex.Replace(combi2, "(?<![0-9])" + j_str, j2_str);
+                                                                            string oldIdToken = assessmentOld.Crops[i].Organisms[h].Combinations[j].Id.ToString() + ",";
+                                                                            string newIdToken = assessmentNew.Crops[i].Organisms[h2].Combinations[j2].Id.ToString() + ",";
+                                                                            combinationText = Regex.Replace(combinationText, "(?<![0-9])" + oldIdToken, newIdToken);
                                                                         }
 
                                                                     }
@@ -402,7 +402,7 @@ namespace LanriVia.Common.Services
 
                                                 }
                                             }
-                                            await (connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set Combination=? where ((AssessmentId ==" + idNew + ") AND (PartRateId==" + combinations[p].PartRateId + ") AND (NumPlot==" + combinations[p].NumPlot + ") AND (NumSample==" + combinations[p].NumSample + "))", combi2));
+                                            await (connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set Combination=? where ((AssessmentId ==" + idNew + ") AND (PartRateId==" + combinations[p].PartRateId + ") AND (NumPlot==" + combinations[p].NumPlot + ") AND (NumSample==" + combinations[p].NumSample + "))", combinationText));
                                         }
 
                                     }
@@ -492,10 +492,10 @@ namespace LanriVia.Common.Services
                     // These are growth-stage rows still stored under idOld, including the ones
                     // InserOrReplaceNewGSChange may have just written for the old assessment. Each
                     // is moved to idNew with remapped crop or organism ids.
-                    var getGS = await connection.QueryAsync<GSChangesBD>("Select * from [GSChangesBD]  where AssessmentId == " + idOld + "");
-                    if (getGS != null)
+                    var gsRows = await connection.QueryAsync<GSChangesBD>("Select * from [GSChangesBD]  where AssessmentId == " + idOld + "");
+                    if (gsRows != null)
                     {
-                        var gsList = getGS.ToArray();
+                        var gsList = gsRows.ToArray();
                         if (gsList != null)
                         {
                             for (int i = 0; i < gsList.Length; i++)

@@ -21,8 +21,8 @@ namespace LanriVia.Common.Services
             try
             {
                 // true.ToString() gives "True", so the filter text reads "SaveSer=True".
-                var oLAssessRet = await connection.QueryAsync<AssesmentBD>("Select * from [AssesmentBD] where SaveSer=" + true.ToString());
-                List<AssesmentBD> lAssessBD = oLAssessRet.ToArray().Select(t => new AssesmentBD()
+                var storedRows = await connection.QueryAsync<AssesmentBD>("Select * from [AssesmentBD] where SaveSer=" + true.ToString());
+                List<AssesmentBD> assessmentBDs = storedRows.ToArray().Select(t => new AssesmentBD()
                 {
                     CodeTrial = t.CodeTrial,
                     Comment = t.Comment,
@@ -44,45 +44,45 @@ namespace LanriVia.Common.Services
                     User = t.User,
                     SaveSer = t.SaveSer
                 }).ToList();
-                List<Assesment> oLAssessUpdate = new List<Assesment>();
-                if(lAssessBD !=null && lAssessBD.Count>0)
+                List<Assesment> pendingAssessments = new List<Assesment>();
+                if(assessmentBDs !=null && assessmentBDs.Count>0)
                 {
-                    foreach(AssesmentBD oAssessBD in lAssessBD)
+                    foreach(AssesmentBD assessmentBD in assessmentBDs)
                     {
                         // Cancelled assessments are left out of the result and are not passed to
                         // UpadateAssessment.
-                        if(!oAssessBD.CancelAssessment)
+                        if(!assessmentBD.CancelAssessment)
                         {
-                            Assesment oAssess = new Assesment();
-                            oAssess.CodeTrial = oAssessBD.CodeTrial;
-                            oAssess.Comment = oAssessBD.Comment;
+                            Assesment assessment = new Assesment();
+                            assessment.CodeTrial = assessmentBD.CodeTrial;
+                            assessment.Comment = assessmentBD.Comment;
                             // Crops and PartsRated are stored as JSON text. Malformed text throws,
                             // and the catch then returns null for the whole call.
                             // UpadateAssessment calls already made for earlier rows are not
                             // undone.
-                            oAssess.Crops = JsonConvert.DeserializeObject<Crop[]>(oAssessBD.Crops); 
-                            oAssess.EvDate = oAssessBD.EvDate;
-                            oAssess.EvNumber = oAssessBD.EvNumber;
-                            oAssess.Id = oAssessBD.Id;
-                            oAssess.NumImages = oAssessBD.NumImages;
-                            oAssess.NumPlots = oAssessBD.NumPlots;
-                            oAssess.NumPlotsWithImages = oAssessBD.NumPlotsWithImages;
-                            oAssess.NumPlotsWithAssessments = oAssessBD.NumPlotsWithAssessments;
-                            oAssess.CopyId = oAssessBD.CopyId;
-                            oAssess.CancelAssessment = oAssessBD.CancelAssessment;
-                            oAssess.PartsRated = JsonConvert.DeserializeObject<PartRated[]>(oAssessBD.PartsRated);
-                            oAssess.SampleTypes = (oAssessBD.SampleTypes).Split(',');
-                            oAssess.State = oAssessBD.State;
-                            oAssess.TrialId = oAssessBD.TrialId;
-                            oAssess.Use = oAssessBD.Use;
-                            oAssess.User = oAssessBD.User;
-                            oAssess.SaveSer = oAssessBD.SaveSer;
-                            oLAssessUpdate.Add(oAssess);
-                            UpadateAssessment(oAssessBD.Id, oAssessBD.EvNumber, oAssessBD.EvDate, oAssessBD.Comment,false);
+                            assessment.Crops = JsonConvert.DeserializeObject<Crop[]>(assessmentBD.Crops); 
+                            assessment.EvDate = assessmentBD.EvDate;
+                            assessment.EvNumber = assessmentBD.EvNumber;
+                            assessment.Id = assessmentBD.Id;
+                            assessment.NumImages = assessmentBD.NumImages;
+                            assessment.NumPlots = assessmentBD.NumPlots;
+                            assessment.NumPlotsWithImages = assessmentBD.NumPlotsWithImages;
+                            assessment.NumPlotsWithAssessments = assessmentBD.NumPlotsWithAssessments;
+                            assessment.CopyId = assessmentBD.CopyId;
+                            assessment.CancelAssessment = assessmentBD.CancelAssessment;
+                            assessment.PartsRated = JsonConvert.DeserializeObject<PartRated[]>(assessmentBD.PartsRated);
+                            assessment.SampleTypes = (assessmentBD.SampleTypes).Split(',');
+                            assessment.State = assessmentBD.State;
+                            assessment.TrialId = assessmentBD.TrialId;
+                            assessment.Use = assessmentBD.Use;
+                            assessment.User = assessmentBD.User;
+                            assessment.SaveSer = assessmentBD.SaveSer;
+                            pendingAssessments.Add(assessment);
+                            UpadateAssessment(assessmentBD.Id, assessmentBD.EvNumber, assessmentBD.EvDate, assessmentBD.Comment,false);
                         }
                     }
                 }
-                return oLAssessUpdate;
+                return pendingAssessments;
             }
             catch (Exception ex)
             {
@@ -97,8 +97,8 @@ namespace LanriVia.Common.Services
             {
                 // Unlike the pending-upload query, cancelled assessments are not filtered out
                 // here.
-                var oLAssessRet = await connection.QueryAsync<AssesmentBD>("Select * from [AssesmentBD] where CopyId > 0");
-                List<AssesmentBD> lAssessBD = oLAssessRet.ToArray().Select(t => new AssesmentBD()
+                var storedRows = await connection.QueryAsync<AssesmentBD>("Select * from [AssesmentBD] where CopyId > 0");
+                List<AssesmentBD> assessmentBDs = storedRows.ToArray().Select(t => new AssesmentBD()
                 {
                     CodeTrial = t.CodeTrial,
                     Comment = t.Comment,
@@ -120,38 +120,38 @@ namespace LanriVia.Common.Services
                     User = t.User,
                     SaveSer = t.SaveSer
                 }).ToList();
-                List<Assesment> lAssess = new List<Assesment>();
-                if (lAssessBD != null && lAssessBD.Count > 0)
+                List<Assesment> pendingCopies = new List<Assesment>();
+                if (assessmentBDs != null && assessmentBDs.Count > 0)
                 {
-                    foreach (AssesmentBD oAssessBD in lAssessBD)
+                    foreach (AssesmentBD assessmentBD in assessmentBDs)
                     {
-                        Assesment oAssess = new Assesment();
-                        oAssess.CodeTrial = oAssessBD.CodeTrial;
-                        oAssess.Comment = oAssessBD.Comment;
-                        oAssess.Crops = JsonConvert.DeserializeObject<Crop[]>(oAssessBD.Crops);
-                        oAssess.EvDate = oAssessBD.EvDate;
-                        oAssess.EvNumber = oAssessBD.EvNumber;
-                        oAssess.Id = oAssessBD.Id;
-                        oAssess.NumImages = oAssessBD.NumImages;
-                        oAssess.NumPlots = oAssessBD.NumPlots;
-                        oAssess.NumPlotsWithImages = oAssessBD.NumPlotsWithImages;
-                        oAssess.NumPlotsWithAssessments = oAssessBD.NumPlotsWithAssessments;
-                        oAssess.CopyId = oAssessBD.CopyId;
-                        oAssess.CancelAssessment = oAssessBD.CancelAssessment;
-                        oAssess.PartsRated = JsonConvert.DeserializeObject<PartRated[]>(oAssessBD.PartsRated);
-                        oAssess.SampleTypes = (oAssessBD.SampleTypes).Split(',');
-                        oAssess.State = oAssessBD.State;
-                        oAssess.TrialId = oAssessBD.TrialId;
-                        oAssess.Use = oAssessBD.Use;
-                        oAssess.User = oAssessBD.User;
-                        oAssess.SaveSer = oAssessBD.SaveSer;
-                        lAssess.Add(oAssess);
+                        Assesment assessment = new Assesment();
+                        assessment.CodeTrial = assessmentBD.CodeTrial;
+                        assessment.Comment = assessmentBD.Comment;
+                        assessment.Crops = JsonConvert.DeserializeObject<Crop[]>(assessmentBD.Crops);
+                        assessment.EvDate = assessmentBD.EvDate;
+                        assessment.EvNumber = assessmentBD.EvNumber;
+                        assessment.Id = assessmentBD.Id;
+                        assessment.NumImages = assessmentBD.NumImages;
+                        assessment.NumPlots = assessmentBD.NumPlots;
+                        assessment.NumPlotsWithImages = assessmentBD.NumPlotsWithImages;
+                        assessment.NumPlotsWithAssessments = assessmentBD.NumPlotsWithAssessments;
+                        assessment.CopyId = assessmentBD.CopyId;
+                        assessment.CancelAssessment = assessmentBD.CancelAssessment;
+                        assessment.PartsRated = JsonConvert.DeserializeObject<PartRated[]>(assessmentBD.PartsRated);
+                        assessment.SampleTypes = (assessmentBD.SampleTypes).Split(',');
+                        assessment.State = assessmentBD.State;
+                        assessment.TrialId = assessmentBD.TrialId;
+                        assessment.Use = assessmentBD.Use;
+                        assessment.User = assessmentBD.User;
+                        assessment.SaveSer = assessmentBD.SaveSer;
+                        pendingCopies.Add(assessment);
                     }
                 }
                 // The result of this call is not used; the returned list was already built before
                 // it.
                 await GetAllAssessments();
-                return lAssess;
+                return pendingCopies;
             }
             catch (Exception ex)
             {
@@ -170,14 +170,14 @@ namespace LanriVia.Common.Services
                 // The rows are read before they are deleted because their assessment, part, plot
                 // and sample number are still needed afterwards to find the matching combination
                 // rows.
-                List<Sample> array2 = await connection.QueryAsync<Sample>("Select * from [Sample] where ImageLocal=?", imageSource);
-                if (array2.Count > 0)
+                List<Sample> storedSamples = await connection.QueryAsync<Sample>("Select * from [Sample] where ImageLocal=?", imageSource);
+                if (storedSamples.Count > 0)
                 {
                     await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", imageSource);
-                    // listSamp has at least one element here, since array2 was non-empty. When
+                    // deletedSamples has at least one element here, since storedSamples was non-empty. When
                     // several samples share the same ImageLocal, all of them are deleted, but only
                     // the first one's keys drive the combination handling.
-                    List<Sample> listSamp = array2.Select(t => new Sample
+                    List<Sample> deletedSamples = storedSamples.Select(t => new Sample
                     {
                         TrialId = t.TrialId,
                         AssessmentId = t.AssessmentId,
@@ -199,26 +199,26 @@ namespace LanriVia.Common.Services
                         Longitude = t.Longitude,
                         Latitud=t.Latitud
                     }).ToList();
-                    if (listSamp != null)
+                    if (deletedSamples != null)
                     {
                         if (imageSample == true)
                         {
-                            List<CombinationsBD> listCombRet = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", listSamp[0].AssessmentId, listSamp[0].PartRatedId, listSamp[0].PlotNumber, listSamp[0].SampleNumber);
+                            List<CombinationsBD> combinations = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", deletedSamples[0].AssessmentId, deletedSamples[0].PartRatedId, deletedSamples[0].PlotNumber, deletedSamples[0].SampleNumber);
                             // If no combination row exists for this sample, no dialog is shown and
                             // only the sample rows are removed.
-                            if (listCombRet.Count > 0)
+                            if (combinations.Count > 0)
                             {
                                 // This waits for the user's answer. Yes removes the evaluation
                                 // together with the image. No keeps the combination rows and hands
                                 // them to CombinationNoImage instead.
-                                bool bRetO = await Application.Current.MainPage.DisplayAlert("Delete Sample", "Do you want to delete also the sample evaluation?", "Yes", "No");
-                                if (bRetO== true)
+                                bool deleteEvaluation = await Application.Current.MainPage.DisplayAlert("Delete Sample", "Do you want to delete also the sample evaluation?", "Yes", "No");
+                                if (deleteEvaluation== true)
                                 {
-                                    await connection.QueryAsync<CombinationsBD>("delete from [CombinationsBD] where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", listSamp[0].AssessmentId, listSamp[0].PartRatedId, listSamp[0].PlotNumber, listSamp[0].SampleNumber);
+                                    await connection.QueryAsync<CombinationsBD>("delete from [CombinationsBD] where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", deletedSamples[0].AssessmentId, deletedSamples[0].PartRatedId, deletedSamples[0].PlotNumber, deletedSamples[0].SampleNumber);
                                 }
                                 else
                                 {
-                                    await CombinationNoImage(listSamp[0].AssessmentId, listSamp[0].PartRatedId, listSamp[0].PlotNumber, listSamp[0].SampleNumber);
+                                    await CombinationNoImage(deletedSamples[0].AssessmentId, deletedSamples[0].PartRatedId, deletedSamples[0].PlotNumber, deletedSamples[0].SampleNumber);
                                 }
                             }
                         }
@@ -226,7 +226,7 @@ namespace LanriVia.Common.Services
                         {
                             // When the image is not a sample image, the user is not asked and the
                             // combination goes straight to CombinationNoImage.
-                            await CombinationNoImage(listSamp[0].AssessmentId, listSamp[0].PartRatedId, listSamp[0].PlotNumber, listSamp[0].SampleNumber);
+                            await CombinationNoImage(deletedSamples[0].AssessmentId, deletedSamples[0].PartRatedId, deletedSamples[0].PlotNumber, deletedSamples[0].SampleNumber);
                         }                        
                     }
                 }
@@ -240,8 +240,8 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                List<Sample> array2 = await connection.QueryAsync<Sample>("Select * from [GeneralImage] where ImageLocal=?", imageSource);
-                if (array2.Count > 0)
+                List<Sample> storedImages = await connection.QueryAsync<Sample>("Select * from [GeneralImage] where ImageLocal=?", imageSource);
+                if (storedImages.Count > 0)
                 {
                     // Only the database row is removed here; the image file is left on disk.
                     await connection.ExecuteAsync("delete from [GeneralImage] where ImageLocal=?", imageSource);
@@ -256,8 +256,8 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                List<GeneralVideo>  array2 = await connection.QueryAsync<GeneralVideo>("Select * from [GeneralVideo] where ImageLocal=?", videoSource);
-                if (array2.Count > 0)
+                List<GeneralVideo>  storedVideos = await connection.QueryAsync<GeneralVideo>("Select * from [GeneralVideo] where ImageLocal=?", videoSource);
+                if (storedVideos.Count > 0)
                 {
                     await connection.ExecuteAsync("delete from [GeneralVideo] where ImageLocal=?", videoSource);
                     // On other platforms the video file stays on disk; only its row is removed.
@@ -283,11 +283,11 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                List<Sample> array2 = await connection.QueryAsync<Sample>("Select * from [Sample] where ImageLocal=?", imageSource);
-                if (array2.Count > 0)
+                List<Sample> storedSamples = await connection.QueryAsync<Sample>("Select * from [Sample] where ImageLocal=?", imageSource);
+                if (storedSamples.Count > 0)
                 {
                     await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", imageSource);
-                    List<Sample> listSamp = array2.Select(t => new Sample
+                    List<Sample> deletedSamples = storedSamples.Select(t => new Sample
                     {
                         TrialId = t.TrialId,
                         AssessmentId = t.AssessmentId,
@@ -309,8 +309,8 @@ namespace LanriVia.Common.Services
                         Longitude = t.Longitude,
                         Latitud=t.Latitud
                     }).ToList();
-                    List<Sample> array = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", listSamp[0].AssessmentId, listSamp[0].PlotNumber, listSamp[0].SampleNumber, listSamp[0].PartRatedId);
-                    List<Sample> boPartea = array.Select(t => new Sample
+                    List<Sample> laterSampleRows = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", deletedSamples[0].AssessmentId, deletedSamples[0].PlotNumber, deletedSamples[0].SampleNumber, deletedSamples[0].PartRatedId);
+                    List<Sample> laterSamples = laterSampleRows.Select(t => new Sample
                     {
                         TrialId = t.TrialId,
                         AssessmentId = t.AssessmentId,
@@ -334,19 +334,19 @@ namespace LanriVia.Common.Services
                     }).ToList();
                     // The deleted sample's evaluation goes with it, so the next sample's
                     // combinations do not land on a number that still holds it.
-                    await connection.QueryAsync<CombinationsBD>("delete from [CombinationsBD] where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", listSamp[0].AssessmentId, listSamp[0].PartRatedId, listSamp[0].PlotNumber, listSamp[0].SampleNumber);
+                    await connection.QueryAsync<CombinationsBD>("delete from [CombinationsBD] where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", deletedSamples[0].AssessmentId, deletedSamples[0].PartRatedId, deletedSamples[0].PlotNumber, deletedSamples[0].SampleNumber);
                     // Renumbering closes the gap left by the deleted sample. For example, if a
                     // plot and part have samples 1, 2, 3 and 4, deleting 2 turns 3 into 2 and 4
-                    // into 3. Each update matches on the number read into boPartea before the loop
+                    // into 3. Each update matches on the number read into laterSamples before the loop
                     // started.
-                    foreach (var umSampl in boPartea)
+                    foreach (var laterSample in laterSamples)
                     {
-                        long lNewValSamp = umSampl.SampleNumber - 1;
-                        await connection.QueryAsync<Sample>("update [Sample] set  SampleNumber = ? where ((AssessmentId==?) AND (PartRatedId==?) AND (PlotNumber==?) AND (SampleNumber==?))", lNewValSamp, umSampl.AssessmentId, umSampl.PartRatedId, umSampl.PlotNumber, umSampl.SampleNumber);
+                        long newSampleNumber = laterSample.SampleNumber - 1;
+                        await connection.QueryAsync<Sample>("update [Sample] set  SampleNumber = ? where ((AssessmentId==?) AND (PartRatedId==?) AND (PlotNumber==?) AND (SampleNumber==?))", newSampleNumber, laterSample.AssessmentId, laterSample.PartRatedId, laterSample.PlotNumber, laterSample.SampleNumber);
                         // Combination rows use PartRateId, NumPlot and NumSample for what Sample
                         // calls PartRatedId, PlotNumber and SampleNumber. Renumbering them with
                         // the same key keeps each evaluation attached to its moved sample.
-                        await connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set NumSample = ? where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", lNewValSamp, umSampl.AssessmentId, umSampl.PartRatedId, umSampl.PlotNumber, umSampl.SampleNumber);
+                        await connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set NumSample = ? where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", newSampleNumber, laterSample.AssessmentId, laterSample.PartRatedId, laterSample.PlotNumber, laterSample.SampleNumber);
                     }
                     // The file is removed only on Android, and only after its rows are gone and
                     // the remaining samples are renumbered. If the file deletion throws, the
@@ -358,14 +358,13 @@ namespace LanriVia.Common.Services
                             File.Delete(imageSource);
                         }
                     }
-                    return;
                 }
                 else
                 {
                     // No sample holds this path, so it is treated as a general image. One call
                     // covers both kinds.
-                    List<GeneralImage> array3 = await connection.QueryAsync<GeneralImage>("Select * from [GeneralImage] where ImageLocal=?", imageSource);
-                    if (array3.Count > 0)
+                    List<GeneralImage> storedImages = await connection.QueryAsync<GeneralImage>("Select * from [GeneralImage] where ImageLocal=?", imageSource);
+                    if (storedImages.Count > 0)
                     {
                         await connection.ExecuteAsync("delete from [GeneralImage] where ImageLocal=?", imageSource);
                         if (Device.RuntimePlatform == Device.Android)
@@ -376,7 +375,6 @@ namespace LanriVia.Common.Services
                             }
                         }
                     }
-                    return;
                 }
             }
             catch (Exception ex)
@@ -389,10 +387,10 @@ namespace LanriVia.Common.Services
             try
             {
                 // Only evaluations that have no image and have not been uploaded are selected.
-                List<CombinationsBD> combasd = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId=?) AND (IsImage == false) AND (IsUpload == false))", assessId);
+                List<CombinationsBD> pendingCombinations = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId=?) AND (IsImage == false) AND (IsUpload == false))", assessId);
                 // The prompt is shown only when there is something to delete. With bMessage false,
                 // the rows are deleted without asking.
-                if (combasd.Count > 0)
+                if (pendingCombinations.Count > 0)
                 {
                     var result=true;
                     if(bMessage==true)
@@ -425,8 +423,8 @@ namespace LanriVia.Common.Services
             {
                 // Selects only images still marked for upload and skips the 'NoImages.png'
                 // placeholder path.
-                List<Sample> queryString = await connection.QueryAsync<Sample>("Select * from [Sample] where ((TrialId == ?) AND (forUpload == true) AND (ImageLocal != 'NoImages.png'))", trialId);
-                if (queryString.Count > 0)
+                List<Sample> samplesForUpload = await connection.QueryAsync<Sample>("Select * from [Sample] where ((TrialId == ?) AND (forUpload == true) AND (ImageLocal != 'NoImages.png'))", trialId);
+                if (samplesForUpload.Count > 0)
                 {
                     var result = true;
                     if (bMessage == true)
@@ -438,16 +436,16 @@ namespace LanriVia.Common.Services
                         // Highest sample numbers first: renumbering only moves samples above the
                         // deleted one, so the numbers read for the samples still to delete stay
                         // right.
-                        foreach (Sample sampl in queryString.OrderByDescending(s => s.SampleNumber))
+                        foreach (Sample sample in samplesForUpload.OrderByDescending(s => s.SampleNumber))
                         {
                             // The image is taken off this sample's values before the later samples
                             // move onto its number.
-                            await CombinationNoImage(sampl.AssessmentId, sampl.PartRatedId, sampl.PlotNumber, sampl.SampleNumber);
+                            await CombinationNoImage(sample.AssessmentId, sample.PartRatedId, sample.PlotNumber, sample.SampleNumber);
                             // Deletes every sample row that shares this path, then renumbers the
                             // later samples of the same plot and part as updateImageSample does.
-                            await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", sampl.ImageLocal);
-                            List<Sample> array = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", sampl.AssessmentId, sampl.PlotNumber, sampl.SampleNumber, sampl.PartRatedId);
-                            List<Sample> boPartea = array.Select(t => new Sample
+                            await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", sample.ImageLocal);
+                            List<Sample> laterSampleRows = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", sample.AssessmentId, sample.PlotNumber, sample.SampleNumber, sample.PartRatedId);
+                            List<Sample> laterSamples = laterSampleRows.Select(t => new Sample
                             {
                                 TrialId = t.TrialId,
                                 AssessmentId = t.AssessmentId,
@@ -469,17 +467,17 @@ namespace LanriVia.Common.Services
                                 Longitude = t.Longitude,
                                 Latitud=t.Latitud
                             }).ToList();
-                            foreach (var umSampl in boPartea)
+                            foreach (var laterSample in laterSamples)
                             {
-                                long lNewValSamp = umSampl.SampleNumber - 1;
-                                await connection.QueryAsync<Sample>("update [Sample] set  SampleNumber = ? where ((AssessmentId==?) AND (PartRatedId==?) AND (PlotNumber==?) AND (SampleNumber==?))", lNewValSamp, umSampl.AssessmentId, umSampl.PartRatedId, umSampl.PlotNumber, umSampl.SampleNumber);
-                                await connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set NumSample = ? where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", lNewValSamp, umSampl.AssessmentId, umSampl.PartRatedId, umSampl.PlotNumber, umSampl.SampleNumber);
+                                long newSampleNumber = laterSample.SampleNumber - 1;
+                                await connection.QueryAsync<Sample>("update [Sample] set  SampleNumber = ? where ((AssessmentId==?) AND (PartRatedId==?) AND (PlotNumber==?) AND (SampleNumber==?))", newSampleNumber, laterSample.AssessmentId, laterSample.PartRatedId, laterSample.PlotNumber, laterSample.SampleNumber);
+                                await connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set NumSample = ? where ((AssessmentId==?) AND (PartRateId==?) AND (NumPlot==?) AND (NumSample==?))", newSampleNumber, laterSample.AssessmentId, laterSample.PartRatedId, laterSample.PlotNumber, laterSample.SampleNumber);
                             }
                             if (Device.RuntimePlatform == Device.Android)
                             {
-                                if (File.Exists(sampl.ImageLocal))
+                                if (File.Exists(sample.ImageLocal))
                                 {
-                                    File.Delete(sampl.ImageLocal);
+                                    File.Delete(sample.ImageLocal);
                                 }
                             }
                         }
@@ -510,13 +508,13 @@ namespace LanriVia.Common.Services
             try
             {
                 string valueReturn = "NoImage";
-                // bMen records that general images were found, so a single prompt covers both the
+                // imagesFound records that general images were found, so a single prompt covers both the
                 // images and the videos.
-                bool bMen = false;
+                bool imagesFound = false;
                 List<GeneralImage> generalimage = await connection.QueryAsync<GeneralImage>("Select * from [GeneralImage] where ((TrialId=?) AND (forUpload == true))", trialId);
                 if (generalimage.Count > 0)
                 {
-                    bMen = true;
+                    imagesFound = true;
                     var result = true;
                     if (bMessage == true)
                     {
@@ -526,20 +524,20 @@ namespace LanriVia.Common.Services
                     }
                     if (result == true)
                     {
-                        foreach (GeneralImage sampl in generalimage)
+                        foreach (GeneralImage image in generalimage)
                         {
-                            await connection.ExecuteAsync("delete from [GeneralImage] where ImageLocal=?", sampl.ImageLocal);
+                            await connection.ExecuteAsync("delete from [GeneralImage] where ImageLocal=?", image.ImageLocal);
                             if (Device.RuntimePlatform == Device.Android)
                             {
                                 // Both the full image and its low-resolution copy are removed, on
                                 // Android only.
-                                if (File.Exists(sampl.ImageLocal))
+                                if (File.Exists(image.ImageLocal))
                                 {
-                                    File.Delete(sampl.ImageLocal);
+                                    File.Delete(image.ImageLocal);
                                 }
-                                if (File.Exists(sampl.ImageLocalLow))
+                                if (File.Exists(image.ImageLocalLow))
                                 {
-                                    File.Delete(sampl.ImageLocalLow);
+                                    File.Delete(image.ImageLocalLow);
                                 }
                             }
                         }
@@ -555,7 +553,7 @@ namespace LanriVia.Common.Services
                 if (generalvideo.Count > 0)
                 {
                     // The video prompt appears only when no general images were found.
-                    if (bMen == false)
+                    if (imagesFound == false)
                     {
                         var result = true;
                         if (bMessage == true)
@@ -567,18 +565,18 @@ namespace LanriVia.Common.Services
                             return "NoDelete";
                         }
                     }
-                    foreach (GeneralVideo sampl in generalvideo)
+                    foreach (GeneralVideo video in generalvideo)
                     {
-                        await connection.ExecuteAsync("delete from [GeneralVideo] where ImageLocal=?", sampl.ImageLocal);
+                        await connection.ExecuteAsync("delete from [GeneralVideo] where ImageLocal=?", video.ImageLocal);
                         if (Device.RuntimePlatform == Device.Android)
                         {
-                            if (File.Exists(sampl.ImageLocal))
+                            if (File.Exists(video.ImageLocal))
                             {
-                                File.Delete(sampl.ImageLocal);
+                                File.Delete(video.ImageLocal);
                             }
-                            if (File.Exists(sampl.ImageLocalLow))
+                            if (File.Exists(video.ImageLocalLow))
                             {
-                                File.Delete(sampl.ImageLocalLow);
+                                File.Delete(video.ImageLocalLow);
                             }
                         }
                     }

@@ -40,32 +40,10 @@ namespace LanriVia.Common.Services
                             // Rows are matched by file path, not by id, so every row sharing this
                             // ImageLocal is removed together.
                             await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", sample.ImageLocal);
-                            var list1 = sampleList.Select(t => new Sample
-                            {
-                                TrialId = t.TrialId,
-                                AssessmentId = t.AssessmentId,
-                                ImageLocal = t.ImageLocal,
-                                ImageLocalLow = t.ImageLocalLow,
-                                ImageUpload = t.ImageUpload,
-                                PartRated = t.PartRated,
-                                PlotId = t.PlotId,
-                                PlotNumber = t.PlotNumber,
-                                SampleNumber = t.SampleNumber,
-                                TreatNumber = t.TreatNumber,
-                                Block = t.Block,
-                                ColumnNumber = t.ColumnNumber,
-                                Combinations = t.Combinations,
-                                PartRatedId = t.PartRatedId,
-                                forUpload = t.forUpload,
-                                DegreesImage = t.DegreesImage,
-                                Altitude = t.Altitude,
-                                Longitude = t.Longitude,
-                                Latitud = t.Latitud
-                            }).ToList();
                             // Looks up the later samples in the same assessment, plot and rated
                             // part as the deleted sample. These rows are then shifted down by one.
                             var samplesAfterDelete = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", sample.AssessmentId, sample.PlotNumber, sample.SampleNumber, sample.PartRatedId);
-                            var list2 = samplesAfterDelete.Select(t => new Sample
+                            var laterSamples = samplesAfterDelete.Select(t => new Sample
                             {
                                 TrialId = t.TrialId,
                                 AssessmentId = t.AssessmentId,
@@ -89,7 +67,7 @@ namespace LanriVia.Common.Services
                             }).ToList();
                             // Each row is matched by its old SampleNumber and set to one less. For
                             // example, samples 3 and 4 become 2 and 3.
-                            foreach (var item in list2)
+                            foreach (var item in laterSamples)
                             {
                                 long newNumber = item.SampleNumber - 1;
                                 await connection.QueryAsync<Sample>("update [Sample] set  SampleNumber = ? where ((AssessmentId==?) AND (PartRatedId==?) AND (PlotNumber==?) AND (SampleNumber==?))", newNumber, item.AssessmentId, item.PartRatedId, item.PlotNumber, item.SampleNumber);
@@ -97,7 +75,7 @@ namespace LanriVia.Common.Services
                             
                             // Files are removed from local storage only on Android. On other
                             // platforms only the database rows change.
-                            if (Device.RuntimePlatform == "Android")//android
+                            if (Device.RuntimePlatform == Device.Android)//android
                             {
                                 // The existence check keeps File.Delete from acting on a path that
                                 // is already gone.
@@ -119,11 +97,11 @@ namespace LanriVia.Common.Services
                 }
                 // Evaluations that have no image and are not yet uploaded. This runs even when no
                 // sample photos were found above.
-                var cacaList = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId=?) AND (IsImage == false) AND (IsUpload == false))", assessmentId);
-                if (cacaList.Count > 0)
+                var pendingCombinations = await connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((AssessmentId=?) AND (IsImage == false) AND (IsUpload == false))", assessmentId);
+                if (pendingCombinations.Count > 0)
                 {
-                    var answer1 = await Application.Current.MainPage.DisplayAlert("Delete all Samples", "Are you sure you want to delete all Sample evaluations in this Assessment?", "Yes", "No");
-                    if (answer1)
+                    var deleteEvaluations = await Application.Current.MainPage.DisplayAlert("Delete all Samples", "Are you sure you want to delete all Sample evaluations in this Assessment?", "Yes", "No");
+                    if (deleteEvaluations)
                     {
                         // ExecuteAsync-style delete issued through QueryAsync. The returned list
                         // is not used.
@@ -155,41 +133,19 @@ namespace LanriVia.Common.Services
                 var sampleList = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId=?) AND (forUpload == true) AND (ImageLocal != 'NoImages.png'))", assessmentId);
                 if (sampleList.Count > 0)
                 {
-                    var answer1 = await Application.Current.MainPage.DisplayAlert("Delete images", message, "Yes", "No");
-                    if (answer1)
+                    var deleteImages = await Application.Current.MainPage.DisplayAlert("Delete images", message, "Yes", "No");
+                    if (deleteImages)
                     {
                         // Asked once, before the loop. The answer applies to every photo deleted
                         // in this call.
-                        var answer2 = await Application.Current.MainPage.DisplayAlert("Delete combinations", "Do you want to delete also the evaluations associated with the image?", "Yes", "No");
+                        var deleteEvaluations = await Application.Current.MainPage.DisplayAlert("Delete combinations", "Do you want to delete also the evaluations associated with the image?", "Yes", "No");
                         foreach (var sample in sampleList.OrderByDescending(s => s.SampleNumber))
                         {
                             await connection.ExecuteAsync("delete from [Sample] where ImageLocal=?", sample.ImageLocal);
-                            var list1 = sampleList.Select(t => new Sample
-                            {
-                                TrialId = t.TrialId,
-                                AssessmentId = t.AssessmentId,
-                                ImageLocal = t.ImageLocal,
-                                ImageLocalLow = t.ImageLocalLow,
-                                ImageUpload = t.ImageUpload,
-                                PartRated = t.PartRated,
-                                PlotId = t.PlotId,
-                                PlotNumber = t.PlotNumber,
-                                SampleNumber = t.SampleNumber,
-                                TreatNumber = t.TreatNumber,
-                                Block = t.Block,
-                                ColumnNumber = t.ColumnNumber,
-                                Combinations = t.Combinations,
-                                PartRatedId = t.PartRatedId,
-                                forUpload = t.forUpload,
-                                DegreesImage = t.DegreesImage,
-                                Altitude = t.Altitude,
-                                Longitude = t.Longitude,
-                                Latitud = t.Latitud
-                            }).ToList();
                             // Same renumbering lookup as in DeleteAllSamplesAssessment, in the
                             // same order, keyed on the deleted sample.
                             var samplesAfterDelete = await connection.QueryAsync<Sample>("Select * from [Sample] where ((AssessmentId==?) AND (PlotNumber==?) AND (SampleNumber > ?) AND (PartRatedId==?))", sample.AssessmentId, sample.PlotNumber, sample.SampleNumber, sample.PartRatedId);
-                            var list2 = samplesAfterDelete.Select(t => new Sample
+                            var laterSamples = samplesAfterDelete.Select(t => new Sample
                             {
                                 TrialId = t.TrialId,
                                 AssessmentId = t.AssessmentId,
@@ -211,20 +167,20 @@ namespace LanriVia.Common.Services
                                 Longitude = t.Longitude,
                                 Latitud = t.Latitud
                             }).ToList();
-                            foreach (var item in list2)
+                            foreach (var item in laterSamples)
                             {
                                 long newNumber = item.SampleNumber - 1;
                                 await connection.QueryAsync<Sample>("update [Sample] set  SampleNumber = ? where ((AssessmentId==?) AND (PartRatedId==?) AND (PlotNumber==?) AND (SampleNumber==?))", newNumber, item.AssessmentId, item.PartRatedId, item.PlotNumber, item.SampleNumber);
                             }
                             
-                            if (Device.RuntimePlatform == "Android")//android
+                            if (Device.RuntimePlatform == Device.Android)//android
                             {
                                 if (File.Exists(sample.ImageLocal))
                                 {
                                     File.Delete(sample.ImageLocal);
                                 }
                             }
-                            if (answer2)
+                            if (deleteEvaluations)
                             {
                                 // Uses the sample's SampleNumber as loaded before renumbering.
                                 // Note that this table's columns are named PartRateId, NumPlot and
@@ -261,7 +217,7 @@ namespace LanriVia.Common.Services
             {
                 // Set once the user has seen the prompt (images present) or accepted it (videos
                 // only). It stops the videos step from asking a second time.
-                Boolean refresh = false;
+                Boolean confirmed = false;
                 // Left as "No_Image" when neither table has pending rows.
                 string result = "No_Image";
 
@@ -271,25 +227,25 @@ namespace LanriVia.Common.Services
                     // Set before the prompt is answered. If the user declines, the method returns
                     // before videos are checked, so a true value here always means the user
                     // accepted.
-                    refresh = true;
-                    var answer1 = await Application.Current.MainPage.DisplayAlert("Delete All General Views", message, "Yes", "No");
-                    if (answer1)
+                    confirmed = true;
+                    var answer = await Application.Current.MainPage.DisplayAlert("Delete All General Views", message, "Yes", "No");
+                    if (answer)
                     {
-                        foreach (var sample in listImages)
+                        foreach (var image in listImages)
                         {
-                            await connection.ExecuteAsync("delete from [GeneralImage] where ImageLocal=?", sample.ImageLocal);
+                            await connection.ExecuteAsync("delete from [GeneralImage] where ImageLocal=?", image.ImageLocal);
 
-                            if (Device.RuntimePlatform == "Android")//android
+                            if (Device.RuntimePlatform == Device.Android)//android
                             {
-                                if (File.Exists(sample.ImageLocal))
+                                if (File.Exists(image.ImageLocal))
                                 {
-                                    File.Delete(sample.ImageLocal);
+                                    File.Delete(image.ImageLocal);
                                 }
                                 // Both the full image and its low-resolution copy are removed from
                                 // disk.
-                                if (File.Exists(sample.ImageLocalLow))
+                                if (File.Exists(image.ImageLocalLow))
                                 {
-                                    File.Delete(sample.ImageLocalLow);
+                                    File.Delete(image.ImageLocalLow);
                                 }
                             }
                             result = "Delete";
@@ -305,12 +261,12 @@ namespace LanriVia.Common.Services
                 {
                     // The prompt is shown only when there were no images, so the user is asked at
                     // most once per call.
-                    if (!refresh)
+                    if (!confirmed)
                     {
-                        var answer1 = await Application.Current.MainPage.DisplayAlert("Delete All General Views", message, "Yes", "No");
-                        if (answer1)
+                        var answer = await Application.Current.MainPage.DisplayAlert("Delete All General Views", message, "Yes", "No");
+                        if (answer)
                         {
-                            refresh = true;
+                            confirmed = true;
                         }
                         else
                         {
@@ -318,8 +274,8 @@ namespace LanriVia.Common.Services
                         }
                     }
                     
-                    // Reached only with refresh true. Both earlier paths either set it or return.
-                    if (refresh)
+                    // Reached only with confirmed true. Both earlier paths either set it or return.
+                    if (confirmed)
                     {
                         foreach (var video in listVideos)
                         {
@@ -327,7 +283,7 @@ namespace LanriVia.Common.Services
                             // deleted by that path.
                             await connection.ExecuteAsync("delete from [GeneralVideo] where ImageLocal=?", video.ImageLocal);
 
-                            if (Device.RuntimePlatform == "Android")//android
+                            if (Device.RuntimePlatform == Device.Android)//android
                             {
                                 if (File.Exists(video.ImageLocal))
                                 {

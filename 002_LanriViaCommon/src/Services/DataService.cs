@@ -69,7 +69,6 @@ namespace LanriVia.Common.Services
             try
             {
                 await this.connection.InsertOrReplaceAsync(model);
-                return;
             }
             catch (Exception e)
             {
@@ -121,7 +120,7 @@ namespace LanriVia.Common.Services
         /// </summary>
         public async Task InserOrReplaceCombination(CombinationsBD comb)
         {
-            var combinationsOld = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
+            var existingCombinations = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
                "AssessmentId==" + comb.AssessmentId.ToString() + ")" +
                " AND (" +
                "PartRateId==" + comb.PartRateId.ToString() +
@@ -131,7 +130,7 @@ namespace LanriVia.Common.Services
                ")" +
                " AND (" +
                "NumSample==" + comb.NumSample.ToString() + "))");
-            if (combinationsOld.Count > 0)
+            if (existingCombinations.Count > 0)
             { //update
                 // bool.ToString() writes True or False into the SQL text, and SQLite reads these
                 // as boolean keywords. A null Combination is stored as an empty string.
@@ -164,7 +163,7 @@ namespace LanriVia.Common.Services
         /// </summary>
         public async Task ReplaceCombination(CombinationsBD comb, CombinationsBD combOld)
         {
-            var combinationsOld = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
+            var existingCombinations = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
                "AssessmentId==" + comb.AssessmentId.ToString() + ")" +
                " AND (" +
                "PartRateId==" + comb.PartRateId.ToString() +
@@ -174,7 +173,7 @@ namespace LanriVia.Common.Services
                ")" +
                " AND (" +
                "NumSample==" + comb.NumSample.ToString() + "))");
-            if (combinationsOld.Count > 0)
+            if (existingCombinations.Count > 0)
             { //delete
                 await this.connection.QueryAsync<CombinationsBD>("Delete from [CombinationsBD] where ((" +
                "AssessmentId==" + comb.AssessmentId.ToString() + ")" +
@@ -206,48 +205,48 @@ namespace LanriVia.Common.Services
         /// An existing sample keeps its other columns. Only the upload flag, combination text and
         /// the three image paths are overwritten, and nulls become empty strings.
         /// </summary>
-        public async Task InserOrReplaceSample(Sample sampl)
+        public async Task InserOrReplaceSample(Sample sample)
         {
             try
             {
-                var sampleOld = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
-               "Sample.TrialId=" + sampl.TrialId.ToString() +
+                var existingSamples = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
+               "Sample.TrialId=" + sample.TrialId.ToString() +
                ") AND (" +
-               "Sample.AssessmentId=" + sampl.AssessmentId.ToString() +
+               "Sample.AssessmentId=" + sample.AssessmentId.ToString() +
                ") AND (" +
-               "Sample.PlotNumber=" + sampl.PlotNumber.ToString() +
+               "Sample.PlotNumber=" + sample.PlotNumber.ToString() +
                ") AND (" +
-               "Sample.SampleNumber=" + sampl.SampleNumber.ToString() +
+               "Sample.SampleNumber=" + sample.SampleNumber.ToString() +
                ")AND (" +
-               "Sample.PartRatedId=" + sampl.PartRatedId.ToString() +
+               "Sample.PartRatedId=" + sample.PartRatedId.ToString() +
                "))");
 
-                if (sampleOld.Count > 0)
+                if (existingSamples.Count > 0)
                 {
                     //update
-                    await this.connection.QueryAsync<Sample>("update [Sample] set forUpload = " + sampl.forUpload.ToString() +
+                    await this.connection.QueryAsync<Sample>("update [Sample] set forUpload = " + sample.forUpload.ToString() +
                         ", Combinations = ? " +
                          ", ImageUpload = ?" +
                          ", ImageLocal = ?" +
                          ", ImageLocalLow = ?" +
                          " where ((" +
-                   "TrialId==" + sampl.TrialId.ToString() +
+                   "TrialId==" + sample.TrialId.ToString() +
                    ")" +
                    " AND (" +
-                   "AssessmentId==" + sampl.AssessmentId.ToString() +
+                   "AssessmentId==" + sample.AssessmentId.ToString() +
                    ")" +
                    " AND (" +
-                   "PlotNumber==" + sampl.PlotNumber.ToString() +
+                   "PlotNumber==" + sample.PlotNumber.ToString() +
                    ")" +
                    " AND (" +
-                   "SampleNumber==" + sampl.SampleNumber.ToString() + ") AND (PartRatedId==?))",
-                   sampl.Combinations ?? "", sampl.ImageUpload ?? "", sampl.ImageLocal ?? "", sampl.ImageLocalLow ?? "", sampl.PartRatedId);
+                   "SampleNumber==" + sample.SampleNumber.ToString() + ") AND (PartRatedId==?))",
+                   sample.Combinations ?? "", sample.ImageUpload ?? "", sample.ImageLocal ?? "", sample.ImageLocalLow ?? "", sample.PartRatedId);
                     // This returns early so the row is not replaced by the full object below.
                     return;
 
 
                 }
-                await this.InsertOrReplace(sampl);
+                await this.InsertOrReplace(sample);
             }
             catch (Exception e)
             {
@@ -259,54 +258,54 @@ namespace LanriVia.Common.Services
         /// This mirrors ReplaceCombination for samples, with the same order: clear the new key,
         /// insert, then delete the old key. Equal keys end with the new sample deleted as well.
         /// </summary>
-        public async Task ReplaceSample(Sample sampl, Sample samplOld)
+        public async Task ReplaceSample(Sample sample, Sample oldSample)
         {
             try
             {
-                var sampleOld = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
-               "Sample.TrialId=" + sampl.TrialId.ToString() +
+                var existingSamples = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
+               "Sample.TrialId=" + sample.TrialId.ToString() +
                ") AND (" +
-               "Sample.AssessmentId=" + sampl.AssessmentId.ToString() +
+               "Sample.AssessmentId=" + sample.AssessmentId.ToString() +
                ") AND (" +
-               "Sample.PlotNumber=" + sampl.PlotNumber.ToString() +
+               "Sample.PlotNumber=" + sample.PlotNumber.ToString() +
                ") AND (" +
-               "Sample.SampleNumber=" + sampl.SampleNumber.ToString() +
+               "Sample.SampleNumber=" + sample.SampleNumber.ToString() +
                ")AND (" +
-               "Sample.PartRatedId=" + sampl.PartRatedId.ToString() +
+               "Sample.PartRatedId=" + sample.PartRatedId.ToString() +
                "))");
 
-                if (sampleOld.Count > 0)
+                if (existingSamples.Count > 0)
                 {
                     //delete
                     await this.connection.QueryAsync<Sample>("Delete from [Sample] where ((" +
-                   "AssessmentId==" + sampl.AssessmentId.ToString() +
+                   "AssessmentId==" + sample.AssessmentId.ToString() +
                    ")" +
                    " AND (" +
-                   "PartRatedId==" + sampl.PartRatedId.ToString() +
+                   "PartRatedId==" + sample.PartRatedId.ToString() +
                    ")" +
                    " AND (" +
-                   "PlotNumber==" + sampl.PlotNumber.ToString() +
+                   "PlotNumber==" + sample.PlotNumber.ToString() +
                    ")" +
                    " AND (" +
-                   "SampleNumber==" + sampl.SampleNumber.ToString() + "))");
+                   "SampleNumber==" + sample.SampleNumber.ToString() + "))");
                     // The deleted row's image file is removed only on Android. On other platforms the
                     // file stays on disk after its row is deleted.
-                    if (Device.RuntimePlatform == "Android")
-                        if (System.IO.File.Exists(sampleOld[0].ImageLocal))
-                            System.IO.File.Delete(sampleOld[0].ImageLocal);
+                    if (Device.RuntimePlatform == Device.Android)
+                        if (System.IO.File.Exists(existingSamples[0].ImageLocal))
+                            System.IO.File.Delete(existingSamples[0].ImageLocal);
                 }
-                await this.InsertOrReplace(sampl);
+                await this.InsertOrReplace(sample);
                 await this.connection.QueryAsync<Sample>("Delete from [Sample] where ((" +
-                   "AssessmentId==" + samplOld.AssessmentId.ToString() +
+                   "AssessmentId==" + oldSample.AssessmentId.ToString() +
                    ")" +
                    " AND (" +
-                   "PartRatedId==" + samplOld.PartRatedId.ToString() +
+                   "PartRatedId==" + oldSample.PartRatedId.ToString() +
                    ")" +
                    " AND (" +
-                   "PlotNumber==" + samplOld.PlotNumber.ToString() +
+                   "PlotNumber==" + oldSample.PlotNumber.ToString() +
                    ")" +
                    " AND (" +
-                   "SampleNumber==" + samplOld.SampleNumber.ToString() + "))");
+                   "SampleNumber==" + oldSample.SampleNumber.ToString() + "))");
             }
             catch (Exception e)
             {
@@ -376,7 +375,7 @@ namespace LanriVia.Common.Services
             // When no prompt is shown, the caller's earlier choice is returned unchanged, so a
             // "for all similar conflicts" answer carries over to the next call.
             string action = opUser;
-            var combinationsOld = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
+            var existingCombinations = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
                "AssessmentId==" + comb.AssessmentId.ToString() + ")" +
                " AND (" +
                "PartRateId==" + comb.PartRateId.ToString() +
@@ -389,7 +388,7 @@ namespace LanriVia.Common.Services
             // A conflict exists when the stored combination has not been uploaded, or when the
             // matching sample is still flagged forUpload. Only in that case is the user asked
             // which version to keep.
-            if ((combinationsOld != null && combinationsOld.Count > 0 && !combinationsOld[0].IsUpload) || (queryImg != null && queryImg.Count > 0 && queryImg[0].forUpload))
+            if ((existingCombinations != null && existingCombinations.Count > 0 && !existingCombinations[0].IsUpload) || (queryImg != null && queryImg.Count > 0 && queryImg[0].forUpload))
             {
                 // opUser carries the choice made in an earlier conflict. It is compared to the
                 // action-sheet button texts by exact string match, so these literals must stay
@@ -494,7 +493,7 @@ namespace LanriVia.Common.Services
                     newSample.SampleNumber = comb.NumSample;
                     newSample.ImageLocal = "";
                     newSample.ImageLocalLow = "NoImages.png";
-                    var sampleOld = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
+                    var existingSamples = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
                          "AssessmentId==" + comb.AssessmentId.ToString() + ")" +
                          " AND (" +
                          "PartRatedId==" + comb.PartRateId.ToString() +
@@ -507,7 +506,7 @@ namespace LanriVia.Common.Services
                     // A sample row that already exists keeps its own image paths. Only forUpload,
                     // the placeholder low-res image and the combination text are reset. A missing
                     // row is created from newSample.
-                    if (sampleOld != null && sampleOld.Count > 0)
+                    if (existingSamples != null && existingSamples.Count > 0)
                     {
                         await this.connection.QueryAsync<Sample>("update [Sample] set forUpload = false" +
                        ", ImageLocalLow = '" + "NoImages.png" + "'" +
@@ -532,7 +531,7 @@ namespace LanriVia.Common.Services
             else
             {
                 //existe este combination  pero no hay image
-                if (combinationsOld != null && combinationsOld.Count > 0)
+                if (existingCombinations != null && existingCombinations.Count > 0)
                 {//update
                     await this.connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set " +
                         "IsImage = " + comb.IsImage.ToString() + " ,  IsUpload = " + comb.IsUpload.ToString() + ", Combination = ? " +
@@ -562,7 +561,7 @@ namespace LanriVia.Common.Services
                     newSample.SampleNumber = comb.NumSample;
                     newSample.ImageLocal = "";
                     newSample.ImageLocalLow = "NoImages.png";
-                    var sampleOld = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
+                    var existingSamples = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
                        "AssessmentId==" + comb.AssessmentId.ToString() + ")" +
                        " AND (" +
                        "PartRatedId==" + comb.PartRateId.ToString() +
@@ -572,7 +571,7 @@ namespace LanriVia.Common.Services
                        ")" +
                        " AND (" +
                        "SampleNumber==" + comb.NumSample.ToString() + "))");
-                    if (sampleOld != null && sampleOld.Count > 0)
+                    if (existingSamples != null && existingSamples.Count > 0)
                     {
                         await this.connection.QueryAsync<Sample>("update [Sample] set forUpload = false" +
                        ", ImageLocalLow = '" + "NoImages.png" + "'" +
@@ -608,7 +607,7 @@ namespace LanriVia.Common.Services
                     newSample.SampleNumber = comb.NumSample;
                     newSample.ImageLocal = "";
                     newSample.ImageLocalLow = "NoImages.png";
-                    var sampleOld = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
+                    var existingSamples = await this.connection.QueryAsync<Sample>("Select * from [Sample] where ((" +
                        "AssessmentId==" + comb.AssessmentId.ToString() + ")" +
                        " AND (" +
                        "PartRatedId==" + comb.PartRateId.ToString() +
@@ -618,7 +617,7 @@ namespace LanriVia.Common.Services
                        ")" +
                        " AND (" +
                        "SampleNumber==" + comb.NumSample.ToString() + "))");
-                    if (sampleOld != null && sampleOld.Count > 0)
+                    if (existingSamples != null && existingSamples.Count > 0)
                     {
                         await this.connection.QueryAsync<Sample>("update [Sample] set forUpload = false" +
                        ", ImageLocalLow = '" + "NoImages.png" + "'" +
@@ -657,7 +656,7 @@ namespace LanriVia.Common.Services
                 " AND (" +
                 "SampleNumber==" + NumSample.ToString() + "))", combination.Combination ?? "");
 
-            var combinationOld = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
+            var existingCombinations = await this.connection.QueryAsync<CombinationsBD>("Select * from [CombinationsBD] where ((" +
                "AssessmentId==" + AssessmentId.ToString() + ")" +
                " AND (" +
                "PartRateId==" + PartRateId.ToString() +
@@ -669,7 +668,7 @@ namespace LanriVia.Common.Services
                "NumSample==" + NumSample.ToString() + "))");
 
 
-            if (combinationOld.Count > 0)
+            if (existingCombinations.Count > 0)
             {
                 await this.connection.QueryAsync<CombinationsBD>("update [CombinationsBD] set " +
                      "Combination = ?" +
@@ -698,7 +697,7 @@ namespace LanriVia.Common.Services
         {
             try
             {
-                var sampleOld = await this.connection.QueryAsync<GSChangesBD>("Select * from [GSChangesBD] where " +
+                var existingGsChanges = await this.connection.QueryAsync<GSChangesBD>("Select * from [GSChangesBD] where " +
                " ((" +
                "AssessmentId==" + gs.AssessmentId.ToString() + ")" +
                " AND (" +
@@ -708,7 +707,7 @@ namespace LanriVia.Common.Services
                "OrganismId==" + gs.OrganismId.ToString() +
                "))");
 
-                if (sampleOld.Count > 0)
+                if (existingGsChanges.Count > 0)
                 {
                     //update
                     await this.connection.QueryAsync<GSChangesBD>("update [GSChangesBD] set Gs_from = ?, " +
@@ -834,7 +833,7 @@ namespace LanriVia.Common.Services
         /// Only the combination text of an existing sample changes. If no sample matches, nothing
         /// is written.
         /// </summary>
-        public async Task SaveCombintationSampleBD(long assesmentId, long numPlot, long numSampCom, long partRatesId, string combination)
+        public async Task SaveCombintationSampleBD(long assesmentId, long numPlot, long numSample, long partRatesId, string combination)
         {
             try
             {
@@ -849,7 +848,7 @@ namespace LanriVia.Common.Services
                "PlotNumber==" + numPlot.ToString() +
                ")" +
                " AND (" +
-               "SampleNumber==" + numSampCom.ToString() + "))", combination ?? "");
+               "SampleNumber==" + numSample.ToString() + "))", combination ?? "");
             }
             catch (Exception e)
             {
@@ -861,7 +860,7 @@ namespace LanriVia.Common.Services
         /// The combination row is removed, but its text is still written into the matching sample,
         /// so the sample keeps the value comb held.
         /// </summary>
-        public async Task DeleteCombintationSampleBD(CombinationsBD comb, long assesmentId, long numPlot, long numSampCom, long partRatesId)
+        public async Task DeleteCombintationSampleBD(CombinationsBD comb, long assesmentId, long numPlot, long numSample, long partRatesId)
         {
             try
             {
@@ -886,7 +885,7 @@ namespace LanriVia.Common.Services
                     "PlotNumber==" + numPlot.ToString() +
                     ")" +
                     " AND (" +
-                    "SampleNumber==" + numSampCom.ToString() + "))", comb.Combination ?? "");
+                    "SampleNumber==" + numSample.ToString() + "))", comb.Combination ?? "");
             }
             catch (Exception e)
             {

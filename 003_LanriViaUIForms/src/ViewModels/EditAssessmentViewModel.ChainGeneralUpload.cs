@@ -91,22 +91,22 @@ namespace LanriVia.UIForms.ViewModels
                 List<GeneralVideo> generalVideos = await dataService.GetGeneralVideoBD(idTrial, idAssessment);
             
                 //Contando General Images y General Videos PARA UPLOAD
-                foreach (GeneralImage gImageT in generalImages)
+                foreach (GeneralImage countedImage in generalImages)
                 {
-                    if (gImageT.forUpload)
+                    if (countedImage.forUpload)
                     {
-                        if (gImageT.ImageLocal != "NoImages.png")
+                        if (countedImage.ImageLocal != "NoImages.png")
                         {
                             total++;
                         }
                     }
                 }
 
-                foreach (GeneralVideo gImageV in generalVideos)
+                foreach (GeneralVideo countedVideo in generalVideos)
                 {
-                    if (gImageV.forUpload)
+                    if (countedVideo.forUpload)
                     {
-                        if (gImageV.ImageLocal != null)
+                        if (countedVideo.ImageLocal != null)
                         {
                             total++;
                         }
@@ -256,8 +256,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     IApiService config = DependencyService.Get<IApiService>();
 
-                    var b = File.ReadAllBytes(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
-                    ByteArrayContent imageContent = new ByteArrayContent(b, 0, b.Length);
+                    var videoBytes = File.ReadAllBytes(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
+                    ByteArrayContent imageContent = new ByteArrayContent(videoBytes, 0, videoBytes.Length);
                     byte[] byteArray = config.GetByteFile(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
                     if (byteArray.Length == 0)
                     {

@@ -553,16 +553,16 @@ namespace LanriVia.UIForms.ViewModels
             int total = 0;
             List<GeneralImage> generalImages = await LoadGeneralImageFromBD(idTrial, idAssessment);
             List<GeneralVideo> generalVideos = await dataService.GetGeneralVideoBD(idTrial, idAssessment);
-            foreach (GeneralImage gImageT in generalImages)
+            foreach (GeneralImage countedImage in generalImages)
             {
-                if (gImageT.forUpload && (gImageT.ImageLocal != "NoImages.png"))
+                if (countedImage.forUpload && (countedImage.ImageLocal != "NoImages.png"))
                 {
                     total++;
                 }
             }
-            foreach (GeneralVideo gImageV in generalVideos)
+            foreach (GeneralVideo countedVideo in generalVideos)
             {
-                if (gImageV.forUpload && (gImageV.ImageLocal != null))
+                if (countedVideo.forUpload && (countedVideo.ImageLocal != null))
                 {
                     total++;
                 }

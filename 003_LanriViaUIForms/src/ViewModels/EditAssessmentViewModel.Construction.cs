@@ -357,11 +357,11 @@ namespace LanriVia.UIForms.ViewModels
                 }
                 if(MainViewModel.GetInstance().cookies == null || MainViewModel.GetInstance().cookies.Count < 1)
                 {
-                    string url9 = Application.Current.Resources["UrlAPI"].ToString();
-                    string pref9 = Application.Current.Resources["PrefAPI"].ToString();
+                    string loginUrl = Application.Current.Resources["UrlAPI"].ToString();
+                    string loginPref = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
                     string passW = await SecureStorage.GetAsync("LastPassword");
-                    await MainViewModel.GetInstance().Login.GetCookiesAsync(url9, pref9, "/auth/login/", userN, passW);
+                    await MainViewModel.GetInstance().Login.GetCookiesAsync(loginUrl, loginPref, "/auth/login/", userN, passW);
                 }
 
                 System.Net.Http.HttpContent id_assessment = new StringContent(idAssessment.ToString());
@@ -464,8 +464,8 @@ namespace LanriVia.UIForms.ViewModels
 
                 EditAssessmentViewModelNew(this.Assesment, this.trial);
                 isPopupAddOrganism = false;
-                var result = PopupNavigation.Instance.PopupStack;
-                if (result.Count >= 1)
+                var popupStack = PopupNavigation.Instance.PopupStack;
+                if (popupStack.Count >= 1)
                 {
                     await PopupNavigation.Instance.PopAsync(true);
                 }
@@ -667,8 +667,8 @@ namespace LanriVia.UIForms.ViewModels
         {
             if (Assesment.EvDate.Date < DateTime.Now.Date) return;
             string currentUser = Xamarin.Forms.Application.Current.Properties["LastUserName"].ToString();
-            bool eNumber = Assesment.User == currentUser;
-            if (eNumber)
+            bool isOwner = Assesment.User == currentUser;
+            if (isOwner)
             {
                 string oldEvNumber = Assesment.EvNumber;
                 string result = await Application.Current.MainPage.DisplayPromptAsync("Eval. number", "", "ACCEPT", "CANCEL", Assesment.EvNumber, 3, null, Assesment.EvNumber);

@@ -142,18 +142,18 @@ namespace LanriVia.UIForms.ViewModels
                 // / 5".
                 var generalImages = await LoadGeneralImageFromBD();
                 var generalVideos = await dataService.GetGeneralVideoBD(trial.Id, Assesment.Id);
-                foreach (GeneralImage gImageT in generalImages)
+                foreach (GeneralImage countedImage in generalImages)
                 {
                     // "NoImages.png" is the placeholder entry, not a real photo. It is left out of
                     // the count, and the upload loop uses the same rule.
-                    if (gImageT.forUpload == true && gImageT.ImageLocal != "NoImages.png")
+                    if (countedImage.forUpload == true && countedImage.ImageLocal != "NoImages.png")
                     {
                         total += 1;
                     }
                 }
-                foreach (GeneralVideo gImageV in generalVideos)
+                foreach (GeneralVideo countedVideo in generalVideos)
                 {
-                    if (gImageV.forUpload == true && gImageV.ImageLocal != null)
+                    if (countedVideo.forUpload == true && countedVideo.ImageLocal != null)
                     {
                         total += 1;
                     }
@@ -179,16 +179,16 @@ namespace LanriVia.UIForms.ViewModels
                         // therefore never sent.
                         if (gImage.Longitude != 0)
                         {
-                            var get = gImage.Longitude;
+                            var longitude = gImage.Longitude;
                             // Up to seven decimals, with no trailing zeros. The comma is replaced
                             // so the server always gets a dot decimal separator, whatever the
                             // device culture. For example, 12,3456789 becomes "12.3456789".
-                            longitudContent = new StringContent(get.ToString("0.#######").Replace(",", "."));
+                            longitudContent = new StringContent(longitude.ToString("0.#######").Replace(",", "."));
                         }
                         if (gImage.Latitud != 0)
                         {
-                            var get = gImage.Latitud;
-                            latitudContent = new StringContent(get.ToString("0.#######").Replace(",", "."));
+                            var latitude = gImage.Latitud;
+                            latitudContent = new StringContent(latitude.ToString("0.#######").Replace(",", "."));
                         }
                         if (gImage.Altitude != null && gImage.Altitude != 0)
                         {
@@ -310,8 +310,8 @@ namespace LanriVia.UIForms.ViewModels
                         var config = DependencyService.Get<IApiService>();
                         // The video is read directly from disk. This throws if the path does not
                         // exist, and that ends in the catch block's retry prompt.
-                        byte[] b = File.ReadAllBytes(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
-                        var imageContent = new ByteArrayContent(b, 0, b.Length);
+                        byte[] videoBytes = File.ReadAllBytes(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
+                        var imageContent = new ByteArrayContent(videoBytes, 0, videoBytes.Length);
                         var byteArray = config.GetByteFile(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
                         if (byteArray.Length == 0) continue;
                         var url = Application.Current.Resources["UrlAPI"].ToString();

@@ -654,9 +654,9 @@ namespace LanriVia.UIForms.ViewModels
             }
 
             listPhotoTypesSel = lPhotoTypes;
-            foreach (PhotoTypes EvaluMeth in lPhotoTypes)
+            foreach (PhotoTypes photoType in lPhotoTypes)
             {
-                listSampleSize.Add(EvaluMeth.Name + " - " + EvaluMeth.Description);
+                listSampleSize.Add(photoType.Name + " - " + photoType.Description);
             }
 
             // The popup reads its options and title from these shared properties, so they must be
@@ -686,11 +686,11 @@ namespace LanriVia.UIForms.ViewModels
                     // This throws when "LastUserName" has never been stored. The catch below then
                     // handles it.
                     string userN = Application.Current.Properties["LastUserName"].ToString();
-                    bool eNumber = this.Assesment.User == userN;
+                    bool isOwner = this.Assesment.User == userN;
 
-                    if (eNumber)
+                    if (isOwner)
                     {
-                        long oldPartRate = samplePlot.SamplesPlot;
+                        long oldSamplesPlot = samplePlot.SamplesPlot;
                         // Input is limited to 3 digits with a numeric keyboard. Text that is not a
                         // number, such as "-" or nothing, gets the wrong-value alert.
                         string result = await Application.Current.MainPage.DisplayPromptAsync("Samples/plot", "What's the number samples/plot?", "ACCEPT", "CANCEL", samplePlot.SamplesPlot.ToString(), 3, Keyboard.Numeric, samplePlot.SamplesPlot.ToString());
@@ -701,7 +701,7 @@ namespace LanriVia.UIForms.ViewModels
                             if (int.TryParse(result, out int valueSamples) && valueSamples >= 1 && valueSamples <= 250)
                             { 
                                 // An unchanged value causes no save and no reload.
-                                if (oldPartRate != int.Parse(result))
+                                if (oldSamplesPlot != int.Parse(result))
                                 {
                                     string urlC = Application.Current.Resources["UrlAPI"].ToString();
                                     var connection = await apiService.CheckConnectionAsync(urlC);

@@ -220,10 +220,10 @@ namespace LanriVia.UIForms.ViewModels
                     // The label is rebuilt here because the one above exists only when the sample
                     // size had to be prompted for. The alerts below need it in every case.
                     string stGSS = "";
-                    string nOrgg = "";
+                    string labelOrganism = "";
                     if (evaluation.Predefined_Combintaions[ind].Organism_type == null)
                     {
-                        nOrgg = _nameOrgaSel;
+                        labelOrganism = _nameOrgaSel;
                         if (ValueGsFrom != "" && ValueGsto != "")
                         {
                             stGSS = " " + ValueGsFrom + "-" + ValueGsto;
@@ -252,12 +252,12 @@ namespace LanriVia.UIForms.ViewModels
                             stGSS += evaluation.Predefined_Combintaions[ind].Organism_type.GsToCode;
                         }
 
-                        nOrgg = evaluation.Predefined_Combintaions[ind].Organism_type.Name;
+                        labelOrganism = evaluation.Predefined_Combintaions[ind].Organism_type.Name;
                     }
 
                     stGSS += "/";
 
-                    var nameCombinationn = nOrgg + stGSS +
+                    var combinationLabel = labelOrganism + stGSS +
                             evaluation.Predefined_Combintaions[ind].Rating_type.Code + "/" +
                             evaluation.Predefined_Combintaions[ind].Eval_method_type.Name + "/" +
                             evaluation.Predefined_Combintaions[ind].Sample_class + "/" +
@@ -274,7 +274,7 @@ namespace LanriVia.UIForms.ViewModels
                         if (result.use == 0)
                         {
                             await Application.Current.MainPage.DisplayAlert("Combination exists",
-                                "Combination: " + nameCombinationn + " already exist in the Assessment, so it cannot be added again.", "Accept");
+                                "Combination: " + combinationLabel + " already exist in the Assessment, so it cannot be added again.", "Accept");
                             return;
                         }
                         else
@@ -284,7 +284,7 @@ namespace LanriVia.UIForms.ViewModels
                                 typeU = "TRAINNING";
 
 
-                            var action = await Application.Current.MainPage.DisplayAlert("The following combination will be addedd for " + typeU, nameCombinationn + ". Do you want to continue?", "Yes", "No");
+                            var action = await Application.Current.MainPage.DisplayAlert("The following combination will be addedd for " + typeU, combinationLabel + ". Do you want to continue?", "Yes", "No");
                             if (action)
                             {
                                 // The confirmed request reuses the content objects already added
@@ -627,56 +627,56 @@ namespace LanriVia.UIForms.ViewModels
                     // that add returns false, the combination is treated as already present, but
                     // the inserted row is kept.
                     await dataService.Insert<PredefinedEvaluationBD>(newPredefinedEval);
-                    var exitComb = await AddPredefiedAssessment(newPredefinedEval);
+                    var added = await AddPredefiedAssessment(newPredefinedEval);
 
-                    var b = "";
+                    var gsRange = "";
                     if (evaluation.Predefined_Combintaions[ind].Organism_type != null)
                     {
                         if (evaluation.Predefined_Combintaions[ind].Organism_type.GsFromCode != null &&
                             evaluation.Predefined_Combintaions[ind].Organism_type.GsFromCode.Length > 0)
                         {
-                            b = " " + evaluation.Predefined_Combintaions[ind].Organism_type.GsFromCode;
+                            gsRange = " " + evaluation.Predefined_Combintaions[ind].Organism_type.GsFromCode;
                         }
 
                         if (evaluation.Predefined_Combintaions[ind].Organism_type.GsToCode != null &&
                             evaluation.Predefined_Combintaions[ind].Organism_type.GsToCode.Length > 0)
                         {
-                            if (b != "")
+                            if (gsRange != "")
                             {
-                                b += "-";
+                                gsRange += "-";
                             }
                             else
                             {
-                                b += " ";
+                                gsRange += " ";
                             }
 
-                            b += evaluation.Predefined_Combintaions[ind].Organism_type.GsToCode;
+                            gsRange += evaluation.Predefined_Combintaions[ind].Organism_type.GsToCode;
                         }
                     }
 
-                    b += "/";
+                    gsRange += "/";
 
-                    var stOrtype = "";
+                    var organismName = "";
 
                     if (evaluation.Predefined_Combintaions[ind].Organism_type != null)
                     {
                         if (evaluation.Predefined_Combintaions[ind].Organism_type.Name != null)
                         {
-                            stOrtype = evaluation.Predefined_Combintaions[ind].Organism_type.Name;
+                            organismName = evaluation.Predefined_Combintaions[ind].Organism_type.Name;
                         }
                         else
                         {
-                            stOrtype = newPredefinedEval.Organism;
+                            organismName = newPredefinedEval.Organism;
                         }
                     }
 
-                    if (stOrtype == null || stOrtype == "")
+                    if (organismName == null || organismName == "")
                     {
-                        stOrtype = newPredefinedEval.Organism;
+                        organismName = newPredefinedEval.Organism;
                     }
 
                     // Unlike the other labels, this offline label leaves out the sample class.
-                    var nameCombination2 = stOrtype + b +
+                    var offlineCombinationLabel = organismName + gsRange +
                             evaluation.Predefined_Combintaions[ind].Rating_type.Code + "/" +
                             evaluation.Predefined_Combintaions[ind].Eval_method_type.Name + "/" +
                             evaluation.Predefined_Combintaions[ind].Part_rated.PhotoType.Name + "/" +
@@ -684,9 +684,9 @@ namespace LanriVia.UIForms.ViewModels
 
                     // A true result means the combination was queued locally. The alert tells the
                     // user it still has to reach the server.
-                    if (exitComb)
+                    if (added)
                     {
-                        await Application.Current.MainPage.DisplayAlert("There is no Internet connection", "New combination " + nameCombination2 + " has not been saved in the SelraVan Server", "Accept");
+                        await Application.Current.MainPage.DisplayAlert("There is no Internet connection", "New combination " + offlineCombinationLabel + " has not been saved in the SelraVan Server", "Accept");
                     }
                     else
                     {

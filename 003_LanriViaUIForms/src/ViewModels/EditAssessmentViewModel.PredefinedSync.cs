@@ -252,7 +252,7 @@ namespace LanriVia.UIForms.ViewModels
         /// </summary>
         private async Task<bool> AddPredefiedAssessment(PredefinedEvaluationBD predIns)
         {
-            var exit = false;
+            var added = false;
             foreach (var cropAss in Assesment.Crops)
             {
                 if (cropAss.CropType.Name == predIns.NameCrop)
@@ -335,10 +335,10 @@ namespace LanriVia.UIForms.ViewModels
                     var listOrg = cropAss.Organisms.ToList();
                     listOrg.Add(newOrga);
                     cropAss.Organisms = listOrg.ToArray();
-                    exit = true;
+                    added = true;
                 }
             }
-            return exit;
+            return added;
         }
 
         /// <summary>

@@ -355,10 +355,10 @@ namespace LanriVia.UIForms.ViewModels
                 PenUpload = "";
 
                 // Comprobamos si hay conexión
-                string url1 = Application.Current.Resources["UrlAPI"].ToString();
+                string urlC = Application.Current.Resources["UrlAPI"].ToString();
                 // Offline, the combination is not stored locally here; the caller gets false and
                 // must keep the change itself.
-                var connection = await this.apiService.CheckConnectionAsync(url1);
+                var connection = await this.apiService.CheckConnectionAsync(urlC);
 
                 // Si no hay conexion 
                 if (!connection)
@@ -658,14 +658,14 @@ namespace LanriVia.UIForms.ViewModels
                 // Si ya se han solicitado cookies no las volvemos a pedir
                 if (MainViewModel.GetInstance().cookies == null || MainViewModel.GetInstance().cookies.Count < 1)
                 {
-                    string url4 = Application.Current.Resources["UrlAPI"].ToString();
-                    string pref4 = Application.Current.Resources["PrefAPI"].ToString();
+                    string loginUrl = Application.Current.Resources["UrlAPI"].ToString();
+                    string loginPref = Application.Current.Resources["PrefAPI"].ToString();
                     string userN = Application.Current.Properties["LastUserName"].ToString();
                     string passW = await Xamarin.Essentials.SecureStorage.GetAsync("LastPassword");
 
-                    await MainViewModel.GetInstance().Login.GetCookiesAsync(url4, pref4, "/auth/login/", userN, passW);
+                    await MainViewModel.GetInstance().Login.GetCookiesAsync(loginUrl, loginPref, "/auth/login/", userN, passW);
 
-                    Uri uri = new Uri(url4 + pref4 + "/auth/login/");
+                    Uri uri = new Uri(loginUrl + loginPref + "/auth/login/");
                     var responseCookies = MainViewModel.GetInstance().cookies.GetCookies(uri).Cast<System.Net.Cookie>();
                 }
 

@@ -35,10 +35,10 @@ namespace LanriVia.UIForms.ViewModels
             CodePopup = codeTrial;
             if (codeTrial == null)
             {
-                var trialid = await dataService.GetTrailId(idTrial);
-                if (trialid != null)
+                var storedTrial = await dataService.GetTrailId(idTrial);
+                if (storedTrial != null)
                 {
-                    CodePopup = trialid.Code;
+                    CodePopup = storedTrial.Code;
                 }
             }
             if(typeUploadIV == "ALL")

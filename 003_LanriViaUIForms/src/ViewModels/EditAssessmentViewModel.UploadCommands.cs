@@ -452,15 +452,15 @@ namespace LanriVia.UIForms.ViewModels
                 List<CombinationsBD> listComb = await dataService.GetCombinationBD(Assesment.Id);
                 // Looks for a value combination that has not been uploaded, is not an image, and
                 // is longer than 3 characters.
-                CombinationsBD iSv = listComb.Find(x => x.IsUpload == false && x.IsImage == false && x.Combination.Length > 3);
+                CombinationsBD pendingValuesNoImage = listComb.Find(x => x.IsUpload == false && x.IsImage == false && x.Combination.Length > 3);
 
 
                 if (_samples != null)
                 {
                     // Message 1 covers a sample that has an image but an incomplete combination,
                     // meaning fewer than 4 characters.
-                    var vSi = _samples.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length < 4 && x.AssessmentId == Assesment.Id);
-                    if (vSi != null)
+                    var pendingImageNoValues = _samples.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length < 4 && x.AssessmentId == Assesment.Id);
+                    if (pendingImageNoValues != null)
                     {
                         IsVisibleMenssage1 = true;
                     }
@@ -475,7 +475,7 @@ namespace LanriVia.UIForms.ViewModels
                 }
 
 
-                if (iSv != null)
+                if (pendingValuesNoImage != null)
                 {
                     IsVisibleMenssage2 = true;
                 }
@@ -489,11 +489,11 @@ namespace LanriVia.UIForms.ViewModels
                 // Finds a complete sample, one with both an image and a full combination. It only
                 // decides the popup's title, or whether to show a popup when nothing is
                 // incomplete.
-                Sample sComp = samplesUpload.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length >= 4 && x.AssessmentId == Assesment.Id);
+                Sample completeSample = samplesUpload.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length >= 4 && x.AssessmentId == Assesment.Id);
 
                 if (IsVisibleMenssage1 == true || IsVisibleMenssage2 == true || IsVisibleMenssage3 == true)
                 {
-                    if (sComp != null)
+                    if (completeSample != null)
                     {
                         TitleUpload = "There are completed Samples, but there are also uncompleted Samples:";
                     }
@@ -513,7 +513,7 @@ namespace LanriVia.UIForms.ViewModels
                 }
                 else
                 {
-                    if (sComp != null)
+                    if (completeSample != null)
                     {
                         TitleUpload = "All Samples have been completed";
                         IsOkEdit = true;
@@ -545,42 +545,42 @@ namespace LanriVia.UIForms.ViewModels
         /// </summary>
         public async Task<bool> ShowMessageComplete()
         {
-            bool comple1 = false;
-            bool comple2 = false;
-            bool comple3 = false;
+            bool imageWithoutValues = false;
+            bool valuesWithoutImage = false;
+            bool noImageNoValue = false;
 
             List<CombinationsBD> listComb = await dataService.GetCombinationBD(Assesment.Id);
-            CombinationsBD iSv = listComb.Find(x => x.IsUpload == false && x.IsImage == false && x.Combination.Length > 3);
+            CombinationsBD pendingValuesNoImage = listComb.Find(x => x.IsUpload == false && x.IsImage == false && x.Combination.Length > 3);
 
             if (_samples != null)
             {
-                var vSi = _samples.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length < 4 && x.AssessmentId == Assesment.Id);
-                if (vSi != null)
+                var pendingImageNoValues = _samples.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length < 4 && x.AssessmentId == Assesment.Id);
+                if (pendingImageNoValues != null)
                 {
-                    comple1 = true;
+                    imageWithoutValues = true;
                 }
                 else
                 {
-                    comple1 = false;
+                    imageWithoutValues = false;
                 }
             }
 
 
-            if (iSv != null)
+            if (pendingValuesNoImage != null)
             {
-                comple2 = true;
+                valuesWithoutImage = true;
             }
             else
             {
-                comple2 = false;
+                valuesWithoutImage = false;
             }
 
-            comple3 = await SeeMensajeNoImageNoValue();
-            Sample sComp = _samples?.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length >= 4 && x.AssessmentId == Assesment.Id);
+            noImageNoValue = await SeeMensajeNoImageNoValue();
+            Sample completeSample = _samples?.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length >= 4 && x.AssessmentId == Assesment.Id);
 
-            if(comple1 == false && comple2 == false && comple3 == false)
+            if(imageWithoutValues == false && valuesWithoutImage == false && noImageNoValue == false)
             {
-                if(sComp != null)
+                if(completeSample != null)
                 {
                     return true;
                 }
@@ -634,11 +634,11 @@ namespace LanriVia.UIForms.ViewModels
 
 
                     List<CombinationsBD> listComb = await dataService.GetCombinationBD(Assesment.Id);
-                    CombinationsBD iSv = listComb.Find(x => x.IsUpload == false && x.IsImage == false && x.Combination.Length > 3);
+                    CombinationsBD pendingValuesNoImage = listComb.Find(x => x.IsUpload == false && x.IsImage == false && x.Combination.Length > 3);
 
                     // An alert appears only when there are no local samples with data and no
                     // pending combination.
-                    if ((samplesUpload == null || samplesUpload.Count() < 1) && iSv == null)
+                    if ((samplesUpload == null || samplesUpload.Count() < 1) && pendingValuesNoImage == null)
                     {
                         await Application.Current.MainPage.DisplayAlert("Upload All Samples", "There are no Samples to upload", "Accept");
                         return;
@@ -647,8 +647,8 @@ namespace LanriVia.UIForms.ViewModels
                     {
                         if (_samples != null)
                         {
-                            var vSi = _samples.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length < 4 && x.AssessmentId == Assesment.Id);
-                            if (vSi != null)
+                            var pendingImageNoValues = _samples.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length < 4 && x.AssessmentId == Assesment.Id);
+                            if (pendingImageNoValues != null)
                             {
                                 IsVisibleMenssage1 = true;
                             }
@@ -664,7 +664,7 @@ namespace LanriVia.UIForms.ViewModels
                     }
 
 
-                    if (iSv != null)
+                    if (pendingValuesNoImage != null)
                     {
                         IsVisibleMenssage2 = true;
                     }
@@ -676,13 +676,13 @@ namespace LanriVia.UIForms.ViewModels
 
                     IsVisibleMenssage3 = await SeeMensajeNoImageNoValue();
 
-                    Sample sComp = samplesUpload.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length >= 4 && x.AssessmentId == Assesment.Id);
+                    Sample completeSample = samplesUpload.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length >= 4 && x.AssessmentId == Assesment.Id);
                     
                     // Unlike ShowMessageBack, the no-image and no-value message alone does not
                     // trigger the warning popup unless a complete sample also exists.
-                    if (IsVisibleMenssage1 == true || IsVisibleMenssage2 == true || (IsVisibleMenssage3 == true && sComp != null))
+                    if (IsVisibleMenssage1 == true || IsVisibleMenssage2 == true || (IsVisibleMenssage3 == true && completeSample != null))
                     {
-                        if (sComp != null)
+                        if (completeSample != null)
                         {
                             TitleUpload = "There are completed Samples, but there are also uncompleted Samples:";
                         }
@@ -745,17 +745,17 @@ namespace LanriVia.UIForms.ViewModels
                     List<GeneralImage> generalImages = await LoadGeneralImageFromBD();
                     // Only images with a real local file that are marked for upload are counted.
                     // Videos need a non-null local path.
-                    foreach (GeneralImage gImageT in generalImages)
+                    foreach (GeneralImage countedImage in generalImages)
                     {
-                        if (gImageT.forUpload == true && gImageT.ImageLocal != "NoImages.png")
+                        if (countedImage.forUpload == true && countedImage.ImageLocal != "NoImages.png")
                         {
                             total = total + 1;
                         }
                     }
                     List<GeneralVideo> generalVideos = await dataService.GetGeneralVideoBD(trial.Id, Assesment.Id);
-                    foreach (GeneralVideo gImageV in generalVideos)
+                    foreach (GeneralVideo countedVideo in generalVideos)
                     {
-                        if (gImageV.forUpload == true && gImageV.ImageLocal != null)
+                        if (countedVideo.forUpload == true && countedVideo.ImageLocal != null)
                         {
                             total = total + 1;
                         }

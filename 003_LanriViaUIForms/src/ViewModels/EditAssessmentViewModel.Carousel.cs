@@ -46,7 +46,7 @@ namespace LanriVia.UIForms.ViewModels
                                 s.TreatNumber = p.TreatNumber;
                                 // int.MaxValue, so placeholders sort after real part-rated ids in
                                 // the ordering below.
-                                s.PartRatedId = 2147483647;
+                                s.PartRatedId = int.MaxValue;
                                 s.Combinations = "";
                                 s.forUpload = true;
                                 s.PartRated = "";
@@ -115,18 +115,12 @@ namespace LanriVia.UIForms.ViewModels
                         List<CarouselData> carusel = new List<CarouselData>();
                         if (samples != null)
                         {
-                            int i = 0;
                             List<CombinationsBD> listComb = new List<CombinationsBD>();
                             listComb = await dataService.GetCombinationBD(Assesment.Id);
                             listComb = listComb.OrderBy(x => (x.NumPlot, x.NumSample)).ToList();
 
-                            List<string> oldPlotSamp = new List<string>();
                             foreach (Sample samp in samples)
                             {
-                                string sTplotSamp = "p:" + samp.PlotNumber.ToString() + "-s:" + samp.SampleNumber.ToString();
-
-                                oldPlotSamp.Add(sTplotSamp);
-                                i++;
                                 if (samp != null)
                                 {
                                     CarouselData carouselData = new CarouselData(samp.forUpload, samp.Id, samp.SampleNumber.ToString(), samp.PartRatedId.ToString());
@@ -322,10 +316,8 @@ namespace LanriVia.UIForms.ViewModels
                         List<GeneralVideo> generalVideo = await dataService.GetGeneralVideoBD(trial.Id, Assesment.Id);
                         if (generalImage != null)
                         {
-                            int i = 0;
                             foreach (GeneralImage gImage in generalImage)
                             {
-                                i++;
                                 if (gImage != null)
                                 {
                                     CarouselData carouselData = new CarouselData(gImage.forUpload, null, null, null);

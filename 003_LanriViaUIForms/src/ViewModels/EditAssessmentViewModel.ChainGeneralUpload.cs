@@ -144,7 +144,6 @@ namespace LanriVia.UIForms.ViewModels
                     HttpContent angleContent = null;
                     if (gImage.DegreesImage != null)
                     {
-                        string vAngle = gImage.DegreesImage.Replace("º", "");
                         angleContent = new StringContent(gImage.DegreesImage.Replace("º", ""));
                     }
 
@@ -414,7 +413,6 @@ namespace LanriVia.UIForms.ViewModels
 
                     List<Sample> samplesUpload = new List<Sample>();
                     List<Sample> samplesAssessment = await dataService.GetSamplesBD(idTrial, idAssessment);
-                    List<Sample> listSampleUpload = new List<Sample>();
                     foreach (Sample samp in samplesAssessment)
                     {
                         if ((samp.forUpload && samp.ImageLocal != "NoImages.png") || samp.Combinations.Length >= 4)
@@ -662,7 +660,6 @@ namespace LanriVia.UIForms.ViewModels
                 }
                 var myTrials = (TrialResponse)response.Result;
                 
-                Trial trialR = new Trial();
                 myTrials.Trials = myTrials.Trials.OrderByDescending(or => (or.Latest_assessment_date.Date.Ticks, or.Id)).ToList();
                 foreach (Trial trial in myTrials.Trials)
                 {

@@ -68,7 +68,6 @@ namespace LanriVia.UIForms.ViewModels
                 else
                 {
                     var profiles = Connectivity.ConnectionProfiles;
-                    var current = Connectivity.NetworkAccess;
                     if (!profiles.Contains(ConnectionProfile.WiFi))
                     {
                         await Application.Current.MainPage.DisplayAlert("Upload only with wifi", "You have configured the upload only with wifi connection", "Accept");
@@ -190,7 +189,6 @@ namespace LanriVia.UIForms.ViewModels
                     if (listComb.Count > 0)
                     {
                         bool error = false;
-                        bool mensaAlert = false;
                         foreach (CombinationsBD comb in listComb)
                         {
                             // Only combinations not yet uploaded and not tied to an image are sent
@@ -309,7 +307,6 @@ namespace LanriVia.UIForms.ViewModels
                         }
                         if (sample.DegreesImage != null)
                         {
-                            var vAngle = sample.DegreesImage.Replace("º", "");
                             angleContent = new StringContent(sample.DegreesImage.Replace("º", ""));
                         }
 

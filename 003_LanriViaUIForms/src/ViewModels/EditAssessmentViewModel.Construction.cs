@@ -367,9 +367,6 @@ namespace LanriVia.UIForms.ViewModels
                 System.Net.Http.HttpContent id_assessment = new StringContent(idAssessment.ToString());
                 System.Net.Http.HttpContent id_part_rated = new StringContent(idPartRate.ToString());
                 System.Net.Http.HttpContent value = new StringContent(valuePR.ToString());
-                IApiService ico = DependencyService.Get<IApiService>();
-                string url = Application.Current.Resources["UrlAPI"].ToString();
-                string pref = Application.Current.Resources["PrefAPI"].ToString();
                 HttpClientHandler clientHndlr = new HttpClientHandler
                 {
                     UseCookies = true

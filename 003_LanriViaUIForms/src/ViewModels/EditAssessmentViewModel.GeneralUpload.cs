@@ -79,7 +79,6 @@ namespace LanriVia.UIForms.ViewModels
                 else
                 {
                     var profiles = Connectivity.ConnectionProfiles;
-                    var current = Connectivity.NetworkAccess;
                     if (!profiles.Contains(ConnectionProfile.WiFi))
                     {
                         await Application.Current.MainPage.DisplayAlert("Upload only with wifi", "You have configured the upload only with wifi connection", "Accept");
@@ -199,7 +198,6 @@ namespace LanriVia.UIForms.ViewModels
                         {
                             // The degree sign is removed so that only the number is sent as the
                             // angle.
-                            var vAngle = gImage.DegreesImage.Replace("º", "");
                             angleContent = new StringContent(gImage.DegreesImage.Replace("º", ""));
                         }
                         // The counter moves before the file is read. A skipped or failed file

@@ -174,7 +174,6 @@ namespace LanriVia.UIForms.ViewModels
                 plotId = plotsList[0].Id;
 
                 NumSampCom = 1;
-                NumSampCom = 1;
             }
 
 
@@ -427,7 +426,6 @@ namespace LanriVia.UIForms.ViewModels
                 NumPlotCom = plotsList[0].Number;
                 plotId = plotsList[0].Id;
 
-                NumSampCom = 1;
                 NumSampCom = 1;
             }
 

@@ -326,8 +326,7 @@ namespace LanriVia.UIForms.ViewModels
                                 // The confirmed request must send the same sample size the user
                                 // entered or the combination supplied for the first request, so
                                 // the prompt is not shown a second time.
-                                var sSize2 = sSize;
-                                HttpContent ValueSampleSizeContent2 = new StringContent(sSize2);
+                                HttpContent ValueSampleSizeContent2 = new StringContent(sSize);
                                 formData2.Add(ValueSampleSizeContent2, "sample_size");
 
                                 HttpContent ClassContent2 = new StringContent(evaluation.Predefined_Combintaions[ind].Sample_class.ToString());

@@ -36,7 +36,6 @@ namespace LanriVia.UIForms.ViewModels
                     var url = Application.Current.Resources["UrlAPI"].ToString();
                     var pref = Application.Current.Resources["PrefAPI"].ToString();
                     var formData = new MultipartFormDataContent();
-                    var formData2 = new MultipartFormDataContent();
                     // With no cookies held, the last saved user name and password are used to log
                     // in again before posting. This step runs unattended during an offline upload,
                     // so it assumes both values were saved (the name in the application properties,
@@ -130,7 +129,7 @@ namespace LanriVia.UIForms.ViewModels
                         {
                             await Application.Current.MainPage.DisplayAlert("Assessment doesn't exist in the server databases", "Trial " + trial.Code + " Assessment " + Assesment.EvNumber
                                         + ":"+Environment.NewLine+"This Assessment can not be updated because it doesn't exist in the server."+Environment.NewLine+"It will be removed from the app!", "Accept");
-                            var delAssBool = await dataService.DeleteAssessmentNotUpload(evaluation.AssessmentId);
+                            await dataService.DeleteAssessmentNotUpload(evaluation.AssessmentId);
                         }
                         return false;
                     }
@@ -271,7 +270,6 @@ namespace LanriVia.UIForms.ViewModels
                         }
                         if ( orgaCrop.GsFrom == predIns.GsFrom && orgaCrop.GsTo == predIns.GsTo)
                         {
-                            exitComb = new Combination[orgaCrop.Combinations.Count()];
                             exitComb = orgaCrop.Combinations;
                         }
                     }
@@ -324,7 +322,6 @@ namespace LanriVia.UIForms.ViewModels
                         }
                     }
                     lisComb.Add(newComb);
-                    newOrga.Combinations = new Combination[lisComb.Count()];
                     newOrga.Combinations = lisComb.ToArray();
                     newOrga.GsTo = predIns.GsTo;
                     newOrga.GsFrom = predIns.GsFrom;

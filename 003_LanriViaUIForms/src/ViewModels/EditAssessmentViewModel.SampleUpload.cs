@@ -62,7 +62,6 @@ namespace LanriVia.UIForms.ViewModels
                     }
                     else
                     {
-                        var networkAccess = Xamarin.Essentials.Connectivity.NetworkAccess;
                         var profiles = Xamarin.Essentials.Connectivity.ConnectionProfiles;
                         if (!profiles.Contains(Xamarin.Essentials.ConnectionProfile.WiFi))
                         {
@@ -190,7 +189,6 @@ namespace LanriVia.UIForms.ViewModels
                         if (listComb.Count > 0)
                         {
                             bool error = false;
-                            bool mensaAlert = false;
                             foreach (var comb in listComb)
                             {
                                 // Only combinations that are neither uploaded yet nor tied to an
@@ -312,8 +310,7 @@ namespace LanriVia.UIForms.ViewModels
                         }
                         if (sample.Altitude != null && sample.Altitude != 0.0)
                         {
-                            var alt1 = sample.Altitude;
-                            double alt = (double)alt1;
+                            double alt = (double)sample.Altitude;
                             altitudContent = new StringContent(alt.ToString("0.#######").Replace(",", "."));
                         }
                         if (sample.DegreesImage != null)

@@ -145,7 +145,7 @@ namespace LanriVia.UIForms.ViewModels
                         }
                     }
 
-                    var thumbVideo = apiSer.GenerateThumbImage(newVideo, 1, newThumbVideo);
+                    apiSer.GenerateThumbImage(newVideo, 1, newThumbVideo);
 
                     // The record keeps both the local video path and the thumbnail path. forUpload
                     // stays true and ImageUpload stays empty until an upload sends it.
@@ -692,7 +692,7 @@ namespace LanriVia.UIForms.ViewModels
             IsRunning = true;
             // The method passes the confirmation text to the data service, and the carousel is
             // reloaded afterwards either way.
-            string refresh = await dataService.DeleteImagesVideosGenAssessment(Assesment.Id, "Are you sure you want to delete all General Images and Videos in this Assessment? (already uploaded images and videos will still be shown in the carrussel)");
+            await dataService.DeleteImagesVideosGenAssessment(Assesment.Id, "Are you sure you want to delete all General Images and Videos in this Assessment? (already uploaded images and videos will still be shown in the carrussel)");
 
             addDataCarosuel();
             IsRunning = false;

@@ -176,7 +176,7 @@ namespace LanriVia.UIForms.ViewModels
                                         // Removes the local record. The page is then popped and
                                         // the trial's assessment list is reopened, because the
                                         // edited record no longer exists.
-                                        var delAssBool = await dataService.DeleteAssessmentNotUpload(idAssess);
+                                        await dataService.DeleteAssessmentNotUpload(idAssess);
                                         await Application.Current.MainPage.Navigation.PopAsync(false);
 
                                         MainViewModel mainViewModel = MainViewModel.GetInstance();

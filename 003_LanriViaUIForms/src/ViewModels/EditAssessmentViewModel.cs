@@ -1932,12 +1932,6 @@ namespace LanriVia.UIForms.ViewModels
             var lSamIma = _samples.FindAll(x => x.forUpload == false && x.Combinations.Length < 4);
             var totalComp = listAllPlotPRComp.Count() + lSamIma.Count();
 
-            CombinationsBD notCompComb = listComb.Find(x => x.IsImage == false || x.Combination.Length < 3);
-
-            Sample sComp = _samples.Find(x => x.forUpload == true && x.ImageLocal != "NoImages.png" && x.Combinations.Length >= 4 && x.AssessmentId == Assesment.Id);
-
-
-
             if (!_mensajeCompletedPlots)
             {
                 if (await ShowMessageComplete())
@@ -2161,7 +2155,7 @@ namespace LanriVia.UIForms.ViewModels
                     }
                     else
                     {
-                        await dataService.DeleteCombintationSampleBD(combination, Assesment.Id, (long)numPlotCom, NumSampCom, partRatesId);
+                        await dataService.DeleteCombintationSampleBD(combination, Assesment.Id, numPlotCom, NumSampCom, partRatesId);
                     }
 
                     if (!_mensajeCompletedPlots)

@@ -91,22 +91,22 @@ namespace LanriVia.UIForms.ViewModels
                 List<GeneralVideo> generalVideos = await dataService.GetGeneralVideoBD(idTrial, idAssessment);
             
                 //Contando General Images y General Videos PARA UPLOAD
-                foreach (GeneralImage gImageT in generalImages)
+                foreach (GeneralImage countedImage in generalImages)
                 {
-                    if (gImageT.forUpload)
+                    if (countedImage.forUpload)
                     {
-                        if (gImageT.ImageLocal != "NoImages.png")
+                        if (countedImage.ImageLocal != "NoImages.png")
                         {
                             total++;
                         }
                     }
                 }
 
-                foreach (GeneralVideo gImageV in generalVideos)
+                foreach (GeneralVideo countedVideo in generalVideos)
                 {
-                    if (gImageV.forUpload)
+                    if (countedVideo.forUpload)
                     {
-                        if (gImageV.ImageLocal != null)
+                        if (countedVideo.ImageLocal != null)
                         {
                             total++;
                         }
@@ -144,7 +144,6 @@ namespace LanriVia.UIForms.ViewModels
                     HttpContent angleContent = null;
                     if (gImage.DegreesImage != null)
                     {
-                        string vAngle = gImage.DegreesImage.Replace("º", "");
                         angleContent = new StringContent(gImage.DegreesImage.Replace("º", ""));
                     }
 
@@ -256,8 +255,8 @@ namespace LanriVia.UIForms.ViewModels
 
                     IApiService config = DependencyService.Get<IApiService>();
 
-                    var b = File.ReadAllBytes(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
-                    ByteArrayContent imageContent = new ByteArrayContent(b, 0, b.Length);
+                    var videoBytes = File.ReadAllBytes(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
+                    ByteArrayContent imageContent = new ByteArrayContent(videoBytes, 0, videoBytes.Length);
                     byte[] byteArray = config.GetByteFile(gVideo.ImageLocal == null ? " " : gVideo.ImageLocal);
                     if (byteArray.Length == 0)
                     {
@@ -414,7 +413,6 @@ namespace LanriVia.UIForms.ViewModels
 
                     List<Sample> samplesUpload = new List<Sample>();
                     List<Sample> samplesAssessment = await dataService.GetSamplesBD(idTrial, idAssessment);
-                    List<Sample> listSampleUpload = new List<Sample>();
                     foreach (Sample samp in samplesAssessment)
                     {
                         if ((samp.forUpload && samp.ImageLocal != "NoImages.png") || samp.Combinations.Length >= 4)
@@ -662,7 +660,6 @@ namespace LanriVia.UIForms.ViewModels
                 }
                 var myTrials = (TrialResponse)response.Result;
                 
-                Trial trialR = new Trial();
                 myTrials.Trials = myTrials.Trials.OrderByDescending(or => (or.Latest_assessment_date.Date.Ticks, or.Id)).ToList();
                 foreach (Trial trial in myTrials.Trials)
                 {

@@ -565,8 +565,8 @@ namespace LanriVia.UIForms.ViewModels
                                 }
                             if (action == "None, I am a new user")
                             {
-                                bool action3 = await Application.Current.MainPage.DisplayAlert("A new empty database will be created for you", "Are you sure?", "Yes", "No");
-                                if (!action3)
+                                bool confirmNewDb = await Application.Current.MainPage.DisplayAlert("A new empty database will be created for you", "Are you sure?", "Yes", "No");
+                                if (!confirmNewDb)
                                 {
                                     mainViewModel.cookies = new System.Net.CookieContainer();
                                     return;
@@ -574,14 +574,14 @@ namespace LanriVia.UIForms.ViewModels
                             }
                             else
                             {
-                                bool action2 = await Application.Current.MainPage.DisplayAlert(UserName + "'s database will be from now on your database.", "Are you sure?",
+                                bool confirmTakeOver = await Application.Current.MainPage.DisplayAlert(UserName + "'s database will be from now on your database.", "Are you sure?",
                             "Yes", "No");
                                 if (action == null)
                             {
                                 mainViewModel.cookies = new System.Net.CookieContainer();
                                 return;
                             }
-                            if (action2)
+                            if (confirmTakeOver)
                             {
                                 //move db to new name
                                 File.Move(Path.Combine(databasePath, "SELRAVAN_" + action + ".db3"), Path.Combine(databasePath, "SELRAVAN_" + UserName + ".db3"));
@@ -647,8 +647,8 @@ namespace LanriVia.UIForms.ViewModels
                             }
                             if (action == "None, I am a new user")
                             {
-                                bool action3 = await Application.Current.MainPage.DisplayAlert("A new empty database will be created for you", "Are you sure?", "Yes", "No");
-                                if (!action3)
+                                bool confirmNewDb = await Application.Current.MainPage.DisplayAlert("A new empty database will be created for you", "Are you sure?", "Yes", "No");
+                                if (!confirmNewDb)
                                 {
                                     mainViewModel.cookies = new System.Net.CookieContainer();
                                     return;
@@ -656,14 +656,14 @@ namespace LanriVia.UIForms.ViewModels
                             }
                             else
                             {
-                                bool action2 = await Application.Current.MainPage.DisplayAlert(UserName + "'s database will be from now on your database.", "Are you sure?",
+                                bool confirmTakeOver = await Application.Current.MainPage.DisplayAlert(UserName + "'s database will be from now on your database.", "Are you sure?",
                             "Yes", "No");
                                 if (action == null)
                                 {
                                     mainViewModel.cookies = new System.Net.CookieContainer();
                                     return;
                                 }
-                                if (action2)
+                                if (confirmTakeOver)
                                 {
                                     //move db to new name
                                     File.Move(Path.Combine(databasePath, "SELRAVAN_" + action + ".db3"), Path.Combine(databasePath, "SELRAVAN_" + UserName + ".db3"));
@@ -706,16 +706,16 @@ namespace LanriVia.UIForms.ViewModels
             }
         }
         #endregion
-        public async System.Threading.Tasks.Task<Response> GetCookiesAsync(string urlBase, string servicePrefix, string controller, string userN, string passwordN)
+        public async System.Threading.Tasks.Task<Response> GetCookiesAsync(string urlBase, string servicePrefix, string controller, string userName, string password)
         {
             try
             {
                 MultipartFormDataContent formData = new MultipartFormDataContent();
-                HttpContent username = new StringContent(userN);
-                HttpContent password = new StringContent(passwordN);
+                HttpContent userNameContent = new StringContent(userName);
+                HttpContent passwordContent = new StringContent(password);
 
-                formData.Add(username, "username");
-                formData.Add(password, "password");
+                formData.Add(userNameContent, "username");
+                formData.Add(passwordContent, "password");
                 MainViewModel mainViewModel = MainViewModel.GetInstance();
                 mainViewModel.cookies = new System.Net.CookieContainer();
 

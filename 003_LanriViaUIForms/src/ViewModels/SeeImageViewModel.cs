@@ -13,9 +13,9 @@ namespace LanriVia.UIForms.ViewModels
 
         public double Rotation { get; private set; }
 
-        public SeeImageViewModel(string imageSor, bool forUpload, string degreesImage)
+        public SeeImageViewModel(string imagePath, bool forUpload, string degreesImage)
         {
-            this.ImageSource = imageSor;
+            this.ImageSource = imagePath;
             double.TryParse(degreesImage, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double degrees);
             this.Rotation = degrees;
         }

@@ -36,10 +36,10 @@ namespace LanriVia.UIForms.ViewModels
         public ICommand DeleteVideoCommand => new RelayCommand(DeleteVideo);
         public ICommand commBack => new RelayCommand(GoBack);
 
-        public SeeVideoViewModel(string imageSor, bool forUpload)
+        public SeeVideoViewModel(string videoPath, bool forUpload)
         {
             this.dataService = new DataService();
-            this.VideoSource = imageSor;
+            this.VideoSource = videoPath;
             this.forUpload = forUpload;
             this.SrcIconDelete = forUpload ? "ic_delete_green.png" : "";
         }

@@ -628,13 +628,13 @@ namespace LanriVia.UIForms.ViewModels
                     LoadAssessments();
                     return true;
                 }
-                HttpClientHandler clientHndlr = new HttpClientHandler
+                HttpClientHandler handler = new HttpClientHandler
                 {
                     UseCookies = true,
                     CookieContainer = MainViewModel.GetInstance().cookies,
                     AllowAutoRedirect = false
                 };
-                using (var client = new HttpClient(clientHndlr))
+                using (var client = new HttpClient(handler))
                 using (var formData = new MultipartFormDataContent())
                 {
                     formData.Add(new StringContent(copyId.ToString()), "assessment_id");

@@ -170,10 +170,10 @@ namespace LanriVia.UIForms.Views
 
         protected override bool OnBackButtonPressed()
         {
-            var navPage = PopupNavigation.Instance.PopupStack;
+            var popupStack = PopupNavigation.Instance.PopupStack;
             // Hardware back acts only when no popup is open. Returning true always consumes the
             // event, so the platform never pops the page itself.
-            if (navPage.Count < 1)
+            if (popupStack.Count < 1)
             {
                 goInit();
             }

@@ -22,7 +22,7 @@ namespace LanriVia.UIForms.Views
         public string _PR { get; private set; }
         public bool _isSampleImages { get; private set; }
         public List<EditCombination> _DataCombination { get; set; }
-        public CameraPage(Assesment assessment, List<Sample> samples, Trial trial, List<string> listNumPlots, int numPlot, string _PR, bool isSampleImages, List<EditCombination> dataCombination)
+        public CameraPage(Assesment assessment, List<Sample> samples, Trial trial, List<string> listNumPlots, int numPlot, string pr, bool isSampleImages, List<EditCombination> dataCombination)
         {
             InitializeComponent();
             _assessment = assessment;
@@ -30,7 +30,7 @@ namespace LanriVia.UIForms.Views
             _trial = trial;
             _listNumPlots = listNumPlots;
             _numPlot = numPlot;
-            this._PR = _PR;
+            this._PR = pr;
             _isSampleImages = isSampleImages;
             _DataCombination = dataCombination;
             // The preview gets the same references as the page, so photos it takes are tied to
@@ -40,7 +40,7 @@ namespace LanriVia.UIForms.Views
             CameraPreview._listNumPlots = listNumPlots;
             CameraPreview._trial = trial;
             CameraPreview._numPlot = numPlot;
-            CameraPreview._PR = _PR;
+            CameraPreview._PR = pr;
             CameraPreview._isSampleImages = isSampleImages;
             CameraPreview._DataCombination = dataCombination;
 

@@ -11,14 +11,14 @@ namespace LanriVia.UIForms.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditAssessmentPage : ContentPage
     {
-        IList<ToolbarItem> litTobItems;
+        IList<ToolbarItem> toolbarItems;
         public EditAssessmentPage()
         {
             InitializeComponent();
             // Dates before today cannot be picked.
             startDatePicker.MinimumDate = DateTime.Now;
             MainViewModel mainViewModel = MainViewModel.GetInstance();
-            this.litTobItems = this.ToolbarItems;
+            this.toolbarItems = this.ToolbarItems;
         }
 
         private void GoBAckCommand(object sender, EventArgs e)

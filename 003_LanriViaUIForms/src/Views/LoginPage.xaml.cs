@@ -33,8 +33,8 @@ namespace LanriVia.UIForms.Views
             // Dismissing the sheet or choosing CANCEL leaves the app open.
             if (action == "EXIT")
             {
-                var config = DependencyService.Get<IApiService>();
-                config.CloseApp();
+                var apiService = DependencyService.Get<IApiService>();
+                apiService.CloseApp();
             }
         }
     }

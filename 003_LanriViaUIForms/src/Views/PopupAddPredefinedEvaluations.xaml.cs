@@ -18,7 +18,7 @@ namespace LanriVia.UIForms.Views
         /// <summary>
         /// Runs on each sample-size edit and sets the ADD button green or grey.
         /// </summary>
-        private void BindingContext_Changed(object sender, TextChangedEventArgs e)
+        private void SampleSize_TextChanged(object sender, TextChangedEventArgs e)
         {
             var mainViewModel = MainViewModel.GetInstance();
             if ( e.NewTextValue != null && e.NewTextValue.Length > 0)

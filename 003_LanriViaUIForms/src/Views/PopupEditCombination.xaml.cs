@@ -38,9 +38,9 @@ namespace LanriVia.UIForms.Views
                             && editor.Text.Last() != '7' && editor.Text.Last() != '8'
                             && editor.Text.Last() != '9' && editor.Text.Last() != '.' && editor.Text.Last() != ',')
                         {
-                            string Text1 = editor.Text;
-                            Text1 = Text1.Remove(Text1.Length - 1); // Remove Last character
-                            editor.Text = Text1; //Set the Old value
+                            string trimmed = editor.Text;
+                            trimmed = trimmed.Remove(trimmed.Length - 1); // Remove Last character
+                            editor.Text = trimmed; //Set the Old value
                         }
                         else
                         {
@@ -49,40 +49,40 @@ namespace LanriVia.UIForms.Views
                             string defaultDecimalSeparator = new System.Globalization.CultureInfo(
                                        System.Globalization.CultureInfo.CurrentCulture.Name,
                                        false).NumberFormat.NumberDecimalSeparator;
-                            string TextSplit;
+                            string normalized;
                             if (defaultDecimalSeparator == ".")
                             {
-                                TextSplit = editor.Text.Replace(",", ".");
+                                normalized = editor.Text.Replace(",", ".");
                             }
                             else
                             {
-                                TextSplit = editor.Text.Replace(".", ",");
+                                normalized = editor.Text.Replace(".", ",");
                             }
 
                             // A second separator typed at the end is dropped, e.g. "1,5." becomes
                             // "1,5".
-                            if (TextSplit.Substring(TextSplit.Length - 1) == "." || TextSplit.Substring(TextSplit.Length - 1) == ",")
+                            if (normalized.Substring(normalized.Length - 1) == "." || normalized.Substring(normalized.Length - 1) == ",")
                             {
-                                if (TextSplit.Count(f => f == ',') + TextSplit.Count(f => f == '.') > 1)
+                                if (normalized.Count(f => f == ',') + normalized.Count(f => f == '.') > 1)
                                 {
-                                    TextSplit = TextSplit.Substring(0, TextSplit.Length - 1);
+                                    normalized = normalized.Substring(0, normalized.Length - 1);
                                 }
                             }
 
 
                             // An empty integer part is written as 0, so ".5" becomes "0.5": the
                             // value is stored as a JSON number, which cannot start with the separator.
-                            if (TextSplit.StartsWith(defaultDecimalSeparator))
+                            if (normalized.StartsWith(defaultDecimalSeparator))
                             {
-                                TextSplit = "0" + TextSplit;
+                                normalized = "0" + normalized;
                             }
 
                             // At most two decimals are kept, e.g. "12.345" has index 2 and
                             // length 6, so it becomes "12.34".
-                            int valor =  TextSplit.IndexOf(defaultDecimalSeparator);
-                            if (valor > 0 && TextSplit.Length- valor > 3)
+                            int separatorIndex =  normalized.IndexOf(defaultDecimalSeparator);
+                            if (separatorIndex > 0 && normalized.Length- separatorIndex > 3)
                             {
-                                TextSplit = TextSplit.Substring(0, valor + 3);
+                                normalized = normalized.Substring(0, separatorIndex + 3);
 
                             }
 
@@ -90,23 +90,23 @@ namespace LanriVia.UIForms.Views
                             // percentage fields.
                             if (editor.Placeholder.Contains("%"))
                             {
-                                long Val = 0;
-                                if (TextSplit.Contains(defaultDecimalSeparator))
+                                long integerPart = 0;
+                                if (normalized.Contains(defaultDecimalSeparator))
                                 {
                                     // Only the integer part is parsed, so a decimal value is
                                     // range-checked by its integer part alone.
-                                    Val = long.Parse(TextSplit.Substring(0, TextSplit.IndexOf(defaultDecimalSeparator)));
+                                    integerPart = long.Parse(normalized.Substring(0, normalized.IndexOf(defaultDecimalSeparator)));
                                 }
                                 else 
                                 {
-                                    Val = long.Parse(TextSplit);
+                                    integerPart = long.Parse(normalized);
                                 }
                                 // Anything from 0 to 99.99 passes. 100 passes only without
                                 // decimals, so both "100.5" and "100.0" are rejected.
-                                if ((Val < 0 || (Val == 100 && TextSplit.Contains(defaultDecimalSeparator))) || Val > 100)
+                                if ((integerPart < 0 || (integerPart == 100 && normalized.Contains(defaultDecimalSeparator))) || integerPart > 100)
                                 {
                                     Application.Current.MainPage.DisplayAlert("Wrong value", "You can only enter integers between 0 and 100", "Accept");
-                                    if (TextSplit.Contains(defaultDecimalSeparator))
+                                    if (normalized.Contains(defaultDecimalSeparator))
                                     {
                                         editor.Text = "";
                                     }
@@ -114,7 +114,7 @@ namespace LanriVia.UIForms.Views
                                     {
                                         // Without decimals, the last typed digit is dropped, e.g.
                                         // "150" becomes "15".
-                                        string v = Val.ToString();
+                                        string v = integerPart.ToString();
                                        editor.Text = v.ToString().Substring(0, v.Length - 1);
                                     }
                                     return;
@@ -123,19 +123,19 @@ namespace LanriVia.UIForms.Views
                             }
                             // Assigning Text raises TextChanged again, so each write is rechecked
                             // by this handler.
-                            editor.Text = TextSplit;
+                            editor.Text = normalized;
                         }
 
                     }
                 }
                 #endregion
             }
-            catch (Exception es)
+            catch (Exception ex)
             {
 
                 // Errors are only logged, and the text stays as typed.
-                Console.WriteLine(es.ToString());
-                Console.Write(es.StackTrace);
+                Console.WriteLine(ex.ToString());
+                Console.Write(ex.StackTrace);
             }
         }
 

@@ -63,7 +63,7 @@ namespace LanriVia.UIForms.Views
             try
             {
                 var mainViewModel = MainViewModel.GetInstance();
-                string[] BlockNames =
+                string[] blockColors =
                 {
                     "D0CECE",
                     "F8CBAD",
@@ -156,8 +156,8 @@ namespace LanriVia.UIForms.Views
                 };
                 long trainNumCol = 0;
                 long rows = mainViewModel.TrialAssessments.Trial.NumPlots;
-                long pathNumRow = 0;
-                long pathNumCol = 0;
+                long pathColCount = 0;
+                long pathRowCount = 0;
                 long numBlocks = 0;
                 // When Plots is null, every count stays 0, so no grid rows or columns are added
                 // and the layout section is hidden.
@@ -170,10 +170,10 @@ namespace LanriVia.UIForms.Views
                     plots = plots.OrderBy(item => item.TreatNumber).ToArray();
                     if (plots != null && plots.Length > 0)
                     {
-                        var TreatNumber = plots[0].TreatNumber;
+                        var firstTreatNumber = plots[0].TreatNumber;
                         foreach (var pl in plots)
                         {
-                            if (pl.TreatNumber == TreatNumber)
+                            if (pl.TreatNumber == firstTreatNumber)
                                 numBlocks += 1;
                             else break;
                         }
@@ -182,10 +182,9 @@ namespace LanriVia.UIForms.Views
                         // numBlocks is at least 1 here.
                         trainNumCol = mainViewModel.TrialAssessments.Trial.Plots.Length / numBlocks;
                         // The layout grid gets as many columns as the highest ColumnNumber and as
-                        // many rows as the highest Block. pathNumRow holds the column count and
-                        // pathNumCol holds the row count.
-                        pathNumRow = plots.Max(c => c.ColumnNumber);
-                        pathNumCol = plots.Max(f => f.Block);
+                        // many rows as the highest Block.
+                        pathColCount = plots.Max(c => c.ColumnNumber);
+                        pathRowCount = plots.Max(f => f.Block);
                     }
                 }
 
@@ -203,12 +202,12 @@ namespace LanriVia.UIForms.Views
                 }
 
 
-                for (long i = 0; i < pathNumCol; i++)
+                for (long i = 0; i < pathRowCount; i++)
                 {
                     plotPathsGrid.RowDefinitions.Add(new RowDefinition());
                 }
 
-                for (long i = 0; i < pathNumRow; i++)
+                for (long i = 0; i < pathColCount; i++)
                 {
                     plotPathsGrid.ColumnDefinitions.Add(new ColumnDefinition());
                 }
@@ -216,7 +215,7 @@ namespace LanriVia.UIForms.Views
                 // The layout section shows only when at least one plot has a positive Block or
                 // ColumnNumber. Later cells are added to plotPathsGrid only while this flag is
                 // true.
-                if (pathNumCol > 0 || pathNumRow > 0)
+                if (pathRowCount > 0 || pathColCount > 0)
                 {
                     mainViewModel.TrialAssessments.VisibleSpecificPath = true;
                 }
@@ -240,30 +239,30 @@ namespace LanriVia.UIForms.Views
                 {
                     for (var x = 0; x < trainNumCol; x++)
                     {
-                        var Number = "";
-                        var TreatNumber = "";
+                        var plotText = "";
+                        var treatText = "";
                         if (plotsArr != null && plotsArr[y] != null)
                         {
-                            Number = plotsArr[numPlot].Number.ToString();
-                            TreatNumber = plotsArr[numPlot].TreatNumber.ToString();
+                            plotText = plotsArr[numPlot].Number.ToString();
+                            treatText = plotsArr[numPlot].TreatNumber.ToString();
                             // Keeps the index of the plot just placed, so the layout grid below
                             // uses the same plot.
                             numPlotP = numPlot;
                             numPlot += 1;
                         }
 
-                        // Each overview row takes its colour from BlockNames by row index. Rows
+                        // Each overview row takes its colour from blockColors by row index. Rows
                         // past the end of the table fall back to this default.
                         var bg = "F2F2F2";
-                        if (BlockNames.Length > y)
+                        if (blockColors.Length > y)
                         {
-                            bg = BlockNames[y];
+                            bg = blockColors[y];
                         }
 
                         var label = new Label()
                         {
                             BackgroundColor = Color.FromHex(bg),
-                            Text = Number + "-" + TreatNumber,
+                            Text = plotText + "-" + treatText,
                             Padding = 5,
                             FontSize = 12,
                             HorizontalTextAlignment = TextAlignment.Center,
@@ -277,12 +276,12 @@ namespace LanriVia.UIForms.Views
                             var bgP = "F2F2F2";
                             // In the layout grid, the colour is chosen by the plot's Block value
                             // rather than by the row index.
-                            bgP = BlockNames[int.Parse(plotsArr[numPlotP].Block.ToString())];
+                            bgP = blockColors[int.Parse(plotsArr[numPlotP].Block.ToString())];
 
                             var labelP = new Label()
                             {
                                 BackgroundColor = Color.FromHex(bgP),
-                                Text = Number + "-" + TreatNumber,
+                                Text = plotText + "-" + treatText,
                                 Padding = 5,
                                 FontSize = 12,
                                 HorizontalTextAlignment = TextAlignment.Center,

@@ -22,9 +22,9 @@ namespace LanriVia.UIForms.Views
         }
         protected override bool OnBackButtonPressed()
         {
-            var popupPage = PopupNavigation.Instance.PopupStack;
+            var popupStack = PopupNavigation.Instance.PopupStack;
 
-            if (popupPage.Count < 1)
+            if (popupStack.Count < 1)
             {
                 ExitApp();
             }
@@ -50,8 +50,8 @@ namespace LanriVia.UIForms.Views
             // Must match the button label passed above.
             if (action == "EXIT")
             {
-                var config = DependencyService.Get<IApiService>();
-                config.CloseApp();
+                var apiService = DependencyService.Get<IApiService>();
+                apiService.CloseApp();
             }
         }
 

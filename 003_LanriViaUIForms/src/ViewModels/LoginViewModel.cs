@@ -206,8 +206,7 @@ namespace LanriVia.UIForms.ViewModels
                     response.Result = list;
                     if (response.IsSuccess)
                     {
-                        object Insecticides = response.Result;
-                        Application.Current.Properties["Insecticides"] = JsonConvert.SerializeObject(Insecticides);
+                        Application.Current.Properties["Insecticides"] = JsonConvert.SerializeObject(response.Result);
 
                         //Organism_type = Insecticide
                         string urlGetOT1 = "/info/organism_types_by_indication/";
@@ -230,8 +229,7 @@ namespace LanriVia.UIForms.ViewModels
                         responseOT1.Result = listOT1;
                         if (responseOT1.IsSuccess)
                         {
-                            object InsecticidesOrganismType = responseOT1.Result;
-                            Application.Current.Properties["InsecticidesOrganismType"] = JsonConvert.SerializeObject(InsecticidesOrganismType);
+                            Application.Current.Properties["InsecticidesOrganismType"] = JsonConvert.SerializeObject(responseOT1.Result);
                         }
 
                         //Organism Code = Insecticide
@@ -270,19 +268,13 @@ namespace LanriVia.UIForms.ViewModels
 
                     HttpResponseMessage responseGet2 = await client.GetAsync(urlNew2);
                     string resultGet2 = await responseGet2.Content.ReadAsStringAsync();
-                    JsonSerializerSettings settings2 = new JsonSerializerSettings
-                    {
-                        NullValueHandling = NullValueHandling.Ignore,
-                        MissingMemberHandling = MissingMemberHandling.Ignore,
-                    };
-                    ResponsePredefinedEvaluations list2 = JsonConvert.DeserializeObject<ResponsePredefinedEvaluations>(resultGet2, settings2);
+                    ResponsePredefinedEvaluations list2 = JsonConvert.DeserializeObject<ResponsePredefinedEvaluations>(resultGet2, settings);
                     Response response2 = new Response();
                     response2.IsSuccess = true;
                     response2.Result = list2;
                     if (response2.IsSuccess)
                     {
-                        object Herbicides = response2.Result;
-                        Application.Current.Properties["Hervicides"] = JsonConvert.SerializeObject(Herbicides);
+                        Application.Current.Properties["Hervicides"] = JsonConvert.SerializeObject(response2.Result);
 
                         //Organism_type = Herbicide
                         string urlGetOT2 = "/info/organism_types_by_indication/";
@@ -305,8 +297,7 @@ namespace LanriVia.UIForms.ViewModels
                         responseOT2.Result = listOT2;
                         if (responseOT2.IsSuccess)
                         {
-                            object HervicidesOrganismType = responseOT2.Result;
-                            Application.Current.Properties["HervicidesOrganismType"] = JsonConvert.SerializeObject(HervicidesOrganismType);
+                            Application.Current.Properties["HervicidesOrganismType"] = JsonConvert.SerializeObject(responseOT2.Result);
                         }
 
 
@@ -346,19 +337,13 @@ namespace LanriVia.UIForms.ViewModels
 
                     HttpResponseMessage responseGet3 = await client.GetAsync(urlNew3);
                     string resultGet3 = await responseGet3.Content.ReadAsStringAsync();
-                    JsonSerializerSettings settings3 = new JsonSerializerSettings
-                    {
-                        NullValueHandling = NullValueHandling.Ignore,
-                        MissingMemberHandling = MissingMemberHandling.Ignore,
-                    };
-                    ResponsePredefinedEvaluations list3 = JsonConvert.DeserializeObject<ResponsePredefinedEvaluations>(resultGet3, settings3);
+                    ResponsePredefinedEvaluations list3 = JsonConvert.DeserializeObject<ResponsePredefinedEvaluations>(resultGet3, settings);
                     Response response3 = new Response();
                     response3.IsSuccess = true;
                     response3.Result = list3;
                     if (response3.IsSuccess)
                     {
-                        object Fungicides = response3.Result;
-                        Application.Current.Properties["Fungicides"] = JsonConvert.SerializeObject(Fungicides);
+                        Application.Current.Properties["Fungicides"] = JsonConvert.SerializeObject(response3.Result);
 
                         //Organism_type = Fungicide
                         string urlGetOT3 = "/info/organism_types_by_indication/";
@@ -381,8 +366,7 @@ namespace LanriVia.UIForms.ViewModels
                         responseOT3.Result = listOT3;
                         if (responseOT3.IsSuccess)
                         {
-                            object FungicidesOrganismType = responseOT3.Result;
-                            Application.Current.Properties["FungicidesOrganismType"] = JsonConvert.SerializeObject(FungicidesOrganismType);
+                            Application.Current.Properties["FungicidesOrganismType"] = JsonConvert.SerializeObject(responseOT3.Result);
                         }
 
                         //Organism Code = Fungicide
@@ -723,7 +707,6 @@ namespace LanriVia.UIForms.ViewModels
                 
                 handler.CookieContainer = mainViewModel.cookies;
                 handler.AllowAutoRedirect = false;
-                Uri baseAddress = new Uri(urlBase);
 
                 HttpClient client = new HttpClient(handler)
                 {

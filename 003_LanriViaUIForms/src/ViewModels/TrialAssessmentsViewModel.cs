@@ -513,13 +513,13 @@ namespace LanriVia.UIForms.ViewModels
         }
 
         // The menu: upload or delete what is pending in the trial's assessments.
-        public System.Windows.Input.ICommand commUpdateImages => new GalaSoft.MvvmLight.Command.RelayCommand(UpdateImages);
+        public ICommand commUpdateImages => new RelayCommand(UpdateImages);
 
-        public System.Windows.Input.ICommand commUpdateGeneralViewsAssessment => new GalaSoft.MvvmLight.Command.RelayCommand(UpdateGeneralViews);
+        public ICommand commUpdateGeneralViewsAssessment => new RelayCommand(UpdateGeneralViews);
 
-        public System.Windows.Input.ICommand commDeleteImages => new GalaSoft.MvvmLight.Command.RelayCommand(DeleteImages);
+        public ICommand commDeleteImages => new RelayCommand(DeleteImages);
 
-        public System.Windows.Input.ICommand commDeleteGenearlView => new GalaSoft.MvvmLight.Command.RelayCommand(DeleteGeneralViews);
+        public ICommand commDeleteGenearlView => new RelayCommand(DeleteGeneralViews);
 
         private async void UpdateImages()
         {

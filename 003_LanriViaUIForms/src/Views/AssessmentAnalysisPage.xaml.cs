@@ -27,8 +27,8 @@ namespace LanriVia.UIForms.Views
         {
             // The row strip follows only the vertical offset and the header strip only the
             // horizontal one, so labels stay lined up with the data cells.
-            await this.rowScrollView.ScrollToAsync(0d, (double)e.ScrollY, false);
-            await this.colScrollView.ScrollToAsync((double)e.ScrollX, 0d, false);
+            await this.rowScrollView.ScrollToAsync(0d, e.ScrollY, false);
+            await this.colScrollView.ScrollToAsync(e.ScrollX, 0d, false);
         }
         void GoBAckCommand(object sender, EventArgs e)
         {
@@ -74,7 +74,7 @@ namespace LanriVia.UIForms.Views
                 long xCol = 0;
                 
                 if (instance.TrialAssessments.Trial.NumPlots != null)
-                    xRow = (long)instance.TrialAssessments.Trial.NumPlots;
+                    xRow = instance.TrialAssessments.Trial.NumPlots;
 
                 long treatCount = 0;
                 if (instance.TrialAssessments.Trial.Plots != null)

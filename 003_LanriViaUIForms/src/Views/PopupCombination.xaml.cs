@@ -104,7 +104,7 @@ namespace LanriVia.UIForms.Views
                                 {
                                     var numero = res.ToString();
                                     // Drops the last digit typed, so "150" becomes "15".
-                                    entry.Text = numero.ToString().Substring(0, numero.Length - 1);
+                                    entry.Text = numero.Substring(0, numero.Length - 1);
                                 }
 
                                 return;

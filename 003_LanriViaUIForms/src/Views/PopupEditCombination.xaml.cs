@@ -115,7 +115,7 @@ namespace LanriVia.UIForms.Views
                                         // Without decimals, the last typed digit is dropped, e.g.
                                         // "150" becomes "15".
                                         string v = integerPart.ToString();
-                                       editor.Text = v.ToString().Substring(0, v.Length - 1);
+                                       editor.Text = v.Substring(0, v.Length - 1);
                                     }
                                     return;
                                 }

@@ -273,10 +273,9 @@ namespace LanriVia.UIForms.Views
                         plotTrainGrid.Children.Add(label, x, y);
                         if (mainViewModel.TrialAssessments.VisibleSpecificPath)
                         {
-                            var bgP = "F2F2F2";
                             // In the layout grid, the colour is chosen by the plot's Block value
                             // rather than by the row index.
-                            bgP = blockColors[int.Parse(plotsArr[numPlotP].Block.ToString())];
+                            var bgP = blockColors[int.Parse(plotsArr[numPlotP].Block.ToString())];
 
                             var labelP = new Label()
                             {

@@ -31,7 +31,7 @@ namespace LanriVia.UIForms.Views
             var refreshItem = new ToolbarItem();
             refreshItem.SetBinding(BindingContextProperty, "Trials");
             refreshItem.SetBinding(MenuItem.CommandProperty, "commRefresh");
-            refreshItem.IconImageSource = (FileImageSource)new FileImageSourceConverter().ConvertFromInvariantString("ic_autorenew.png");
+            refreshItem.IconImageSource = "ic_autorenew.png";
             ToolbarItems.Add(refreshItem);
 
             ToolbarItems.Add(CreateMenuItem("User/Teams", "commUserTeams"));

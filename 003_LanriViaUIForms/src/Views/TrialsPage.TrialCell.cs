@@ -10,7 +10,7 @@ namespace LanriVia.UIForms.Views {
         /// All bindings resolve against the item set as the cell's BindingContext.
         /// </summary>
         private static ViewCell CreateTrialCell() {
-            var accentColor = Color.FromHex("#65AC1E");
+            var accentColor = HeaderColor;
 
             // There are five fixed rows of 18 units each, 90 units in all, so the card height
             // never depends on text length. Long texts are cut off rather than wrapped.

@@ -120,7 +120,7 @@ namespace LanriVia.Tests
         }
 
         [Fact]
-        public async Task InsUpdateert_UpdatesEachModelOfTheListByItsKey()
+        public async Task UpdateAll_UpdatesEachModelOfTheListByItsKey()
         {
             await data.InsertOrReplace(new PredefinedEvaluationBD { Id = 1, AssessmentId = Ass });
             await data.InsertOrReplace(new PredefinedEvaluationBD { Id = 2, AssessmentId = Ass });
